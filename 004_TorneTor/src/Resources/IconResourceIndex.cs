@@ -1,0 +1,52 @@
+using TorneTor.Config;
+
+
+namespace TorneTor.Resources
+{
+    /// <summary>
+    /// Values are resource indices for icons. Shell integration refers to them by number, so
+    /// existing values must not change.
+    /// </summary>
+    public enum IconResourceIndex
+    {
+        /// <summary>
+        /// Ranges: 1xx app, 2xx context menu, 3xx item state overlays.
+        /// </summary>
+        APP = 101,
+
+        CONTEXT_LOCK = 201,
+        CONTEXT_UNLOCK = 202,
+        CONTEXT_DEBUG_PLACEHOLDER = 203,
+        CONTEXT_SETTINGS = 204,
+        CONTEXT_SUBMIT = 205,
+        CONTEXT_REVERT = 206,
+        CONTEXT_RETRY = 207,
+        CONTEXT_SHOW_REMOTE = 208,
+        CONTEXT_RESOLVE_LOCAL = 209,
+        CONTEXT_RESOLVE_REMOTE = 210,
+        CONTEXT_SEARCH = 211,
+        CONTEXT_OPEN_IN_WEB = 212,
+        CONTEXT_EXTERNAL_LINK = 213,
+        CONTEXT_REMOVE_FROM_COLLECTION = 214,
+        CONTEXT_ADD_TO_COLLECTION = 215,
+        CONTEXT_DELETE = 216,
+        CONTEXT_CONFLICT = 217,
+        CONTEXT_RESOLVE_BOTH = 218,
+        CONTEXT_REFRESH = 219,
+        CONTEXT_DEHYDRATE = 220,
+        
+        STATE_ARCHIVED = 301,
+        STATE_CHANGED = 302,
+        STATE_CONFLICT = 303,
+        STATE_ERROR = 304,
+        STATE_IGNORED = 305,
+        STATE_LOCKED = 306,
+        STATE_LOCKED_OWNED = 307,
+        STATE_AUDITED = 308,
+        STATE_EXTERNAL_LINK = 309,
+        STATE_EXTERNAL_LINK_AGGREGATED = 310,
+        COLLECTION = 311,
+        TENANT = 312,
+        SHARED = 313,
+    }
+}

@@ -1,0 +1,8 @@
+namespace TorneTor.Tray.Controls
+{
+    public enum LocationBrowserMode
+    {
+        SINGLE_SELECT,
+        MULTI_SELECT
+    }
+}

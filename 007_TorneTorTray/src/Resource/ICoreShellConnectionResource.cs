@@ -1,0 +1,7 @@
+namespace TorneTor.Tray.Resource
+{
+    public interface ICoreShellConnectionResource
+    {
+        void ShowSettingsWindow();
+    }
+}

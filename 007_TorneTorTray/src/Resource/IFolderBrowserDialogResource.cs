@@ -1,0 +1,14 @@
+using System.Windows.Forms;
+
+namespace TorneTor.Tray.Resource
+{
+    public interface IFolderBrowserDialogResource
+    {
+        public FolderBrowserDialogResult ShowFolderBrowserDialog(string initialSelectedPath);
+    }
+
+    /// <summary>
+    /// SelectedPath holds a folder only when Result is OK.
+    /// </summary>
+    public record struct FolderBrowserDialogResult(DialogResult Result, string SelectedPath);
+}

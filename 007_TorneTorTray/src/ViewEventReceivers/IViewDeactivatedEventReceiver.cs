@@ -1,0 +1,9 @@
+using System;
+
+namespace TorneTor.Tray.ViewEventReceivers
+{
+    public interface IViewDeactivatedEventReceiver
+    {
+        void OnViewDeactivated(EventArgs args);
+    }
+}

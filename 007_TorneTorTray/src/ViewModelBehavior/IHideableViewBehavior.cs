@@ -1,0 +1,9 @@
+using System;
+
+namespace TorneTor.Tray.ViewModelBehavior
+{
+    public interface IHideableViewBehavior
+    {
+        event Action RequestHide;
+    }
+}

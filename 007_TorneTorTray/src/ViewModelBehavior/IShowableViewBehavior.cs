@@ -1,0 +1,9 @@
+using System;
+
+namespace TorneTor.Tray.ViewModelBehavior
+{
+    public interface IShowableViewBehavior
+    {
+        event Action RequestShow;
+    }
+}

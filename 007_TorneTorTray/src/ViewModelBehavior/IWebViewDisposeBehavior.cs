@@ -1,0 +1,9 @@
+using System;
+
+namespace TorneTor.Tray.ViewModelBehavior
+{
+    internal interface IWebViewDisposeBehavior
+    {
+        event Action WebViewDispose;
+    }
+}

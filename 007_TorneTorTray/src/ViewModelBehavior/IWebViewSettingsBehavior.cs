@@ -1,0 +1,10 @@
+using TorneTor.Tray.ViewBehaviors;
+using System;
+
+namespace TorneTor.Tray.ViewModelBehavior
+{
+    internal interface IWebViewSettingsBehavior
+    {
+        event Action<WebViewSettings> ApplyWebViewSettings;
+    }
+}

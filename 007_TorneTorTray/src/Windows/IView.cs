@@ -1,0 +1,7 @@
+namespace TorneTor.Tray.Windows
+{
+    public interface IView
+    {
+        IViewModel ViewModel { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace TorneTor.Tray.Windows.Settings.Behaviors
+{
+    public interface ITabRefreshBehavior
+    {
+        Task RefreshAsync();
+    }
+}

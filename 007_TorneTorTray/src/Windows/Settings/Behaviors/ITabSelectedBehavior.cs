@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace TorneTor.Tray.Windows.Settings.Behaviors
+{
+    internal interface ITabSelectedBehavior
+    {
+        Task TabSelectedAsync();
+    }
+}

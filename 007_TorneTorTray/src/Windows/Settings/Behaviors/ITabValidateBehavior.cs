@@ -1,0 +1,7 @@
+namespace TorneTor.Tray.Windows.Settings.Behaviors
+{
+    internal interface ITabValidateBehavior
+    {
+        bool Validate();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace TorneTor.Tray.Windows.Settings
+{
+    public interface ISettingsViewModel : IViewModel
+    {
+        Task RefreshAsync();
+    }
+}

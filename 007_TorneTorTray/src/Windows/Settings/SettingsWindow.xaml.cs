@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+using TorneTor.Tray.ViewModelBehavior;
+using Ninject;
+
+namespace TorneTor.Tray.Windows.Settings;
+
+/// <summary>
+/// Interaction logic for SettingsWindow.xaml
+/// </summary>
+public partial class SettingsWindow : View, ISettingsWindow {
+  [Inject]
+  public SettingsWindow(ISettingsViewModel viewModel, IWindowManager windowManager) : base(windowManager) {
+    InitializeComponent();
+
+    // Title, Tabs, SelectedTabIndex and the button commands bind to this view model.
+    DataContext = viewModel;
+  }
+}

@@ -1,0 +1,46 @@
+using System.CodeDom.Compiler;
+using System.Windows;
+using System.Windows.Controls;
+using TorneTor.Network.State;
+using TorneTor.Service.Activity;
+using TorneTor.Tray.AppLogic;
+using TorneTor.Tray.Infrastructure;
+using TorneTor.Tray.Messaging;
+using TorneTor.Tray.Model;
+using TorneTor.Tray.Windows.Settings.Behaviors;
+using TorneTor.Tray.Windows.Settings.Util;
+using TorneTor.Util;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using log4net;
+using Ninject.Syntax;
+using TorneTor.Tray.Utils;
+using System.Diagnostics.CodeAnalysis;
+using TorneTor.Localization;
+using TorneTor.Resource.Settings;
+using TorneTor.Resource;
+using Uploads.Core.Infrastructure;
+using TorneTor.Utils;
+using static TorneTor.Resource.Settings.SettingKeys;
+using TorneTor.Network;
+
+namespace TorneTor.Tray.Windows.Settings.Tabs;
+
+public partial class NetworkSettingsTab : TabItem
+{
+    public NetworkSettingsTab()
+    {
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+    }
+
+    /// <summary>
+    /// A PasswordBox cannot be bound, so the password handling is hooked up again each time the
+    /// DataContext changes. This keeps the new view model connected to ProxyPassword.
+    /// </summary>
+    private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        WPFUtils.RegisterViewPasswordBoxHandling(DataContext, ProxyPassword);
+    }
+}

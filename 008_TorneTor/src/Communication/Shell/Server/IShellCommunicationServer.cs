@@ -1,0 +1,11 @@
+namespace TorneTor.Communication.Shell.Server;
+
+public interface IShellCommunicationServer
+{
+	/// <summary>
+	/// Starts the IPC server that serves the shell context menu.
+	/// </summary>
+	Task StartAsync(string applicationName, CancellationToken cToken);
+
+	void Stop();
+}
