@@ -5,7 +5,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.CloudFileSystem.Resource;
-using TorneTor.Defines.Exceptions;
 using log4net;
 using Microsoft.Win32;
 using Vanara.PInvoke;

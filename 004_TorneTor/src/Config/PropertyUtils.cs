@@ -106,7 +106,7 @@ namespace TorneTor.Config {
 
             var configMap = new ExeConfigurationFileMap { ExeConfigFilename = filePath };
 
-            var config = ConfigurationManager.OpenMappedExeConfiguration(configFileMap: configMap,
+            var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap: configMap,
                                                                          userLevel: ConfigurationUserLevel.None);
             foreach (string key in config.AppSettings.Settings.AllKeys)
             {

@@ -44,7 +44,7 @@ public static class Obfuscator
         // Each component between separators is hashed separately, so the shape of the path stays
         // visible. Empty components, such as the one after a leading separator, stay empty.
         return string.Join(System.IO.Path.DirectorySeparatorChar.ToString(), filePath
-            .Split(System.IO.Path.DirectorySeparatorChar).Select(Obfuscator.String));
+            .Split(System.IO.Path.DirectorySeparatorChar).Select(component => String(component, force)));
     }
 
 

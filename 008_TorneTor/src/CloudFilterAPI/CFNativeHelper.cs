@@ -127,7 +127,7 @@ public static class CFNativeHelper
                 action(handle);
                 return null;
             },
-            access: Kernel32.FileAccess.WRITE_DAC,
+            access: (Kernel32.FileAccess)ACCESS_MASK.WRITE_DAC,
             fileShare: FileShare.None,
             caller);
     }
@@ -218,7 +218,7 @@ public static class CFNativeHelper
             flags = FileFlagsAndAttributes.FILE_FLAG_BACKUP_SEMANTICS;
         }
 
-        return Kernel32.CreateFile(path, access, fileShare, securityAttributes: null, System.IO.FileMode.Open, flags);
+        return Kernel32.CreateFile(path, access, fileShare, null, System.IO.FileMode.Open, flags);
     }
 
     /// <summary>
@@ -233,6 +233,6 @@ public static class CFNativeHelper
         // BACKUP_SEMANTICS is required to open a directory handle.
         var flags = FileFlagsAndAttributes.FILE_FLAG_BACKUP_SEMANTICS;
 
-        return Kernel32.CreateFile(directoryPath, access, fileShare, securityAttributes: null, System.IO.FileMode.Open, flags);
+        return Kernel32.CreateFile(directoryPath, access, fileShare, null, System.IO.FileMode.Open, flags);
     }
 }

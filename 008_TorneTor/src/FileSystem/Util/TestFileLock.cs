@@ -124,7 +124,7 @@ public sealed class TestFileLock
         // without delete sharing.
         var deleteTestFileLock = new TestFileLock(
             lockedPath: path,
-            fileAccess: FileAccess.DELETE,
+            fileAccess: (FileAccess)ACCESS_MASK.DELETE,
             fileShare: FileShare.Read | FileShare.Write | FileShare.Delete);
 
         deleteTestFileLock.Test();
@@ -197,7 +197,7 @@ public sealed class TestFileLock
         path = DataPathUtils.EnsureIsAbsolutePath(path);
         var deleteTestFileLock = new TestFileLock(
             lockedPath: path,
-            fileAccess: FileAccess.DELETE,
+            fileAccess: (FileAccess)ACCESS_MASK.DELETE,
             fileShare: FileShare.Read | FileShare.Write | FileShare.Delete);
 
         deleteTestFileLock.Test();

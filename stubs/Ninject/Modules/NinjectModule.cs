@@ -1,0 +1,37 @@
+// Stand-in for Ninject (not served): the base class of the project's modules; Load() declares bindings.
+
+using Ninject.Syntax;
+
+namespace Ninject.Modules;
+
+public abstract class NinjectModule : INinjectModule
+{
+    private readonly List<Binding> _bindings = new List<Binding>();
+
+    /// <summary>The kernel this module was loaded into; null before that.</summary>
+    public IKernel Kernel { get; private set; }
+
+    public IReadOnlyList<Binding> Bindings => _bindings;
+
+    /// <summary>Declares the module's bindings with <see cref="Bind{TService}"/>.</summary>
+    public abstract void Load();
+
+    public void OnLoad(IKernel kernel)
+    {
+        ArgumentNullException.ThrowIfNull(kernel);
+        if (Kernel != null)
+        {
+            throw new InvalidOperationException($"Module {GetType().Name} is already loaded into a kernel.");
+        }
+        Kernel = kernel;
+        Load();
+    }
+
+    /// <summary>Starts a binding for <typeparamref name="TService"/>; transient unless a scope is given.</summary>
+    protected IBindingToSyntax<TService> Bind<TService>()
+    {
+        var binding = new Binding(typeof(TService));
+        _bindings.Add(binding);
+        return new BindingBuilder<TService>(binding);
+    }
+}
