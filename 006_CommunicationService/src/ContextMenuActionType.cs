@@ -47,6 +47,7 @@ public enum ContextMenuActionType {
   [pbr::OriginalName("CMAT_CONFLICT_MENU")] CmatConflictMenu = 36,
   [pbr::OriginalName("CMAT_REFRESH")] CmatRefresh = 37,
   [pbr::OriginalName("CMAT_DEHYDRATE")] CmatDehydrate = 38,
+  [pbr::OriginalName("CMAT_MODIFICATION_DETAILS")] CmatModificationDetails = 39,
 }
 
 /// <summary>

@@ -14,7 +14,11 @@ public enum PlaceholderOperation
     /// <summary>
     /// Number 5 is not assigned; explicit numbers are what gets serialized, so keep them unchanged.
     /// </summary>
-    [OriginalName("POP_HYDRATE_DEHYDRATE")] PopHydrateDehydrate = 6
+    [OriginalName("POP_HYDRATE_DEHYDRATE")] PopHydrateDehydrate = 6,
+    /// <summary>
+    /// An operation inside the virtual folder, which is not backed by placeholders.
+    /// </summary>
+    [OriginalName("POP_IN_VIRTUAL_FOLDER")] PopInVirtualFolder = 7
 }
 
 /// <summary>
@@ -42,5 +46,9 @@ public enum PlaceholderOperationTestResult
     [OriginalName("POR_FAIL_INSUFFICIENT_RIGHTS")] PorFailInsufficientRights = 14,
     [OriginalName("POR_FAIL_LOST_AND_FOUND_ROOT")] PorFailLostAndFoundRoot = 15,
     [OriginalName("POR_FAIL_MOVE_TO_OTHER_TENANT")] PorFailMoveToOtherTenant = 16,
-    [OriginalName("POR_FAIL_MOVE_TO_ERROR_HIERARCHY")] PorFailMoveToErrorHierarchy = 17
+    [OriginalName("POR_FAIL_MOVE_TO_ERROR_HIERARCHY")] PorFailMoveToErrorHierarchy = 17,
+    /// <summary>
+    /// Refused because another directory than the one operated on is being pinned.
+    /// </summary>
+    [OriginalName("POR_FAIL_OTHER_PINNING")] PorFailOtherPinning = 18
 };

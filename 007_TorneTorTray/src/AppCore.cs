@@ -11,6 +11,7 @@ using TorneTor.CloudFilterAPI;
 using TorneTor.Localization.Features.App;
 using TorneTor.Notification;
 using TorneTor.Resource;
+using TorneTor.Model.Update;
 using TorneTor.Resource.Update;
 using TorneTor.Resource.Users;
 using TorneTor.Resource.Settings;
@@ -185,7 +186,7 @@ namespace TorneTor.Tray
                     "Unexpected exception caught during app initialization. We cannot handle this. Application will exit.",
                     ex);
                 // Exit ends the process, so the return below is reached only if Exit returns.
-                _environmentResource.Exit(ExitCode.Error);
+                _environmentResource.Exit(ExitCode.ERROR_UNEXPECTED_SHUTDOWN);
             }
 
             return false;
@@ -270,14 +271,14 @@ namespace TorneTor.Tray
                 if (!_settingsResource.IsSetInRegistry(SettingKeys.OVERRIDE_BASE_DIR_PATH))
                 {
                     // automatically set datapath -> information message box not shown after registry key is written. Show message manually
-                    Notifications.ShowNotificationDialog?.Invoke(NotificationSeverity.Information,
+                    Notifications.ShowNotificationDialog?.Invoke(NotificationSeverity.INFO,
                         AppMessages.NeedsConfirmedDatapathTitle, AppMessages.NeedsConfirmedDatapathMessage,
                         false, null, false);
                 }
 
                 // Shutdown is asynchronous here, so the explicit return is what stops the rest of
                 // startup from continuing.
-                _application.Shutdown(ExitCode.InvalidDataPath); // invalid datapath
+                _application.Shutdown(ExitCode.ERROR_DATA_PATH_NOT_FOUND); // invalid datapath
 
                 return;
             }
@@ -292,12 +293,12 @@ namespace TorneTor.Tray
             // background update check further down.
             if (updateCheckResult.ForcedUpdateDeclined && !_isShuttingDown)
             {
-                Notifications.ShowNotificationDialog?.Invoke(NotificationSeverity.Information,
+                Notifications.ShowNotificationDialog?.Invoke(NotificationSeverity.INFO,
                     AppMessages.NotificationUpdateForcedTitle,
                     AppMessages.NotificationUpdateForcedMessage,
                     false, null, false);
 
-                _application.Shutdown(ExitCode.ForceUpdateDeclined);
+                _application.Shutdown(ExitCode.ERROR_FORCED_UPDATE_DECLINED);
 
                 return;
             }
@@ -354,9 +355,9 @@ namespace TorneTor.Tray
                 _logger.Error("Failed to react to application already running", ex);
             }
 
-            // The exit code ApplicationAlreadyRunning tells ShutdownApplication not to stop the
+            // The exit code ERROR_ALREADY_RUNNING tells ShutdownApplication not to stop the
             // engine and not to release a mutex this instance never owned.
-            _application.Shutdown(ExitCode.ApplicationAlreadyRunning);
+            _application.Shutdown(ExitCode.ERROR_ALREADY_RUNNING);
         }
 
         private Task<ClientUpdateDialogResult> CheckForUpdatesAsync()
@@ -422,7 +423,7 @@ namespace TorneTor.Tray
 
             // The process is always exited after the session-end handling, whether the shutdown
             // succeeded or failed.
-            _environmentResource.Exit(ExitCode.Success);
+            _environmentResource.Exit(ExitCode.GRACEFUL_EXIT);
         }
 
         public void OnApplicationExit(int exitCode)
@@ -463,7 +464,7 @@ namespace TorneTor.Tray
 
             var shutdownCompleted = true;
 
-            if (exitCode != (int)ExitCode.ApplicationAlreadyRunning)
+            if (exitCode != (int)ExitCode.ERROR_ALREADY_RUNNING)
             {
                 shutdownCompleted = StopCoreAndWaitStopped();
 

@@ -98,7 +98,7 @@ namespace TorneTor
             if (HasLockFile() && Constants.ReportBadExit)
             {
                 await _errorReportingResource.ReportErrorAsync(
-                    CommunicationService.Model.ErrorReportTag.RestorabilityGroup,
+                    CommunicationService.Model.ErrorReportTag.INCORRECT_SHUTDOWN,
                     string.Format(Messages.NotStoppedCorrectly, Assets.ApplicationName), cToken);
             }
             else

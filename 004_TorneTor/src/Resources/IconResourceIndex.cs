@@ -48,5 +48,15 @@ namespace TorneTor.Resources
         COLLECTION = 311,
         TENANT = 312,
         SHARED = 313,
+        STATE_PRIVATE = 314,
+        STATE_PENDING_DELETE = 315,
+        STATE_SYNC_INITIAL = 316,
+        STATE_SYNC_UPLOAD = 317,
+        STATE_SYNC_DOWNLOAD = 318,
+        STATE_SYNC_WAITING = 319,
+        STATE_OFFLINE = 320,
+        STATE_PINNED = 321,
+        STATE_UNPINNED = 322,
+        STATE_ADDED = 323,
     }
 }

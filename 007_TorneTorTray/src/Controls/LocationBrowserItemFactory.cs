@@ -1,5 +1,4 @@
 using TorneTor.Model.Folder;
-using TorneTor.Model.Tray;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Tenant;
 using TorneTor.Persistence.User;

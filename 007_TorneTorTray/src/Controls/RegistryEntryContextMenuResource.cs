@@ -79,20 +79,20 @@ public class RegistryEntryContextMenuResource : IRegistryEntryContextMenuResourc
     private async Task OnRefreshOpenWebAppItem(IContextMenuItem menuItem, CancellationToken cToken)
     {
         // The entry is hidden, not disabled, when the action is unavailable.
-        menuItem.IsVisible = await _contextMenuResource.IsActionAvailableAsync( ContextMenuActionType.OpenInWebApp, _entry, cToken);
+        menuItem.IsVisible = await _contextMenuResource.IsActionAvailableAsync( ContextMenuActionType.CmatWebapp, _entry, cToken);
     }
 
     private Task<bool> OpenLocalDocumentAsync(CancellationToken cToken)
     {
-        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.OpenLocally, _entry, cToken);
+        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatOpen, _entry, cToken);
     }
     private Task<bool> ShowDocumentInExplorerAsync(CancellationToken cToken)
     {
-        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.ShowInExplorer, _entry, cToken);
+        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatShowInExplorer, _entry, cToken);
     }
     private Task<bool> OnOpenInWebAppAsync(CancellationToken cToken )
     {
-        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.OpenInWebApp, _entry, cToken);
+        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatWebapp, _entry, cToken);
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ public class RegistryEntryContextMenuResource : IRegistryEntryContextMenuResourc
     /// </summary>
     private Task OpenTrashInWebAppAsync(CancellationToken cToken)
     {
-        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.OpenTrashInWebApp, _entry, cToken);
+        return _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatWebappTrash, _entry, cToken);
     }
 
     #endregion

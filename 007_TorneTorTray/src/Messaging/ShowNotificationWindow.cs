@@ -9,14 +9,14 @@ namespace TorneTor.Tray.Messaging {
 
         /// <summary>
         /// Holds the enum's zero value after the parameterless constructor; the full constructor
-        /// defaults it to NotificationSeverity.Default.
+        /// defaults it to NotificationSeverity.INFO.
         /// </summary>
         public NotificationSeverity Severity { get; }
 
 
         public ShowNotificationWindow() { }
 
-        public ShowNotificationWindow(string title, string message, bool allowStateChange = false, string stateChangeLabel = null, bool requiresPositiveState = false, NotificationSeverity severity = NotificationSeverity.Default)
+        public ShowNotificationWindow(string title, string message, bool allowStateChange = false, string stateChangeLabel = null, bool requiresPositiveState = false, NotificationSeverity severity = NotificationSeverity.INFO)
             : base(title, message, allowStateChange, stateChangeLabel, requiresPositiveState) {
             Severity = severity;
         }

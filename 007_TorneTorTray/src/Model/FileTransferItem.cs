@@ -1,4 +1,4 @@
-using TorneTor.Model.Transfer;
+using TorneTor.Persistence.FileTransfer;
 
 using System;
 using System.ComponentModel;

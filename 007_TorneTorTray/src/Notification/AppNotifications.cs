@@ -12,6 +12,7 @@ using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Registry;
 using TorneTor.Resource.Settings;
+using TorneTor.Model.Update;
 using TorneTor.Resource.Update;
 using TorneTor.Resource.Users;
 using TorneTor.Resources;
@@ -127,7 +128,7 @@ namespace TorneTor.Tray.Notification
         {
             var drive = Path.GetPathRoot(DataPathUtils.RemoveExtendedPathPrefixIfNecessary(filePath));
             
-            ShowNotificationDialog(NotificationSeverity.Error, Messages.OutOfDiskSpaceTitle,
+            ShowNotificationDialog(NotificationSeverity.ERROR, Messages.OutOfDiskSpaceTitle,
                 string.Format(Messages.OutOfDiskSpaceDescription, drive.TrimEnd(Path.DirectorySeparatorChar), Assets.ApplicationName),
                 false);
         }
@@ -306,7 +307,7 @@ namespace TorneTor.Tray.Notification
             }
 
             Notifications.ShowNotificationDialog?.Invoke(
-                NotificationSeverity.Warning,
+                NotificationSeverity.WARNING,
                 notificationTitle,
                 notificationMessage
             );
@@ -315,7 +316,7 @@ namespace TorneTor.Tray.Notification
         private void ShowInvalidKeyDialog()
         {
             Notifications.ShowNotificationDialog?.Invoke(
-                NotificationSeverity.Error,
+                NotificationSeverity.ERROR,
                 Messages.CannotStartApp,
                 string.Format(Messages.InvalidKeyDescription, Assets.ApplicationName)
             );

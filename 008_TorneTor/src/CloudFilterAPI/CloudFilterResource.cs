@@ -171,7 +171,7 @@ public class CloudFilterResource : ICloudFilterResource
                     new CloudProviderSettings(
                         syncDir,
                         _constantsResource.CFProviderDisplayName,
-                        IconUtil.GetIconResourcePath(IconResourceIndex.APPLICATION),
+                        IconUtil.GetIconResourcePath(IconResourceIndex.APP),
                         new Guid(_constantsResource.CFProviderID),
                         _constantsResource.CFProviderName,
                         string.IsNullOrEmpty(_constantsResource.ApplicationVersion)

@@ -1,5 +1,6 @@
 using TorneTor.Notification.Windows;
 using TorneTor.Persistence.Registry;
+using TorneTor.Model.Update;
 using TorneTor.Resource.Update;
 using TorneTor.Utils;
 

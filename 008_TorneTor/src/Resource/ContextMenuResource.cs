@@ -302,7 +302,7 @@ public class ContextMenuResource : IContextMenuResource, IDisposable
     /// </summary>
     private static bool IsAlwaysAvailableActionType(ContextMenuActionType actionType)
     {
-        return actionType == ContextMenuActionType.MODIFICATION_DETAILS;
+        return actionType == ContextMenuActionType.CmatModificationDetails;
     }
 
     public AContextMenuAction GetActionForType(ContextMenuActionType actionType)

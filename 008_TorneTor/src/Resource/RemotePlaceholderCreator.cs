@@ -19,32 +19,6 @@ using System.Threading.Tasks;
 
 namespace TorneTor.Resource
 {
-  /// <summary>
-  /// Both methods return null on any failure instead of throwing, so callers must handle a null
-  /// entry.
-  /// </summary>
-  public interface IRemotePlaceholderCreator
-  {
-    /// <summary>
-    /// Creates a placeholder for a remote document and the folder hierarchy containing it for a previously unvisited path.
-    /// </summary>
-    /// <param name="userId">id of the user</param>
-    /// <param name="documentId">id of the document</param>
-    /// <param name="cToken">cancellation token</param>
-    /// <returns>the registry entry of the created document placeholder, or null if it could not be created</returns>
-    Task<RegistryEntry> CreateDocumentPlaceholderAtUnvisitedPathAsync(string userId, string documentId, CancellationToken cToken);
-
-    /// <summary>
-    /// Creates a placeholder for a remote folder and its parents for a previously unvisited path.
-    /// </summary>
-    /// <param name="userId">id of the user</param>
-    /// <param name="collectionId">id of the collection</param>
-    /// <param name="folderId">id of the folder</param>
-    /// <param name="cToken">cancellation token</param>
-    /// <returns>the registry entry of the created folder or collection placeholder, or null if it could not be created</returns>
-    Task<RegistryEntry> CreateFolderPlaceholderAtUnvisitedPathAsync(string userId, string collectionId, string folderId, CancellationToken cToken);
-  }
-
   public class RemotePlaceholderCreator : IRemotePlaceholderCreator
   {
     private readonly ITenantSyncResource _tenantSyncResource;

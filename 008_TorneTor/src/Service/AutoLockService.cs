@@ -166,7 +166,7 @@ namespace TorneTor.Service
                         return;
                     }
 
-                    if (result != LockResult.LOCKED)
+                    if (result != LockResult.OK)
                     {
                         // Any other failed result pauses the path so the same failure is not
                         // retried on every poll.

@@ -121,7 +121,7 @@ namespace TorneTor.Tray.Controls.Model
             // Bindings at the impossible level are passed to the dialog so they cannot be captured
             // at all, unlike duplicate or common ones that only warn.
             var restrictedKeyBinds = _commonKeyBinds
-                .GetKeyBindsByLevel(KeyBindWarningLevel.IMPOSSIBLE_BIND)
+                .GetKeyBindsByLevel(KeyBindWarningLevel.CRITICAL)
                 .Select(o => o.KeyBinding)
                 .ToArray();
 

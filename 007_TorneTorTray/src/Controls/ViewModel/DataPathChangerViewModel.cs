@@ -132,7 +132,7 @@ namespace TorneTor.Tray.Controls.ViewModel
                 // If no notification handler is attached, nothing is shown and only the log entry
                 // remains.
                 Notifications.ShowNotificationDialog?.Invoke(
-                    NotificationSeverity.Error,
+                    NotificationSeverity.ERROR,
                     DataPathChangerMessages.FailedToSelectDirectoryErrorTitle,
                     DataPathChangerMessages.FailedToSelectDirectoryErrorMessage,
                     false,

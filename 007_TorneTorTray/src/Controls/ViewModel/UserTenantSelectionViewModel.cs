@@ -556,7 +556,7 @@ namespace TorneTor.Tray.Controls.ViewModel
         {
             var duplicateTenantNames = string.Join(", ", tenantInfo.DuplicateTenants.Select(t => t.CleanName()));
             Notifications.ShowNotificationDialog?.Invoke(
-                NotificationSeverity.Info, 
+                NotificationSeverity.INFO, 
                 string.Format(Messages.DuplicateTenantsTitle, Resources.Assets.Tenants),
                 string.Format(Messages.DuplicateTenantsMessage, Resources.Assets.Tenants, duplicateTenantNames));
         }

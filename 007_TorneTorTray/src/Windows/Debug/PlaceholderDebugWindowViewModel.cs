@@ -349,7 +349,7 @@ namespace TorneTor.Tray.Windows.Debug
             string placeholderInfo = "";
             if (placeholder != null)
             {
-                IsFile = placeholder.Type == PlaceholderType.File;
+                IsFile = placeholder.Type == PlaceholderType.FILE;
                 IsPinned = placeholder.IsPinned;
                 // A placeholder with no pin state at all counts as unpinned here.
                 IsUnpinned = placeholder.IsNotPinned || placeholder.NoPinState;
@@ -832,8 +832,8 @@ namespace TorneTor.Tray.Windows.Debug
                 return Task.CompletedTask;
             }
 
-            // Raises a Created client event for the entry without touching the file on disk.
-            Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.CreateClientEvent(ClientEventType.Created, _registryEntry));
+            // Raises a CREATED client event for the entry without touching the file on disk.
+            Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.CreateClientEvent(ClientEventType.CREATED, _registryEntry));
             return Task.CompletedTask;
         }
 

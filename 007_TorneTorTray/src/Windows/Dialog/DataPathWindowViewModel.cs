@@ -18,7 +18,7 @@ namespace TorneTor.Tray.Windows.Dialog;
 /// <summary>
 /// Modal dialog for choosing the local sync folder; it only opens through ShowDialog.
 /// </summary>
-public interface IDataPathWindowViewModel :
+public partial interface IDataPathWindowViewModel :
     ICloseableViewBehavior,
     IShowableDialogViewBehavior,
     IForegroundViewBehavior,

@@ -6,8 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace TorneTor.Tray.Windows.Dialog;
 
-public interface IFatalErrorDialogViewModel : IDialogBaseViewModel;
-
 public sealed partial class FatalErrorDialogViewModel : DialogBaseViewModel, IFatalErrorDialogViewModel
 {
     [ObservableProperty]

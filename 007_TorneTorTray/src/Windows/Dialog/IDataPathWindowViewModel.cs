@@ -1,6 +1,6 @@
 namespace TorneTor.Tray.Windows.Dialog
 {
-    public interface IDataPathWindowViewModel : IViewModel
+    public partial interface IDataPathWindowViewModel : IViewModel
     {
         /// <summary>
         /// Null means the dialog closed without a result.

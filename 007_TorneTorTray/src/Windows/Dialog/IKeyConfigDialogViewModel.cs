@@ -2,7 +2,7 @@ using TorneTor.Utils.Dialog;
 
 namespace TorneTor.Tray.Windows.Dialog
 {
-    public interface IKeyConfigDialogViewModel : IViewModel
+    public interface IKeyConfigDialogViewModel : IDialogBaseViewModel
     {
         KeyConfigDialogResult ShowDialog(KeyConfigDialogSettings settings);
     }

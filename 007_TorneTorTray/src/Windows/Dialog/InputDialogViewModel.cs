@@ -7,8 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace TorneTor.Tray.Windows.Dialog;
 
-public interface IInputDialogViewModel : IDialogBaseViewModel;
-
 public sealed partial class InputDialogViewModel : DialogBaseViewModel, IInputDialogViewModel
 {
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsOkButtonEnabled))]

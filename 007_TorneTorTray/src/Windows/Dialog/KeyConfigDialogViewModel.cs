@@ -6,8 +6,6 @@ using log4net;
 
 namespace TorneTor.Tray.Windows.Dialog;
 
-public interface IKeyConfigDialogViewModel : IDialogBaseViewModel;
-
 public sealed partial class KeyConfigDialogViewModel : DialogBaseViewModel, IKeyConfigDialogViewModel
 {
     [ObservableProperty]

@@ -5,8 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TorneTor.Tray.Windows.Dialog;
 
-public interface INotificationViewModel : IDialogBaseViewModel;
-
 public sealed partial class NotificationViewModel : DialogBaseViewModel, INotificationViewModel
 {
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsInfo)), NotifyPropertyChangedFor(nameof(IsWarning)), NotifyPropertyChangedFor(nameof(IsError))]
@@ -15,9 +13,9 @@ public sealed partial class NotificationViewModel : DialogBaseViewModel, INotifi
     /// <summary>
     /// For these severities exactly one flag is true. Severity's notifications refresh all three.
     /// </summary>
-    public bool IsInfo => Severity == NotificationSeverity.Info;
-    public bool IsWarning => Severity == NotificationSeverity.Warning;
-    public bool IsError => Severity == NotificationSeverity.Error;
+    public bool IsInfo => Severity == NotificationSeverity.INFO;
+    public bool IsWarning => Severity == NotificationSeverity.WARNING;
+    public bool IsError => Severity == NotificationSeverity.ERROR;
 
     private readonly ILog _logger = LogManager.GetLogger(typeof(NotificationViewModel));
 

@@ -116,7 +116,7 @@ public sealed partial class LoginWindowViewModel
     if (!_wpfUtils.IsWebViewRuntimeAvailable())
     {
       Notifications.ShowNotificationDialog?.Invoke(
-        NotificationSeverity.Error,
+        NotificationSeverity.ERROR,
         LoginWindowMessages.WebViewRuntimeUnavailableTitle,
         LoginWindowMessages.WebViewRuntimeUnavailableMessage
       );

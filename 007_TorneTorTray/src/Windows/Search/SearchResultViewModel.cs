@@ -138,7 +138,7 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
     {
         if (_registryEntry != null)
         {
-            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.Open, _registryEntry, cToken);
+            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatOpen, _registryEntry, cToken);
         }
         else
         {
@@ -150,7 +150,7 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
             }
 
             ExistsLocally = true;
-            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.Open, _registryEntry, cToken);
+            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatOpen, _registryEntry, cToken);
         }
     }
 
@@ -168,7 +168,7 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
                 return;
             }
 
-            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.OpenPathLocationInExplorer, _registryEntry, cToken);
+            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatShowInExplorer, _registryEntry, cToken);
         }
         catch (Exception ex)
         {
@@ -190,7 +190,7 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
         // performed with a null entry.
         if (ExistsLocally)
         {
-            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.Search, _registryEntry, cToken);
+            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatSearch, _registryEntry, cToken);
             return;
         }
 
@@ -202,7 +202,7 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
         }
 
         ExistsLocally = true;
-        await _contextMenuResource.PerformActionAsync(ContextMenuActionType.Search, _registryEntry, cToken);
+        await _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatSearch, _registryEntry, cToken);
     }
 
     /// <summary>
@@ -349,7 +349,7 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
         {
             // The user chose earlier not to be asked, so the document opens in the web client
             // directly.
-            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.OpenWebClientDocument, Entry, Token);
+            await _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatWebapp, Entry, Token);
         }
         else
         {
@@ -373,7 +373,7 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
                     _settingsResource.DontShowOpenResultInWebClient = true;
                 }
 
-                await _contextMenuResource.PerformActionAsync(ContextMenuActionType.OpenWebClientDocument, Entry, Token);
+                await _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatWebapp, Entry, Token);
             }
         }
     }
@@ -461,5 +461,5 @@ public partial class SearchResultViewModel : EntryViewModel, ISearchResultViewMo
 
     [RelayCommand]
     private Task<bool> OnOpenInWebAppAsync(System.Threading.CancellationToken cToken) 
-        => _contextMenuResource.PerformActionAsync(ContextMenuActionType.OpenWebClientDocument, Entry, Token);
+        => _contextMenuResource.PerformActionAsync(ContextMenuActionType.CmatWebapp, Entry, Token);
 }

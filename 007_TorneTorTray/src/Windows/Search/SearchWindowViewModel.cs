@@ -94,7 +94,7 @@ public partial class SearchWindowViewModel : ObservableRecipient,
     /// <summary>
     /// Paging is only offered for documents.
     /// </summary>
-    public bool IsPaginationControlVisible => SelectedSearchModeItem?.Mode == SearchMode.Documents;
+    public bool IsPaginationControlVisible => SelectedSearchModeItem?.Mode == SearchMode.DOCUMENTS;
 
     public bool IsNotEnabled => !IsEnabled;
 
@@ -273,15 +273,15 @@ public partial class SearchWindowViewModel : ObservableRecipient,
 
     private IEnumerable<SearchOrderViewModel> GetSortOrders()
     {
-        yield return new SearchOrderViewModel { Label = SearchWindowMessages.NameAZ, Order = SearchOrder.NameAscending };
-        yield return new SearchOrderViewModel { Label = SearchWindowMessages.NameZA, Order = SearchOrder.NameDescending };
+        yield return new SearchOrderViewModel { Label = SearchWindowMessages.NameAZ, Order = SearchOrder.NAME_ASC };
+        yield return new SearchOrderViewModel { Label = SearchWindowMessages.NameZA, Order = SearchOrder.NAME_DESC };
 
         // Date and relevance orders are only offered for documents.
-        if (SelectedSearchModeItem?.Mode == SearchMode.Documents)
+        if (SelectedSearchModeItem?.Mode == SearchMode.DOCUMENTS)
         {
-            yield return new SearchOrderViewModel { Label = SearchWindowMessages.DateNewFirst, Order = SearchOrder.DateDescending };
-            yield return new SearchOrderViewModel { Label = SearchWindowMessages.DateOldFirst, Order = SearchOrder.DateAscending };
-            yield return new SearchOrderViewModel { Label = SearchWindowMessages.Relevance, Order = SearchOrder.Relevance };
+            yield return new SearchOrderViewModel { Label = SearchWindowMessages.DateNewFirst, Order = SearchOrder.VERSION_DATE_DESC };
+            yield return new SearchOrderViewModel { Label = SearchWindowMessages.DateOldFirst, Order = SearchOrder.VERSION_DATE_ASC };
+            yield return new SearchOrderViewModel { Label = SearchWindowMessages.Relevance, Order = SearchOrder.RELEVANCE };
         }
     }
 
@@ -317,8 +317,8 @@ public partial class SearchWindowViewModel : ObservableRecipient,
 
     private static IEnumerable<SearchModeViewModel> GetSearchModes()
     {
-        yield return new SearchModeViewModel { Label = SearchWindowMessages.Documents, Mode = SearchMode.Documents };
-        yield return new SearchModeViewModel { Label = SearchWindowMessages.Locations, Mode = SearchMode.Locations };
+        yield return new SearchModeViewModel { Label = SearchWindowMessages.Documents, Mode = SearchMode.DOCUMENTS };
+        yield return new SearchModeViewModel { Label = SearchWindowMessages.Locations, Mode = SearchMode.LOCATIONS };
     }
 
     private void UpdateSearchModeAvailability()
@@ -370,7 +370,7 @@ public partial class SearchWindowViewModel : ObservableRecipient,
 
     private SearchOrder GetSelectedSortOrder()
     {
-        return SelectedSearchOrderItem?.Order ?? SearchOrder.NameAscending;
+        return SelectedSearchOrderItem?.Order ?? SearchOrder.NAME_ASC;
     }
 
     private void SetSelectedSearchOrder(SearchOrderViewModel selectedItem)
@@ -389,7 +389,7 @@ public partial class SearchWindowViewModel : ObservableRecipient,
 
     private SearchMode GetSelectedSearchMode()
     {
-        return SelectedSearchModeItem?.Mode ?? SearchMode.Documents;
+        return SelectedSearchModeItem?.Mode ?? SearchMode.DOCUMENTS;
     }
 
     private void SetSelectedSearchMode(SearchModeViewModel selectedItem)

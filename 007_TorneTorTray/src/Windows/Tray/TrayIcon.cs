@@ -136,24 +136,24 @@ namespace TorneTor.Tray.Windows.Tray
         {
             switch (status)
             {
-                case cms.Error:
+                case cms.ERROR:
                     ShowError();
                     break;
-                case cms.Syncing:
+                case cms.SYNCING:
                     ShowSyncing();
                     break;
-                case cms.NetworkError:
+                case cms.OFFLINE:
                     ShowOffline();
                     break;
-                case cms.Unknown:
+                case cms.WARNING:
                     ShowWarn();
                     break;
-                // Paused uses the same icon and tooltip as Initializing.
-                case cms.Paused:
-                case cms.Initializing:
+                // PAUSED uses the same icon and tooltip as INITIAL_SYNC.
+                case cms.PAUSED:
+                case cms.INITIAL_SYNC:
                     ShowInitializing();
                     break;
-                case cms.UserAuthenticationRequired:
+                case cms.NOT_LOGGED_IN:
                     ShowNotLoggedIn();
                     break;
                 // Any other status falls back to the neutral idle icon.

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 
+using TorneTor.Model.Update;
 using TorneTor.Resource.Update;
 
 namespace TorneTor.Tray.Windows.Update

@@ -19,7 +19,7 @@ namespace TorneTor.Tray.Windows.Update
     /// Update dialog view model. It also receives download progress as IProgress&lt;double&gt;, as
     /// a fraction from 0 to 1 that Report turns into a percentage text.
     /// </summary>
-    public class UpdateWindowViewModel : DialogViewModel, IShowableViewBehavior, IUpdateWindowViewModel, IProgress<double>
+    public partial class UpdateWindowViewModel : DialogViewModel, IShowableViewBehavior, IUpdateWindowViewModel, IProgress<double>
     {
         /// <summary>
         /// Kept as uint so the HRESULT can be written in hex. It is above int.MaxValue, so the

@@ -864,9 +864,9 @@ namespace TorneTor.CloudFilterAPI.Placeholders
 				? PlaceholderType.FILE
 				: Directory.Exists(fileSystemEntryPath)
 					? PlaceholderType.DIRECTORY
-					: PlaceholderType.UNKNOWN;
+					: PlaceholderType.NONE;
 
-			if(type == PlaceholderType.UNKNOWN)
+			if(type == PlaceholderType.NONE)
 			{
 				throw new FileNotFoundException(@"Placeholder file or directory not found",
 				                                fileSystemEntryPath.Path());

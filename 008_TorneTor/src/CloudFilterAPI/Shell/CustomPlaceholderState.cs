@@ -222,19 +222,19 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
         // An unmapped status throws, which also makes TestCustomStates fail at startup.
         return status switch
         {
-            IconStatus.ORGANIZATION => IconResourceIndex.ORGANIZATION,
-            IconStatus.PRIVATE => IconResourceIndex.PRIVATE,
-            IconStatus.PENDINGDELETE => IconResourceIndex.PENDINGDELETE,
-            IconStatus.CONFLICTED => IconResourceIndex.CONFLICTED,
-            IconStatus.SYNCERROR => IconResourceIndex.SYNCERROR,
-            IconStatus.SYNCINITIAL => IconResourceIndex.SYNCINITIAL,
-            IconStatus.SYNCUPLOAD => IconResourceIndex.SYNCUPLOAD,
-            IconStatus.SYNCDOWNLOAD => IconResourceIndex.SYNCDOWNLOAD,
-            IconStatus.SYNCWAITING => IconResourceIndex.SYNCWAITING,
-            IconStatus.OFFLINE => IconResourceIndex.OFFLINE,
-            IconStatus.PIN => IconResourceIndex.PINSTATUS,
-            IconStatus.UNPIN => IconResourceIndex.UNPINSTATUS,
-            IconStatus.ADDED => IconResourceIndex.ADDED,
+            IconStatus.ORGANIZATION => IconResourceIndex.TENANT,
+            IconStatus.PRIVATE => IconResourceIndex.STATE_PRIVATE,
+            IconStatus.PENDINGDELETE => IconResourceIndex.STATE_PENDING_DELETE,
+            IconStatus.CONFLICTED => IconResourceIndex.STATE_CONFLICT,
+            IconStatus.SYNCERROR => IconResourceIndex.STATE_ERROR,
+            IconStatus.SYNCINITIAL => IconResourceIndex.STATE_SYNC_INITIAL,
+            IconStatus.SYNCUPLOAD => IconResourceIndex.STATE_SYNC_UPLOAD,
+            IconStatus.SYNCDOWNLOAD => IconResourceIndex.STATE_SYNC_DOWNLOAD,
+            IconStatus.SYNCWAITING => IconResourceIndex.STATE_SYNC_WAITING,
+            IconStatus.OFFLINE => IconResourceIndex.STATE_OFFLINE,
+            IconStatus.PIN => IconResourceIndex.STATE_PINNED,
+            IconStatus.UNPIN => IconResourceIndex.STATE_UNPINNED,
+            IconStatus.ADDED => IconResourceIndex.STATE_ADDED,
             _ => throw new ArgumentException($"Invalid icon status {status}", nameof(status))
         };
     }

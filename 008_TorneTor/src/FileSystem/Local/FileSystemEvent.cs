@@ -91,7 +91,7 @@ namespace TorneTor.FileSystem.Local
 
         public static FileSystemEvent? FromStorageEvent(StorageLibraryChange change)
         {
-            var isFolder = change.IsOfType(StorageItemTypes.Folder) ? EFileSystemEventTarget.FOLDER : EFileSystemEventTarget.FILE;
+            var isFolder = change.IsOfType(StorageItemTypes.Folder) ? EFileSystemEventTarget.DIRECTORY : EFileSystemEventTarget.FILE;
 
             // For a move or rename this is the destination; it is moved to newPath below.
             var path = DataPathUtils.EnsureIsAbsolutePath(System.IO.Path.GetFullPath(change.Path));
@@ -145,11 +145,11 @@ namespace TorneTor.FileSystem.Local
         }
 
         /// <summary>
-        /// The target is FOLDER or FILE according to the registry entry's file type.
+        /// The target is DIRECTORY or FILE according to the registry entry's file type.
         /// </summary>
         public static FileSystemEvent Delete(RegistryEntry entry)
         {
-            return new FileSystemEvent(FileSystemEventType.DELETED, DataPathUtils.EnsureIsAbsolutePath(entry.FilePath), entry.FileType.IsFolder() ? EFileSystemEventTarget.FOLDER : EFileSystemEventTarget.FILE);
+            return new FileSystemEvent(FileSystemEventType.DELETED, DataPathUtils.EnsureIsAbsolutePath(entry.FilePath), entry.FileType.IsFolder() ? EFileSystemEventTarget.DIRECTORY : EFileSystemEventTarget.FILE);
         }
 
         public static FileSystemEvent AttributeChanged(string filePath)

@@ -21,13 +21,13 @@ public class ValidationResource(IRegistryPersistenceResource registryPersistence
         // Do not allow documents outside of synced folders
         if (parentEntry.FileType == RegistryType.ROOT_TENANT)
         {
-            throw new DeniedActionOperationException("Creating documents in root folder is not allowed", DeniedAction.CREATE_FILE_IN_ROOT);
+            throw new DeniedActionOperationException("Creating documents in root folder is not allowed", DeniedAction.CREATE_IN_ROOT_FOLDER);
         }
 
         // Do not allow documents outside of synced folders
         if (!await _registryPersistenceResource.IsSyncedPathAsync(registryPersistence, fileName, cToken))
         {
-            throw new DeniedActionOperationException("Creating documents in root folder is not allowed", DeniedAction.CREATE_INDIRECT_SYNCED_FOLDER);
+            throw new DeniedActionOperationException("Creating documents in root folder is not allowed", DeniedAction.MODIFY_NOT_SYNCED_FOLDER);
         }
     }
 
@@ -41,7 +41,7 @@ public class ValidationResource(IRegistryPersistenceResource registryPersistence
 
         if (denied)
         {
-            throw new DeniedActionOperationException("Cannot create folders in indirectly synced folders", DeniedAction.CREATE_INDIRECT_SYNCED_FOLDER);
+            throw new DeniedActionOperationException("Cannot create folders in indirectly synced folders", DeniedAction.MODIFY_NOT_SYNCED_FOLDER);
         }
     }
 
@@ -88,7 +88,7 @@ public class ValidationResource(IRegistryPersistenceResource registryPersistence
         // are denied.
         if (isMovedParentDifferentThanTarget && DataPathUtils.IsLostAndFoundPath(dstPath))
         {
-            throw new DeniedActionOperationException("Not processing move to lost and found", DeniedAction.MOVE_INDIRECT_SYNCED_FOLDER);
+            throw new DeniedActionOperationException("Not processing move to lost and found", DeniedAction.MODIFY_NOT_SYNCED_FOLDER);
         }
     }
 }

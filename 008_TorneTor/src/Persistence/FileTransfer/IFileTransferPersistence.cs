@@ -15,12 +15,13 @@ namespace TorneTor.Persistence.FileTransfer
 
 	/// <summary>
 	/// RUNNING marks transfers in progress. UpdateAllStatesAsync can reset them all, for example
-	/// back to IDLE.
+	/// back to IDLE. FINISHED marks a transfer that has completed.
 	/// </summary>
 	public enum FileTransferStatus
 	{
 		IDLE,
-		RUNNING
+		RUNNING,
+		FINISHED
 	}
 
 	public interface IFileTransferPersistence : IUserSQLitePersistence

@@ -13,54 +13,6 @@ using Ninject;
 namespace TorneTor.Persistence.OAuth;
 
 /// <summary>
-/// Persists the OAuth data of users.
-/// </summary>
-public interface IOAuthPersistence
-{
-    /// <summary>
-    /// Append database with oauth profile
-    /// </summary>
-    Task StoreOAuthDataAsync(string userId, string email, string tenantId, OAuthInfo token, CancellationToken cToken);
-
-    /// <summary>
-    /// Update old oauth data
-    /// </summary>
-    Task UpdateOAuthDataAsync(OAuthInfo token, CancellationToken cToken);
-
-    Task UpdateOAuthDataAsync(string userId, OAuthInfo token, CancellationToken cToken);
-
-    /// <summary>
-    /// Delete oauth entry in database
-    /// </summary>
-    Task DeleteUserOAuthDataAsync(string userId, CancellationToken cToken);
-
-    /// <summary>
-    /// Get login options for given email address.
-    /// </summary>
-    Task<IEnumerable<OAuthInfo>> GetOAuthDataForLoginAsync(string email, CancellationToken cToken);
-
-    /// <summary>
-    /// Get all oauth profiles
-    /// </summary>
-    Task<IEnumerable<OAuthInfo>> GetAllOAuthDataAsync(CancellationToken cToken);
-
-    /// <summary>
-    /// Get data of user.
-    /// </summary>
-    /// <param name="userId"></param>
-    /// <param name="cToken"></param>
-    Task<OAuthInfo> LoadOAuthDataAsync(string userId, CancellationToken cToken);
-
-    /// <summary>
-    /// Get data of user.
-    /// </summary>
-    /// <param name="email"></param>
-    /// <param name="tenantId"></param>
-    /// <param name="cToken"></param>
-    Task<OAuthInfo> LoadOAuthDataAsync(string email, string tenantId, CancellationToken cToken);
-}
-
-/// <summary>
 /// Stores one row per user id; access and refresh tokens are kept encrypted with the current
 /// Windows user's data protection scope, so rows written under one Windows account cannot be
 /// decrypted under another.

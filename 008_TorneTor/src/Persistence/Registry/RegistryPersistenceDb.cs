@@ -767,9 +767,9 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     {
         return order switch
         {
-            SearchOrder.FileNameDescending => new SearchOrderParams("FileName COLLATE NOCASE", "DESC"),
-            SearchOrder.VersionDateAscending => new SearchOrderParams("VersionDate", "ASC"),
-            SearchOrder.VersionDateDescending => new SearchOrderParams("VersionDate", "DESC"),
+            SearchOrder.NAME_DESC => new SearchOrderParams("FileName COLLATE NOCASE", "DESC"),
+            SearchOrder.VERSION_DATE_ASC => new SearchOrderParams("VersionDate", "ASC"),
+            SearchOrder.VERSION_DATE_DESC => new SearchOrderParams("VersionDate", "DESC"),
             _ => new SearchOrderParams("FileName COLLATE NOCASE", "ASC"),
         };
     }

@@ -7,33 +7,6 @@ using Ninject;
 namespace TorneTor.Persistence.User
 {
     /// <summary>
-    /// Persists user groups.
-    /// </summary>
-    public interface IGroupPersistence
-    {
-        /// <summary>
-        /// Persists a native group.
-        /// </summary>
-        Task StoreGroupAsync(Group group, CancellationToken cToken);
-
-        /// <summary>
-        /// Returns whether a group exists in the persistence.
-        /// </summary>
-        Task<bool> GroupExistsAsync(string groupId, CancellationToken cToken);
-
-        /// <summary>
-        /// Deletes a group from the persistence.
-        /// </summary>
-        Task DeleteGroupAsync(string groupId, CancellationToken cToken);
-
-        /// <summary>
-        /// Deletes all groups that are not associated with any user.
-        /// Use this after <see cref="IUserGroupPersistence.DeleteForUserAsync"/> when the groups may no longer be needed.
-        /// </summary>
-        Task DeleteDanglingGroupsAsync(CancellationToken cToken);
-    }
-
-    /// <summary>
     /// Groups are shared between users; membership lives in the UserGroup table, whose foreign key
     /// cascades when a group is deleted.
     /// </summary>

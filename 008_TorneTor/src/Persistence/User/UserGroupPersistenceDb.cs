@@ -8,53 +8,6 @@ using Ninject;
 namespace TorneTor.Persistence.User
 {
     /// <summary>
-    /// Persists a user's group ids.
-    /// </summary>
-    public interface IUserGroupPersistence
-    {
-        /// <summary>
-        /// Associates a user with a group.
-        /// </summary>
-        Task StoreGroupForUserAsync(string userId, string groupId, CancellationToken cToken);
-
-        /// <summary>
-        /// Removes the association of a user with a group.
-        /// </summary>
-        Task RemoveUserFromGroupAsync(string userId, string groupId, CancellationToken cToken);
-
-        /// <summary>
-        /// Returns whether a user belongs to a group.
-        /// </summary>
-        Task<bool> IsUserGroupMemberAsync(string userId, string groupId, CancellationToken cToken);
-
-        /// <summary>
-        /// Gets the group ids for a given user id.
-        /// </summary>
-        Task<IEnumerable<string>> GetGroupsForUserAsync(string userId, CancellationToken cToken);
-
-        /// <summary>
-        /// Deletes all user-group entries for a given user.
-        /// </summary>
-        /// <param name="userId">The user id to delete group associations for.</param>
-        /// <param name="cToken">The cancellation token.</param>
-        Task DeleteForUserAsync(string userId, CancellationToken cToken);
-
-        /// <summary>
-        /// Deletes all user-group entries for multiple users.
-        /// </summary>
-        /// <param name="userIds">The user ids to delete group associations for.</param>
-        /// <param name="cToken">The cancellation token.</param>
-        Task DeleteForUsersAsync(string[] userIds, CancellationToken cToken);
-
-        /// <summary>
-        /// Deletes all user group entries that have a userId, which is not existing in the user table anymore.
-        /// </summary>
-        /// <param name="cToken"></param>
-        /// <returns>The amount of entries deleted</returns>
-        Task<int> DeleteAllWithoutUserAsync(CancellationToken cToken);
-    }
-
-    /// <summary>
     /// The foreign keys below need the user and group tables to exist first.
     /// </summary>
     [DependsOnPersistence<UserPersistenceDb>]

@@ -98,7 +98,7 @@ public class UncaughtExceptionResource : IUncaughtExceptionResource
             // every start.
             _fileUtils.DeleteFile(crashMarkerPath);
 
-            await _errorReportingResource.ReportExceptionAsync(ErrorReportTag.FatalErrorPrompt, errorDump, cToken);
+            await _errorReportingResource.ReportExceptionAsync(ErrorReportTag.EXCEPTION, errorDump, cToken);
         }
         catch (OperationCanceledException)
         {

@@ -50,7 +50,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     public async Task<PlaceholderOperationTestResult> TestOperationAsync(PlaceholderOperationTestArgs args, CancellationToken cToken)
     {
         PlaceholderOperationTestResult inputCheckResult = CheckOperationInputParameters(args.OperationType, args.SourcePath, args.DestinationPath);
-        if (inputCheckResult != PlaceholderOperationTestResult.Ok)
+        if (inputCheckResult != PlaceholderOperationTestResult.PorOk)
         {
             return inputCheckResult;
         }
@@ -58,7 +58,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         // This runs before the registry lookup, so Lost+Found rules also apply to paths that have
         // no registry entry.
         PlaceholderOperationTestResult lostFoundResult = TestLostFoundOperations(args.SourcePath, args.DestinationPath);
-        if (lostFoundResult != PlaceholderOperationTestResult.Ok)
+        if (lostFoundResult != PlaceholderOperationTestResult.PorOk)
         {
             return lostFoundResult;
         }
@@ -67,7 +67,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (entry == null)
         {
             // Operations on paths that do not have an entry in the registry are allowed
-            return PlaceholderOperationTestResult.Ok;
+            return PlaceholderOperationTestResult.PorOk;
         }
 
         // From here on the entry is known to exist; every later check can read its FileType, Id
@@ -81,16 +81,16 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (registryEntry.FileType == RegistryType.USER_TENANT)
         {
             _logger.Warn($"Attempted to perform {operationType} operation on tenant {registryEntry.LogName}. This is not allowed.");
-            return PlaceholderOperationTestResult.Tenant;
+            return PlaceholderOperationTestResult.PorFailTenant;
         }
         
         // Dehydrate skips the archive and top-level shared folder checks. It still reaches the
         // pinning check in CheckMoveAndRenameOperationsAsync, so a pinning directory cannot be
         // dehydrated either.
-        if (operationType != PlaceholderOperation.PopDehydrate)
+        if (operationType != PlaceholderOperation.PopHydrateDehydrate)
         {
             PlaceholderOperationTestResult genericCheckResult = await CheckGenericOperationsAsync(operationType, registryEntry, cToken);
-            if (genericCheckResult != PlaceholderOperationTestResult.Ok)
+            if (genericCheckResult != PlaceholderOperationTestResult.PorOk)
             {
                 return genericCheckResult;
             }
@@ -102,7 +102,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (operationType == PlaceholderOperation.PopDelete)
         {
             PlaceholderOperationTestResult deletionCheckResult = await CheckDeletionOperationAsync(registryEntry, processName, cToken);
-            if (deletionCheckResult != PlaceholderOperationTestResult.Ok)
+            if (deletionCheckResult != PlaceholderOperationTestResult.PorOk)
             {
                 return deletionCheckResult;
             }
@@ -118,14 +118,14 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (operationType == PlaceholderOperation.PopNone)
         {
             _logger.Warn($"{nameof(PlaceholderOperation.PopNone)} operation type provided. Ignoring placeholder operation test.");
-            return PlaceholderOperationTestResult.Unknown;
+            return PlaceholderOperationTestResult.PorFailUnknown;
         }
         
         // Operations on null or empty paths are not allowed
         if (sourcePath.IsNullOrEmpty())
         {
             _logger.Warn($"Null or empty {nameof(sourcePath)} provided. Ignoring placeholder operation test.");
-            return PlaceholderOperationTestResult.Unknown;
+            return PlaceholderOperationTestResult.PorFailUnknown;
         }
         
         // Operations without the relevant destination path are not allowed
@@ -134,11 +134,11 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
             if (destinationPath.IsNullOrEmpty())
             {
                 _logger.Warn($"Null or empty {nameof(destinationPath)} provided with operation {operationType}. Ignoring placeholder operation test.");
-                return PlaceholderOperationTestResult.Unknown;
+                return PlaceholderOperationTestResult.PorFailUnknown;
             }
         }
 
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     private async Task<PlaceholderOperationTestResult> CheckGenericOperationsAsync(PlaceholderOperation operationType, RegistryEntry registryEntry, CancellationToken cToken)
@@ -146,7 +146,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         // Operations in the virtual folder are allowed as they are not backed by placeholders
         if (operationType == PlaceholderOperation.PopInVirtualFolder)
         {
-            return PlaceholderOperationTestResult.Ok;
+            return PlaceholderOperationTestResult.PorOk;
         }
 
         // In this generic step only collections are checked for archiving. Documents and other
@@ -156,17 +156,17 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
             if (await _tenantSettingsResource.UserCannotChangeEntryDueToArchivingAsync(registryEntry, cToken))
             {
                 _logger.Warn($"Attempted to perform {operationType} operation on archived collection {registryEntry.LogName}. This is not allowed.");
-                return PlaceholderOperationTestResult.Archived;
+                return PlaceholderOperationTestResult.PorFailArchived;
             }
         }
 
         if (await IsTopLevelSharedFolderAsync(registryEntry, cToken))
         {
             _logger.Warn($"Attempted to perform {operationType} operation on top-level folder {registryEntry.LogName}. This is not allowed.");
-            return PlaceholderOperationTestResult.IsTopLevelFolder;
+            return PlaceholderOperationTestResult.PorFailTopLevelFolder;
         }
 
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     private async Task<PlaceholderOperationTestResult> CheckDeletionOperationAsync(RegistryEntry entry, string processName, CancellationToken cToken)
@@ -174,7 +174,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (await _tenantSettingsResource.UserCannotChangeEntryDueToArchivingAsync(entry, cToken))
         {
             _logger.Warn($"Attempted to delete archived entry {entry.LogName}. This is not allowed.");
-            return PlaceholderOperationTestResult.Archived;
+            return PlaceholderOperationTestResult.PorFailArchived;
         }
                             
         // Documents are judged by ownership and by the deleting process. Everything else, folders
@@ -192,7 +192,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         // User is owner
         if (entry.Right == RegistryRight.Owner)
         {
-            return PlaceholderOperationTestResult.Ok;
+            return PlaceholderOperationTestResult.PorOk;
         }
                                 
         // Process is not blacklisted
@@ -207,33 +207,33 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
             // deletion by "c.exe" returns Ok here.
             if (whitelistItems.Length != 0 && whitelistItems.All(name => !executableName.Equals(name, StringComparison.OrdinalIgnoreCase)))
             {
-                return PlaceholderOperationTestResult.Ok;
+                return PlaceholderOperationTestResult.PorOk;
             }
         }
                                     
         // Unowned document may only be deleted by admins with the setting enabled
         if (!await IsDeletionOfUnownedDocumentsAllowedAsync(entry, cToken))
         {
-            return PlaceholderOperationTestResult.IsUnownedDocument;
+            return PlaceholderOperationTestResult.PorFailUnowned;
         }
                                     
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     private async Task<PlaceholderOperationTestResult> CheckFolderDeletionOperationAsync(RegistryEntry entry, CancellationToken cToken)
     {
         // The right is read once and used for both folders and collections. The two types report
-        // different results: InsufficientRights for a folder, IsUnownedDocument for a collection.
+        // different results: PorFailInsufficientRights for a folder, PorFailUnowned for a collection.
         bool hasDeleteRight = await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.Delete, cToken);
 
         if (entry.FileType.IsFolder() && !hasDeleteRight)
         {
-            return PlaceholderOperationTestResult.InsufficientRights;
+            return PlaceholderOperationTestResult.PorFailInsufficientRights;
         }
 
         if (entry.FileType.IsCollection() && !hasDeleteRight)
         {
-            return PlaceholderOperationTestResult.IsUnownedDocument;
+            return PlaceholderOperationTestResult.PorFailUnowned;
         }
 
         // Having the delete right on the entry is not enough. Its contents are checked in the
@@ -242,10 +242,10 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (!await _dbExecutor.InvokeAsync<IRegistryPersistence, bool>((p, token) => p.CanDeleteFolderWithCurrentRights(entry.Id, token), cToken))
         {
             _logger.Warn($"Attempted to delete folder or collection {entry.LogName} but it contains either documents of which the user is not the owner or folders with read-only right. This is not allowed.");
-            return PlaceholderOperationTestResult.InsufficientRights;
+            return PlaceholderOperationTestResult.PorFailInsufficientRights;
         }
 
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     private Task<PlaceholderOperationTestResult> CheckMoveAndRenameOperationsAsync(PlaceholderOperation operationType, RegistryEntry registryEntry, string destinationPath, CancellationToken cToken)
@@ -255,7 +255,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (IsDirectoryPinning(registryEntry))
         {
             _logger.Warn($"Attempted to move directory {registryEntry.LogName} which is currently being pinned. This is not allowed.");
-            return Task.FromResult(PlaceholderOperationTestResult.FolderPinning);
+            return Task.FromResult(PlaceholderOperationTestResult.PorFailPinning);
         }
         
         switch (operationType)
@@ -265,7 +265,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
             case PlaceholderOperation.PopRename:
                 return CheckRenameOperationsAsync(registryEntry, cToken);
             default:
-                return Task.FromResult(PlaceholderOperationTestResult.Ok);
+                return Task.FromResult(PlaceholderOperationTestResult.PorOk);
         }
     }
 
@@ -275,7 +275,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (registryEntry.FileType == RegistryType.USER_COLLECTION)
         {
             _logger.Warn($"Attempted to move collection {registryEntry.LogName}. This is not allowed.");
-            return PlaceholderOperationTestResult.IsCollection;
+            return PlaceholderOperationTestResult.PorFailMoveCollection;
         }
                             
         // The destination checks run before any registry lookup for the target, so a move to top
@@ -284,13 +284,13 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         {
             // Top-level is part of sync directory but directories must not be placed at top-level
             _logger.Warn($"Attempted to move entry {registryEntry.LogName} to top-level. This is not allowed.");
-            return PlaceholderOperationTestResult.Top;
+            return PlaceholderOperationTestResult.PorFailMoveToRoot;
         }
 
         if (IsMoveToOtherTenant(registryEntry, destinationPath))
         {
             _logger.Warn($"Attempted to move entry {registryEntry.LogName} to other tenant. This is not allowed.");
-            return PlaceholderOperationTestResult.OtherTenant;
+            return PlaceholderOperationTestResult.PorFailMoveToOtherTenant;
         }
 
         // The move target is judged by the parent folder of the destination path, not by the
@@ -306,37 +306,37 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
             if (targetRegistryEntry == null || targetRegistryEntry.CollectionId != registryEntry.CollectionId)
             {
                 _logger.Warn($"Attempted to move archived entry {registryEntry.LogName}. This is not allowed.");
-                return PlaceholderOperationTestResult.Archived;
+                return PlaceholderOperationTestResult.PorFailArchived;
             }
         }
         
         // Target registry entry is not found
         if (targetRegistryEntry == null)
         {
-            return PlaceholderOperationTestResult.Ok;
+            return PlaceholderOperationTestResult.PorOk;
         }
 
         // Move to tenant-level is denied
         if (targetRegistryEntry.FileType == RegistryType.USER_TENANT)
         {
             _logger.Warn($"Attempted to move entry {registryEntry.LogName} to tenant-level in {targetRegistryEntry.LogName}. This is not allowed.");
-            return PlaceholderOperationTestResult.Tenant;
+            return PlaceholderOperationTestResult.PorFailTenant;
         }
         
         // Move into hierarchies with sync errors is denied
         if (await _dbExecutor.InvokeAsync<IRegistryPersistence, bool>((p, token) => p.HasAncestorWithErrorAsync(targetRegistryEntry.Id, token), cToken))
         {
             _logger.Warn($"Attempted to move entry {registryEntry.LogName} to new parent {targetRegistryEntry.LogName} which has an error status itself or in its hierarchy. This is not allowed.");
-            return PlaceholderOperationTestResult.HasSyncErrorStateInHierarchy;
+            return PlaceholderOperationTestResult.PorFailMoveToErrorHierarchy;
         }
         
         if (!await _rightsResource.HasActiveRightForMoveAsync(registryEntry, targetRegistryEntry, cToken))
         {
             _logger.Warn($"Attempted to move entry {registryEntry.LogName} to new parent {targetRegistryEntry.LogName} but lacking permissions in source or target. This is not allowed.");
-            return PlaceholderOperationTestResult.InsufficientRights;
+            return PlaceholderOperationTestResult.PorFailInsufficientRights;
         }
 
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     private async Task<PlaceholderOperationTestResult> CheckRenameOperationsAsync(RegistryEntry registryEntry, CancellationToken cToken)
@@ -348,16 +348,16 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
             case RegistryType.USER_FOLDER or RegistryType.USER_COLLECTION:
                 if (!await _rightsResource.HasActiveRightForChangeAsync(registryEntry, RegistryChangeType.Rename, cToken))
                 {
-                    return PlaceholderOperationTestResult.InsufficientRights;
+                    return PlaceholderOperationTestResult.PorFailInsufficientRights;
                 }
                 break;
             case RegistryType.USER_DOCUMENT:
                 return await CheckDocumentRenameOperation(registryEntry, cToken);
             case RegistryType.USER_TENANT:
-                return PlaceholderOperationTestResult.Tenant;
+                return PlaceholderOperationTestResult.PorFailTenant;
         }
 
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     private async Task<PlaceholderOperationTestResult> CheckDocumentRenameOperation(RegistryEntry registryEntry, CancellationToken cToken)
@@ -365,17 +365,17 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (await _tenantSettingsResource.UserCannotChangeEntryDueToArchivingAsync(registryEntry, cToken))
         {
             _logger.Warn($"Attempted to rename archived document {registryEntry.LogName}. This is not allowed.");
-            return PlaceholderOperationTestResult.Archived;
+            return PlaceholderOperationTestResult.PorFailArchived;
         }
                             
         // This lock check runs without awaiting, unlike the archive check before it.
         if (_tenantSettingsResource.UserCannotChangeEntryDueToUnownedLock(registryEntry))
         {
             _logger.Warn($"Attempted to rename document {registryEntry.LogName} which is currently locked by another user. This is not allowed.");
-            return PlaceholderOperationTestResult.DocLocked;
+            return PlaceholderOperationTestResult.PorFailLocked;
         }
         
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     public void NotifyUserOfOperationResult(PlaceholderOperation operation, PlaceholderOperationTestResult result, string path)
@@ -404,23 +404,23 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     {
         switch (result)
         {
-            case PlaceholderOperationTestResult.InsufficientRights:
+            case PlaceholderOperationTestResult.PorFailInsufficientRights:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationDeleteInsufficientRights, path));
                 break;
-            case PlaceholderOperationTestResult.IsUnownedDocument:
+            case PlaceholderOperationTestResult.PorFailUnowned:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationDeleteUnowned, path));
                 break;
-            case PlaceholderOperationTestResult.Tenant:
+            case PlaceholderOperationTestResult.PorFailTenant:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationDeleteTenant, path));
                 break;
-            case PlaceholderOperationTestResult.Archived:
+            case PlaceholderOperationTestResult.PorFailArchived:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationDeleteArchived, path));
                 break;
-            case PlaceholderOperationTestResult.IsTopLevelFolder:
+            case PlaceholderOperationTestResult.PorFailTopLevelFolder:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationDeleteTopLevelFolder, path));
                 break;
-            case PlaceholderOperationTestResult.FolderPinning:
-            case PlaceholderOperationTestResult.IsLostFoundTenantFolder:
+            case PlaceholderOperationTestResult.PorFailPinning:
+            case PlaceholderOperationTestResult.PorFailLostAndFound:
                 break;
         }
     }
@@ -429,47 +429,47 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     {
         switch (result)
         {
-            case PlaceholderOperationTestResult.IsLostFoundTenantFolder:
+            case PlaceholderOperationTestResult.PorFailLostAndFound:
                 // The folder name is put into the localized message as a format argument.
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(string.Format(Messages.PlaceholderOpNotificationMoveLostAndFound, "Lost+Found"), path));
                 break;
-            case PlaceholderOperationTestResult.IsLostFoundRootFolder:
+            case PlaceholderOperationTestResult.PorFailLostAndFoundRoot:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(string.Format(Messages.PlaceholderOpNotificationMoveLostAndFoundRoot, "Lost+Found"), path));
                 break;
-            case PlaceholderOperationTestResult.Tenant:
+            case PlaceholderOperationTestResult.PorFailTenant:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveTenant, path));
                 break;
-            case PlaceholderOperationTestResult.OtherTenant:
+            case PlaceholderOperationTestResult.PorFailMoveToOtherTenant:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveToOtherTenant, path));
                 break;
-            case PlaceholderOperationTestResult.Top:
+            case PlaceholderOperationTestResult.PorFailMoveToRoot:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveToRoot, path));
                 break;
-            case PlaceholderOperationTestResult.TenantInPath:
+            case PlaceholderOperationTestResult.PorFailMoveToTenant:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveToTenant, path));
                 break;
-            case PlaceholderOperationTestResult.HasSyncErrorStateInHierarchy:
+            case PlaceholderOperationTestResult.PorFailMoveToErrorHierarchy:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(PlaceholderOperationResourceMessages.MoveIntoFolderWithSyncErrorDenied, path));
                 break;
-            case PlaceholderOperationTestResult.IsCollection:
+            case PlaceholderOperationTestResult.PorFailMoveCollection:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveCollections, path));
                 break;
-            case PlaceholderOperationTestResult.Archived:
+            case PlaceholderOperationTestResult.PorFailArchived:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveArchived, path));
                 break;
-            case PlaceholderOperationTestResult.IsTopLevelFolder:
+            case PlaceholderOperationTestResult.PorFailTopLevelFolder:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveTopLevelFolder, path));
                 break;
-            case PlaceholderOperationTestResult.FolderPinning:
+            case PlaceholderOperationTestResult.PorFailPinning:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMovePinning, path));
                 break;
-            case PlaceholderOperationTestResult.InsufficientRights:
+            case PlaceholderOperationTestResult.PorFailInsufficientRights:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationMoveInsufficientRights, path));
                 break;
-            case PlaceholderOperationTestResult.DocLocked:
-            case PlaceholderOperationTestResult.IsUnownedDocument:
-            case PlaceholderOperationTestResult.OtherPinning:
-            case PlaceholderOperationTestResult.Unknown:
+            case PlaceholderOperationTestResult.PorFailLocked:
+            case PlaceholderOperationTestResult.PorFailUnowned:
+            case PlaceholderOperationTestResult.PorFailOtherPinning:
+            case PlaceholderOperationTestResult.PorFailUnknown:
                 break;
         }
     }
@@ -478,36 +478,36 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     {
         switch (result)
         {
-            case PlaceholderOperationTestResult.IsLostFoundTenantFolder:
+            case PlaceholderOperationTestResult.PorFailLostAndFound:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(string.Format(Messages.PlaceholderOpNotificationRenameLostAndFound, "Lost+Found"), path));
                 break;
-            case PlaceholderOperationTestResult.IsLostFoundRootFolder:
+            case PlaceholderOperationTestResult.PorFailLostAndFoundRoot:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(string.Format(Messages.PlaceholderOpNotificationRenameLostAndFoundRoot, "Lost+Found"), path));
                 break;
-            case PlaceholderOperationTestResult.Tenant:
+            case PlaceholderOperationTestResult.PorFailTenant:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationRenameTenant, path));
                 break;
-            case PlaceholderOperationTestResult.Archived:
+            case PlaceholderOperationTestResult.PorFailArchived:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationRenameArchived, path));
                 break;
-            case PlaceholderOperationTestResult.DocLocked:
+            case PlaceholderOperationTestResult.PorFailLocked:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationRenameLocked, path));
                 break;
-            case PlaceholderOperationTestResult.IsTopLevelFolder:
+            case PlaceholderOperationTestResult.PorFailTopLevelFolder:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationRenameTopLevelFolder, path));
                 break;
-            case PlaceholderOperationTestResult.FolderPinning:
+            case PlaceholderOperationTestResult.PorFailPinning:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationRenamePinning, path));
                 break;
-            case PlaceholderOperationTestResult.InsufficientRights:
+            case PlaceholderOperationTestResult.PorFailInsufficientRights:
                 Notifications.ShowToast?.Invoke(ToastSettings.PathError(Messages.PlaceholderOpNotificationRenameInsufficientRights, path));
                 break;
-            case PlaceholderOperationTestResult.TenantInPath:
-            case PlaceholderOperationTestResult.Top:
-            case PlaceholderOperationTestResult.IsCollection:
-            case PlaceholderOperationTestResult.IsUnownedDocument:
-            case PlaceholderOperationTestResult.OtherPinning:
-            case PlaceholderOperationTestResult.Unknown:
+            case PlaceholderOperationTestResult.PorFailMoveToTenant:
+            case PlaceholderOperationTestResult.PorFailMoveToRoot:
+            case PlaceholderOperationTestResult.PorFailMoveCollection:
+            case PlaceholderOperationTestResult.PorFailUnowned:
+            case PlaceholderOperationTestResult.PorFailOtherPinning:
+            case PlaceholderOperationTestResult.PorFailUnknown:
                 break;
         }
     }
@@ -559,7 +559,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         // Otherwise the operation passes this step.
         if (!DataPathUtils.IsPathInSyncDir(destinationPath))
         {
-            return PlaceholderOperationTestResult.Ok;
+            return PlaceholderOperationTestResult.PorOk;
         }
         
         // This matches only the Lost+Found base folder itself, compared as a whole path without
@@ -567,7 +567,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (IsPathLostFoundFolder(sourcePath))
         {
             _logger.Warn($"Attempted to move or rename the Lost+Found folder inside the sync directory. This is not allowed.");
-            return PlaceholderOperationTestResult.IsLostFoundTenantFolder;
+            return PlaceholderOperationTestResult.PorFailLostAndFound;
         }
         
         // The destination is tested before the source, so when both are direct children of
@@ -575,16 +575,16 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         if (IsLostFoundRootPath(destinationPath))
         {
             _logger.Warn($"Attempted to move to or rename in the Lost+Found root directory. This is not allowed.");
-            return PlaceholderOperationTestResult.IsLostFoundRootFolder;
+            return PlaceholderOperationTestResult.PorFailLostAndFoundRoot;
         }
         
         if (IsLostFoundRootPath(sourcePath))
         {
             _logger.Warn($"Attempted to move or rename a Lost+Found tenant folder inside the sync directory. This is not allowed.");
-            return PlaceholderOperationTestResult.IsLostFoundRootFolder;
+            return PlaceholderOperationTestResult.PorFailLostAndFoundRoot;
         }
         
-        return PlaceholderOperationTestResult.Ok;
+        return PlaceholderOperationTestResult.PorOk;
     }
 
     private static bool IsPathLostFoundFolder(string path)

@@ -317,9 +317,9 @@ namespace TorneTor.Resource.Search
                     return new DocumentSortOrder {Field = "filename", Order = "asc"};
                 case SearchOrder.NAME_DESC:
                     return new DocumentSortOrder {Field = "filename", Order = "desc"};
-                case SearchOrder.DATE_ASC:
+                case SearchOrder.VERSION_DATE_ASC:
                     return new DocumentSortOrder {Field = "version-date", Order = "asc"};
-                case SearchOrder.DATE_DESC:
+                case SearchOrder.VERSION_DATE_DESC:
                     return new DocumentSortOrder {Field = "version-date", Order = "desc"};
             }
             // Reached only for SearchOrder values that have no matching case above.

@@ -259,9 +259,9 @@ namespace TorneTor.Service.Activity
             // Errors in the registry (for conflicts and unhandled exceptions).
             ActivityStatus status = await CheckRegistryForActivityAsync(cToken);
 
-            // Each stage returns early on any result other than UNKNOWN. Reordering the stages
+            // Each stage returns early on any result other than IDLE. Reordering the stages
             // changes which source decides the status.
-            if (status != ActivityStatus.UNKNOWN)
+            if (status != ActivityStatus.IDLE)
             {
                 return status;
             }
@@ -269,7 +269,7 @@ namespace TorneTor.Service.Activity
             // Check the file system for ongoing client tasks that is not recorded in the registry.
             status = await CheckFileSystemForActivityAsync(cToken);
 
-            if (status != ActivityStatus.UNKNOWN)
+            if (status != ActivityStatus.IDLE)
             {
                 return status;
             }

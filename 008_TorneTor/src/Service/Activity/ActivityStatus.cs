@@ -65,4 +65,9 @@ public enum ActivityStatus
     /// The App is selectively syncing.
     /// </summary>
     SELECTIVE_SYNC = 11,
+
+    /// <summary>
+    /// The App has paused syncing.
+    /// </summary>
+    PAUSED = 12,
 }

@@ -221,7 +221,7 @@ public class FileSystemEventChainBuilder
     }
 
     /// <summary>
-    /// Every earlier valid deletion with the same name turns into an UPDATED event when its path
+    /// Every earlier valid deletion with the same name turns into a CHANGED event when its path
     /// equals that of the creation, and into a RENAMED event to the creation's path when it does
     /// not. The deletions that were replaced are returned so the caller can drop them from the
     /// cache.
@@ -272,7 +272,7 @@ public class FileSystemEventChainBuilder
                     matchingEvent.Target,
                     matchingEvent,
                     new FileSystemEvent(
-                        samePath ? FileSystemEventType.UPDATED : FileSystemEventType.RENAMED,
+                        samePath ? FileSystemEventType.CHANGED : FileSystemEventType.RENAMED,
                         matchingEvent.Path,
                         samePath ? null : fsEvent.Path,
                         fsEvent.Target,
@@ -452,7 +452,7 @@ public class FileSystemEventChainBuilder
      *  a new temporary file is created (.tmp), and the data is written to it:
      * C:\Root\~$prj.wsdoc.BAK -> CREATED
      * C:\Root\prj.wsdoc.tmp -> CREATED
-     * C:\Root\prj.wsdoc.tmp -> UPDATED
+     * C:\Root\prj.wsdoc.tmp -> CHANGED
      * 
      * The original document is renamed to match a certain naming convention. It can either 
      *  have the .bak file extension appended or the original name becomes modified.
@@ -480,7 +480,7 @@ public class FileSystemEventChainBuilder
     //       CREATED          DELETED        CREATED       RENAMED       RENAMED
     //
     // The logic doesn't look for TMP suffix. The TMP could be any other suffix as
-    // well. It's detected as UPDATED chain. The elements are joined with each other
+    // well. It's detected as CHANGED chain. The elements are joined with each other
     // if they match somehow. In this case a RENAMED event of the bak file extension
     // joins the DELETED event due to the common 'wsdoc' relationship.
     private void DetectAndHandleAtomicSaveByReplace()
@@ -503,8 +503,8 @@ public class FileSystemEventChainBuilder
             }
 
             // When the original chain also holds a creation, the file is new to the remote side,
-            // so it becomes CREATED instead of UPDATED.
-            var eventType = fsEventChain.HasCreatedEvent ? FileSystemEventType.CREATED : FileSystemEventType.UPDATED;
+            // so it becomes CREATED instead of CHANGED.
+            var eventType = fsEventChain.HasCreatedEvent ? FileSystemEventType.CREATED : FileSystemEventType.CHANGED;
             ReplaceChain(
                 firstChainedRename.Name,
                 firstChainedRename.Target,
@@ -519,7 +519,7 @@ public class FileSystemEventChainBuilder
             );
 
             // The attribute-only chain and the chain of the backup name drop out because the
-            // replaced file is now one CREATED or UPDATED event.
+            // replaced file is now one CREATED or CHANGED event.
             RemoveChain(firstChainedRename.Name, EFileSystemEventTarget.ATTRIBUTES_ONLY);
             RemoveChain(firstChainedRename.NewName, firstChainedRename.Target);
         }

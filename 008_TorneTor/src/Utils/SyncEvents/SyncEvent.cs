@@ -1,6 +1,5 @@
 using TorneTor.FileSystem.Local;
 using TorneTor.Localization.LocaleManagement;
-using TorneTor.Model.Transfer;
 using TorneTor.Persistence.FileTransfer;
 using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Timeline;

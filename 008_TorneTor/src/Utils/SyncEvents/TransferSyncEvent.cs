@@ -1,4 +1,3 @@
-using TorneTor.Model.Transfer;
 using TorneTor.Persistence.FileTransfer;
 using TorneTor.Persistence.Registry;
 using TorneTor.Localization.Features.Util;
@@ -33,21 +32,21 @@ public class TransferSyncEvent : SyncEvent
     }
 
     /// <summary>
-    /// Only COMPLETED uses past tense; every other status, including failures, reads as still in
-    /// progress. Any direction other than UPLOAD is described as a download.
+    /// Only FINISHED uses past tense; every other status, including failures, reads as still in
+    /// progress. Any direction other than UP is described as a download.
     /// </summary>
     public override string GetDescription()
     {
         return TransferStatus switch
         {
-            FileTransferStatus.COMPLETED => TransferDirection switch
+            FileTransferStatus.FINISHED => TransferDirection switch
             {
-                FileTransferDirection.UPLOAD => SyncEventEntryMessages.EventStatusTransferUploaded,
+                FileTransferDirection.UP => SyncEventEntryMessages.EventStatusTransferUploaded,
                 _                            => SyncEventEntryMessages.EventStatusTransferDownloaded,
             },
             _ => TransferDirection switch
             {
-                FileTransferDirection.UPLOAD => SyncEventEntryMessages.EventStatusTransferUploading,
+                FileTransferDirection.UP => SyncEventEntryMessages.EventStatusTransferUploading,
                 _                            => SyncEventEntryMessages.EventStatusTransferDownloading,
             }
         };

@@ -119,7 +119,7 @@ public sealed partial class UploadSettingsTabViewModel : ObservableObject, ISett
     {
         IErrorReportingResource errorReportResource = ResolverUtils.SafeGet<IErrorReportingResource>(_resolutionRoot);
         // The report is built before the dialog opens so the user can see what would be sent.
-        string report = await errorReportResource.CreateReportAsync(ErrorReportTag.LANDING_PAGE, cToken, null);
+        string report = await errorReportResource.CreateReportAsync(ErrorReportTag.USER_FEEDBACK, cToken, null);
 
         ReportErrorDialogResult result = WindowNotifier.Notify<ShowReportErrorDialogWindow>(
             new ShowReportErrorDialogWindow(new ReportErrorDialogSettings()
@@ -142,7 +142,7 @@ public sealed partial class UploadSettingsTabViewModel : ObservableObject, ISett
             return;
         }
 
-        await errorReportResource.SendReportAsync(ErrorReportTag.LANDING_PAGE, result, report);
+        await errorReportResource.SendReportAsync(ErrorReportTag.USER_FEEDBACK, result, report);
     }
 
     public void Dispose()

@@ -80,7 +80,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
             // class sends nothing.
             PlaceholderOperationTestResult result = await _placeholderOperation.TestOperationAsync(
                 new PlaceholderOperationTestArgs(
-                    PlaceholderOperation.DELETE,
+                    PlaceholderOperation.PopDelete,
                     FullPath,
                     null,
                     ProcessInfo.ImagePath
@@ -89,19 +89,19 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
 
             // The user is notified before the result is mapped, so a refusal and its toast use the
             // same test result.
-            _placeholderOperation.NotifyUserOfOperationResult(PlaceholderOperation.DELETE, result, FullPath);
+            _placeholderOperation.NotifyUserOfOperationResult(PlaceholderOperation.PopDelete, result, FullPath);
 
             switch (result)
             {
-                case PlaceholderOperationTestResult.Allow:
+                case PlaceholderOperationTestResult.PorOk:
                     return OkOpResult();
-                case PlaceholderOperationTestResult.IsTenant:
+                case PlaceholderOperationTestResult.PorFailTenant:
                     return ErrorOpResult(CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED, "Cannot delete tenants");
-                case PlaceholderOperationTestResult.EffectiveDestinationArchived:
+                case PlaceholderOperationTestResult.PorFailArchived:
                     return ErrorOpResult(CFNTStatus.STATUS_CLOUD_FILE_ACCESS_DENIED, "User deletion not allowed due to archiving.");
-                case PlaceholderOperationTestResult.Needs_EditRight:
+                case PlaceholderOperationTestResult.PorFailUnowned:
                     return ErrorOpResult(CFNTStatus.STATUS_CLOUD_FILE_ACCESS_DENIED, "User deletion not allowed due to ownership.");
-                case PlaceholderOperationTestResult.InsufficientRights:
+                case PlaceholderOperationTestResult.PorFailInsufficientRights:
                     return ErrorOpResult(CFNTStatus.STATUS_CLOUD_FILE_ACCESS_DENIED, "User deletion not allowed due to insufficient rights.");
                 // Test results not listed here are refused as unsupported, so a new result value
                 // blocks deletion until it is mapped.

@@ -2,7 +2,6 @@ using TorneTor.CloudFilterAPI.Placeholders;
 using TorneTor.FileSystem.Exceptions;
 using TorneTor.FileSystem.Resources;
 using TorneTor.Localization.Features.CFCallbacks;
-using TorneTor.Model.Transfer;
 using TorneTor.Notification;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
@@ -136,7 +135,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
             try
             {
                 Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTransfer(
-                    entry, FileTransferDirection.DOWN, FileTransferStatus.STARTED));
+                    entry, FileTransferDirection.DOWN, FileTransferStatus.RUNNING));
                 var result = await DoDownloadDataAsync(entry, cToken);
                 if (!result.Success) { return result.Result; }
             }

@@ -271,7 +271,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
         private async Task<RegistryEntry[]?> FetchAllChildEntriesForAsync(RegistryEntry entry, CancellationToken cToken)
         {
             FetchResult fetchResult = await _cloudViewBackgroundFetcher.FetchAsync(entry, cToken);
-            if (fetchResult != FetchResult.SUCCESS)
+            if (fetchResult != FetchResult.OK)
             {
                 Logger.Debug($"Placeholder fetch from this callback failed with status {fetchResult}");
                 return null;

@@ -67,18 +67,18 @@ internal class RenamePlaceholdersEndpoint : CloudFilterResultCallbackEndpoint<CF
 		// would otherwise be classed as a move.
 		var isMoveToTrash = IsMoveToTrash( targetPath );
 		// A changed file name counts as a rename even if the parent folder changed too, e.g.
-		// "a\x.txt" -> "b\y.txt" is tested as RENAME, not MOVE.
+		// "a\x.txt" -> "b\y.txt" is tested as PopRename, not PopMove.
 		var isRename = Path.GetFileName( targetPath ) != Path.GetFileName( fullCallbackPath ) && !isMoveToTrash;
-		// Same name, different path means a move; same name and same path falls through to COPY
+		// Same name, different path means a move; same name and same path falls through to PopCopy
 		// below.
 		var isMove = !isRename && targetPath != fullCallbackPath;
 		var operationToPerform =
-			isMoveToTrash ? PlaceholderOperation.DELETE :
-			isMove ? PlaceholderOperation.MOVE :
-			isRename ? PlaceholderOperation.RENAME :
-			PlaceholderOperation.COPY;
+			isMoveToTrash ? PlaceholderOperation.PopDelete :
+			isMove ? PlaceholderOperation.PopMove :
+			isRename ? PlaceholderOperation.PopRename :
+			PlaceholderOperation.PopCopy;
 
-		// The test result decides the status handed back to the platform; only SUCCESS lets the
+		// The test result decides the status handed back to the platform; only PorOk lets the
 		// rename stand.
 		var testResult = await _placeholderOperation.TestOperationAsync (
 			new PlaceholderOperationTestArgs (
@@ -97,44 +97,44 @@ internal class RenamePlaceholdersEndpoint : CloudFilterResultCallbackEndpoint<CF
 		// unlisted result becomes an invalid-request error.
 		return testResult switch
 		{
-			PlaceholderOperationTestResult.SUCCESS => OkOpResult(),
-			PlaceholderOperationTestResult.TENANT => ErrorOpResult (
+			PlaceholderOperationTestResult.PorOk => OkOpResult(),
+			PlaceholderOperationTestResult.PorFailTenant => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"Cannot move/rename tenants"
 			),
-			PlaceholderOperationTestResult.MOVE_TO_SYNC_DIR => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailMoveToRoot => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"Cannot move files or folders to the sync dir"
 			),
-			PlaceholderOperationTestResult.NOT_ALLOWED_TO_RENAME => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailUnowned => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"User not allowed to move placeholder."
 			),
-			PlaceholderOperationTestResult.COLLECTION_CANNOT_BE_MOVED => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailMoveCollection => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"Cannot move collections"
 			),
-			PlaceholderOperationTestResult.ARCHIVED => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailArchived => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"User not allowed to modify archived placeholders."
 			),
-			PlaceholderOperationTestResult.NOT_ALLOWED_TO_MODIFY_LOCKED_ENTRIES => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailLocked => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"User not allowed to rename placeholder due to lock."
 			),
-			PlaceholderOperationTestResult.NOT_ALLOWED_TO_RENAME_FOLDERS_ON_COLLECTION_LEVEL => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailTopLevelFolder => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"User not allowed to rename folder on collection level."
 			),
-			PlaceholderOperationTestResult.NOT_ALLOWED_TO_MODIFY_LOCKED_FOLDER_WITH_PINS => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailPinning => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"User not allowed to move folders that are being pinned."
 			),
-			PlaceholderOperationTestResult.INSUFFICIENT_PERMISSIONS => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailInsufficientRights => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_ACCESS_DENIED,
 				"User does not have sufficient permissions to perform the operation."
 			),
-			PlaceholderOperationTestResult.DESTINATION_FOLDER_HAS_PROBLEM_IN_HIERARCHY => ErrorOpResult (
+			PlaceholderOperationTestResult.PorFailMoveToErrorHierarchy => ErrorOpResult (
 				CFNTStatus.STATUS_CLOUD_FILE_NOT_SUPPORTED,
 				"Cannot move into a folder with an error status in its hierarchy."
 			),

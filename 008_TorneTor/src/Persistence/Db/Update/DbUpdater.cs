@@ -1,4 +1,3 @@
-using TorneTor.Model.Exception;
 using TorneTor.Resource;
 using TorneTor.Utils;
 using Dapper;

@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.ADD_TO_COLLECTION)]
+    [ContextMenuAction(ContextMenuActionType.CmatAddToCollection)]
     class AddToCollectionAction : AMultiRegistryEntryContextMenuAction
     {
         private readonly IDbExecutor _dbExecutor;

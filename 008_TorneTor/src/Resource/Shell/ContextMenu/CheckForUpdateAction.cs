@@ -10,7 +10,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// Hidden when updates are disabled in the registry, and greyed out while a check is already
     /// running.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.CHECK_FOR_UPDATE)]
+    [ContextMenuAction(ContextMenuActionType.CmatCheckForUpdate)]
     public class CheckForUpdateAction : AContextMenuAction
     {
         private readonly IUpdateResource _updateResource;

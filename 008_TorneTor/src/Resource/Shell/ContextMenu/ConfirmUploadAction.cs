@@ -14,7 +14,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// Offered only for entries with an unconfirmed change. Each selected entry is confirmed
     /// separately.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.CONFIRM_UPLOAD)]
+    [ContextMenuAction(ContextMenuActionType.CmatSyncChanges)]
     class ConfirmUploadAction : AMultiRegistryEntryContextMenuAction
     {
         private readonly IConfirmUploadResource _confirmUploadResource;

@@ -19,7 +19,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// Frees local content of synced, hydrated documents; for a folder it walks every document
     /// stored under its path.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.DEHYDRATE)]
+    [ContextMenuAction(ContextMenuActionType.CmatDehydrate)]
     internal class DehydrateAction : AMultiRegistryEntryContextMenuAction
     {
         private readonly IPlaceholderUtils _placeholderUtils;

@@ -11,7 +11,7 @@ using TorneTor.Utils.Dialog;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.DELETE)]
+    [ContextMenuAction(ContextMenuActionType.CmatDelete)]
     internal class DeleteAction : ASingleRegistryEntryContextMenuAction
     {
         private readonly ISettingsResource _settingsResource;

@@ -12,7 +12,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// an action to lock and open a document
     /// a complementary action of OpenDocumentsAction.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.AUTOLOCK)]
+    [ContextMenuAction(ContextMenuActionType.CmatLockAndOpen)]
     public class LockAndOpenDocumentsAction : ASingleRegistryEntryContextMenuAction
     {
         private readonly ILockResource _lockResource;

@@ -6,7 +6,7 @@ using TorneTor.Resource.Documents;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.LOCK)]
+    [ContextMenuAction(ContextMenuActionType.CmatLock)]
     internal class LockDocumentsAction : AMultiRegistryEntryContextMenuAction
     {
         private readonly ILockResource _lockResource;

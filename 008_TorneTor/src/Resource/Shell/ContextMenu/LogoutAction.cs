@@ -4,7 +4,7 @@ using TorneTor.Service.Activity;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.LOGOUT)]
+    [ContextMenuAction(ContextMenuActionType.CmatLogout)]
     internal class LogoutAction : AContextMenuAction
     {
         private readonly IUserResource _userResource;

@@ -6,7 +6,7 @@ using TorneTor.Utils.Entry;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.OPEN)]
+    [ContextMenuAction(ContextMenuActionType.CmatOpen)]
     public class OpenEntryAction : ASingleEntryContextMenuAction
     {
         private readonly IFileUtils _fileUtils;

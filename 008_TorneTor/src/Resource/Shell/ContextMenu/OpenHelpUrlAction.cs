@@ -5,7 +5,7 @@ using TorneTor.Utils;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.OPEN_HELP_URL)]
+    [ContextMenuAction(ContextMenuActionType.CmatOpenHelpUrl)]
     internal class OpenHelpUrlAction : AContextMenuAction
     {
         private readonly IAssetsResource _assetsResource;

@@ -2,7 +2,7 @@ using TorneTor.Utils.Entry;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.OPEN_WEB_APP)]
+    [ContextMenuAction(ContextMenuActionType.CmatWebapp)]
     internal class OpenInWebAppAction : ASingleEntryContextMenuAction
     {
         private readonly IWebAppResource _webAppResource;

@@ -2,7 +2,7 @@ using TorneTor.Utils.Entry;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.OPEN_TRASH_IN_WEB_APP)]
+    [ContextMenuAction(ContextMenuActionType.CmatWebappTrash)]
     internal class OpenTrashInWebAppAction : ASingleEntryContextMenuAction
     {
         private readonly IWebAppResource _webAppResource;

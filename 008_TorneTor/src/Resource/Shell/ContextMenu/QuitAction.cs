@@ -3,7 +3,7 @@ using TorneTor.Service.Activity;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.QUIT)]
+    [ContextMenuAction(ContextMenuActionType.CmatQuit)]
     internal class QuitAction : AContextMenuAction
     {
         private readonly IActivityService _activityService;

@@ -8,7 +8,7 @@ using TorneTor.Util;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {
-    [ContextMenuAction(ContextMenuActionType.REFRESH)]
+    [ContextMenuAction(ContextMenuActionType.CmatRefresh)]
     internal class RefreshAction : ASingleRegistryEntryContextMenuAction
     {
         private readonly IRefreshResource _refreshResource;

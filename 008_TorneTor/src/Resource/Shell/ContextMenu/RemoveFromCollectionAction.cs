@@ -19,7 +19,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Removes document from its parent collection in backend.
     /// </summary>
-    [ContextMenuActionAttribute(ContextMenuActionType.REMOVE_FROM_COLLECTION)]
+    [ContextMenuActionAttribute(ContextMenuActionType.CmatRemoveFromCollection)]
     class RemoveFromCollectionAction : AMultiRegistryEntryContextMenuAction {
 
         private readonly IRightsResource _rightsResource;

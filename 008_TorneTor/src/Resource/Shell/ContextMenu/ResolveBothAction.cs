@@ -12,7 +12,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// Offered for conflicted entries. It resolves the conflict by keeping both versions through
     /// the resolver.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.RESOLVE_BOTH)]
+    [ContextMenuAction(ContextMenuActionType.CmatConflictResolveBoth)]
     class ResolveBothAction : ASingleRegistryEntryContextMenuAction
     {
         private readonly IKeepBothConflictResolver _keepBothConflictResolver;

@@ -12,7 +12,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// <summary>
     /// Shown for conflicted entries. It does nothing when run and always reports OK.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.RESOLVE_CONFLICT_MENU)]
+    [ContextMenuAction(ContextMenuActionType.CmatConflictMenu)]
     class ResolveConflictMenuAction : ASingleRegistryEntryContextMenuAction
     {
         protected override Task<ExecutionResult> ExecuteAsync(RegistryEntry entry, CancellationToken cToken)

@@ -11,7 +11,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// <summary>
     /// Offered for conflicted entries. The conflict is settled by the local conflict resolver.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.RESOLVE_LOCAL)]
+    [ContextMenuAction(ContextMenuActionType.CmatConflictResolveLocal)]
     class ResolveLocalAction : ASingleRegistryEntryContextMenuAction
     {
         private readonly ILocalConflictResolver _localConflictResolver;

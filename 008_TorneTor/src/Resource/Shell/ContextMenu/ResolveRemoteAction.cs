@@ -11,7 +11,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// <summary>
     /// Offered for conflicted entries. The conflict is settled by the remote conflict resolver.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.RESOLVE_REMOTE)]
+    [ContextMenuAction(ContextMenuActionType.CmatConflictResolveRemote)]
     class ResolveRemoteAction : ASingleRegistryEntryContextMenuAction
     {
         private readonly IRemoteConflictResolver _remoteConflictResolver;

@@ -6,7 +6,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Retries to sync a document that has a sync error.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.RETRY_SYNC)]
+    [ContextMenuAction(ContextMenuActionType.CmatRetry)]
     class RetryAction : AMultiRegistryEntryContextMenuAction {
 
         private readonly IRegistryPersistence _registryPersistence;

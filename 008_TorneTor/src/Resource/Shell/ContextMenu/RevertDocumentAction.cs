@@ -11,7 +11,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Reloads document from backend. Undoes any local changes.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.REVERT_CHANGE)]
+    [ContextMenuAction(ContextMenuActionType.CmatRevert)]
     class RevertDocumentAction : ASingleRegistryEntryContextMenuAction {
 
         private readonly IDocumentRevertContentResource _documentRevertContent;

@@ -6,7 +6,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Opens the about window.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.ABOUT)]
+    [ContextMenuAction(ContextMenuActionType.CmatShowAboutWindow)]
     class ShowAboutWindowAction : AContextMenuAction {
 
         /// <summary>

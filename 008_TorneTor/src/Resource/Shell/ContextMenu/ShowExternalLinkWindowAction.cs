@@ -8,7 +8,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Opens the external link window.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.CREATE_EXTERNAL_SHARE)]
+    [ContextMenuAction(ContextMenuActionType.CmatExternalLink)]
     class ShowExternalLinkWindowAction : ASingleRegistryEntryContextMenuAction {
         /// <summary>
         /// If no external link handler is registered, the awaited expression is null and awaiting

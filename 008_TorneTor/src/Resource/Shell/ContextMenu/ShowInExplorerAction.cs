@@ -11,7 +11,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Opens Windows file explorer and highlights selected files/folders.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.OPEN_CONTAINING_FOLDER)]
+    [ContextMenuAction(ContextMenuActionType.CmatShowInExplorer)]
     class ShowInExplorerAction : ASingleEntryContextMenuAction {
 
         private readonly IFileUtils _fileUtils;

@@ -8,7 +8,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
     /// Offered only for entries flagged as conflicts; the action fetches the latest remote version
     /// and opens it without touching the local copy.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.RESOLVE_CONFLICT)]
+    [ContextMenuAction(ContextMenuActionType.CmatConflictShowRemote)]
     internal class ShowRemoteVersionAction : ASingleRegistryEntryContextMenuAction
     {
         private readonly IRemoteConflictPreviewer _remotePreviewer;

@@ -12,7 +12,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Opens the search window.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.SEARCH_FILES)]
+    [ContextMenuAction(ContextMenuActionType.CmatSearch)]
     class ShowSearchWindowAction : ASingleRegistryEntryContextMenuAction {
         private readonly IUserResource _userResource;
         private readonly IActivityService _activityService;

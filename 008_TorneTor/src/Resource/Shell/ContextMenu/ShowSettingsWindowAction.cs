@@ -6,7 +6,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Opens settings window.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.SETTINGS)]
+    [ContextMenuAction(ContextMenuActionType.CmatOpenSettings)]
     class ShowSettingsWindowAction : AContextMenuAction {
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     /// <summary>
     /// Unlocks selected documents.
     /// </summary>
-    [ContextMenuAction(ContextMenuActionType.UNLOCK)]
+    [ContextMenuAction(ContextMenuActionType.CmatUnlock)]
     class UnlockDocumentsAction : AMultiRegistryEntryContextMenuAction {
 
         private readonly ILockResource _lockResource;

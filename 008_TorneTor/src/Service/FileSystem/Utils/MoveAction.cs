@@ -176,7 +176,7 @@ namespace TorneTor.Service.FileSystem.Utils {
             catch (DeniedActionOperationException ex) {
                 // Denied moves are logged and undone on disk instead of being rethrown. If the
                 // entry could not be loaded, movedEntry is null and nothing is reverted.
-                _logger.ErrorFormat(DeniedAction.RenameFileOrFolder.Equals(ex.DeniedAction) ? "Cannot rename '{0}' -> '{1}': {2}" : "Cannot move from '{0}' -> '{1}': {2}", Obfuscator.Path(srcPath), Obfuscator.Path(dstPath), ex.Message);
+                _logger.ErrorFormat(DeniedAction.RENAME_SHARED_FOLDER.Equals(ex.DeniedAction) ? "Cannot rename '{0}' -> '{1}': {2}" : "Cannot move from '{0}' -> '{1}': {2}", Obfuscator.Path(srcPath), Obfuscator.Path(dstPath), ex.Message);
 
                 if (movedEntry is not null) {
                     await RevertRenameOrMoveBeforeRegistryChangesAsync(movedEntry, dstPath, cToken);
@@ -299,7 +299,7 @@ namespace TorneTor.Service.FileSystem.Utils {
         /// </summary>
         private async Task UpdateEntryParentWithoutUpdatingFilePathAsync(IRegistryPersistence registryPersistence, RegistryEntry movedEntry, string dstDirectoryName, CancellationToken cToken) {
             if (movedEntry.FileType.IsCollection()) {
-                throw new DeniedActionOperationException("Cannot move a collection", DeniedAction.MoveFileOrFolder);
+                throw new DeniedActionOperationException("Cannot move a collection", DeniedAction.MOVE_COLLECTION_FOLDER);
             }
 
             RegistryEntry? dstDirectory = await _placeholderResource.GetEntryForPlaceholderAsync(registryPersistence, dstDirectoryName, cToken);
@@ -309,18 +309,18 @@ namespace TorneTor.Service.FileSystem.Utils {
                 throw new TemporaryException("Parent directory entry for '" + Obfuscator.Path(dstDirectoryName) + "' not found.");
             }
             if (await registryPersistence.HasAncestorWithErrorAsync(dstDirectory.Id, cToken)) {
-                throw new DeniedActionOperationException($"Cannot move to location {dstDirectory.LogName} because it or any of its parents has an error status. Resolve the error first.", DeniedAction.MoveToLocationInErrorState);
+                throw new DeniedActionOperationException($"Cannot move to location {dstDirectory.LogName} because it or any of its parents has an error status. Resolve the error first.", DeniedAction.MOVE_TO_ERROR_HIERARCHY);
             }
 
             // A destination whose parent is a tenant itself is also denied, not just one under a
             // different user.
             if (IsMoveBetweenTenants(dstDirectory, movedEntry) || dstDirectory.FileType.IsTenant()) {
-                throw new DeniedActionOperationException("Cannot move between tenants", DeniedAction.MoveBetweenTenants);
+                throw new DeniedActionOperationException("Cannot move between tenants", DeniedAction.MOVE_BETWEEN_TENANTS);
             }
 
             // Check for top-level shared folder
             if (await IsTopLevelSharedFolder(registryPersistence, movedEntry, cToken)) {
-                throw new DeniedActionOperationException("Cannot move top shared folder", DeniedAction.MoveTopLevelSharedFolder);
+                throw new DeniedActionOperationException("Cannot move top shared folder", DeniedAction.MOVE_SHARED_FOLDER);
             }
 
             await RemoveDocumentIdsInTargetCollectionAsync(registryPersistence, movedEntry, dstDirectory, cToken);

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.FileSystem.Util;
-using TorneTor.Model.SyncErrors;
 using TorneTor.Notification;
 using TorneTor.Persistence.LocationVisibility;
 using TorneTor.Persistence.Registry;

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.FileSystem.Util;
-using TorneTor.Model.SyncErrors;
 using TorneTor.Notification;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;

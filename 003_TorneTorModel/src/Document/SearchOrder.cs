@@ -1,6 +1,6 @@
 namespace TorneTor.Model.Document;
 
-public enum DocumentSearchOrder
+public enum SearchOrder
 {
     /// <summary>
     /// Implicit values run 0 to 4 in this order; reordering renumbers them.

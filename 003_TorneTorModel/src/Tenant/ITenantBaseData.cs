@@ -1,0 +1,5 @@
+namespace TorneTor.Model.Tenant;
+
+public interface ITenantBaseData : IRemoteLocationData
+{
+}
