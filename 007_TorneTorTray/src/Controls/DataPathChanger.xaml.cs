@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Interop;
-using TorneTor.Tray.Common;
 using log4net;
-using DesktopClient.Common;
 using System.Windows.Controls;
-using TrayLocalization = DesktopClient.Localization.Tray.Tray;
 
 namespace TorneTor.Tray.Controls {
   /// <summary>

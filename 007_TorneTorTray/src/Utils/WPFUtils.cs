@@ -1,4 +1,4 @@
-using TorneTor.Localization.Features.Settings;
+using TorneTor.Localization;
 using TorneTor.Tray.Controls;
 using TorneTor.Tray.ViewBehaviors;
 using TorneTor.Tray.ViewBehaviors.PasswordBox;

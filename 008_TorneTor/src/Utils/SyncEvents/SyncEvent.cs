@@ -1,5 +1,4 @@
 using TorneTor.FileSystem.Local;
-using TorneTor.Localization.LocaleManagement;
 using TorneTor.Model.Transfer;
 using TorneTor.Persistence.FileTransfer;
 using TorneTor.Persistence.Registry;
