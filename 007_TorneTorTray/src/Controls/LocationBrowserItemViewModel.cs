@@ -67,9 +67,9 @@ namespace TorneTor.Tray.Controls
             {
                 return _nodeType switch
                 {
-                    RegistryType.FOLDER     => "/DesktopClient.Resources.Common;component/SVG/UI/folder.svg",
-                    RegistryType.COLLECTION => "/DesktopClient.Resources.Common;component/SVG/UI/collection.svg",
-                    RegistryType.USER       => "/DesktopClient.Resources.Common;component/SVG/UI/home.svg",
+                    RegistryType.Folder     => "/DesktopClient.Resources.Common;component/SVG/UI/folder.svg",
+                    RegistryType.Collection => "/DesktopClient.Resources.Common;component/SVG/UI/collection.svg",
+                    RegistryType.TENANT       => "/DesktopClient.Resources.Common;component/SVG/UI/home.svg",
                     _ => throw new ArgumentException($"Node of type {_nodeType} not supported"),
                 };
             }
@@ -156,7 +156,7 @@ namespace TorneTor.Tray.Controls
         [RelayCommand]
         private Task OnCheckBoxStateChangedAsync(bool? value)
         {
-            if (!value.HasValue || _nodeType != RegistryType.USER || _hasLoadedChildren)
+            if (!value.HasValue || _nodeType != RegistryType.TENANT || _hasLoadedChildren)
             {
                 return Task.CompletedTask;
             }
@@ -173,9 +173,9 @@ namespace TorneTor.Tray.Controls
                 string folderId = FolderId ?? "none";
                 IList<LocationBrowserItemViewModel> childViewModels = _nodeType switch
                 {
-                    RegistryType.COLLECTION => await _folderBrowserItemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
-                    RegistryType.FOLDER     => await _folderBrowserItemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
-                    RegistryType.USER       => await _folderBrowserItemFactory.LoadTopLevelForUserAsync(UserId, _browserSettings, cToken),
+                    RegistryType.Collection => await _folderBrowserItemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
+                    RegistryType.Folder     => await _folderBrowserItemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
+                    RegistryType.TENANT       => await _folderBrowserItemFactory.LoadTopLevelForUserAsync(UserId, _browserSettings, cToken),
                     _ => throw new InvalidOperationException($"Type {_nodeType} is not supported"),
                 };
 
@@ -236,7 +236,7 @@ namespace TorneTor.Tray.Controls
         public void LoadAsFolder(string userId, LocationBrowserSettings settings, IFolderBaseData data)
         {
             LoadEntityData(userId, settings, data);
-            _nodeType = RegistryType.FOLDER;
+            _nodeType = RegistryType.Folder;
             // A null HasSubfolders is treated as "no subfolders", which hides the expander.
             HasChildren = data.HasSubfolders ?? false;
             CollectionId = data.Collection;
@@ -247,7 +247,7 @@ namespace TorneTor.Tray.Controls
         public void LoadAsCollection(string userId, LocationBrowserSettings settings, ICollectionBaseData data)
         {
             LoadEntityData(userId, settings, data);
-            _nodeType = RegistryType.COLLECTION;
+            _nodeType = RegistryType.Collection;
             HasChildren = data.HasFolders;
             CollectionId = data.Id;
             Shared = data.Shared;
@@ -256,7 +256,7 @@ namespace TorneTor.Tray.Controls
         public void LoadAsTenant(string userId, LocationBrowserSettings settings, Tenant data)
         {
             LoadEntityData(userId, settings, data);
-            _nodeType = RegistryType.USER;
+            _nodeType = RegistryType.TENANT;
             // A user's home is always assumed to have content, so it always shows an expander.
             HasChildren = true;
         }

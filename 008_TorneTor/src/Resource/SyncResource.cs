@@ -116,13 +116,13 @@ namespace TorneTor.Resource
     }
 
     /// <summary>
-    /// Clears SYNCED and IGNORED, sets OFFLINE, and drops the branch's registry entries unless
+    /// Clears Synced and IGNORED, sets OFFLINE, and drops the branch's registry entries unless
     /// another sync still covers its path.
     /// </summary>
     public async Task UnsyncBranchAsync(IRegistryPersistence registryPersistence, RegistryEntry entry, CancellationToken cToken)
     {
       await registryPersistence.UpdateStatusByIdAsync(entry.Id,
-        RegistryStatus.SYNCED | RegistryStatus.IGNORED,
+        RegistryStatus.Synced | RegistryStatus.IGNORED,
         RegistryStatus.OFFLINE,
         cToken);
 
@@ -131,7 +131,7 @@ namespace TorneTor.Resource
       if (tenant.IsHydrated && tenant.Id == entry.ParentId)
       {
         await registryPersistence.UpdateStatusByIdAsync(tenant.Id,
-          RegistryStatus.SYNCED | RegistryStatus.IGNORED,
+          RegistryStatus.Synced | RegistryStatus.IGNORED,
           RegistryStatus.OFFLINE,
           cToken);
       }
@@ -148,7 +148,7 @@ namespace TorneTor.Resource
 
       // Sub-branches marked IGNORED are kept: they and their ancestor folders are switched back
       // from PARENT_NOT_SYNCED to OFFLINE before the delete.
-      var entryPaths = await registryPersistence.LoadFilePathsByStatusAsync(entry.FilePath, RegistryStatus.IGNORED, cToken, RegistryType.FOLDER);
+      var entryPaths = await registryPersistence.LoadFilePathsByStatusAsync(entry.FilePath, RegistryStatus.IGNORED, cToken, RegistryType.Folder);
 
       var syncedParentPaths = new HashSet<string>();
       foreach (var entryPath in entryPaths)

@@ -127,9 +127,9 @@ namespace TorneTor.Resource
     {
       return type switch
       {
-        RegistryType.DOCUMENT => WEB_DOCUMENT_URL_TEMPLATE,
-        RegistryType.FOLDER => WEB_FOLDER_URL_TEMPLATE,
-        RegistryType.COLLECTION => WEB_COLLECTION_URL_TEMPLATE,
+        RegistryType.Document => WEB_DOCUMENT_URL_TEMPLATE,
+        RegistryType.Folder => WEB_FOLDER_URL_TEMPLATE,
+        RegistryType.Collection => WEB_COLLECTION_URL_TEMPLATE,
         RegistryType.TENANT => WEB_TENANT_URL_TEMPLATE,
         _ => throw new ArgumentException($"{type} cannot be opened via web URL")
       };

@@ -184,7 +184,7 @@ namespace TorneTor.Service
                 return;
             }
 
-            var entries = await _registryPersistence.LoadByStatusAsync(RegistryStatus.StatusLockedOwned, cToken);
+            var entries = await _registryPersistence.LoadByStatusAsync(RegistryStatus.LockedOwner, cToken);
 
             // Check if open and skip
             foreach (var entry in entries)
@@ -329,7 +329,7 @@ namespace TorneTor.Service
             }
 
             // Get all entries that have been locked by us
-            var entries = await _registryPersistence.LoadByStatusAsync(RegistryStatus.StatusLockedOwned, cToken);
+            var entries = await _registryPersistence.LoadByStatusAsync(RegistryStatus.LockedOwner, cToken);
             foreach (var entry in entries)
             {
                 try

@@ -516,11 +516,11 @@ namespace TorneTor.Tray.Windows.Debug
             // this one entry.
             if (IsRecurseChecked)
             {
-                await _registryPersistence.UpdateStatusByPrefixAsync(_registryEntry.FilePath, remove ? status : RegistryStatus.None, !remove ? status : RegistryStatus.None, cToken);
+                await _registryPersistence.UpdateStatusByPrefixAsync(_registryEntry.FilePath, remove ? status : RegistryStatus.NONE, !remove ? status : RegistryStatus.NONE, cToken);
             }
             else
             {
-                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, remove ? status : RegistryStatus.None, !remove ? status : RegistryStatus.None, cToken);
+                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, remove ? status : RegistryStatus.NONE, !remove ? status : RegistryStatus.NONE, cToken);
             }
             await RefreshAsync(cToken);
         }
@@ -654,10 +654,10 @@ namespace TorneTor.Tray.Windows.Debug
         {
             return DoWithRegistryEntry(async (_, token) =>
             {
-                // Nothing is removed, and Error and RefreshState are added. The shell status is
+                // Nothing is removed, and ERROR and NEEDS_ICON_UPDATE are added. The shell status is
                 // then updated so the icon follows, with the command name passed as the caller
                 // tag.
-                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, RegistryStatus.None, RegistryStatus.Error | RegistryStatus.RefreshState, token);
+                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, RegistryStatus.NONE, RegistryStatus.ERROR | RegistryStatus.NEEDS_ICON_UPDATE, token);
                 _syncShellStatusService.UpdateSyncStatusById(_registryEntry.Id, nameof(OnMarkAsErroredAsync));
             }, cToken);
         }
@@ -667,9 +667,9 @@ namespace TorneTor.Tray.Windows.Debug
         {
             return DoWithRegistryEntry(async (_, token) =>
             {
-                // Adds only RefreshState, then updates the shell status the same way as marking an
+                // Adds only NEEDS_ICON_UPDATE, then updates the shell status the same way as marking an
                 // error.
-                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, RegistryStatus.None, RegistryStatus.RefreshState, token);
+                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, RegistryStatus.NONE, RegistryStatus.NEEDS_ICON_UPDATE, token);
                 _syncShellStatusService.UpdateSyncStatusById(_registryEntry.Id, nameof(OnRefreshStateAsync));
             }, cToken);
         }
@@ -709,9 +709,9 @@ namespace TorneTor.Tray.Windows.Debug
             {
                 // Marks the directory for on-demand population again, so the platform asks the
                 // provider for its contents on the next enumeration. The registry moves from
-                // Populated to NotPopulated to match.
+                // Populated to OnDemandPopulation to match.
                 placeholder.Update(CF_UPDATE_FLAGS.CF_UPDATE_FLAG_ENABLE_ON_DEMAND_POPULATION);
-                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, RegistryStatus.Populated, RegistryStatus.NotPopulated, token);
+                await _registryPersistence.UpdateStatusByIdAsync(_registryEntry.Id, RegistryStatus.Populated, RegistryStatus.OnDemandPopulation, token);
                 await RefreshAsync(token);
             }, cToken);
         }

@@ -332,7 +332,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
         CF_FS_METADATA metadata = new CF_FS_METADATA();
         // Only documents report a size. Every other type gets size 0 and the directory attribute,
         // so it is created as a folder placeholder.
-        if (entry.FileType == RegistryType.DOCUMENT)
+        if (entry.FileType == RegistryType.Document)
         {
             metadata.FileSize = entry.FileSize;
         }
@@ -402,7 +402,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
                 (p, token) => p.UpdateStatusByIdAsync(
                     entry.Id,
                     RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC,
-                    RegistryStatus.HAS_CLOUD_FILE_IN_SYNC_STATE,
+                    RegistryStatus.PLACEHOLDER_IN_SYNC,
                     token), cToken);
         }
 
@@ -680,7 +680,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
         // The in-sync method below does the reverse, which mirrors the convert path above.
         return _dbExecutor.ExecuteAsync(
             (p, token) => p.UpdateStatusByIdAsync(
-                entry.Id, RegistryStatus.HAS_CLOUD_FILE_IN_SYNC_STATE, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC,
+                entry.Id, RegistryStatus.PLACEHOLDER_IN_SYNC, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC,
                 token), cToken);
     }
 
@@ -708,7 +708,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
 
         return _dbExecutor.ExecuteAsync(
             (p, token) => p.UpdateStatusByIdAsync(
-                entry.Id, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC, RegistryStatus.HAS_CLOUD_FILE_IN_SYNC_STATE,
+                entry.Id, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC, RegistryStatus.PLACEHOLDER_IN_SYNC,
                 token), cToken);
     }
 }

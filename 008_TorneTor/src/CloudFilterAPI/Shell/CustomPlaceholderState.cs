@@ -42,8 +42,8 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
     private static readonly List<IconStatus> _syncStatusOrder = new(10)
     {
         IconStatus.SYNCINITIAL,
-        IconStatus.SYNCERROR,
-        IconStatus.CONFLICTED,
+        IconStatus.ERROR,
+        IconStatus.CONFLICT,
         IconStatus.PRIVATE,
         IconStatus.ORGANIZATION,
         IconStatus.PENDINGDELETE,
@@ -136,7 +136,7 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
         foreach (IconStatus status in Enum.GetValues(typeof(IconStatus)))
         {
             // Skip global no state
-            if (status == IconStatus.NONE || status == (IconStatus)int.MinValue)
+            if (status == IconStatus.OK || status == (IconStatus)int.MinValue)
                 continue;
 
             try
@@ -185,13 +185,13 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
         // The combined flags are split into single states. Each state's Id is its integer enum
         // value.
         return placeholderStateInfo.Status.GetFlags()
-                                   .Where(o => o != IconStatus.NONE && o != (IconStatus)int.MinValue)
+                                   .Where(o => o != IconStatus.OK && o != (IconStatus)int.MinValue)
                                    .OrderBy(o =>
                                    {
                                        int index = _syncStatusOrder.IndexOf(o);
 
                                        // States that are not in _syncStatusOrder sort last. For
-                                       // example, PIN|SYNCERROR|SYNCUPLOAD is ordered SYNCERROR
+                                       // example, PIN|ERROR|SYNCUPLOAD is ordered ERROR
                                        // (1), PIN (6), then SYNCUPLOAD.
                                        return index != -1 ? index : int.MaxValue;
                                    })
@@ -225,8 +225,8 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
             IconStatus.ORGANIZATION => IconResourceIndex.ORGANIZATION,
             IconStatus.PRIVATE => IconResourceIndex.PRIVATE,
             IconStatus.PENDINGDELETE => IconResourceIndex.PENDINGDELETE,
-            IconStatus.CONFLICTED => IconResourceIndex.CONFLICTED,
-            IconStatus.SYNCERROR => IconResourceIndex.SYNCERROR,
+            IconStatus.CONFLICT => IconResourceIndex.CONFLICTED,
+            IconStatus.ERROR => IconResourceIndex.SYNCERROR,
             IconStatus.SYNCINITIAL => IconResourceIndex.SYNCINITIAL,
             IconStatus.SYNCUPLOAD => IconResourceIndex.SYNCUPLOAD,
             IconStatus.SYNCDOWNLOAD => IconResourceIndex.SYNCDOWNLOAD,

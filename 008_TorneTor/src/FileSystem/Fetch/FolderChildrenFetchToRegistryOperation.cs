@@ -107,7 +107,7 @@ public class FolderChildrenFetchToRegistryOperation(
     {
         _logger.DebugFormat("Fetching content of {0}...", _entry.LogName);
 
-        if (_entry.FileType is RegistryType.Tenant)
+        if (_entry.FileType is RegistryType.TENANT)
         {
             await LoadCollectionsAndSharedFoldersAsync();
         }
@@ -224,7 +224,7 @@ public class FolderChildrenFetchToRegistryOperation(
 
             // Avoid storing the same document multiple times.
             IEnumerable<string> existingDocumentBackendIds
-                = await registryPersistence.GetBackendIdsForParentAsync(parentEntry.Id, RegistryType.File, token);
+                = await registryPersistence.GetBackendIdsForParentAsync(parentEntry.Id, RegistryType.Document, token);
             var existingDocuments = new HashSet<string>(existingDocumentBackendIds);
             // Filtering against ids already under this parent makes a repeated or overlapping
             // batch a no-op instead of a duplicate insert.
@@ -304,12 +304,12 @@ public class FolderChildrenFetchToRegistryOperation(
         else
         {
             // Same parent means the registry already matches the server. An entry marked
-            // MoveRemote has a pending move that must not be overridden here.
+            // Moved has a pending move that must not be overridden here.
             if (entry.ParentId == parent.Id)
             {
                 _logger.Warn($"Won't store document {entry.LogName} as it already exists in the registry.");
             } 
-            else if (entry.ChangeType.HasFlag(RegistryChangeType.MoveRemote))
+            else if (entry.ChangeType.HasFlag(RegistryChangeType.Moved))
             {
                 _logger.Warn($"Won't store document {entry.LogName} as it already exists and has been marked for move.");
             }
@@ -344,7 +344,7 @@ public class FolderChildrenFetchToRegistryOperation(
         {
             _logger.Warn($"Won't store folder {existingEntries[0].LogName} again as it already exists in the registry below parent {parent.LogName}.");
         } 
-        else if (existingEntries[0].ChangeType.HasFlag(RegistryChangeType.MoveRemote))
+        else if (existingEntries[0].ChangeType.HasFlag(RegistryChangeType.Moved))
         {
             _logger.Warn($"Won't store folder {existingEntries[0].LogName} as it already exists below parent {existingEntries[0].ParentId} but has been marked for move.");
         }

@@ -66,7 +66,7 @@ public class HydrationWarningResource(IDbExecutor dbExecutor, IPlaceholderInfoSt
                 cToken);
 
             return parentStatus is not null
-                && ((RegistryStatus)parentStatus).HasFlag(RegistryStatus.PINNING_INHERITED);
+                && ((RegistryStatus)parentStatus).HasFlag(RegistryStatus.PinInProgress);
         }
         catch (Exception ex)
         {

@@ -19,7 +19,7 @@ public class ValidationResource(IRegistryPersistenceResource registryPersistence
     public async Task ValidateCreateDocumentAsync(IRegistryPersistence registryPersistence, string fileName, RegistryEntry parentEntry, CancellationToken cToken)
     {
         // Do not allow documents outside of synced folders
-        if (parentEntry.FileType == RegistryType.ROOT_TENANT)
+        if (parentEntry.FileType == RegistryType.TENANT)
         {
             throw new DeniedActionOperationException("Creating documents in root folder is not allowed", DeniedAction.CREATE_FILE_IN_ROOT);
         }
@@ -35,7 +35,7 @@ public class ValidationResource(IRegistryPersistenceResource registryPersistence
     {
         // In the root tenant, folder creation is always allowed; elsewhere the parent directory
         // must be a synced path.
-        bool denied = parentEntry.FileType != RegistryType.ROOT_TENANT
+        bool denied = parentEntry.FileType != RegistryType.TENANT
             // Do not allow forbidden directories outside of synced folders
             && !(await _registryPersistenceResource.IsSyncedPathAsync(registryPersistence, Path.GetDirectoryName(fileName)!, cToken));
 

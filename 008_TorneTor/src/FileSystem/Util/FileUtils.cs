@@ -50,7 +50,7 @@ namespace TorneTor.FileSystem.Util
             var path = DataPathUtils.EnsureIsAbsolutePath(entry.FilePath);
 
             // Any registry type other than File is checked as a directory.
-            return entry.FileType != RegistryType.File ? DirectoryExists(path) : FileExists(path);
+            return entry.FileType != RegistryType.Document ? DirectoryExists(path) : FileExists(path);
         }
 
         public bool DirectoryExists(string filePath)

@@ -1,4 +1,5 @@
 using TorneTor.Persistence.Extensions;
+using TorneTor.Persistence.Registry;
 
 namespace TorneTor.Model.Registry;
 
@@ -9,22 +10,6 @@ namespace TorneTor.Model.Registry;
 /// </summary>
 public static class RegistryEntryExtensions
 {
-    public static RegistryEntry? AsRegistryEntry(this ChangeTracking<RegistryEntry>? registry)
-        => registry?.Object;
-
-    /// <summary>
-    /// A record with-expression builds a new entry, so the tracking is set on the returned copy and
-    /// the receiver keeps its Changes value. Callers must use the return value.
-    /// </summary>
-    public static RegistryEntry? ActivateChangeTracking(this RegistryEntry registry) => registry with { Changes = ChangeTracking.CreateDisabled(registry) };
-    public static async Task<RegistryEntry?> ActivateChangeTracking(this Task<RegistryEntry?> registry) => (await registry)?.ActivateChangeTracking();
-    public static async Task<IEnumerable<RegistryEntry>> ActivateChangeTracking(this Task<IEnumerable<RegistryEntry>> registry) => (await registry).Select(x => x.ActivateChangeTracking());
-    /// <summary>
-    /// Also yields a copy, with Changes cleared on that copy only.
-    /// </summary>
-    public static RegistryEntry? DeactivateChangeTracking(this RegistryEntry registry) => registry with { Changes = null };
-    public static IEnumerable<RegistryEntry> DeactivateChangeTracking(this IEnumerable<RegistryEntry> registries) => registries.Select(x => x.DeactivateChangeTracking());
-
     /// <summary>
     /// The nullable overloads return false for a null entry, because a null FileType never equals a
     /// constant.
@@ -51,20 +36,20 @@ public static class RegistryEntryExtensions
         return fileType.IsCollection() || fileType.IsDocument() || fileType.IsFolder();
     }
 
-    public static bool IsTenant(this RegistryEntry? entry) => entry?.FileType == RegistryType.Tenant;
-    public static bool IsTenant(this RegistryType fileType) => fileType == RegistryType.Tenant;
+    public static bool IsTenant(this RegistryEntry? entry) => entry?.FileType == RegistryType.TENANT;
+    public static bool IsTenant(this RegistryType fileType) => fileType == RegistryType.TENANT;
 
     /// <summary>
     /// Tests that every bit of the flag is set, so a combined right value also passes.
     /// </summary>
-    public static bool IsOwn(this RegistryEntry? entry) => entry != null && (entry.Right & RegistryRight.Own) == RegistryRight.Own;
+    public static bool IsOwn(this RegistryEntry? entry) => entry != null && (entry.Right & RegistryRight.OWNER) == RegistryRight.OWNER;
 
-    public static bool CanEdit(this RegistryEntry? entry) => entry != null && (entry.Right & RegistryRight.Edit) == RegistryRight.Edit;
+    public static bool CanEdit(this RegistryEntry? entry) => entry != null && (entry.Right & RegistryRight.EDIT) == RegistryRight.EDIT;
 
-    public static bool CanRead(this RegistryEntry? entry) => entry != null && (entry.Right & RegistryRight.Read) == RegistryRight.Read;
+    public static bool CanRead(this RegistryEntry? entry) => entry != null && (entry.Right & RegistryRight.VIEWER) == RegistryRight.VIEWER;
 
     /// <summary>
-    /// Tenants and collections start as Synced plus DownloadOnDemand; every other type starts as
+    /// Tenants and collections start as Synced plus OnDemandPopulation; every other type starts as
     /// Synced only.
     /// </summary>
     public static RegistryStatus DefaultStatus(this RegistryEntry entry)
@@ -74,7 +59,7 @@ public static class RegistryEntryExtensions
         if (entry.IsTenant()
         || entry.IsCollection())
         {
-            status |= RegistryStatus.DownloadOnDemand;
+            status |= RegistryStatus.OnDemandPopulation;
         }
 
         return status;
@@ -90,7 +75,7 @@ public static class RegistryEntryExtensions
         if (type.IsTenant()
         || type.IsCollection())
         {
-            status |= RegistryStatus.DownloadOnDemand;
+            status |= RegistryStatus.OnDemandPopulation;
         }
 
         return status;
@@ -120,7 +105,7 @@ public static class RegistryEntryExtensions
             UpdateType.Collections => RegistryType.Collection,
             UpdateType.Document => RegistryType.Document,
             UpdateType.Folder => RegistryType.Folder,
-            UpdateType.Tenant => RegistryType.Tenant,
+            UpdateType.Tenant => RegistryType.TENANT,
             _ => null,
         };
     }

@@ -52,7 +52,7 @@ namespace TorneTor.Persistence.Registry
         {
             // Goes through the setter so the initial change type passes through SetValue like any
             // later change.
-            ChangeType = RegistryChangeType.Unknown;
+            ChangeType = RegistryChangeType.NONE;
             _iconOverlayStatus = IconStatus.OK;
         }
 
@@ -241,7 +241,7 @@ namespace TorneTor.Persistence.Registry
 
         public string LogName => $"'{Obfuscator.Path(FilePath)}' ({BackendId})";
 
-        public bool IsOwned => Right == RegistryRight.ALL;
+        public bool IsOwned => Right == RegistryRight.OWNER;
 
         public bool ExistsInFileSystem => ExistsAtPath(FileType, FilePath);
 
@@ -256,22 +256,22 @@ namespace TorneTor.Persistence.Registry
         /// Requires a non-null BackendId; an empty string still counts here, unlike
         /// HasBackendConnection.
         /// </summary>
-        public bool IsSynchronized => !IsLocalChange && !Status.HasFlag(RegistryStatus.RUNNING) && BackendId != null;
+        public bool IsSynchronized => !IsLocalChange && !Status.HasFlag(RegistryStatus.Running) && BackendId != null;
 
         /// <summary>
         /// Only hydrated entries can count as a local change; Unknown and Delete change types alone
         /// do not count, while a file without a checksum or a conflict does.
         /// </summary>
         public bool IsLocalChange => IsHydrated &&
-                                     ((ChangeType != RegistryChangeType.Unknown && ChangeType != RegistryChangeType.Delete) ||
+                                     ((ChangeType != RegistryChangeType.NONE && ChangeType != RegistryChangeType.DELETED) ||
                                       (FileType.IsFileRepresentation() && Checksum == null) ||
                                       IsConflict);
 
         public bool IsCreated => ChangeType.HasFlag(RegistryChangeType.Create);
 
-        public bool IsDeleted => ChangeType.HasFlag(RegistryChangeType.Delete);
+        public bool IsDeleted => ChangeType.HasFlag(RegistryChangeType.DELETED);
 
-        public bool IsMoved=> ChangeType.HasFlag(RegistryChangeType.Move);
+        public bool IsMoved=> ChangeType.HasFlag(RegistryChangeType.Moved);
 
         /// <summary>
         /// A move counts as scheduled only for an entry that already existed and kept a previous
@@ -288,19 +288,19 @@ namespace TorneTor.Persistence.Registry
         /// <summary>
         /// Change type update
         /// </summary>
-        public bool IsChanged => ChangeType.HasFlag(RegistryChangeType.Update);
+        public bool IsChanged => ChangeType.HasFlag(RegistryChangeType.CHANGED);
 
-        public bool IsAvailable => !ChangeType.HasFlag(RegistryChangeType.Delete) && !Status.HasFlag(RegistryStatus.DELETED);
+        public bool IsAvailable => !ChangeType.HasFlag(RegistryChangeType.DELETED) && !Status.HasFlag(RegistryStatus.DELETED);
 
         /// <summary>
         /// Update without Create, so a newly created entry that was then edited does not count.
         /// </summary>
-        public bool IsStatusChanged => ChangeType.HasFlag(RegistryChangeType.Update) && !ChangeType.HasFlag(RegistryChangeType.Create);
+        public bool IsStatusChanged => ChangeType.HasFlag(RegistryChangeType.CHANGED) && !ChangeType.HasFlag(RegistryChangeType.Create);
 
         public bool IsMovedDeletedOrRenamed =>
-            ChangeType.HasFlag(RegistryChangeType.Move) || ChangeType.HasFlag(RegistryChangeType.Rename) || ChangeType.HasFlag(RegistryChangeType.Delete);
+            ChangeType.HasFlag(RegistryChangeType.Moved) || ChangeType.HasFlag(RegistryChangeType.Rename) || ChangeType.HasFlag(RegistryChangeType.DELETED);
 
-        public bool IsHydrated => Status.HasFlag(RegistryStatus.Hydrated);
+        public bool IsHydrated => Status.HasFlag(RegistryStatus.Synced);
         public bool IsPinned => Status.HasFlag(RegistryStatus.Pinned);
 
         public bool IsConflict => Status.HasFlag(RegistryStatus.Conflict);
@@ -309,7 +309,7 @@ namespace TorneTor.Persistence.Registry
 
         public bool IsAudited => Status.HasFlag(RegistryStatus.Audited);
 
-        public bool IsPinning => Status.HasFlag(RegistryStatus.Pinning);
+        public bool IsPinning => Status.HasFlag(RegistryStatus.PinInProgress);
 
         public bool IsStatusError => Status.HasError();
 
@@ -317,7 +317,7 @@ namespace TorneTor.Persistence.Registry
 
         public bool IsStatusConflict => Status.HasFlag(RegistryStatus.Conflict);
 
-        public bool IsStatusRunning => Status.HasFlag(RegistryStatus.RUNNING);
+        public bool IsStatusRunning => Status.HasFlag(RegistryStatus.Running);
 
         public bool IsSharedViaLink => Status.HasFlag(RegistryStatus.Linked);
 
@@ -330,9 +330,9 @@ namespace TorneTor.Persistence.Registry
 
         public bool IsStatusLockedOwned => Status.HasFlag(RegistryStatus.LockedOwner);
 
-        public bool IsStatusChangeConfirmed => Status.HasFlag(RegistryStatus.ChangeConfirmed);
+        public bool IsStatusChangeConfirmed => Status.HasFlag(RegistryStatus.SyncConfirmed);
 
-        public bool IsStatusIgnored => IconOverlayStatus == IconStatus.Ignored;
+        public bool IsStatusIgnored => IconOverlayStatus == IconStatus.IGNORED;
 
         public override string ToString()
         {
@@ -398,18 +398,18 @@ namespace TorneTor.Persistence.Registry
                 DisplayName = Path.GetFileName(filePath),
                 ChangeType = RegistryChangeType.Create,
                 CollectionId = parent.CollectionId,
-                FileType = RegistryType.File,
+                FileType = RegistryType.Document,
                 LastModified = localFileInfo.Exists ? localFileInfo.LastWriteTimeUtc : DateTime.UtcNow,
                 ParentId = parent.Id,
                 UserId = parent.UserId,
                 Version = 0,
-                Status = RegistryStatus.Hydrated,
+                Status = RegistryStatus.Synced,
                 FilePath = filePath,
                 EntityId = Uuid.GenerateNew(),
                 VersionDate = localFileInfo.Exists ? localFileInfo.CreationTimeUtc : DateTime.UtcNow,
                 UploadDate = null,
                 FileSize = localFileInfo.Exists ? localFileInfo.Length : 0,
-                Right = RegistryRight.ALL,
+                Right = RegistryRight.OWNER,
                 Id = id
             };
 
@@ -427,8 +427,8 @@ namespace TorneTor.Persistence.Registry
         }
 
         /// <summary>
-        /// Folders start with no rights and a user share type, while collections start owned and
-        /// shared with everyone under the parent's user id.
+        /// Folders start with no rights, while collections start owned by the parent's user id;
+        /// both get a user share type.
         /// </summary>
         private static RegistryEntry CreateNewLocalDirectory(string filePath, RegistryEntry parent, RegistryType registryType)
         {
@@ -438,7 +438,7 @@ namespace TorneTor.Persistence.Registry
             {
                 FileName = Path.GetFileName(filePath),
                 DisplayName = Path.GetFileName(filePath),
-                Status = RegistryStatus.Hydrated,
+                Status = RegistryStatus.Synced,
                 ChangeType = RegistryChangeType.Create,
                 CollectionId = parent.CollectionId,
                 FileType = registryType,
@@ -449,8 +449,8 @@ namespace TorneTor.Persistence.Registry
                 Id = id,
                 FilePath = filePath,
                 VersionDate = DateTime.UtcNow,
-                Right = registryType == RegistryType.Folder ? RegistryRight.NONE : RegistryRight.ALL,
-                RightShareType = registryType == RegistryType.Folder ? RightsShareTargetType.USER : RightsShareTargetType.EVERYONE,
+                Right = registryType == RegistryType.Folder ? RegistryRight.NONE : RegistryRight.OWNER,
+                RightShareType = RightsShareTargetType.USER,
                 RightTargetId = registryType == RegistryType.Folder ? null : parent.UserId,
                 UploadDate = DateTime.UtcNow
             };
@@ -470,7 +470,7 @@ namespace TorneTor.Persistence.Registry
             {
                 CollectionId = parent.CollectionId,
                 ParentId = parent.Id,
-                FileType = RegistryType.File,
+                FileType = RegistryType.Document,
                 Id = id,
                 EntityId = entityId,
                 UserId = parent.UserId,
@@ -578,7 +578,7 @@ namespace TorneTor.Persistence.Registry
                 FilePath = Path.DirectorySeparatorChar + name,
                 FileName = name,
                 DisplayName = name,
-                FileType = RegistryType.Tenant,
+                FileType = RegistryType.TENANT,
                 UserId = tenantData.User.Id,
                 IconOverlayStatus = IconStatus.OK,
                 Status = RegistryStatus.Detached | RegistryStatus.Download,
@@ -593,7 +593,7 @@ namespace TorneTor.Persistence.Registry
             string absolutePath = DataPathUtils.EnsureIsAbsolutePath(entryPath);
 
             // Every type other than File is checked as a directory.
-            return registryType != RegistryType.File ? Directory.Exists(absolutePath) : File.Exists(absolutePath);
+            return registryType != RegistryType.Document ? Directory.Exists(absolutePath) : File.Exists(absolutePath);
         }
 
         private static void AddLockStatus<T>(T documentMetadata, RegistryEntry registry, string userId) where T : IDocumentBasicMetadata, IDocumentLockMetadata

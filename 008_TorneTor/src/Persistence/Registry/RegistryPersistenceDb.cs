@@ -63,8 +63,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
         // Fills a missing Id or EntityId before binding, so both are never NULL in the row.
         PrepareRegistryInsert(registry);
         await NonQueryAsync("INSERT INTO Registry VALUES ( @Id, @BackendId, @EntityId, @Version, @FileName, @DisplayName, @CollectionId, @PrevCollectionId, @PrevFolderId, @ParentId, @FileType, @ChangeType, @Checksum, @Status, @LastModified, @IconOverlayStatus, @UserId, @FilePath, @VersionDate, @UploadDate, @AccessDate, @FileSize, @Right, @RightShareType, @RightTargetId)", (object)registry, cToken);
-        // The return value is discarded. Because the helper returns a copy, the passed entry keeps
-        // its old Changes value.
+        // Tracking is switched on for the passed entry, so its later changes are recorded.
         registry.ActivateChangeTracking();
     }
 
@@ -114,7 +113,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     /// new.
     /// </summary>
     public Task UnlinkFromBackendAndReCreateAsync(string id, CancellationToken cToken)
-        => NonQueryAsync("UPDATE Registry SET BackendId = NULL, Checksum = NULL, ChangeType = @Created WHERE Id = @Id", new { Id = id, Created = RegistryChangeType.Created }, cToken);
+        => NonQueryAsync("UPDATE Registry SET BackendId = NULL, Checksum = NULL, ChangeType = @Created WHERE Id = @Id", new { Id = id, Created = RegistryChangeType.Create }, cToken);
 
     /// <summary>
     /// Clears the bits in statesToRemove before adding statesToAdd, so a bit present in both ends
@@ -139,7 +138,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     /// </summary>
     public Task<int> UpdateStatusForNotDeletedNotSyncedEntriesWithBackendIdAsync(string id, RegistryType type, RegistryStatus statesToRemove, RegistryStatus statesToAdd, CancellationToken cToken)
         => NonQueryAsync("UPDATE Registry SET Status = ((Status & ~@StatesToRemove) | @StatesToAdd) WHERE ParentId = @Id AND FileType = @Type AND (ChangeType & @NotWithChange = 0) AND BackendId IS NOT NULL AND Status & @Synced = 0",
-            new { Id = id, StatesToAdd = statesToAdd, StatesToRemove = statesToRemove, Type = type, NotWithChange = RegistryChangeType.Deleted, Synced = RegistryStatus.Synced }, cToken);
+            new { Id = id, StatesToAdd = statesToAdd, StatesToRemove = statesToRemove, Type = type, NotWithChange = RegistryChangeType.DELETED, Synced = RegistryStatus.Synced }, cToken);
 
     /// <summary>
     /// Matches the path itself and everything under it. LikePathPrefix builds the '|'-escaped child
@@ -195,24 +194,24 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
 
     /// <summary>
     /// Walks from every entry with this BackendId up through its ParentId chain. Among the entry
-    /// and its ancestors, it takes the highest right, but an ancestor's Own is not taken.
+    /// and its ancestors, it takes the highest right, but an ancestor's OWNER is not taken.
     /// </summary>
     public async Task<RegistryRight> GetActiveRightByBackendIdAsync(string backendId, CancellationToken cToken)
     {
         var rights = await this.QueryAsync<(RegistryRight Right, string BackendId)>("WITH RECURSIVE RightsHierarchy AS (\r\n            SELECT Id, ParentId, Right, BackendId \r\n            FROM Registry \r\n            WHERE BackendId = @BackendId\r\n\r\n            UNION\r\n\r\n            SELECT r.Id, r.ParentId, r.Right, r.BackendId\r\n            FROM Registry r \r\n            INNER JOIN RightsHierarchy rh ON r.Id = rh.ParentId\r\n        ) SELECT Right, BackendId FROM RightsHierarchy;", new { BackendId = backendId }, cToken);
         if (!rights.Any())
         {
-            return RegistryRight.None;
+            return RegistryRight.NONE;
         }
 
-        // Picks the highest right. Own counts only when it sits on the entry itself, so an owned
-        // ancestor cannot raise a shared child to Own.
-        var activeRight = rights.Aggregate((r1, r2) => r2.Right > r1.Right && (r2.BackendId == backendId || r2.Right != RegistryRight.Own) ? r2 : r1).Right;
-        // When an ancestor is owned but the entry is not, the result is Edit. This can raise a
-        // lower right to Edit as well.
-        if (activeRight != RegistryRight.Own && rights.Any(o => o.Right == RegistryRight.Own && o.BackendId != backendId))
+        // Picks the highest right. OWNER counts only when it sits on the entry itself, so an owned
+        // ancestor cannot raise a shared child to OWNER.
+        var activeRight = rights.Aggregate((r1, r2) => r2.Right > r1.Right && (r2.BackendId == backendId || r2.Right != RegistryRight.OWNER) ? r2 : r1).Right;
+        // When an ancestor is owned but the entry is not, the result is EDIT. This can raise a
+        // lower right to EDIT as well.
+        if (activeRight != RegistryRight.OWNER && rights.Any(o => o.Right == RegistryRight.OWNER && o.BackendId != backendId))
         {
-            return RegistryRight.Edit;
+            return RegistryRight.EDIT;
         }
 
         return activeRight;
@@ -245,7 +244,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
         => this.QueryFirstOrDefaultAsync<RegistryEntry>("SELECT * FROM Registry WHERE Id = @Id LIMIT 1", new { Id = id }, cToken).ActivateChangeTracking();
 
     public Task<RegistryEntry?> LoadTenantForUserAsync(string userId, CancellationToken cToken)
-        => this.QueryFirstOrDefaultAsync<RegistryEntry>("SELECT * FROM Registry WHERE UserId = @UserId AND FileType = @Tenant LIMIT 1", new { UserId = userId, Tenant = RegistryType.Tenant }, cToken).ActivateChangeTracking();
+        => this.QueryFirstOrDefaultAsync<RegistryEntry>("SELECT * FROM Registry WHERE UserId = @UserId AND FileType = @Tenant LIMIT 1", new { UserId = userId, Tenant = RegistryType.TENANT }, cToken).ActivateChangeTracking();
 
     public Task<RegistryEntry?> LoadByFilePathAsync(string filePath, CancellationToken cToken)
         => this.QueryFirstOrDefaultAsync<RegistryEntry>("SELECT * FROM Registry WHERE FilePath = @FilePath LIMIT 1", new { FilePath = filePath }, cToken).ActivateChangeTracking();
@@ -275,13 +274,13 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
         => QueryExistsAsync("SELECT 1 FROM Registry WHERE PrevCollectionId IS NOT NULL AND PrevCollectionId = @CollectionBackendId LIMIT 1", new { CollectionBackendId = collectionBackendId }, cToken);
 
     public Task<IEnumerable<string>> GetSharedFolderBackendIdsAsync(string tenantId, CancellationToken cToken)
-        => this.QueryAsync<string>("SELECT BackendId FROM Registry WHERE FileType = @Folder AND ParentId IN (SELECT Id FROM Registry WHERE BackendId = @TenantId AND FileType = @Tenant)", new { Folder = RegistryType.Folder, Tenant = RegistryType.Tenant, TenantId = tenantId }, cToken);
+        => this.QueryAsync<string>("SELECT BackendId FROM Registry WHERE FileType = @Folder AND ParentId IN (SELECT Id FROM Registry WHERE BackendId = @TenantId AND FileType = @Tenant)", new { Folder = RegistryType.Folder, Tenant = RegistryType.TENANT, TenantId = tenantId }, cToken);
 
     public Task<IEnumerable<RegistryEntry>> GetTopLevelFolderSharedFoldersForUserAsync(string userId, CancellationToken cToken)
-        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @Folder AND ParentId IN (SELECT Id FROM Registry WHERE UserId = @UserId AND FileType = @Tenant)", new { Folder = RegistryType.Folder, Tenant = RegistryType.Tenant, UserId = userId }, cToken).ActivateChangeTracking();
+        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @Folder AND ParentId IN (SELECT Id FROM Registry WHERE UserId = @UserId AND FileType = @Tenant)", new { Folder = RegistryType.Folder, Tenant = RegistryType.TENANT, UserId = userId }, cToken).ActivateChangeTracking();
 
     public Task<RegistryEntry?> GetTopLevelSharedFoldersForUserAndBackendIdAsync(string userId, string topLevelFolderBackendId, CancellationToken cToken)
-        => this.QueryFirstOrDefaultAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @Folder AND BackendId = @BackendId AND ParentId IN (SELECT Id FROM Registry WHERE UserId = @UserId AND FileType = @Tenant) LIMIT 1", new { BackendId = topLevelFolderBackendId, Folder = RegistryType.Folder, Tenant = RegistryType.Tenant, UserId = userId }, cToken).ActivateChangeTracking();
+        => this.QueryFirstOrDefaultAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @Folder AND BackendId = @BackendId AND ParentId IN (SELECT Id FROM Registry WHERE UserId = @UserId AND FileType = @Tenant) LIMIT 1", new { BackendId = topLevelFolderBackendId, Folder = RegistryType.Folder, Tenant = RegistryType.TENANT, UserId = userId }, cToken).ActivateChangeTracking();
 
     public Task<bool> HasDifferentEntryWithPathAsync(string id, string path, CancellationToken cToken)
         => QueryExistsAsync("SELECT 1 FROM Registry WHERE Id != @Id AND FilePath = @FilePath  LIMIT 1", new { Id = id, FilePath = path }, cToken);
@@ -297,12 +296,12 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
             new
             {
                 AutoSyncChanges = autoSyncChanges,
-                Changed = RegistryChangeType.Changed,
-                Deleted = RegistryChangeType.Deleted,
+                Changed = RegistryChangeType.CHANGED,
+                Deleted = RegistryChangeType.DELETED,
                 SyncConfirmed = RegistryStatus.SyncConfirmed,
                 Running = RegistryStatus.Running,
                 ErrorMask = 0xFFFF_0000_0000_0000UL,
-                NotFoundError = RegistryStatus.NotFoundError,
+                NotFoundError = RegistryStatus.ENTITY_NOT_FOUND,
                 ModifiedBefore = DateTime.UtcNow.Subtract(syncDelay)
             }, cToken);
 
@@ -371,7 +370,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     /// Finds rows holding the Changed bit that have not been confirmed yet.
     /// </summary>
     public Task<IEnumerable<RegistryEntry>> LoadEntriesPendingChangeAsync(CancellationToken cToken)
-        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE ChangeType & @ChangeType = @ChangeType AND Status & @SyncConfirmedStatus = 0", new { ChangeType = RegistryChangeType.Changed, SyncConfirmedStatus = RegistryStatus.SyncConfirmed }, cToken).ActivateChangeTracking();
+        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE ChangeType & @ChangeType = @ChangeType AND Status & @SyncConfirmedStatus = 0", new { ChangeType = RegistryChangeType.CHANGED, SyncConfirmedStatus = RegistryStatus.SyncConfirmed }, cToken).ActivateChangeTracking();
 
     public Task<IEnumerable<RegistryEntry>> LoadByBackendIdAsync(string backendId, RegistryType type, CancellationToken cToken)
         => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE BackendId=@BackendId AND FileType = @Type", new { BackendId = backendId, Type = type }, cToken).ActivateChangeTracking();
@@ -504,16 +503,16 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
         => this.QueryFirstOrDefaultAsync<RegistryEntry>("SELECT * FROM Registry WHERE ParentId = @ParentId AND FileType = @FileType LIMIT 1", new { ParentId = parentId, FileType = type }, cToken).ActivateChangeTracking();
 
     public Task<IEnumerable<RegistryEntry>> LoadTenantsAsync(CancellationToken cToken)
-        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @FileType AND ParentId IS NULL", new { FileType = RegistryType.Tenant }, cToken).ActivateChangeTracking();
+        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @FileType AND ParentId IS NULL", new { FileType = RegistryType.TENANT }, cToken).ActivateChangeTracking();
 
     public Task<IEnumerable<RegistryEntry>> LoadTenantsForUsersAsync(string[] userIds, CancellationToken cToken)
-        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @FileType AND ParentId IS NULL AND UserId IN @UserIds", new { FileType = RegistryType.Tenant, UserIds = userIds }, cToken).ActivateChangeTracking();
+        => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileType = @FileType AND ParentId IS NULL AND UserId IN @UserIds", new { FileType = RegistryType.TENANT, UserIds = userIds }, cToken).ActivateChangeTracking();
 
     public Task<IEnumerable<RegistryEntry>> LoadByUserIdRegistryTypeAsync(string userId, RegistryType type, CancellationToken cToken)
         => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE UserId = @UserId AND FileType = @FileType", new { UserId = userId, FileType = type }, cToken).ActivateChangeTracking();
 
     public Task<bool> HasChildrenAsync(string registryId, CancellationToken cToken)
-        => QueryExistsAsync("SELECT 1 FROM Registry WHERE ParentId = @ParentId AND ChangeType & @Deleted = 0 LIMIT 1", new { ParentId = registryId, Deleted = RegistryChangeType.Deleted }, cToken);
+        => QueryExistsAsync("SELECT 1 FROM Registry WHERE ParentId = @ParentId AND ChangeType & @Deleted = 0 LIMIT 1", new { ParentId = registryId, Deleted = RegistryChangeType.DELETED }, cToken);
 
     public Task<bool> HasChildrenByPrefixAndTypeAsync(string pathPrefix, RegistryType type, CancellationToken cToken)
         => QueryExistsAsync("SELECT 1 FROM Registry WHERE FileType = @FileType AND FilePath LIKE @PathPrefix ESCAPE '|' LIMIT 1", new { PathPrefix = LikePathPrefix(pathPrefix), FileType = type }, cToken);
@@ -538,7 +537,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     /// </summary>
     public Task<IEnumerable<string>> LoadEntryIdsForInitialSyncAsync(CancellationToken cToken)
         => this.QueryAsync<string>("SELECT id FROM Registry_Synced WHERE FileType IN (@Folder, @Collection, @Document) AND (Status & @NeedsInitialSync > 0) AND BackendId IS NOT NULL AND (ChangeType & @Deleted = 0)",
-            new { NeedsInitialSync = RegistryStatus.NeedsInitialSync, Collection = RegistryType.Collection, Folder = RegistryType.Folder, Document = RegistryType.Document, Deleted = RegistryChangeType.Deleted }, cToken);
+            new { NeedsInitialSync = RegistryStatus.Download, Collection = RegistryType.Collection, Folder = RegistryType.Folder, Document = RegistryType.Document, Deleted = RegistryChangeType.DELETED }, cToken);
 
     public Task<IEnumerable<RegistryEntry>> LoadByNameAndParentIdAsync(string name, string parentId, CancellationToken cToken)
         => this.QueryAsync<RegistryEntry>("SELECT * FROM Registry WHERE FileName = @FileName AND ParentId = @ParentId", new { FileName = name, ParentId = parentId }, cToken).ActivateChangeTracking();
@@ -563,10 +562,10 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     /// the uploaded name. A rename made meanwhile stays pending.
     /// </summary>
     public Task MarkAsRenamedAsync(string entityId, string fileName, long version, CancellationToken cToken)
-        => NonQueryAsync("UPDATE Registry SET Version = @Version, ChangeType = CASE WHEN FileName = @FileName THEN (ChangeType & ~@Renamed) ELSE ChangeType END WHERE EntityId = @EntityId", new { EntityId = entityId, FileName = fileName, Version = version, Renamed = RegistryChangeType.Renamed }, cToken);
+        => NonQueryAsync("UPDATE Registry SET Version = @Version, ChangeType = CASE WHEN FileName = @FileName THEN (ChangeType & ~@Renamed) ELSE ChangeType END WHERE EntityId = @EntityId", new { EntityId = entityId, FileName = fileName, Version = version, Renamed = RegistryChangeType.Rename }, cToken);
 
     public Task MarkAsUploadedAsync(string entityId, string backendId, long version, CancellationToken cToken)
-        => NonQueryAsync("UPDATE Registry SET Version = @Version, BackendId = @BackendId, ChangeType = ChangeType & ~@Created WHERE EntityId = @EntityId", new { EntityId = entityId, BackendId = backendId, Version = version, Created = RegistryChangeType.Created }, cToken);
+        => NonQueryAsync("UPDATE Registry SET Version = @Version, BackendId = @BackendId, ChangeType = ChangeType & ~@Created WHERE EntityId = @EntityId", new { EntityId = entityId, BackendId = backendId, Version = version, Created = RegistryChangeType.Create }, cToken);
 
     public Task<RegistryStatus?> GetCollectionStatusAsync(string collectionId, CancellationToken cToken)
         => this.QueryFirstOrDefaultAsync<RegistryStatus?>("SELECT Status FROM Registry WHERE BackendId = @CollectionId AND CollectionId = @CollectionId LIMIT 1", new { CollectionId = collectionId }, cToken);
@@ -588,10 +587,10 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
 
     public async Task<RegistryChangeType> GetCombinedChanges(CancellationToken cToken)
     {
-        var changes = await this.QueryAsync<RegistryChangeType>("SELECT ChangeType FROM Registry WHERE Registry.ChangeType & @ChangeType != 0", new { ChangeType = RegistryChangeType.All }, cToken);
+        var changes = await this.QueryAsync<RegistryChangeType>("SELECT ChangeType FROM Registry WHERE Registry.ChangeType & @ChangeType != 0", new { ChangeType = RegistryChangeType.ALL }, cToken);
         if (!changes.Any())
         {
-            return RegistryChangeType.None;
+            return RegistryChangeType.NONE;
         }
 
         // ORs the flags of every row with a change into one value.
@@ -599,7 +598,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     }
 
     public Task<bool> HasAnyLocalChangeAsync(CancellationToken cToken)
-        => QueryExistsAsync("SELECT 1 FROM Registry WHERE Registry.ChangeType & @ChangeType != 0 LIMIT 1", new { ChangeType = RegistryChangeType.All }, cToken);
+        => QueryExistsAsync("SELECT 1 FROM Registry WHERE Registry.ChangeType & @ChangeType != 0 LIMIT 1", new { ChangeType = RegistryChangeType.ALL }, cToken);
 
     /// <summary>
     /// The top 16 bits of Status hold error flags, the same mask the sync selection uses.
@@ -637,7 +636,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
 
     public Task<IEnumerable<IconStatus>> GetChildIconStatesAsync(string parentId, IconStatus iconStatusException, CancellationToken cToken)
         => this.QueryAsync<IconStatus>("SELECT DISTINCT IconOverlayStatus FROM Registry WHERE ParentId = @Id AND (FileType = @Document OR FileType = @Directory OR FileType = @Collection) AND ChangeType & (@Deleted) = 0 AND IconOverlayStatus & (@IconStatusExceptions) = 0",
-            new { Id = parentId, Document = RegistryType.Document, Directory = RegistryType.Folder, Collection = RegistryType.Collection, Deleted = RegistryChangeType.Deleted, IconStatusExceptions = iconStatusException }, cToken);
+            new { Id = parentId, Document = RegistryType.Document, Directory = RegistryType.Folder, Collection = RegistryType.Collection, Deleted = RegistryChangeType.DELETED, IconStatusExceptions = iconStatusException }, cToken);
 
     public Task<RegistryType?> GetFileTypeAsync(string path, CancellationToken cToken)
         => this.QueryFirstOrDefaultAsync<RegistryType?>("SELECT FileType FROM Registry WHERE FilePath = @FilePath LIMIT 1", new { FilePath = path }, cToken);
@@ -775,7 +774,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     }
 
     /// <summary>
-    /// A folder can be deleted only when no document under it has a right below Own.
+    /// A folder can be deleted only when no document under it has a right below OWNER.
     /// </summary>
     public async Task<bool> CanDeleteFolderWithCurrentRights(string registryId, CancellationToken cToken)
     {
@@ -787,8 +786,8 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
             new
             {
                 RegistryId = registryId,
-                OwnerRight = RegistryRight.Own,
-                EditRight = RegistryRight.Edit,
+                OwnerRight = RegistryRight.OWNER,
+                EditRight = RegistryRight.EDIT,
                 DocumentType = RegistryType.Document,
                 FolderType = RegistryType.Folder
             }, cToken) != null;
@@ -817,7 +816,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
         => NonQueryAsync("DELETE FROM Registry WHERE UserId=@UserId", new { UserId = userId }, cToken);
 
     public Task DeleteForUserExcludingTenantAsync(string userId, CancellationToken cToken)
-        => NonQueryAsync("DELETE FROM Registry WHERE UserId=@UserId AND FileType != @TenantFileType", new { UserId = userId, TenantFileType = RegistryType.Tenant }, cToken);
+        => NonQueryAsync("DELETE FROM Registry WHERE UserId=@UserId AND FileType != @TenantFileType", new { UserId = userId, TenantFileType = RegistryType.TENANT }, cToken);
 
     public Task DeleteForUsersAsync(string[] userIds, CancellationToken cToken)
         => NonQueryAsync("DELETE FROM Registry WHERE UserId IN @UserIds", new { UserIds = userIds }, cToken);

@@ -30,7 +30,7 @@ public readonly struct RegistryRightData
         {
             TargetId = userId,
             ShareType = RightsShareTargetType.USER,
-            Right = RegistryRight.Owner
+            Right = RegistryRight.OWNER
         };
     }
 

@@ -211,7 +211,7 @@ namespace TorneTor.Resource.Collections
             await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (registryPersistence, token) =>
                 {
                     var tenant = await registryPersistence.LoadTenantForUserAsync(userId, token);
-                    if (tenant.Status.HasFlag(RegistryStatus.SYNCED))
+                    if (tenant.Status.HasFlag(RegistryStatus.Synced))
                     {
                         await _folderSyncResource.AddUpdatedSharedFoldersToTenantAsync(registryPersistence, tenant, token);    
                     }
@@ -267,7 +267,7 @@ namespace TorneTor.Resource.Collections
 
         private async Task<bool> IsStillSyncingAsync(string userId, CancellationToken cToken)
         {
-            return (await _registryPersistence.LoadBackendIdsByUserIdAndStatusAsync(userId, RegistryStatus.SYNCED, cToken)).Any();
+            return (await _registryPersistence.LoadBackendIdsByUserIdAndStatusAsync(userId, RegistryStatus.Synced, cToken)).Any();
         }
 
         private async Task<OpLockCollection> TryGetOpLocksOnLocalCollection(RegistryEntry tenantEntry, Collection collection, CancellationToken cToken)
@@ -296,7 +296,7 @@ namespace TorneTor.Resource.Collections
             {
                 var cleanName = f.CleanName();
                 result.AddRange(
-                    await _registryPersistence.LoadFilePathsByStatusAsync(Path.Combine(tenant.FilePath, cleanName), RegistryStatus.SYNCED, cToken, RegistryType.Document));
+                    await _registryPersistence.LoadFilePathsByStatusAsync(Path.Combine(tenant.FilePath, cleanName), RegistryStatus.Synced, cToken, RegistryType.Document));
             }
 
             return result;

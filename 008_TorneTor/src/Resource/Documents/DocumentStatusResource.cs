@@ -28,7 +28,7 @@ public sealed class DocumentStatusResource : IDocumentStatusResource
     /// </summary>
     public async Task SetDocumentStatusUnlockedAsync(RegistryEntry entry, CancellationToken cToken)
     {
-        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.DocumentLocked | RegistryStatus.DocumentLockedOwner | RegistryStatus.UploadChanges, add: RegistryStatus.None, cToken);
+        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.Locked | RegistryStatus.LockedOwner | RegistryStatus.UploadChanges, add: RegistryStatus.NONE, cToken);
         // Entries are reloaded by backend id because several local entries can share one, and each
         // needs its status refreshed.
         foreach (var changedEntry in await _registryPersistence.LoadByBackendIdAsync(entry.BackendId, cToken))
@@ -42,14 +42,14 @@ public sealed class DocumentStatusResource : IDocumentStatusResource
     /// </summary>
     public async Task SetDocumentStatusLockedOwnedAsync(RegistryEntry entry, bool autoLock, CancellationToken cToken)
     {
-        var locks = RegistryStatus.DocumentLocked | RegistryStatus.DocumentLockedOwner;
+        var locks = RegistryStatus.Locked | RegistryStatus.LockedOwner;
         if (autoLock)
         {
             // An auto lock also marks the document for uploading changes.
             locks |= RegistryStatus.UploadChanges;
         }
 
-        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.None, add: locks, cToken);
+        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.NONE, add: locks, cToken);
 
         foreach (var changedEntry in await _registryPersistence.LoadByBackendIdAsync(entry.BackendId, cToken))
         {
@@ -59,8 +59,8 @@ public sealed class DocumentStatusResource : IDocumentStatusResource
 
     public async Task SetDocumentStatusLockedNotOwnedAsync(RegistryEntry entry, CancellationToken cToken)
     {
-        // Adds only DocumentLocked; an owner flag already set is not cleared here.
-        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.None, add: RegistryStatus.DocumentLocked, cToken);
+        // Adds only Locked; an owner flag already set is not cleared here.
+        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.NONE, add: RegistryStatus.Locked, cToken);
         foreach (var changedEntry in await _registryPersistence.LoadByBackendIdAsync(entry.BackendId, cToken))
         {
             _placeholderStatusService.UpdateSyncStatusById(changedEntry.Id, tag: nameof(SetDocumentStatusLockedNotOwnedAsync));

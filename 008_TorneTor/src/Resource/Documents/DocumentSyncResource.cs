@@ -180,7 +180,7 @@ public class DocumentSyncResource : IDocumentSyncResource
     }
     /// <summary>
     /// Returns false and leaves the entry untouched when no checksum could be computed. The update
-    /// passes Hydrating and ONLINE_ONLY to the persistence call along with the new checksum and
+    /// passes Synced and ONLINE_ONLY to the persistence call along with the new checksum and
     /// size.
     /// </summary>
     public async Task<bool> MarkDocumentAsHydratedAndRecalculateChecksumAsync(string fullPath, string registryId, long fileSize, CancellationToken cToken)
@@ -191,7 +191,7 @@ public class DocumentSyncResource : IDocumentSyncResource
         }
 
         await _dbExecutor.ExecuteAsync<IRegistryPersistence>((persistence, token) =>
-            persistence.UpdateEntryChecksumAndFileSizeByIdAsync(registryId, checksum, fileSize, Model.Registry.RegistryStatus.Hydrating, Model.Registry.RegistryStatus.ONLINE_ONLY, token), cToken);
+            persistence.UpdateEntryChecksumAndFileSizeByIdAsync(registryId, checksum, fileSize, Model.Registry.RegistryStatus.Synced, Model.Registry.RegistryStatus.ONLINE_ONLY, token), cToken);
         return true;
     }
 }

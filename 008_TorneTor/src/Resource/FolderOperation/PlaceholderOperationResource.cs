@@ -78,7 +78,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     private async Task<PlaceholderOperationTestResult> TestOperationAsync(PlaceholderOperation operationType, RegistryEntry registryEntry, string destinationPath, string processName, CancellationToken cToken)
     {
         // Operations on tenant-level are never allowed
-        if (registryEntry.FileType == RegistryType.USER_TENANT)
+        if (registryEntry.FileType == RegistryType.TENANT)
         {
             _logger.Warn($"Attempted to perform {operationType} operation on tenant {registryEntry.LogName}. This is not allowed.");
             return PlaceholderOperationTestResult.Tenant;
@@ -151,7 +151,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
 
         // In this generic step only collections are checked for archiving. Documents and other
         // entries are checked later by the delete, move or document-rename checks.
-        if (registryEntry.FileType == RegistryType.USER_COLLECTION)
+        if (registryEntry.FileType == RegistryType.Collection)
         {
             if (await _tenantSettingsResource.UserCannotChangeEntryDueToArchivingAsync(registryEntry, cToken))
             {
@@ -190,7 +190,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     private async Task<PlaceholderOperationTestResult> CheckDocumentDeletionOperation(RegistryEntry entry, string processName, CancellationToken cToken)
     {
         // User is owner
-        if (entry.Right == RegistryRight.Owner)
+        if (entry.Right == RegistryRight.OWNER)
         {
             return PlaceholderOperationTestResult.Ok;
         }
@@ -224,7 +224,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     {
         // The right is read once and used for both folders and collections. The two types report
         // different results: InsufficientRights for a folder, IsUnownedDocument for a collection.
-        bool hasDeleteRight = await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.Delete, cToken);
+        bool hasDeleteRight = await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.DELETED, cToken);
 
         if (entry.FileType.IsFolder() && !hasDeleteRight)
         {
@@ -272,7 +272,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
     private async Task<PlaceholderOperationTestResult> CheckMoveOperationsAsync(RegistryEntry registryEntry, string destinationPath, CancellationToken cToken)
     {
         // Collections cannot be moved
-        if (registryEntry.FileType == RegistryType.USER_COLLECTION)
+        if (registryEntry.FileType == RegistryType.Collection)
         {
             _logger.Warn($"Attempted to move collection {registryEntry.LogName}. This is not allowed.");
             return PlaceholderOperationTestResult.IsCollection;
@@ -317,7 +317,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         }
 
         // Move to tenant-level is denied
-        if (targetRegistryEntry.FileType == RegistryType.USER_TENANT)
+        if (targetRegistryEntry.FileType == RegistryType.TENANT)
         {
             _logger.Warn($"Attempted to move entry {registryEntry.LogName} to tenant-level in {targetRegistryEntry.LogName}. This is not allowed.");
             return PlaceholderOperationTestResult.Tenant;
@@ -345,15 +345,15 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
         // rights only. Types not listed here are allowed.
         switch (registryEntry.FileType)
         {
-            case RegistryType.USER_FOLDER or RegistryType.USER_COLLECTION:
+            case RegistryType.Folder or RegistryType.Collection:
                 if (!await _rightsResource.HasActiveRightForChangeAsync(registryEntry, RegistryChangeType.Rename, cToken))
                 {
                     return PlaceholderOperationTestResult.InsufficientRights;
                 }
                 break;
-            case RegistryType.USER_DOCUMENT:
+            case RegistryType.Document:
                 return await CheckDocumentRenameOperation(registryEntry, cToken);
-            case RegistryType.USER_TENANT:
+            case RegistryType.TENANT:
                 return PlaceholderOperationTestResult.Tenant;
         }
 
@@ -514,7 +514,7 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
 
     private async Task<bool> IsTopLevelSharedFolderAsync(RegistryEntry entry, CancellationToken cToken)
     {
-        if (entry.FileType != RegistryType.USER_FOLDER)
+        if (entry.FileType != RegistryType.Folder)
         {
             return false;
         }

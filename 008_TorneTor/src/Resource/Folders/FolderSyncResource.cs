@@ -149,7 +149,7 @@ namespace TorneTor.Resource.Folders
             var parentEntry = await _registryPersistence.LoadByIdAsync(parentRegistryId, cToken);
             // Only a tenant parent's hidden state is checked. A hidden folder higher up the tree
             // is not checked here.
-            if (parentEntry?.FileType == RegistryType.Tenant)
+            if (parentEntry?.FileType == RegistryType.TENANT)
             {
                 return await _dbExecutor.InvokeAsync<IHiddenLocationPersistence, bool>((p, token) => p.IsLocationHiddenAsync(parentEntry.BackendId, token), cToken);
             }
@@ -223,11 +223,11 @@ namespace TorneTor.Resource.Folders
                 await HandleNewParentAvailableForCloudViewAsync(tenantEntry, folder.Collection, fileLocks, cToken);
             }
 
-            // The status is only flipped from Unknown to Synced when the tenant is hydrated. If
+            // The status only gets Synced when the tenant is hydrated. If
             // the folder could not be created (null), it is skipped.
             if (newFolderEntry != null && tenantEntry.IsHydrated)
             {
-                await _registryPersistence.UpdateStatusByIdAsync(newFolderEntry.Id, RegistryStatus.Unknown,
+                await _registryPersistence.UpdateStatusByIdAsync(newFolderEntry.Id, RegistryStatus.NONE,
                     RegistryStatus.Synced, cToken);
             }
 
@@ -281,7 +281,7 @@ namespace TorneTor.Resource.Folders
             await ConnectLocalFolderWithBackendAsync(existingLocalFolder, remoteFolder, cToken);
             // Flagging a visual property update makes the registry update refresh how the entry is
             // shown.
-            existingLocalFolder.ChangeType |= RegistryChangeType.VisualPropertyWasUpdated;
+            existingLocalFolder.ChangeType |= RegistryChangeType.METADATA;
             await _registryPersistence.UpdateEntryAsync(existingLocalFolder, cToken);
         }
 
@@ -386,10 +386,10 @@ namespace TorneTor.Resource.Folders
                     folderEntry = await SyncFolderAsync(sharedFolder, tenantEntry.Id, cToken);
                 }
 
-                // A dehydrated folder under a hydrated tenant is switched from Unknown to Synced.
+                // A dehydrated folder under a hydrated tenant gets Synced.
                 if (folderEntry != null && tenantEntry.IsHydrated && !folderEntry.IsHydrated)
                 {
-                    await registryPersistence.UpdateStatusByIdAsync(folderEntry.Id, RegistryStatus.Unknown,
+                    await registryPersistence.UpdateStatusByIdAsync(folderEntry.Id, RegistryStatus.NONE,
                         RegistryStatus.Synced, cToken);
                 }
             }
@@ -715,9 +715,9 @@ namespace TorneTor.Resource.Folders
                     registryPersistence.LoadFirstByBackendIdAndDirectoryPrefixAsync(folderId.Id, rootPath, cToken))
                 .WhereAsync(o => o != null);
 
-            // Every entry under rootPath goes from Synced back to Unknown before the folders are
+            // Every entry under rootPath loses Synced before the folders are
             // moved. The status update for the tenant's children at the end recomputes them.
-            await registryPersistence.UpdateStatusByPathAsync(rootPath, RegistryStatus.Synced, RegistryStatus.Unknown, cToken);
+            await registryPersistence.UpdateStatusByPathAsync(rootPath, RegistryStatus.Synced, RegistryStatus.NONE, cToken);
 
             foreach (RegistryEntry folderEntry in folderEntries)
             {
@@ -779,9 +779,9 @@ namespace TorneTor.Resource.Folders
             await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (registryPersistence, token) =>
             {
                 // All three steps run in one transaction, so a failure leaves the registry
-                // unchanged. The folder is marked UnSynced before the tenant's shared folders are
+                // unchanged. The folder loses Synced before the tenant's shared folders are
                 // re-added, and before it is deleted.
-                await registryPersistence.UpdateStatusByIdAsync(folder.Id, RegistryStatus.UnSynced, RegistryStatus.Unknown, token);
+                await registryPersistence.UpdateStatusByIdAsync(folder.Id, RegistryStatus.Synced, RegistryStatus.NONE, token);
                 // Subfolders that are still shared on their own are moved to the tenant before the
                 // folder is deleted. Otherwise they would be deleted with it.
                 await AddUpdatedSharedFoldersToTenantAsync(registryPersistence, tenant, token);

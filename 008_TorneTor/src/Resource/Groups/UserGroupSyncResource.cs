@@ -199,7 +199,7 @@ namespace TorneTor.Resource.Groups
             IEnumerable<Collection> remoteCollections = await _collectionsRestClient.GetCollectionsAsync(userId, cToken);
             List<RegistryEntry> collectionEntries = (
                 await _registryPersistence
-                    .LoadByUserIdRegistryTypeAsync(userId, RegistryType.COLLECTION, cToken)).ToList();
+                    .LoadByUserIdRegistryTypeAsync(userId, RegistryType.Collection, cToken)).ToList();
 
             foreach (RegistryEntry collectionEntry in collectionEntries)
             {
@@ -289,7 +289,7 @@ namespace TorneTor.Resource.Groups
                     {
                         // Rights are applied only to collections already in the local registry.
                         // Unsynced ones pick up their rights when they are synced later.
-                        if (!await registryPersistence.BackendIdExistsAsync(collection.Id, RegistryType.COLLECTION, token))
+                        if (!await registryPersistence.BackendIdExistsAsync(collection.Id, RegistryType.Collection, token))
                         {
                             _logger.Debug("Not updating collection rights for '" + collection.LogName + "' because it is not synced locally.");
                             continue;
@@ -312,7 +312,7 @@ namespace TorneTor.Resource.Groups
                 async (registryPersistence, userGroupPersistence, token) => {
                     foreach (Folder folder in foldersAffectedByGroup)
                     {
-                        if (!await registryPersistence.BackendIdExistsAsync(folder.Id, RegistryType.FOLDER, token))
+                        if (!await registryPersistence.BackendIdExistsAsync(folder.Id, RegistryType.Folder, token))
                         {
                             _logger.Debug("Not updating folder rights for '" + folder.LogName + "' because it is not synced locally.");
                             continue;
@@ -345,7 +345,7 @@ namespace TorneTor.Resource.Groups
                 async (registryPersistence, userGroupPersistence, token) => {
                     foreach (Rest.Clients.Documents.Metadata.DocumentBasicMetadata document in documentsResult)
                     {
-                        if (!await registryPersistence.BackendIdExistsAsync(document.Id, RegistryType.DOCUMENT, token))
+                        if (!await registryPersistence.BackendIdExistsAsync(document.Id, RegistryType.Document, token))
                         {
                             _logger.Debug("Not updating document rights for '" + document.Id + "' because it is not synced locally.");
                             continue;

@@ -206,7 +206,7 @@ public class PlaceholderIntegrityResource(
                 (persistence, token) =>
                 {
                     return persistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE,
-                        RegistryStatus.PLACEHOLDER_PARTIALLY_ON_DISK, token);
+                        RegistryStatus.OnDemandPopulation, token);
                 }, cToken);
         }
     }

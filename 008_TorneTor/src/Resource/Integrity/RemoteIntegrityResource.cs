@@ -260,7 +260,7 @@ public class RemoteIntegrityResource : IRemoteIntegrityResource
     {
         // Documents directly under a collection are fetched with the collection's backend id; for
         // any other parent, "none" is passed as the collection id.
-        var collectionId = parentEntry.FileType == RegistryType.COLLECTION ? parentEntry.BackendId : "none";
+        var collectionId = parentEntry.FileType == RegistryType.Collection ? parentEntry.BackendId : "none";
         var fetchAction = new FetchDocumentsInFolderOrCollectionAction(_documentsRestClient, parentEntry, collectionId);
         var fetchedDocuments = new List<DocumentSyncMetadata>();
 
@@ -285,7 +285,7 @@ public class RemoteIntegrityResource : IRemoteIntegrityResource
     {
         try
         {
-            var collectionId = parentEntry.FileType == RegistryType.COLLECTION ? parentEntry.BackendId : "none";
+            var collectionId = parentEntry.FileType == RegistryType.Collection ? parentEntry.BackendId : "none";
             return await _foldersRestClient.GetFoldersAsync(FolderFetchParams.AllInFolderAndCollectionWithSharings(parentEntry.UserId, parentEntry.CollectionId, collectionId), cToken);
         }
         catch (ForbiddenException)

@@ -135,7 +135,7 @@ namespace TorneTor.Resource.Location
         }
 
         private Task<bool> HasPinnedDescendantAsync(RegistryEntry entry, CancellationToken cToken)
-                   => _dbExecutor.InvokeAsync((IRegistryPersistence p, CancellationToken token) => p.HasAnyChildWithStatusAsync(entry.FilePath, RegistryStatus.PINNED | RegistryStatus.PINNING, token), cToken);
+                   => _dbExecutor.InvokeAsync((IRegistryPersistence p, CancellationToken token) => p.HasAnyChildWithStatusAsync(entry.FilePath, RegistryStatus.Pinned | RegistryStatus.PinInProgress, token), cToken);
 
         private async Task<IReadOnlyList<RegistryEntry>> GetHiddenTenantsBecomingVisibleAsync(IReadOnlyList<HiddenLocationEntry> toShow, CancellationToken cToken)
         {
@@ -164,8 +164,8 @@ namespace TorneTor.Resource.Location
                 string fullPath = DataPathUtils.GetFullPath(tenantEntry);
                 if (_placeholderUtils.IsPlaceholder(fullPath))
                     _placeholderUtils.ResetPlaceholderPin(_placeholderUtils.FromPath(fullPath));
-                // Clears both PINNING and PINNED, leaving the other status flags as they are.
-                await _dbExecutor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(tenantEntry.Id, (RegistryStatus.PINNING | RegistryStatus.PINNED), RegistryStatus.EMPTY, token), cToken);
+                // Clears both PinInProgress and Pinned, leaving the other status flags as they are.
+                await _dbExecutor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(tenantEntry.Id, (RegistryStatus.PinInProgress | RegistryStatus.Pinned), RegistryStatus.NONE, token), cToken);
             }
         }
 
@@ -176,9 +176,9 @@ namespace TorneTor.Resource.Location
                 string fullPath = DataPathUtils.GetFullPath(tenantEntry);
                 if (_placeholderUtils.IsPlaceholder(fullPath))
                     _placeholderUtils.EnablePlaceholderOnDemandPopulation(_placeholderUtils.FromPath(fullPath));
-                // Clears BROKEN and sets PENDING_REPOPULATE, so the tenant is filled again on
+                // Clears Populated and sets OnDemandPopulation, so the tenant is filled again on
                 // demand and ancestor lookups skip it until then.
-                await _dbExecutor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.BROKEN, RegistryStatus.PENDING_REPOPULATE, token), cToken);
+                await _dbExecutor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.Populated, RegistryStatus.OnDemandPopulation, token), cToken);
             }
         }
 
@@ -640,10 +640,10 @@ namespace TorneTor.Resource.Location
 
             switch (knownChildType)
             {
-                case RegistryType.FOLDER:
+                case RegistryType.Folder:
                     await _folderSyncResource.SyncFolderAsync(userId, childBackendId, parentEntry.Id, cToken);
                     return;
-                case RegistryType.COLLECTION:
+                case RegistryType.Collection:
                     await _collectionSyncResource.SyncCollectionAsync(userId, childBackendId, cToken);
                     return;
             }
@@ -654,7 +654,7 @@ namespace TorneTor.Resource.Location
         }
 
         private static bool IsParentReadyForChildren(RegistryEntry parentEntry)
-            => parentEntry != null && !parentEntry.Status.HasFlag(RegistryStatus.PENDING_REPOPULATE);
+            => parentEntry != null && !parentEntry.Status.HasFlag(RegistryStatus.OnDemandPopulation);
 
         private static IEnumerable<string> GetAncestorIds(string path)
         {

@@ -20,8 +20,7 @@ namespace TorneTor.Resource.Revert;
 /// </summary>
 public class CollectionRevertDeleteResource : IRevertResource
 {
-    private const RegistryStatus STATUS_TO_REMOVE_ON_REVERT = RegistryStatus.COLLECTION_DELETED_REMOTELY
-                                                              | RegistryStatus.DELETED;
+    private const RegistryStatus STATUS_TO_REMOVE_ON_REVERT = RegistryStatus.DELETED;
     private readonly IDbExecutor _dbExecutor;
     private readonly IPlaceholderResource _placeholderResource;
     private readonly IDirectoryPinResource _directoryPinResource;
@@ -56,7 +55,7 @@ public class CollectionRevertDeleteResource : IRevertResource
 
             // Runs in the same transaction as the status and name updates, so a failure leaves
             // none of them applied.
-            await persistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.REMOTE, RegistryChangeType.NONE, token);
+            await persistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.DELETED, RegistryChangeType.NONE, token);
             await persistence.UpdateStatusByIdAsync(entry.Id, STATUS_TO_REMOVE_ON_REVERT, statusToAdd | RegistryStatus.CHANGE_REVERTED, token);
             await _registryPersistenceResource.UpdateWithUniqueNameAsync(persistence, entry, token);
         }, cToken);

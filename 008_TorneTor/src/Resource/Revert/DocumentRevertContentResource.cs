@@ -168,7 +168,7 @@ public class DocumentRevertContentResource : IDocumentRevertContentResource
 
             // Registry updates happen only after hydration succeeded, so a failed restore leaves
             // the entry's change state untouched.
-            await _registryPersistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.LOCAL, RegistryChangeType.NONE, cToken);
+            await _registryPersistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.CHANGED, RegistryChangeType.NONE, cToken);
             // Keeps every bit except CHANGE_REVERTED and SERVER_CHANGED, then sets CHANGE_REVERTED
             // and EXISTS_IN_FILE_SYSTEM.
             await _registryPersistence.UpdateStatusByIdAsync(entry.Id, ~(RegistryStatus.CHANGE_REVERTED | RegistryStatus.SERVER_CHANGED), RegistryStatus.CHANGE_REVERTED | RegistryStatus.EXISTS_IN_FILE_SYSTEM, cToken);

@@ -60,7 +60,7 @@ public class DocumentRevertDeleteResource : IDocumentRevertDeleteResource
                 // Status and change type change together in one transaction so the entry is never
                 // half marked.
                 await persistence.UpdateStatusByIdAsync(entry.Id, status: RegistryStatus.DELETED, statusToRemove: RegistryStatus.NONE, token);
-                await persistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.REMOTE, RegistryChangeType.LOCAL, token);
+                await persistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.DELETED, RegistryChangeType.CHANGED, token);
             }, cToken);
             return;
         }
@@ -69,15 +69,15 @@ public class DocumentRevertDeleteResource : IDocumentRevertDeleteResource
         await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (registryPersistence, token)
             =>
         {
-            // Clears HYDRATING and DELETED in memory before creating the placeholder, so it is
+            // Clears Synced and DELETED in memory before creating the placeholder, so it is
             // created from the restored state.
-            entry.Status &= ~(RegistryStatus.HYDRATING | RegistryStatus.DELETED);
+            entry.Status &= ~(RegistryStatus.Synced | RegistryStatus.DELETED);
             _placeholderResource.CreatePlaceholderForEntry(entry, CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC);
             // Keeps every bit except CHANGE_REVERTED and SERVER_CHANGED and adds nothing.
             await registryPersistence.UpdateStatusByIdAsync(entry.Id, ~(RegistryStatus.CHANGE_REVERTED | RegistryStatus.SERVER_CHANGED), RegistryStatus.NONE, token);
             // Keyed by entity id, so every registry row for the same entity loses its REMOTE
             // change type.
-            await registryPersistence.UpdateChangeTypeByEntityIdAsync(entry.EntityId, RegistryChangeType.REMOTE, RegistryChangeType.NONE, token);
+            await registryPersistence.UpdateChangeTypeByEntityIdAsync(entry.EntityId, RegistryChangeType.DELETED, RegistryChangeType.NONE, token);
             // The error that caused the revert decides which conflict flag is cleared across all
             // rows of the entity.
             if (errorCode == ErrorCodes.ERROR_CF_NOT_IN_SYNC)
@@ -105,9 +105,9 @@ public class DocumentRevertDeleteResource : IDocumentRevertDeleteResource
         }
 
         await _filePinResource.CheckParentPinnedAndPinAsync(entry, cToken);
-        // LOCAL_CHANGE is set in a separate write after pinning, outside the revert transaction.
+        // UPDATED is set in a separate write after pinning, outside the revert transaction.
         await _dbExecutor.ExecuteAsync<IRegistryPersistence>((persistence, token)
-            => persistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.LOCAL_CHANGE, token),
+            => persistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.UPDATED, token),
         cToken);
         _customShellStatusService.UpdateSyncStatusById(entry.Id, nameof(RevertChangeAsync));
     }
@@ -130,7 +130,7 @@ public class DocumentRevertDeleteResource : IDocumentRevertDeleteResource
         await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (registryPersistence, token)
             =>
         {
-            entry.Status &= ~(RegistryStatus.HYDRATING | RegistryStatus.DELETED);
+            entry.Status &= ~(RegistryStatus.Synced | RegistryStatus.DELETED);
             _placeholderResource.CreatePlaceholderForEntry(entry, CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC);
             // Unlike the delete revert, this also sets EXISTS_IN_FILE_SYSTEM because the
             // placeholder is being recreated.

@@ -43,7 +43,7 @@ namespace TorneTor.Resource.Revert
             // Adds ScheduledCreateFailure and removes nothing; the shell status is refreshed
             // afterwards so it reflects the new status.
             await _dbExecutor.ExecuteAsync<IRegistryPersistence>((persistence, token) =>
-                persistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.None, RegistryStatus.ScheduledCreateFailure, token), cToken);
+                persistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.ScheduledCreateFailure, token), cToken);
             _shellStatusService.UpdateSyncStatusById(entry.Id, nameof(RevertChangeAsync));
             if (notifyUser && Notifications.ShowToast != null)
             {
@@ -101,11 +101,11 @@ namespace TorneTor.Resource.Revert
                 // Entry types other than DOCUMENT and FOLDER are passed over and count as success.
                 switch (child.FileType)
                 {
-                    case RegistryType.DOCUMENT:
+                    case RegistryType.Document:
                         // notifyUser: false to avoid spurious dialogs, as the user did not see these separately as its nested children
                         await _documentRevertMoveResource.RevertChangeAsync(child, errorCode, cToken, false);
                         break;
-                    case RegistryType.FOLDER:
+                    case RegistryType.Folder:
                         await _folderRevertMoveResource.RevertChangeAsync(child, errorCode, cToken, false);
                         break;
                 }

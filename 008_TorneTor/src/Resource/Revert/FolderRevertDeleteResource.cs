@@ -25,7 +25,7 @@ namespace TorneTor.Resource.Revert
         /// Status flags are combined with bitwise OR, so each constant may hold several flags.
         /// Added and removed sets are applied together in one update.
         /// </summary>
-        private const RegistryStatus STATUS_TO_ADD_ON_REVERT = RegistryStatus.ScheduledDeleteFailure | RegistryStatus.Created;
+        private const RegistryStatus STATUS_TO_ADD_ON_REVERT = RegistryStatus.ScheduledDeleteFailure | RegistryStatus.CREATED;
 
         private const RegistryStatus STATUS_TO_REMOVE_ON_REVERT =
             RegistryStatus.MovedNameConflict | RegistryStatus.DuplicatedNameConflict | RegistryStatus.DeletedNameConflict;
@@ -77,7 +77,7 @@ namespace TorneTor.Resource.Revert
                     // Mark the collection as duplicated so the user can fix it like any collection deletion error.
                     entry.Status |= RegistryStatus.DuplicatedCollection;
                     await persistence.UpdateStatusByBackendIdAndCollectionIdAsync(entry.CollectionId, entry.CollectionId,
-                        RegistryStatus.None, RegistryStatus.DuplicatedCollection, token);
+                        RegistryStatus.NONE, RegistryStatus.DuplicatedCollection, token);
                 }
             }, cToken);
             // The placeholder is created only after the transaction commits, so it is never
@@ -112,10 +112,10 @@ namespace TorneTor.Resource.Revert
                 entry.ChangeType = RegistryChangeType.NONE;
                 await persistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.ALL,
                     RegistryChangeType.NONE, token);
-                // Unlike the delete revert, RemoteOnly is added here and DuplicatedNameConflict is
+                // Unlike the delete revert, Remote is added here and DuplicatedNameConflict is
                 // kept.
-                await persistence.UpdateStatusByIdAsync(entry.Id, STATUS_TO_REMOVE_ON_RECREATE, RegistryStatus.RemoteOnly, token);
-                // RemoteOnly is not added to the in-memory status, so it differs from the stored
+                await persistence.UpdateStatusByIdAsync(entry.Id, STATUS_TO_REMOVE_ON_RECREATE, RegistryStatus.Remote, token);
+                // Remote is not added to the in-memory status, so it differs from the stored
                 // row afterwards.
                 entry.Status = entry.Status & ~STATUS_TO_REMOVE_ON_RECREATE;
             }, cToken);
@@ -138,8 +138,8 @@ namespace TorneTor.Resource.Revert
             // recreated.
             return entry.FileType switch
             {
-                RegistryType.FOLDER => await _folderRestClient.FolderExistsAsync(entry.UserId, entry.BackendId, cToken),
-                RegistryType.COLLECTION => await _collectionRestClient.CollectionExistsAsync(entry.UserId, entry.BackendId, cToken),
+                RegistryType.Folder => await _folderRestClient.FolderExistsAsync(entry.UserId, entry.BackendId, cToken),
+                RegistryType.Collection => await _collectionRestClient.CollectionExistsAsync(entry.UserId, entry.BackendId, cToken),
                 _ => true
             };
         }

@@ -57,7 +57,7 @@ namespace TorneTor.Resource.Revert
                     if (entry.PrevFolderId == null && entry.PrevCollectionId == null)
                     {
                         _logger.Error($"Attempted to revert local move on {entry.LogName} but no previous parent information is available. Adding error state to document.");
-                        await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.None, RegistryStatus.DuplicatedNameConflict, token);
+                        await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.DuplicatedNameConflict, token);
                         return;
                     }
                     // The folder id takes precedence; the collection id is used only when there is

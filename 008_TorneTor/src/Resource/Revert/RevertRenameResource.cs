@@ -96,7 +96,7 @@ namespace TorneTor.Resource.Revert
             await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (registryPersistence, token) =>
             {
                 // Clears only the Renamed bit and leaves other pending change types in place.
-                entry.ChangeType &= ~RegistryChangeType.Renamed;
+                entry.ChangeType &= ~RegistryChangeType.Rename;
                 UpdateStatusBasedOnErrorCode(entry, errorCode);
 
                 if (failedName == remoteName)
@@ -146,7 +146,7 @@ namespace TorneTor.Resource.Revert
                     return FileNameUtils.CleanName(await _folderRestClient.GetFolderAsync(entry.UserId, entry.BackendId, FolderFields.NAME, cToken));
                 case RegistryType.Collection:
                     return FileNameUtils.CleanName(await _collectionRestClient.GetCollectionAsync(entry.UserId, entry.CollectionId, cToken));
-                case RegistryType.File:
+                case RegistryType.Document:
                     return FileNameUtils.CleanName(await _documentRestClient.GetDocumentMetadataAsync<DocumentBasicMetadata>(entry.UserId, entry.BackendId, cToken));
             }
 
@@ -164,7 +164,7 @@ namespace TorneTor.Resource.Revert
                 return;
             }
 
-            if (fileType == RegistryType.File)
+            if (fileType == RegistryType.Document)
             {
                 _fileUtils.MoveFile(failedPath, oldPath);
             }
@@ -179,7 +179,7 @@ namespace TorneTor.Resource.Revert
         {
             // Upload outcome flags apply only to files; folders, collections and a null code leave
             // Status unchanged.
-            if (entry.FileType != RegistryType.File || !errorCode.HasValue)
+            if (entry.FileType != RegistryType.Document || !errorCode.HasValue)
             {
                 return;
             }

@@ -85,11 +85,11 @@ public class RightsResource : IRightsResource
     {
         switch (entry.FileType)
         {
-            case RegistryType.DOCUMENT:
+            case RegistryType.Document:
                 return SyncDocumentRightWithRemoteAsync(entry.UserId, entry.BackendId, cToken);
-            case RegistryType.FOLDER:
+            case RegistryType.Folder:
                 return SyncFolderRightWithRemoteAsync(entry.UserId, entry.BackendId, cToken);
-            case RegistryType.COLLECTION:
+            case RegistryType.Collection:
                 return SyncCollectionRightWithRemoteAsync(entry.UserId, entry.BackendId, cToken);
             default:
                 throw new InvalidOperationException($"Rights are not supported on {entry.FileType}");
@@ -208,7 +208,7 @@ public class RightsResource : IRightsResource
     private static readonly Dictionary<RegistryType, Dictionary<Grant, RegistryRight>> _minimumRightForGrantDefinition = new()
     {
         { 
-            RegistryType.DOCUMENT, 
+            RegistryType.Document, 
             new()
             {
                 { Grant.DELETE, RegistryRight.MANAGE },
@@ -219,7 +219,7 @@ public class RightsResource : IRightsResource
             }
         },
         {
-            RegistryType.FOLDER,
+            RegistryType.Folder,
             new()
             {
                 { Grant.DELETE, RegistryRight.MANAGE },
@@ -232,7 +232,7 @@ public class RightsResource : IRightsResource
             }
         },
         {
-            RegistryType.COLLECTION,
+            RegistryType.Collection,
             new()
             {
                 { Grant.DELETE, RegistryRight.OWNER },
@@ -249,9 +249,9 @@ public class RightsResource : IRightsResource
     {
         switch (entry.FileType)
         {
-            case RegistryType.FOLDER:
+            case RegistryType.Folder:
                 return HasActiveRightForFolderMoveAsync(entry, targetEntry, cToken);
-            case RegistryType.DOCUMENT:
+            case RegistryType.Document:
                 // Documents carry no move requirement. Any type other than folder or document
                 // throws.
                 return Task.FromResult(true);
@@ -265,7 +265,7 @@ public class RightsResource : IRightsResource
         ArgumentNullException.ThrowIfNull(entry, nameof(entry));
         ArgumentNullException.ThrowIfNull(targetEntry, nameof(targetEntry));
 
-        if (entry.FileType != RegistryType.FOLDER)
+        if (entry.FileType != RegistryType.Folder)
         {
             throw new InvalidOperationException("Cannot only check rights on folder move with this method");
         }
@@ -347,9 +347,9 @@ public class RightsResource : IRightsResource
 
         var activeRight = entry.FileType switch
         {
-            RegistryType.FOLDER => await FetchActiveRightForFolderAsync(entry, cToken),
-            RegistryType.COLLECTION => await FetchActiveRightForCollectionAsync(entry, cToken),
-            RegistryType.DOCUMENT => await FetchActiveRightForDocumentAsync(entry, cToken),
+            RegistryType.Folder => await FetchActiveRightForFolderAsync(entry, cToken),
+            RegistryType.Collection => await FetchActiveRightForCollectionAsync(entry, cToken),
+            RegistryType.Document => await FetchActiveRightForDocumentAsync(entry, cToken),
             _ => throw new InvalidOperationException($"Rights are not supported on {entry.FileType}")
         };
         // NONE allows the operation here as well. The fetchers return NONE whenever
@@ -437,9 +437,9 @@ public class RightsResource : IRightsResource
     {
         return changeType switch
         {
-            RegistryChangeType.DELETE_REMOTE => entry.Status.HasFlag(RegistryStatus.TRASHED) ? Grant.ERASE : Grant.DELETE,
+            RegistryChangeType.DELETED => entry.Status.HasFlag(RegistryStatus.ERASE_REQUESTED) ? Grant.ERASE : Grant.DELETE,
             RegistryChangeType.METADATA => Grant.MANAGE_VERSIONS,
-            RegistryChangeType.RENAME => Grant.RENAME,
+            RegistryChangeType.Rename => Grant.RENAME,
             RegistryChangeType.RIGHTS => Grant.MANAGE_SHARINGS,
             _ => Grant.NONE
         };

@@ -93,7 +93,7 @@ namespace TorneTor.Resource.Tenants
 
                 foreach (RegistryEntry tenantEntry in tenantsToCreate)
                 {
-                    await registryPersistence.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.CLEAR, RegistryStatus.SYNC, token);
+                    await registryPersistence.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC, RegistryStatus.PLACEHOLDER_IN_SYNC, token);
                 }
                 _shellStatusService.UpdateSyncStatusByIds(tenantsToCreate.Select(o => o.Id), nameof(SyncAllTenantsAsync));
             }, cToken);
@@ -131,7 +131,7 @@ namespace TorneTor.Resource.Tenants
             // Create-or-convert lets an existing folder become a placeholder instead of failing
             // because the folder is already there.
             await _placeholderResource.CreateOrConvertPlaceholderForEntryAsync(tenantEntry, CF_CONVERT_FLAGS.CF_CONVERT_FLAG_MARK_IN_SYNC, cToken);
-            await registryPersistence.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.CLEAR, RegistryStatus.SYNC, cToken);
+            await registryPersistence.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC, RegistryStatus.PLACEHOLDER_IN_SYNC, cToken);
             _shellStatusService.UpdateSyncStatusById(tenantEntry.Id, nameof(SyncTenantAsync));
         }
 
@@ -145,7 +145,7 @@ namespace TorneTor.Resource.Tenants
             }
 
             await _placeholderResource.CreateOrConvertPlaceholderForEntryAsync(tenantEntry, CF_CONVERT_FLAGS.CF_CONVERT_FLAG_MARK_IN_SYNC, cToken);
-            await registryPersistence.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.CLEAR, RegistryStatus.SYNC, cToken);
+            await registryPersistence.UpdateStatusByIdAsync(tenantEntry.Id, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC, RegistryStatus.PLACEHOLDER_IN_SYNC, cToken);
             _shellStatusService.UpdateSyncStatusById(tenantEntry.Id, nameof(SyncTenantAsync));
         }
 

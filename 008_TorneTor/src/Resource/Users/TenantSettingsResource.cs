@@ -33,10 +33,10 @@ public class TenantSettingsResource : ITenantSettingsResource
         // Change types not listed here are always allowed.
         return changeType switch
         {
-            RegistryChangeType.DESTROYED                => CanUserDeleteEntryAsync(entry, cToken),
+            RegistryChangeType.DELETED                => CanUserDeleteEntryAsync(entry, cToken),
             RegistryChangeType.CHANGED                  => CanUserChangeEntryAsync(entry, cToken),
-            RegistryChangeType.ATTRIBUTES               => CanUserRenameEntryAsync(entry, cToken),
-            RegistryChangeType.MOVED                    => CanUserMoveEntryAsync(entry, cToken),
+            RegistryChangeType.Rename               => CanUserRenameEntryAsync(entry, cToken),
+            RegistryChangeType.Moved                    => CanUserMoveEntryAsync(entry, cToken),
             _                                           => Task.FromResult(true)
         };
     }
@@ -50,7 +50,7 @@ public class TenantSettingsResource : ITenantSettingsResource
             return false;
         }
 
-        if (!await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.DESTROYED, cToken))
+        if (!await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.DELETED, cToken))
         {
             // Without the delete right, only a document can still be deleted, and only if the
             // user's "document-deletion" setting is on.
@@ -99,7 +99,7 @@ public class TenantSettingsResource : ITenantSettingsResource
             return false;
         }
 
-        if (!await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.ATTRIBUTES, cToken))
+        if (!await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.Rename, cToken))
         {
             return false;
         }
@@ -128,7 +128,7 @@ public class TenantSettingsResource : ITenantSettingsResource
         {
             RegistryType.Document   => await IsUserInUnArchivingModeAsync(entry, cToken),
             RegistryType.Collection => true,
-            RegistryType.Directory  => entry.IsOwned,
+            RegistryType.Folder  => entry.IsOwned,
             _                       => false
         };
     }
@@ -140,7 +140,7 @@ public class TenantSettingsResource : ITenantSettingsResource
             return false;
         }
 
-        if (!await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.MOVED, cToken))
+        if (!await _rightsResource.HasActiveRightForChangeAsync(entry, RegistryChangeType.Moved, cToken))
         {
             return false;
         }
@@ -174,7 +174,7 @@ public class TenantSettingsResource : ITenantSettingsResource
 
         switch (entry.FileType)
         {
-            case RegistryType.Directory:
+            case RegistryType.Folder:
                 return !entry.IsOwned;
 
             case RegistryType.Collection:
@@ -229,7 +229,7 @@ public class TenantSettingsResource : ITenantSettingsResource
         var status = await _dbExecutor.InvokeAsync<IRegistryPersistence, RegistryStatus?>(
             (persistence, token) => persistence.GetStatusByBackendIdAsync(entry.PrevCollectionId, token), cToken);
         // A missing status row is treated as not archived.
-        return status?.HasFlag(RegistryStatus.Archived) == true;
+        return status?.HasFlag(RegistryStatus.ARCHIVED) == true;
     }
     
     private async Task<bool> IsUserInUnArchivingModeAsync(RegistryEntry entry, CancellationToken cToken)
@@ -260,9 +260,9 @@ public class TenantSettingsResource : ITenantSettingsResource
    
     private bool IsLockedByOtherUser(RegistryEntry entry)
     {
-        // LockedByUser marks a lock held by the current user, so only a lock without that flag is
+        // LockedOwner marks a lock held by the current user, so only a lock without that flag is
         // foreign.
-        return entry.Status.HasFlag(RegistryStatus.Locked) && !entry.Status.HasFlag(RegistryStatus.LockedByUser);
+        return entry.Status.HasFlag(RegistryStatus.Locked) && !entry.Status.HasFlag(RegistryStatus.LockedOwner);
     }
     #endregion
 }

@@ -331,7 +331,7 @@ namespace TorneTor.Service.Activity
 
             // Check conflicts
             if (!_settingsResource.AutoUploadChanges
-                && registryChanges == RegistryChangeType.CONFLICT)
+                && registryChanges == RegistryChangeType.CHANGED)
             {
                 return ActivityStatus.IDLE;
             }

@@ -43,11 +43,11 @@ namespace TorneTor.Service.Status
         private static readonly IconStatus[] _nonInheritedIconStates =
         [
             Indentification.ERROR,
-            Indentification.ARCHIVING_THREAD_OPEN,
-            Indentification.AUDITING_THREAD_OPEN,
+            Indentification.ARCHIVED,
+            Indentification.AUDITED,
             Indentification.SYNC,
             Indentification.SHARED,
-            Indentification.SHARED_VIA_LINK
+            Indentification.EXTERNAL_LINK
         ];
 
         private readonly IResolutionRoot _resolutionRoot;
@@ -243,7 +243,7 @@ namespace TorneTor.Service.Status
                     continue;
                 }
 
-                if (entry.FileType == RegistryType.FILE)
+                if (entry.FileType == RegistryType.Document)
                 {
                     var syncStatus = GetFileSyncStatus(entry);
                     // A file is rewritten when its computed state differs from the stored one, or
@@ -382,13 +382,13 @@ namespace TorneTor.Service.Status
             var folderState = GetFolderSyncStatus(entry);
 
             // A child shared via link does not show as a link badge on the folder. It is turned
-            // into UNSYNCHRONIZED_INHERITED on the folder instead. For example, children with
-            // SHARED_VIA_LINK and ERROR give the folder its own state, plus
-            // UNSYNCHRONIZED_INHERITED, plus ERROR.
-            if (aggregatedStates.HasFlag(IconStatus.SHARED_VIA_LINK))
+            // into EXTERNAL_LINK_AGGREGATED on the folder instead. For example, children with
+            // EXTERNAL_LINK and ERROR give the folder its own state, plus
+            // EXTERNAL_LINK_AGGREGATED, plus ERROR.
+            if (aggregatedStates.HasFlag(IconStatus.EXTERNAL_LINK))
             {
-                aggregatedStates &= ~IconStatus.SHARED_VIA_LINK;
-                folderState |= IconStatus.UNSYNCHRONIZED_INHERITED;
+                aggregatedStates &= ~IconStatus.EXTERNAL_LINK;
+                folderState |= IconStatus.EXTERNAL_LINK_AGGREGATED;
             }
             return folderState | aggregatedStates;
         }
@@ -407,19 +407,19 @@ namespace TorneTor.Service.Status
 
         private static IconStatus GetFolderSyncStatus(RegistryEntry entry)
         {
-            var state = IconStatus.NONE;
+            var state = IconStatus.OK;
             switch (entry.FileType)
             {
-                case RegistryType.DOCUMENT_LIBRARY:
+                case RegistryType.Collection:
                     // The library badge is left off an archived or audited library, so the
                     // archiving or auditing badge added below shows instead.
                     if (!entry.IsStatusArchived && !entry.IsAudited)
                     {
-                        state |= IconStatus.DOCUMENT_LIBRARY;
+                        state |= IconStatus.COLLECTION;
                     }
                     break;
-                case RegistryType.DOCUMENT_LIBRARIES_VIRTUAL_FOLDER:
-                    state |= IconStatus.DOCUMENT_LIBRARY_VIRTUAL_FOLDER;
+                case RegistryType.TENANT:
+                    state |= IconStatus.TENANT;
                     break;
             }
 
@@ -435,24 +435,24 @@ namespace TorneTor.Service.Status
 
             if (entry.IsSharedViaLink)
             {
-                state |= IconStatus.SHARED_VIA_LINK;
+                state |= IconStatus.EXTERNAL_LINK;
             }
 
             if (entry.IsStatusArchived)
             {
-                state |= IconStatus.ARCHIVING_THREAD_OPEN;
+                state |= IconStatus.ARCHIVED;
             }
 
             if (entry.IsAudited)
             {
-                state |= IconStatus.AUDITING_THREAD_OPEN;
+                state |= IconStatus.AUDITED;
             }
             return state;
         }
 
         private IconStatus GetFileSyncStatus(RegistryEntry entry)
         {
-            var state = IconStatus.NONE;
+            var state = IconStatus.OK;
             if (entry.IsStatusError)
             {
                 state |= IconStatus.ERROR;
@@ -460,12 +460,12 @@ namespace TorneTor.Service.Status
 
             if (entry.IsStatusLockedOwned)
             {
-                state |= IconStatus.LOCK_OWNED;
+                state |= IconStatus.LOCKED_OWNED;
             }
 
             if (entry.IsStatusLockedByOther)
             {
-                state |= IconStatus.LOCKED_BY_OTHER;
+                state |= IconStatus.LOCKED;
             }
 
             // Show unsynchronized icon overlay, if the document has changed, but
@@ -477,7 +477,7 @@ namespace TorneTor.Service.Status
                 !entry.IsStatusChangeConfirmed &&
                 !entry.IsStatusConflict)
             {
-                state |= IconStatus.UNSYNCHRONIZED;
+                state |= IconStatus.CHANGED;
             }
 
             if (entry.IsStatusIgnored)
@@ -487,7 +487,7 @@ namespace TorneTor.Service.Status
 
             if (entry.IsStatusArchived)
             {
-                state |= IconStatus.ARCHIVING;
+                state |= IconStatus.ARCHIVED;
             }
 
             if (entry.IsStatusConflict)
@@ -497,7 +497,7 @@ namespace TorneTor.Service.Status
 
             if (entry.IsSharedViaLink)
             {
-                state |= IconStatus.SHARED_VIA_LINK;
+                state |= IconStatus.EXTERNAL_LINK;
             }
             return state;
         }
@@ -519,13 +519,13 @@ namespace TorneTor.Service.Status
         {
             var statusContext = new Dictionary<IconStatus, object[]>();
             // Each single flag of the combined status is inspected on its own. For example,
-            // CONFLICT | LOCKED_BY_OTHER leads to both lookups.
+            // CONFLICT | LOCKED leads to both lookups.
             var stateFlags = newStatus.GetFlags();
             foreach (var flag in stateFlags)
             {
                 // User names are resolved only for files. Folders get the bare state with an empty
                 // context.
-                if (registryEntry.FileType == RegistryType.FILE)
+                if (registryEntry.FileType == RegistryType.Document)
                 {
                     switch (flag)
                     {
@@ -543,7 +543,7 @@ namespace TorneTor.Service.Status
                                 }
                                 break;
                             }
-                        case IconStatus.LOCKED_BY_OTHER:
+                        case IconStatus.LOCKED:
                             {
                                 var lockingUserName = await FetchLockingUserNameplateAsync(registryEntry.UserId, registryEntry.BackendId, cToken);
 

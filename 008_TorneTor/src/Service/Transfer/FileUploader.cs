@@ -86,7 +86,7 @@ namespace TorneTor.Service.Transfer
             if (string.Equals(checksum, context.Checksum, StringComparison.OrdinalIgnoreCase))
             {
                 _logger.InfoFormat("Not uploading document '{0}' ('{1}') again as it has no local changes.", Obfuscator.Path(context.FileName), context.RegistryId);
-                await _registryPersistence.UpdateChangeTypeByIdAsync(context.RegistryId, RegistryChangeType.Added | RegistryChangeType.Modified, RegistryChangeType.Unchanged, cToken);
+                await _registryPersistence.UpdateChangeTypeByIdAsync(context.RegistryId, RegistryChangeType.Create | RegistryChangeType.CHANGED, RegistryChangeType.NONE, cToken);
                 return;
             }
 
@@ -176,12 +176,12 @@ namespace TorneTor.Service.Transfer
         {
             // File was sent and meanwhile written to the collection's timeline. The collection was already updated
             // in the registry with status "Added", so that the cleanup occurs. Therefore we need to remove that entry.
-            string otherEntityEntityId = await _registryPersistence.GetEntityIdForBackendIdAsync(response.Id, RegistryType.File, cToken);
+            string otherEntityEntityId = await _registryPersistence.GetEntityIdForBackendIdAsync(response.Id, RegistryType.Document, cToken);
             if (otherEntityEntityId != null)
             {
                 // Flags the timeline-added duplicate as ignored instead of deleting its row, which
                 // frees the backend ID for this entry.
-                await _registryPersistence.UpdateStatusByEntityIdAsync(otherEntityEntityId, RegistryStatus.Unchanged, RegistryStatus.IgnoredState, cToken);
+                await _registryPersistence.UpdateStatusByEntityIdAsync(otherEntityEntityId, RegistryStatus.NONE, RegistryStatus.IgnoredState, cToken);
                 return true;
             }
             return false;
@@ -273,9 +273,9 @@ namespace TorneTor.Service.Transfer
             // Metadata and Added are always cleared. Modified is cleared only if the file still
             // hashes to the uploaded checksum. For example, if the file was edited during the
             // upload, the hashes differ, Modified stays, and a later sync uploads again.
-            RegistryChangeType changesToRemove = RegistryChangeType.Metadata | RegistryChangeType.Added;
+            RegistryChangeType changesToRemove = RegistryChangeType.METADATA | RegistryChangeType.Create;
             if (checksum == await _hashingUtils.CalculateSha1HashAsync(path, cToken))
-                changesToRemove |= RegistryChangeType.Modified;
+                changesToRemove |= RegistryChangeType.CHANGED;
 
             await _dbExecutor.TransactionalAsync<IRegistryPersistence>(
                 (persistence, token) => ConcludeUploadAsync(persistence, context, changesToRemove, token), cToken);
@@ -284,10 +284,10 @@ namespace TorneTor.Service.Transfer
         private async Task ConcludeUploadAsync(IRegistryPersistence registryPersistence, FileTransferContext context, RegistryChangeType changeTypesToRemove,
             CancellationToken cToken)
         {
-            await registryPersistence.UpdateChangeTypeByIdAsync(context.RegistryId, changeTypesToRemove, RegistryChangeType.Unchanged, cToken);
+            await registryPersistence.UpdateChangeTypeByIdAsync(context.RegistryId, changeTypesToRemove, RegistryChangeType.NONE, cToken);
             RegistryEntry collection = await registryPersistence.LoadCollectionByBackendIdAsync(context.Collection, cToken);
             // Zero adds no flag when the collection is unknown locally or not archived.
-            RegistryStatus additionalRemoveStatus = (collection?.IsStatusArchived ?? false) ? RegistryStatus.ArchivedCollection : 0;
+            RegistryStatus additionalRemoveStatus = (collection?.IsStatusArchived ?? false) ? RegistryStatus.ARCHIVED : 0;
             string path = DataPathUtils.GetFullPath(context.FilePath);
             FileInfo fNfo = new FileInfo(path);
 
@@ -303,7 +303,7 @@ namespace TorneTor.Service.Transfer
             return _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (persistence, token) =>
             {
                 await persistence.UpdateEntryByIdAsync(context.RegistryId, backendId, checksum, version, token);
-                await persistence.UpdateChangeTypeByIdAsync(context.RegistryId, RegistryChangeType.Added, RegistryChangeType.Unchanged, token);
+                await persistence.UpdateChangeTypeByIdAsync(context.RegistryId, RegistryChangeType.Create, RegistryChangeType.NONE, token);
             }, cToken);
         }
 

@@ -43,8 +43,8 @@ namespace TorneTor.Service.Upload
         /// </summary>
         private readonly Dictionary<RegistryChangeType, RegistryChangeType> _changeTypeExclusionRules = new()
         {
-            { RegistryChangeType.Delete, ~RegistryChangeType.Delete },
-            { RegistryChangeType.Create, RegistryChangeType.FileContentChange |  RegistryChangeType.Rename | RegistryChangeType.FilesystemMove }
+            { RegistryChangeType.DELETED, ~RegistryChangeType.DELETED },
+            { RegistryChangeType.Create, RegistryChangeType.CHANGED |  RegistryChangeType.Rename | RegistryChangeType.Moved }
         };
 
         [Inject]
@@ -131,10 +131,10 @@ namespace TorneTor.Service.Upload
 
             // Skip this change if entry is not there or is already scheduled for deletion. The
             // change will then be handled when re-scanning.
-            if (entry == null || entry.Status.HasFlag(RegistryStatus.ScheduledForDeletion))
+            if (entry == null || entry.Status.HasFlag(RegistryStatus.DELETED))
                 return true;
 
-            if (entry.ChangeType == RegistryChangeType.None)
+            if (entry.ChangeType == RegistryChangeType.NONE)
             {
                 _logger.Debug($"Registry entry {entry.LogName} is no longer changed. Skipping.");
                 return true;
@@ -266,7 +266,7 @@ namespace TorneTor.Service.Upload
 
         private IUpstreamEndpoint GetEndpoint(RegistryType registryType, RegistryChangeType changeType)
         {
-            if (changeType == RegistryChangeType.None)
+            if (changeType == RegistryChangeType.NONE)
                 return null;
 
             if (!_upstreamEndpoints.TryGetValue(registryType, out var changeTypeToEndpointType))
@@ -401,10 +401,10 @@ namespace TorneTor.Service.Upload
                     continue;
                 }
 
-                if ((entry.ChangeType & exlusionMask) != RegistryChangeType.None)
+                if ((entry.ChangeType & exlusionMask) != RegistryChangeType.NONE)
                 {
                     // Only flags actually present are cleared. For example,
-                    // Create|Rename|FileContentChange concludes Rename and FileContentChange.
+                    // Create|Rename|CHANGED concludes Rename and CHANGED.
                     var toClearChangeTypes = (_changeTypeExclusionRules[changeType] & entry.ChangeType).GetFlags().ToArray();
                     _logger.Info($"Entry {entry.LogName} has change type '{changeType}' which automatically " +
                                  $"excludes other present change type(s) '{string.Join(", ", toClearChangeTypes)}'. " +

@@ -45,7 +45,7 @@ public class DocumentSearchResultEntryWrapper : IEntryWrapper
 
     public bool ExistsLocally => _searchResult.ExistsLocally;
 
-    public RegistryType FileType => RegistryType.FILE;
+    public RegistryType FileType => RegistryType.Document;
 
     public DocumentSearchResultEntryWrapper(string userId, DocumentSearchResult searchResult)
     {

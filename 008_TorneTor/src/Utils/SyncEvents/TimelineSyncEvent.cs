@@ -141,8 +141,8 @@ public class TimelineSyncEvent : SyncEvent
             : rightString.FromString() switch
             {
                 RegistryRight.VIEWER  => RightMessages.Viewer,
-                RegistryRight.EDITOR  => RightMessages.Editor,
-                RegistryRight.MANAGER => RightMessages.Manager,
+                RegistryRight.EDIT  => RightMessages.Editor,
+                RegistryRight.MANAGE => RightMessages.Manager,
                 RegistryRight.OWNER   => RightMessages.Owner,
                 _                     => RightMessages.Unknown
             };

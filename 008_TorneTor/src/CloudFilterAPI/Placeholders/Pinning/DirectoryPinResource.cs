@@ -170,14 +170,14 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
         }
 
         /// <summary>
-        /// Replaces OnDemandPopulation with Pinned, Populated and InSync, then refreshes the shell
+        /// Replaces OnDemandPopulation with Pinned, Populated and PLACEHOLDER_IN_SYNC, then refreshes the shell
         /// icon for this entry.
         /// </summary>
         private async Task ConcludeDirectoryPin(RegistryEntry entry, CancellationToken cToken)
         {
             await _dbExecutor.ExecuteAsync<IRegistryPersistence>((p, token) => p.UpdateStatusByIdAsync(entry.Id,
                     RegistryStatus.OnDemandPopulation,
-                    RegistryStatus.Pinned | RegistryStatus.Populated | RegistryStatus.InSync,
+                    RegistryStatus.Pinned | RegistryStatus.Populated | RegistryStatus.PLACEHOLDER_IN_SYNC,
                     token),
                 cToken);
             _shellStatusService.UpdateSyncStatusById(entry.Id, nameof(ConcludeDirectoryPin));
@@ -199,7 +199,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
 
             return _dbExecutor.ExecuteAsync<IRegistryPersistence>((p, token) =>
                     p.UpdateStatusByIdAsync(entry.Id,
-                        RegistryStatus.PinInProgress | RegistryStatus.Pinned | RegistryStatus.InSync,
+                        RegistryStatus.PinInProgress | RegistryStatus.Pinned | RegistryStatus.PLACEHOLDER_IN_SYNC,
                         RegistryStatus.OnDemandPopulation,
                         token),
                 cToken);
@@ -238,7 +238,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
                 foreach (string directoryId in directoryIds)
                 {
                     await p.UpdateStatusByIdAsync(directoryId, RegistryStatus.PinInProgress,
-                        RegistryStatus.None,
+                        RegistryStatus.NONE,
                         token);
                 }
             }, cToken);

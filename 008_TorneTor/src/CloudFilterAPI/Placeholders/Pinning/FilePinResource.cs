@@ -84,7 +84,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
 
             await _dbExecutor.ExecuteAsync<IRegistryPersistence>((p, token) =>
                     p.UpdateStatusByIdAsync(registryEntry.Id,
-                        RegistryStatus.None, RegistryStatus.Pinned,
+                        RegistryStatus.NONE, RegistryStatus.Pinned,
                         token),
                 cToken);
         }

@@ -88,7 +88,7 @@ public class RegistryEntryResource : IRegistryEntryResource
     /// <inheritDoc/>
     public bool IsUnconfirmedChange(RegistryEntry entry)
     {
-        if (entry.ChangeType.HasFlag(RegistryChangeType.Change) || entry.IconOverlayStatus == IconStatus.Conflict)
+        if (entry.ChangeType.HasFlag(RegistryChangeType.CHANGED) || entry.IconOverlayStatus == IconStatus.CONFLICT)
         {
             if (entry.FileType.IsDocument())
             {

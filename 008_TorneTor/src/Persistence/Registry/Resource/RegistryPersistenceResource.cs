@@ -172,7 +172,7 @@ namespace TorneTor.Persistence.Registry.Resource
             var entry = RegistryEntry.CreateCloudFolder(parentEntry, folder);
             // Folders are flagged as managed placeholders on creation. Documents and collections
             // are not.
-            entry.Status |= RegistryStatus.ManagedPlaceholder;
+            entry.Status |= RegistryStatus.IS_PLACEHOLDER;
 
             var groupIds = await userGroupPersistence.GetGroupsForUserAsync(parentEntry.UserId, cToken);
             var entryRightData = RightsResource.GetDirectRightOnFolder(parentEntry.UserId, folder, groupIds);
@@ -267,7 +267,7 @@ namespace TorneTor.Persistence.Registry.Resource
         public Task<bool> IsSyncedPathAsync(IRegistryPersistence registryPersistence, string path, CancellationToken cToken)
         {
             // A path counts as synced if any of its ancestor paths is registered.
-            return registryPersistence.AnyPathHasStatusAsync(path.GetAllParentPaths(), RegistryStatus.Registered, cToken);
+            return registryPersistence.AnyPathHasStatusAsync(path.GetAllParentPaths(), RegistryStatus.IGNORED, cToken);
         }
 
         public Task<RegistryEntry> FindEntryInRootBranchOfAsync(IRegistryPersistence registryPersistence, string backendId, RegistryEntry parent, CancellationToken cToken)
@@ -296,8 +296,8 @@ namespace TorneTor.Persistence.Registry.Resource
                 }
                 // The in-memory flag and the stored flag are updated together, so the caller's
                 // object matches the record.
-                entry.Status &= ~RegistryStatus.ArchivedFlag;
-                await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.ArchivedFlag, RegistryStatus.None, cToken);
+                entry.Status &= ~RegistryStatus.ARCHIVED;
+                await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.ARCHIVED, RegistryStatus.NONE, cToken);
             }
             else
             {
@@ -305,8 +305,8 @@ namespace TorneTor.Persistence.Registry.Resource
                 {
                     return;
                 }
-                entry.Status |= RegistryStatus.ArchivedFlag;
-                await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.None, RegistryStatus.ArchivedFlag, cToken);
+                entry.Status |= RegistryStatus.ARCHIVED;
+                await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.ARCHIVED, cToken);
             }
         }
 
@@ -446,13 +446,13 @@ namespace TorneTor.Persistence.Registry.Resource
             entry.FilePath = previousDocument.FilePath;
             entry.FileName = previousDocument.FileName;
             entry.CollectionId = previousDocument.CollectionId;
-            entry.ChangeType = RegistryChangeType.Changed;
+            entry.ChangeType = RegistryChangeType.CHANGED;
             entry.FileSize = previousDocument.FileSize;
             entry.UploadDate = previousDocument.UploadDate;
             entry.VersionDate = previousDocument.VersionDate;
             // Transfer flags are not carried over, because the new entry is not in the middle of
             // an upload or download.
-            entry.Status = previousDocument.Status & ~(RegistryStatus.IsUploading | RegistryStatus.IsDownloading);
+            entry.Status = previousDocument.Status & ~RegistryStatus.Running;
         }
 
         private async Task SwapOrDeleteEntityOfEntry(IRegistryPersistence registryPersistence, RegistryEntry entry, RegistryEntry previousDocument, CancellationToken cToken)

@@ -45,7 +45,7 @@ namespace TorneTor.Resource.Documents.Conflict
         }
 
         /// <summary>
-        /// An entry already flagged as a conflict only gets its IsConflict status set again and its
+        /// An entry already flagged as a conflict only gets its Conflict status set again and its
         /// shell status refreshed. Otherwise a new conflict is created, and only then is the user
         /// notified.
         /// </summary>
@@ -73,7 +73,7 @@ namespace TorneTor.Resource.Documents.Conflict
                 return true;
             }
 
-            if (entry.ChangeType.HasFlag(RegistryChangeType.Content))
+            if (entry.ChangeType.HasFlag(RegistryChangeType.CHANGED))
             {
                 _logger.Debug($"Entry {entry.LogName} is changed");
                 return true;
@@ -115,7 +115,7 @@ namespace TorneTor.Resource.Documents.Conflict
         }
 
         /// <summary>
-        /// A resolved conflict is checked first, so it wins even when IsConflict is also set. Only
+        /// A resolved conflict is checked first, so it wins even when Conflict is also set. Only
         /// when neither flag is set does this ask the server.
         /// </summary>
         public async Task<bool> HasRemoteConflictAsync(RegistryEntry entry, CancellationToken cToken)
@@ -148,8 +148,8 @@ namespace TorneTor.Resource.Documents.Conflict
             // with only one of them applied.
             await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (p, token) =>
             {
-                await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.Content | RegistryChangeType.RemoteMetadata, RegistryChangeType.None, token);
-                await p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.None, RegistryStatus.Download | RegistryStatus.IsConflict, token);
+                await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.CHANGED | RegistryChangeType.METADATA, RegistryChangeType.NONE, token);
+                await p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.Download | RegistryStatus.Conflict, token);
                 return;
             }, cToken);
 
@@ -168,7 +168,7 @@ namespace TorneTor.Resource.Documents.Conflict
 
             // A single status update, so no transaction is needed.
             await _dbExecutor.ExecuteAsync<IRegistryPersistence>((p, token) =>
-                    p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.None, RegistryStatus.IsConflict, token),
+                    p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.Conflict, token),
                 cToken
             );
             

@@ -74,7 +74,7 @@ namespace TorneTor.Resource.Documents.Conflict
                 // has only one of them applied.
                 await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (p, token) =>
                 {
-                    await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.None, RegistryChangeType.Content, token);
+                    await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.NONE, RegistryChangeType.CHANGED, token);
                     await p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.Download | RegistryStatus.ErrorMask, RegistryStatus.Upload | RegistryStatus.ResolvedConflict, token);
                     return;
                 }, cToken);

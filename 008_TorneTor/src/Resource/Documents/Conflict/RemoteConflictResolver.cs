@@ -202,10 +202,10 @@ namespace TorneTor.Resource.Documents.Conflict
             // and status cannot drift apart.
             await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (p, token) =>
                 {
-                    await p.UpdateChangeTypeByIdAsync(entry.Id, Model.Registry.RegistryChangeType.Download, Model.Registry.RegistryChangeType.None, token);
+                    await p.UpdateChangeTypeByIdAsync(entry.Id, Model.Registry.RegistryChangeType.CHANGED, Model.Registry.RegistryChangeType.NONE, token);
                     await p.UpdateEntryByIdAsync(entry.Id, newChecksum, newVersion,
-                        Model.Registry.RegistryStatus.IsCloudPlaceholder | Model.Registry.RegistryStatus.Pinned
-                        | Model.Registry.RegistryStatus.DOWNLOAD_FINISHED | Model.Registry.RegistryStatus.HasConflict, token);
+                        Model.Registry.RegistryStatus.IS_PLACEHOLDER | Model.Registry.RegistryStatus.Pinned
+                        | Model.Registry.RegistryStatus.Download | Model.Registry.RegistryStatus.Conflict, token);
                 },
                 cToken);
         }

@@ -111,7 +111,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
             try
             {
                 // If the document does not belong to me, verify that the user may manage its sharings
-                if (entry.Right != RegistryRight.PERSONAL)
+                if (entry.Right != RegistryRight.OWNER)
                 {
                     // Prefers the progress window's token, so closing that window cancels the
                     // remote calls.

@@ -43,7 +43,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
 
             // The registry filter is re-applied per child so that dirty or already dehydrated
             // documents are skipped before touching the file system.
-            var entries = (await _dbExecutor.InvokeAsync<IRegistryPersistence, IEnumerable<RegistryEntry>>((p, token) => p.LoadByFilePathPrefixAndTypeAsync(entry.FilePath, RegistryType.DOCUMENT, token), cToken)).Where(CanDehydrateEntry);
+            var entries = (await _dbExecutor.InvokeAsync<IRegistryPersistence, IEnumerable<RegistryEntry>>((p, token) => p.LoadByFilePathPrefixAndTypeAsync(entry.FilePath, RegistryType.Document, token), cToken)).Where(CanDehydrateEntry);
             // Reports OK if at least one document was dehydrated; an empty folder or all-skipped
             // children yields FAILED.
             var result = ExecutionResult.FAILED;

@@ -70,7 +70,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
                 entry != null &&
                 entry.FileType.IsDocument() &&
                 entry.HasBackendConnection &&
-                !entry.Status.HasFlag(RegistryStatus.LOCKED));
+                !entry.Status.HasFlag(RegistryStatus.Locked));
         }
 
         private ASingleRegistryEntryContextMenuAction.ExecutionResult OpenWithDefaultApp(RegistryEntry document)

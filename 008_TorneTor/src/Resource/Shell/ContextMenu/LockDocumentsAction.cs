@@ -82,7 +82,7 @@ namespace TorneTor.Resource.Shell.ContextMenu
             return Task.FromResult(
                 entry.FileType.IsDocument() &&
                 entry.HasBackendConnection &&
-                !entry.Status.HasFlag(RegistryStatus.LOCKED));
+                !entry.Status.HasFlag(RegistryStatus.Locked));
         }
     }
 }

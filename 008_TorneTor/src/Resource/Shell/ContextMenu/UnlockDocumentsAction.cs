@@ -52,10 +52,10 @@ namespace TorneTor.Resource.Shell.ContextMenu {
             if (!entry.HasBackendConnection) {
                 return false;
             }
-            if (entry.Status.HasFlag(RegistryStatus.LOCKED_BY_ME)) {
+            if (entry.Status.HasFlag(RegistryStatus.LockedOwner)) {
                 return true;
             }
-            if (!entry.Status.HasFlag(RegistryStatus.LOCKED_BY_OTHER)) {
+            if (!entry.Status.HasFlag(RegistryStatus.Locked)) {
                 return false;
             }
             // Checks ownership first so the user record is loaded only when needed.

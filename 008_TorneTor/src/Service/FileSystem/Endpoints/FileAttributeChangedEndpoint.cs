@@ -151,9 +151,9 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
         }
         else if (entry.IsPinned && (!pinned || unhydrated))
         {
-            // Clears only PINNED_EXPLICITLY. PINNED_BY_PARENT_FOLDER stays as it is.
+            // Clears only Pinned. PINNED_BY_PARENT_FOLDER stays as it is.
             await _dbExecutor.ExecuteAsync<IRegistryPersistence>(
-                (p, token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.PINNED_EXPLICITLY, RegistryStatus.NONE, token), cToken);
+                (p, token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.Pinned, RegistryStatus.NONE, token), cToken);
         }
     }
 
@@ -223,7 +223,7 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
         }
 
         return _dbExecutor.ExecuteAsync<IRegistryPersistence>(
-            (p, token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.PINNED_EXPLICITLY, token), cToken);
+            (p, token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.Pinned, token), cToken);
     }
 
     private Task MarkEntryUnpinnedAsync(RegistryEntry entry, CancellationToken cToken)
@@ -237,14 +237,14 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
 
         return _dbExecutor.ExecuteAsync<IRegistryPersistence>(
             (p, token) => p.UpdateStatusByIdAsync(entry.Id,
-                RegistryStatus.PINNED_EXPLICITLY | RegistryStatus.PINNED_BY_PARENT_FOLDER,
+                RegistryStatus.Pinned | RegistryStatus.PINNED_BY_PARENT_FOLDER,
                 RegistryStatus.NONE, token), cToken);
     }
 
     private Task MarkEntryDehydratedAsync(RegistryEntry entry, CancellationToken cToken)
     {
         // Returns early when there is nothing to clear. Otherwise it clears the pin flags together
-        // with HYDRATED, because a dehydrated file cannot remain pinned.
+        // with Synced, because a dehydrated file cannot remain pinned.
         if (!entry.IsPinned && !entry.IsHydrated && !entry.IsPinning)
         {
             return Task.CompletedTask;
@@ -252,7 +252,7 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
 
         return _dbExecutor.ExecuteAsync<IRegistryPersistence>(
             (p, token) => p.UpdateStatusByIdAsync(entry.Id,
-                RegistryStatus.PINNED_EXPLICITLY | RegistryStatus.PINNED_BY_PARENT_FOLDER | RegistryStatus.HYDRATED,
+                RegistryStatus.Pinned | RegistryStatus.PINNED_BY_PARENT_FOLDER | RegistryStatus.Synced,
                 RegistryStatus.NONE, token), cToken);
     }
 
@@ -326,9 +326,9 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
     private Task SyncPlaceholderWithRegistryAsync(RegistryEntry entry, IPlaceholder placeholder, FileSystemEvent fsEvent,
         CancellationToken cToken)
     {
-        // Only the placeholder is brought in line here. The registry IN_SYNC flag is the value
+        // Only the placeholder is brought in line here. The registry PLACEHOLDER_IN_SYNC flag is the value
         // that wins.
-        if (placeholder.IsNotInSync && entry.Status.HasFlag(RegistryStatus.IN_SYNC))
+        if (placeholder.IsNotInSync && entry.Status.HasFlag(RegistryStatus.PLACEHOLDER_IN_SYNC))
         {
             _logger.Debug($"Entry {entry.LogName} is in sync but the placeholder is not. Setting placeholder in-sync.");
             _placeholderUtils.SetPlaceholderInSync(placeholder);
@@ -342,7 +342,7 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
         }
 
         // An empty file hydrates without any data transfer, so its registry entry can miss the
-        // HYDRATED flag. Only zero-size entries get this repair.
+        // Synced flag. Only zero-size entries get this repair.
         if (placeholder.IsHydrated && entry.FileSize == 0 && !entry.IsHydrated)
         {
             return HandleEmptyEntryPlaceholderHydrationMismatch(fsEvent, entry, cToken);
@@ -369,7 +369,7 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
         {
             _logger.Debug($"Entry {entry.LogName} is empty in registry but the file is not. Only marking entry as hydrated.");
             await _dbExecutor.ExecuteAsync<IRegistryPersistence>(
-                (persistence, token) => persistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.HYDRATED, token), cToken);
+                (persistence, token) => persistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.Synced, token), cToken);
             return;
         }
 

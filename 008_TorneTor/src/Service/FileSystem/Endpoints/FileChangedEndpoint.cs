@@ -214,7 +214,7 @@ public class FileChangedEndpoint : IFileSystemEventEndpoint
 
         // An entry that is already UPDATED or DELETED is left to the handling that is pending for
         // it, so an upload is not queued twice.
-        if (entry.ChangeType.HasFlag(RegistryChangeType.UPDATED))
+        if (entry.ChangeType.HasFlag(RegistryChangeType.CHANGED))
         {
             _logger.Info(
                 $"File '{Obfuscator.Path(entry.FilePath)}' has '{entry.ChangeType}' change type set in registry. It might have been already processed as changed -> ignore");
@@ -248,17 +248,17 @@ public class FileChangedEndpoint : IFileSystemEventEndpoint
         {
             // A content write revives an entry marked DELETED: DELETED is cleared and UPDATED is
             // set in the same transaction as the status change.
-            await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.DELETED, RegistryChangeType.UPDATED, token);
+            await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.DELETED, RegistryChangeType.CHANGED, token);
             await p.UpdateEntryFileSizeByIdAsync(entry.Id, entry.FileSize,
-                RegistryStatus.IN_SYNC | RegistryStatus.ERROR | RegistryStatus.ERROR_HASH
-                , RegistryStatus.HYDRATED | RegistryStatus.UPDATED, token);
+                RegistryStatus.PLACEHOLDER_IN_SYNC | RegistryStatus.ERROR | RegistryStatus.ERROR_HASH
+                , RegistryStatus.Synced | RegistryStatus.UPDATED, token);
         }, cToken);
 
         // Set properties of entry object so subsequent functions work correct
-        entry.ChangeType |= RegistryChangeType.UPDATED;
+        entry.ChangeType |= RegistryChangeType.CHANGED;
         entry.ChangeType &= ~RegistryChangeType.DELETED;
-        entry.Status &= ~(RegistryStatus.IN_SYNC | RegistryStatus.ERROR | RegistryStatus.ERROR_HASH);
-        entry.Status |= RegistryStatus.HYDRATED | RegistryStatus.UPDATED;
+        entry.Status &= ~(RegistryStatus.PLACEHOLDER_IN_SYNC | RegistryStatus.ERROR | RegistryStatus.ERROR_HASH);
+        entry.Status |= RegistryStatus.Synced | RegistryStatus.UPDATED;
         // The size is read from disk afterwards. The database write above stored the size the
         // entry had before the change.
         entry.FileSize = _fileUtils.GetFileSize(DataPathUtils.GetFullPath(entry));
@@ -273,11 +273,11 @@ public class FileChangedEndpoint : IFileSystemEventEndpoint
             await p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.UPDATED, token);
             // A directory change removes any pending UPDATED or DELETED change type, so the
             // directory is not handled as a content change.
-            await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.UPDATED | RegistryChangeType.DELETED, RegistryChangeType.NONE, token);
+            await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.CHANGED | RegistryChangeType.DELETED, RegistryChangeType.NONE, token);
         }, cToken);
 
         // Set properties of entry object so subsequent functions work correct
-        entry.ChangeType &= ~(RegistryChangeType.UPDATED | RegistryChangeType.DELETED);
+        entry.ChangeType &= ~(RegistryChangeType.CHANGED | RegistryChangeType.DELETED);
 
         await ConcludeFileChangeAsync(entry, cToken);
     }

@@ -112,7 +112,7 @@ namespace TorneTor.Service.FileSystem.Utils {
                 }
 
                 // Revert rename of tenant
-                if (movedEntry.FileType == RegistryType.Tenant) {
+                if (movedEntry.FileType == RegistryType.TENANT) {
                     _logger.Warn($"Renaming tenants is not allowed for {movedEntry.LogName}. Reverting rename.");
                     await RevertRenameOrMoveBeforeRegistryChangesAsync(movedEntry, dstPath, cToken);
                     return;
@@ -256,11 +256,11 @@ namespace TorneTor.Service.FileSystem.Utils {
             }
 
             string dstFileName = Path.GetFileName(dstPath);
-            // The DisplayNameChanged flag is set when the new name differs from the current
+            // The Rename flag is set when the new name differs from the current
             // display name. This is decided before FilePath and DisplayName are overwritten.
             if (movedEntry.DisplayName != dstFileName) {
                 movedEntry.FileName = dstFileName;
-                movedEntry.ChangeType |= RegistryChangeType.DisplayNameChanged;
+                movedEntry.ChangeType |= RegistryChangeType.Rename;
             }
             movedEntry.FilePath = dstPathCleaned;
             movedEntry.DisplayName = dstFileName;
@@ -339,7 +339,7 @@ namespace TorneTor.Service.FileSystem.Utils {
             }
             movedEntry.ParentId = dstDirectory.Id;
             movedEntry.CollectionId = dstDirectory.CollectionId;
-            movedEntry.ChangeType |= RegistryChangeType.ParentChanged;
+            movedEntry.ChangeType |= RegistryChangeType.Moved;
         }
 
         /// <summary>
@@ -367,7 +367,7 @@ namespace TorneTor.Service.FileSystem.Utils {
 
         /// <summary>
         /// Moving into a synced path pulls in content. A document missing on disk gets a download
-        /// ensured. A folder coming from a non-synced path has DeletedFromBackend cleared.
+        /// ensured. A folder coming from a non-synced path gets DELETED.
         /// </summary>
         private async Task UpdateSyncStatusAsync(IRegistryPersistence registryPersistence, IFileTransferPersistence fileTransferPersistence, string srcPath, RegistryEntry entry, string dstPathCleaned, CancellationToken cToken) {
             if (!await _registryPersistenceResource.IsSyncedPathAsync(registryPersistence, entry.FilePath, cToken)) {
@@ -384,7 +384,7 @@ namespace TorneTor.Service.FileSystem.Utils {
                     break;
                 case RegistryType.Folder:
                     if (!await _registryPersistenceResource.IsSyncedPathAsync(registryPersistence, srcPath, cToken)) {
-                        await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.None, RegistryStatus.DeletedFromBackend, cToken);
+                        await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.DELETED, cToken);
                     }
                     break;
             }
@@ -393,10 +393,10 @@ namespace TorneTor.Service.FileSystem.Utils {
         private static async Task<RegistryEntry> ReplaceEntryAsync(IRegistryPersistence registryPersistence, RegistryEntry sourceEntry, RegistryEntry targetEntry, CancellationToken cToken) {
             RegistryEntry affectedEntry = await registryPersistence.LoadByIdAsync(targetEntry.Id, cToken);
 
-            affectedEntry.ChangeType &= ~RegistryChangeType.DeletedInFileSystem;
+            affectedEntry.ChangeType &= ~RegistryChangeType.DELETED;
 
             if (affectedEntry.FileType.IsFileRepresentation()) {
-                affectedEntry.ChangeType |= RegistryChangeType.ContentChanged;
+                affectedEntry.ChangeType |= RegistryChangeType.CHANGED;
                 affectedEntry.Status |= GetMergedStatusOnReplacement(sourceEntry, affectedEntry);
             }
 
@@ -415,15 +415,15 @@ namespace TorneTor.Service.FileSystem.Utils {
 
             // A different BackendId means the two entries are unrelated on the backend, so the
             // source is also flagged HasConflictAfterBackendResolution. With the same BackendId,
-            // only the DeletedInFileSystem change type set below applies.
+            // only the DELETED change type set below applies.
             if (affectedEntry.BackendId != sourceEntry.BackendId) {
                 _logger.Debug($"After replacement source entry {sourceEntry.LogName} will be fully deleted.");
-                await registryPersistence.UpdateStatusByIdAsync(sourceEntry.Id, RegistryStatus.None, RegistryStatus.HasConflictAfterBackendResolution, cToken);
+                await registryPersistence.UpdateStatusByIdAsync(sourceEntry.Id, RegistryStatus.NONE, RegistryStatus.HasConflictAfterBackendResolution, cToken);
             } else {
                 _logger.Debug($"After replacement source entry {sourceEntry.LogName} will be removed from its collection.");
             }
 
-            await registryPersistence.UpdateChangeTypeByIdAsync(sourceEntry.Id, RegistryChangeType.None, RegistryChangeType.DeletedInFileSystem, cToken);
+            await registryPersistence.UpdateChangeTypeByIdAsync(sourceEntry.Id, RegistryChangeType.NONE, RegistryChangeType.DELETED, cToken);
             return affectedEntry;
         }
 

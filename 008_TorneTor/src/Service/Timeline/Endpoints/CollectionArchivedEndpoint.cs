@@ -37,7 +37,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             }
 
             // Don't remove existing child entries, just modify collection entry
-            await _registryPersistence.UpdateStatusByEntityIdAsync(collectionEntry.EntityId, RegistryStatus.Unchanged, RegistryStatus.ArchivedCollection, cToken);
+            await _registryPersistence.UpdateStatusByEntityIdAsync(collectionEntry.EntityId, RegistryStatus.NONE, RegistryStatus.ARCHIVED, cToken);
             // The notification delegate is invoked without awaiting it. With no subscriber,
             // nothing is sent.
             Notification.Notifications.SyncEventOccurredAsync?.Invoke(Utils.SyncEvents.SyncEvent.FromTimelineEvent(collectionEntry, entry));

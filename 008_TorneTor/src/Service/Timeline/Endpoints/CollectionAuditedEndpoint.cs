@@ -52,7 +52,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
             // The audited flag is set before the opt-in check, so it is written even if the
             // collection is deleted just after.
-            await _registryPersistence.UpdateStatusByIdAsync(syncedCollection.Id, RegistryStatus.Unchanged, RegistryStatus.AuditedCollection, cToken);
+            await _registryPersistence.UpdateStatusByIdAsync(syncedCollection.Id, RegistryStatus.NONE, RegistryStatus.Audited, cToken);
             _syncCustomShellStatusService.UpdateSyncStatusById(syncedCollection.Id, nameof(ProcessEventAsync));
 
             // Only auditing enabled by another user can require the current user to opt in.

@@ -35,7 +35,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             }
 
             // Don't remove existing child entries, just modify collection entry
-            await _registryPersistence.UpdateStatusByBackendIdAsync(collectionId, RegistryStatus.Unchanged, RegistryStatus.ExternalLinkCollection, cToken);
+            await _registryPersistence.UpdateStatusByBackendIdAsync(collectionId, RegistryStatus.NONE, RegistryStatus.Linked, cToken);
             _syncCustomShellStatusService.UpdateSyncStatusById(collectionEntry.Id, nameof(ProcessEventAsync));
             Notification.Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTimelineEvent(collectionEntry, entry));
         }

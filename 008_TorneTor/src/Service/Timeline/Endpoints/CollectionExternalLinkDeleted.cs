@@ -38,9 +38,9 @@ namespace TorneTor.Service.Timeline.Endpoints
                 _logger.Warn($"Ignoring external link deletion on collection because the collection {collectionId} does not exist locally.");
                 return;
             }
-            // Replaces the HasExternalLink status flag with SharingLinkOpen on the registry entry,
-            // then refreshes the explorer icon so the overlay matches the new status.
-            await _registryPersistence.UpdateStatusByBackendIdAsync(collectionId, RegistryStatus.HasExternalLink, RegistryStatus.SharingLinkOpen, cToken);
+            // Clears the Linked status flag and flags the entry for an icon update, then
+            // refreshes the explorer icon so the overlay matches the new status.
+            await _registryPersistence.UpdateStatusByBackendIdAsync(collectionId, RegistryStatus.Linked, RegistryStatus.NEEDS_ICON_UPDATE, cToken);
             _syncCustomShellStatusService.UpdateSyncStatusById(collectionEntry.Id);
             Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTimelineEvent(collectionEntry, entry));
         }

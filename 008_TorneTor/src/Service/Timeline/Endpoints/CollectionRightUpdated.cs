@@ -44,13 +44,13 @@ namespace TorneTor.Service.Timeline.Endpoints
             }
             var right = RegistryRightExtensions.FromString(rightString);
             // An unrecognised right string maps to None and is ignored rather than applied.
-            if (right == RegistryRight.None)
+            if (right == RegistryRight.NONE)
             {
                 _logger.Debug($"Ignoring collection right update for '{collectionId}'. The right '{rightString}' is not valid.");
                 return;
             }
             // Owner rights are not applied here; ownership changes arrive through their own event.
-            if (right == RegistryRight.Owner)
+            if (right == RegistryRight.OWNER)
             {
                 _logger.Debug($"Ignoring collection right update for '{collectionId}'. The right '{right}' is not processed by this endpoint.");
                 return;
@@ -64,7 +64,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             _logger.Info($"Collection rights update for {collectionEntry.LogName} from '{collectionEntry.Right}' to '{right}'.");
             // The right is applied by backend collection id. The loaded entry is used only for the
             // log line and the notification.
-            await _rightsResource.UpdateRightsOnEntryAsync(collectionId, right, type == "user" ? RightsShareTargetType.Self : RightsShareTargetType.Team, assigneeId, cToken);
+            await _rightsResource.UpdateRightsOnEntryAsync(collectionId, right, type == "user" ? RightsShareTargetType.USER : RightsShareTargetType.GROUP, assigneeId, cToken);
             Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTimelineEvent(collectionEntry, entry));
         }
     }

@@ -123,7 +123,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
             // Pending local moves take precedence. Moving the file now would overwrite the user's
             // own move before it is uploaded.
-            if ((documentEntry.ChangeType & RegistryChangeType.LocalMove) == RegistryChangeType.LocalMove)
+            if ((documentEntry.ChangeType & RegistryChangeType.Moved) == RegistryChangeType.Moved)
             {
                 _logger.DebugFormat("Document '{0}' is marked as local move. Will not add to folder '{1}'.", documentId, targetFolder.BackendId);
                 return;

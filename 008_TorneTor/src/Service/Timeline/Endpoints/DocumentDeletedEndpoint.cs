@@ -112,7 +112,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
             foreach (RegistryEntry registryEntry in entries)
             {
-                if ((registryEntry.ChangeType & RegistryChangeType.LocalMove) == RegistryChangeType.LocalMove)
+                if ((registryEntry.ChangeType & RegistryChangeType.Moved) == RegistryChangeType.Moved)
                 {
                     _logger.Debug("Document " + registryEntry.LogName + " was moved locally but deleted remotely.");
                     continue;

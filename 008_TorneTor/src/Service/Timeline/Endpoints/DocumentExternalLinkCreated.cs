@@ -41,10 +41,10 @@ namespace TorneTor.Service.Timeline.Endpoints
                 return;
             }
 
-            // Sets no status flags, and clears RemoteModification and ConflictedLocalChange on all
-            // matching entries.
+            // Clears no status flags, and sets Linked and NEEDS_ICON_UPDATE on all matching
+            // entries.
             await _registryPersistence.UpdateStatusByBackendIdAsync(documentId,
-                RegistryStatus.None, RegistryStatus.RemoteModification | RegistryStatus.ConflictedLocalChange, cToken);
+                RegistryStatus.NONE, RegistryStatus.Linked | RegistryStatus.NEEDS_ICON_UPDATE, cToken);
 
             // Shell status is refreshed for every local copy, not just the first.
             _syncCustomShellStatusService.UpdateSyncStatusByIds(affectedEntries.Select(o => o.Id), nameof(ProcessEventAsync));

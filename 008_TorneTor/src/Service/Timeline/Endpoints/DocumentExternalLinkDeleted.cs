@@ -40,10 +40,10 @@ namespace TorneTor.Service.Timeline.Endpoints
                 return;
             }
 
-            // Marks all matching entries as RemoteModification and clears ConflictedLocalChange,
-            // unlike link creation, which clears both.
+            // Clears Linked on all matching entries and sets NEEDS_ICON_UPDATE, unlike link
+            // creation, which sets both.
             await _registryPersistence.UpdateStatusByBackendIdAsync(documentId,
-                RegistryStatus.RemoteModification, RegistryStatus.ConflictedLocalChange, cToken);
+                RegistryStatus.Linked, RegistryStatus.NEEDS_ICON_UPDATE, cToken);
 
             _syncCustomShellStatusService.UpdateSyncStatusByIds(affectedEntries.Select(o => o.Id), nameof(ProcessEventAsync));
 

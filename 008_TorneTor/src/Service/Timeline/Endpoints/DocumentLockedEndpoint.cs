@@ -44,7 +44,7 @@ namespace TorneTor.Service.Timeline.Endpoints
                 return;
             }
 
-            var registry = await _registryPersistence.LoadFirstByBackendIdAsync(documentId, RegistryType.File, cToken);
+            var registry = await _registryPersistence.LoadFirstByBackendIdAsync(documentId, RegistryType.Document, cToken);
 
             if (registry == null)
             {

@@ -144,7 +144,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
             // A pending local move takes precedence over the server move, so the event is dropped
             // to keep the user's local location.
-            if (registryEntry.ChangeType.HasFlag(RegistryChangeType.ChangedLocation))
+            if (registryEntry.ChangeType.HasFlag(RegistryChangeType.Moved))
             {
                 _logger.WarnFormat("Skipping document {0} move to folder '{1}', as it has been moved locally.", registryEntry.LogName, targetFolderId);
                 return false;

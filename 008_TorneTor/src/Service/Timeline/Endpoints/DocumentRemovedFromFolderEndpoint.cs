@@ -167,7 +167,7 @@ namespace TorneTor.Service.Timeline.Endpoints
                 throw new TemporaryException("File to move is locked.");
             }
 
-            if (registryEntry.ChangeType.HasFlag(RegistryChangeType.ChangedLocation))
+            if (registryEntry.ChangeType.HasFlag(RegistryChangeType.Moved))
             {
                 _logger.WarnFormat("Skipping document {0} move to collection root, as it has been moved locally.", registryEntry.LogName);
                 return false;

@@ -46,7 +46,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
             // A document can be synced in more than one place, so every registry entry is loaded
             // and each one is checked on its own.
-            var localEntries = (await _registryPersistence.LoadByBackendIdAsync(documentId, RegistryType.FILE, cToken)).ToList();
+            var localEntries = (await _registryPersistence.LoadByBackendIdAsync(documentId, RegistryType.Document, cToken)).ToList();
 
             if (localEntries.Count == 0)
             {

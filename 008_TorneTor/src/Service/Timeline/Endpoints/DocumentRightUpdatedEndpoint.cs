@@ -44,7 +44,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             }
 
             var right = rightString.FromString();
-            if (right == RegistryRight.UNKNOWN)
+            if (right == RegistryRight.NONE)
             {
                 _logger.Debug($"Ignoring document right update for '{documentId}'. The right '{rightString}' is not valid.");
                 return;
@@ -69,7 +69,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             _logger.Info($"Document '{documentId}' rights update to '{right}'.");
 
             // Any sharee type other than "user" is treated as a group.
-            await _rightsResource.UpdateRightsOnEntryAsync(documentId, right, typeString == "user" ? RightsShareTargetType.User : RightsShareTargetType.Group, assigneeId, cToken);
+            await _rightsResource.UpdateRightsOnEntryAsync(documentId, right, typeString == "user" ? RightsShareTargetType.USER : RightsShareTargetType.GROUP, assigneeId, cToken);
 
             Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTimelineEvent(documentEntry, entry));
         }

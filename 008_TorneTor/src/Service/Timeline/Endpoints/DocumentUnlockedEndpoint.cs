@@ -40,7 +40,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             if (lockAction != "create-new-version")
                 return;
 
-            var registry = await _registryPersistence.LoadFirstByBackendIdAsync(documentId, RegistryType.FILE, cToken);
+            var registry = await _registryPersistence.LoadFirstByBackendIdAsync(documentId, RegistryType.Document, cToken);
             if (registry is null)
             {
                 _logger.Debug($"Ignoring lock removal as document with Id '{documentId}' is not synced.");

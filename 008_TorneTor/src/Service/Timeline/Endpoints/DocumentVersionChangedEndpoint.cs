@@ -63,7 +63,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
             // This first load only lets the handler return early before it fetches metadata when
             // nothing is synced.
-            var localEntries = (await _registryPersistence.LoadByBackendIdAsync(documentId, RegistryType.FILE, cToken)).ToList();
+            var localEntries = (await _registryPersistence.LoadByBackendIdAsync(documentId, RegistryType.Document, cToken)).ToList();
             if (localEntries.Count == 0)
             {
                 _logger.Debug($"No local files found for document '{documentId}'. Won't update.");
@@ -75,7 +75,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
             // The entries are loaded again after the server call, because the registry may have
             // changed while it was waiting.
-            localEntries = (await _registryPersistence.LoadByBackendIdAsync(documentId, RegistryType.FILE, cToken)).ToList();
+            localEntries = (await _registryPersistence.LoadByBackendIdAsync(documentId, RegistryType.Document, cToken)).ToList();
             var entriesNeedUpdating = FilterEntriesNeedUpdating(localEntries, documentMetadata);
 
             if (entriesNeedUpdating.Count == 0)

@@ -86,7 +86,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             // the collection entry.
             if (parent == null || parent == "none")
             {
-                return _registryPersistence.LoadFirstByBackendIdAsync(collection, RegistryType.COLLECTION, cToken);
+                return _registryPersistence.LoadFirstByBackendIdAsync(collection, RegistryType.Collection, cToken);
             }
 
             return _registryPersistence.LoadFolderByIdAsync(parent, cToken);

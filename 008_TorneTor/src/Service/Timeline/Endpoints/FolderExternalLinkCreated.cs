@@ -54,9 +54,9 @@ namespace TorneTor.Service.Timeline.Endpoints
 				return;
 			}
 
-			// Clears both external-link-missing flags and sets none, marking the folder as having
-			// a link again.
-			await _registryPersistence.UpdateStatusByBackendIdAsync(folderId, RegistryStatus.None, RegistryStatus.ExternalLinkMissingRemote | RegistryStatus.ExternalLinkMissing, cToken).ConfigureAwait(true);
+			// Clears none and sets Linked and NEEDS_ICON_UPDATE, marking the folder as having a
+			// link again.
+			await _registryPersistence.UpdateStatusByBackendIdAsync(folderId, RegistryStatus.NONE, RegistryStatus.Linked | RegistryStatus.NEEDS_ICON_UPDATE, cToken).ConfigureAwait(true);
 
 			// Update folders status in shell extension
 			_syncCustomShellStatusService.UpdateSyncStatusById(folderEntry.Id);

@@ -54,9 +54,9 @@ namespace TorneTor.Service.Timeline.Endpoints
 				return;
 			}
 
-			// Sets ExternalLinkMissingRemote and clears ExternalLinkMissing, the reverse of the
+			// Clears Linked and sets NEEDS_ICON_UPDATE, the reverse of the
 			// flag change made when a link is created.
-			await _registryPersistence.UpdateStatusByBackendIdAsync(folderId, RegistryStatus.ExternalLinkMissingRemote, RegistryStatus.ExternalLinkMissing, cToken).ConfigureAwait(true);
+			await _registryPersistence.UpdateStatusByBackendIdAsync(folderId, RegistryStatus.Linked, RegistryStatus.NEEDS_ICON_UPDATE, cToken).ConfigureAwait(true);
 
 			// Update folders status in shell extension
 			_syncCustomShellStatusService.UpdateSyncStatusById(folderEntry.Id);

@@ -59,7 +59,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 			// endpoint does not handle.
 			RegistryRight registryRight = right.FromString();
 
-			if (registryRight == RegistryRight.None)
+			if (registryRight == RegistryRight.NONE)
 			{
 				_logger.Debug($"Ignoring folder right update for '{folderId}'. The right '{right}' is not valid.");
 				return;
@@ -84,7 +84,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 			_logger.Info($"Folder rights update for {folderEntry.LogName} from '{folderEntry.Right}' to '{registryRight}'.");
 
 			// Any sharee type other than "user" is treated as a team.
-			await _rightsResource.UpdateRightsOnEntryAsync(folderId, registryRight, type == "user" ? RightsShareTargetType.User : RightsShareTargetType.Team, assigneeId, cToken).ConfigureAwait(true);
+			await _rightsResource.UpdateRightsOnEntryAsync(folderId, registryRight, type == "user" ? RightsShareTargetType.USER : RightsShareTargetType.GROUP, assigneeId, cToken).ConfigureAwait(true);
 
 			// Notify locally updated folder to trigger clearing snooze timer
 			Notifications.SyncEventOccurredAsync?.Invoke(

@@ -108,14 +108,14 @@ namespace TorneTor.Service.Timeline.Endpoints
 		{
 			// Returns when the flag is already set, so repeated share events do not rewrite the
 			// registry or refresh the icon.
-			if (folderEntry == null || folderEntry.Status.HasFlag(RegistryStatus.FolderIsShare))
+			if (folderEntry == null || folderEntry.Status.HasFlag(RegistryStatus.Shared))
 			{
 				return;
 			}
 
-			await _registryPersistence.UpdateStatusByIdAsync(folderEntry.Id, RegistryStatus.None, RegistryStatus.FolderIsShare, cToken).ConfigureAwait(true);
+			await _registryPersistence.UpdateStatusByIdAsync(folderEntry.Id, RegistryStatus.NONE, RegistryStatus.Shared, cToken).ConfigureAwait(true);
 			// Updates the in-memory entry too, so it matches the row just written.
-			folderEntry.Status |= RegistryStatus.FolderIsShare;
+			folderEntry.Status |= RegistryStatus.Shared;
 			_shellStatusService.UpdateSyncStatusById(folderEntry.Id);
 		}
 

@@ -99,7 +99,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 
                 // Only a folder directly under a tenant folder can count as an unshare. Deeper
                 // folders stay in place because their parent is still synced.
-                var processedAsUnShare = parentEntry.FileType == RegistryType.TenantFolder;
+                var processedAsUnShare = parentEntry.FileType == RegistryType.TENANT;
 
                 processedAsUnShare = processedAsUnShare && await IsFolderOnlyVisibleViaPublicCollectionAsync(userId, folderOnServer, cToken);
 
@@ -125,7 +125,7 @@ namespace TorneTor.Service.Timeline.Endpoints
                     // Rights are cleared before the status changes, so the shell overlay that
                     // updates next shows the new state.
                     await _rightsResource.ClearRightsAsync(folderEntry.BackendId, cToken);
-                    await _registryPersistence.UpdateStatusByIdAsync(folderEntry.Id, RegistryStatus.NoLongerShared, RegistryStatus.None, cToken);
+                    await _registryPersistence.UpdateStatusByIdAsync(folderEntry.Id, RegistryStatus.Shared, RegistryStatus.NONE, cToken);
                     _shellStatusService.UpdateSyncStatusById(folderEntry.Id);
                     Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTimelineEvent(folderEntry, entry));
                 }

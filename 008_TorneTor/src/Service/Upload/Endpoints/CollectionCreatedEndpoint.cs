@@ -30,7 +30,7 @@ namespace TorneTor.Service.Upload.Endpoints
         public CollectionCreatedEndpoint(ICollectionsRestClient collectionsRestClient, IResolutionRoot resolutionRoot,
             IUserSyncResource userSyncResource, IPlaceholderIntegrityResource placeholderIntegrityResource,
             ISyncCustomShellStatusService shellStatusService, CollectionRevertCreateResource revertResource)
-            : base(RegistryType.COLLECTION, RegistryChangeType.Create, revertResource, resolutionRoot)
+            : base(RegistryType.Collection, RegistryChangeType.Create, revertResource, resolutionRoot)
         {
             _collectionsRestClient = collectionsRestClient;
             _userSyncResource = userSyncResource;

@@ -29,7 +29,7 @@ namespace TorneTor.Service.Upload.Endpoints
 
         public CollectionDeletedEndpoint(CollectionRevertDeleteResource collectionRevertDelete,
             ICollectionSyncResource collectionSyncResource, ICollectionRestClient collectionRestClient, IResolutionRoot resolutionRoot, IRegistryPersistenceResource registryPersistenceResource)
-            : base(RegistryType.COLLECTION, RegistryChangeType.Delete, collectionRevertDelete, resolutionRoot)
+            : base(RegistryType.Collection, RegistryChangeType.DELETED, collectionRevertDelete, resolutionRoot)
         {
             _collectionSyncResource = collectionSyncResource;
             _collectionRestClient = collectionRestClient;
@@ -76,7 +76,7 @@ namespace TorneTor.Service.Upload.Endpoints
         {
             // The permanent-delete flag selects the erase call, which is the only path that
             // reports remaining documents and folders.
-            if (entry.Status.HasFlag(RegistryStatus.WantsPermanentDelete))
+            if (entry.Status.HasFlag(RegistryStatus.ERASE_REQUESTED))
             {
                 HashSet<string> remainedDocuments = null;
                 HashSet<string> remainedFolders = null;

@@ -16,7 +16,7 @@ internal sealed class CollectionMovedEndpoint : UpstreamEndpoint
 	private readonly ILog _logger = LogManager.GetLogger(typeof(CollectionMovedEndpoint));
 
 	public CollectionMovedEndpoint(IResolutionRoot resolutionRoot)
-	    : base(RegistryType.COLLECTION, RegistryChangeType.MOVED, resolutionRoot)
+	    : base(RegistryType.Collection, RegistryChangeType.Moved, resolutionRoot)
 	{
 	}
 

@@ -27,7 +27,7 @@ internal sealed class CollectionRenamedEndpoint : UpstreamEndpoint
 	private readonly ILog _logger = LogManager.GetLogger(typeof(CollectionRenamedEndpoint));
 
 	public CollectionRenamedEndpoint(CollectionRevertRenameResource revertRenameResource, ICollectionRestClient collectionRestClient, IResolutionRoot resolutionRoot, IPlaceholderIntegrityResource placeholderIntegrityResource, IFileSystemResource fileSystemResource)
-	    : base(RegistryType.COLLECTION, RegistryChangeType.RENAMED, revertRenameResource, resolutionRoot)
+	    : base(RegistryType.Collection, RegistryChangeType.Rename, revertRenameResource, resolutionRoot)
 	{
 		_collectionRestClient = collectionRestClient;
 		_placeholderIntegrityResource = placeholderIntegrityResource;
@@ -41,7 +41,7 @@ internal sealed class CollectionRenamedEndpoint : UpstreamEndpoint
 			_logger.Warn("Collection " + entry.LogName + " is not synced. Will create collection at new location instead.");
 			// A collection without a backend id has nothing to rename remotely, so the change is
 			// handled as a creation instead.
-			return RerouteEntryToEndpointOfType(entry, RegistryChangeType.CREATED, cToken);
+			return RerouteEntryToEndpointOfType(entry, RegistryChangeType.Create, cToken);
 		}
 		return RenameCollectionRemotelyAsync(entry, cToken);
 	}
@@ -76,7 +76,7 @@ internal sealed class CollectionRenamedEndpoint : UpstreamEndpoint
 	public override Task ConcludeChangeInRegistryAsync(RegistryEntry entry, CancellationToken cToken)
 	{
 		// Clears only the RENAMED bit, so other pending change flags on the same entry stay set.
-		entry.ChangeType &= ~RegistryChangeType.RENAMED;
+		entry.ChangeType &= ~RegistryChangeType.Rename;
 		return DbExecutor.ExecuteAsync<IRegistryPersistence>((IRegistryPersistence persistence, CancellationToken token) => persistence.MarkAsRenamedAsync(entry.EntityId, entry.FileName, 0L, token), cToken);
 	}
 }

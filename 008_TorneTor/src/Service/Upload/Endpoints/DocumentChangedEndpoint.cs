@@ -34,7 +34,7 @@ internal sealed class DocumentChangedEndpoint : UpstreamEndpoint
 	private readonly ILog _logger = LogManager.GetLogger(typeof(DocumentChangedEndpoint));
 
 	public DocumentChangedEndpoint(IFileTransferService fileTransferService, IResolutionRoot resolutionRoot, ISettingsResource settingsResource, IRightsResource rightsResource, IConflictCreator conflictCreator, IPlaceholderInfoStoreResource placeholderInfoStore)
-	    : base(RegistryType.DOCUMENT, RegistryChangeType.CHANGED, resolutionRoot)
+	    : base(RegistryType.Document, RegistryChangeType.CHANGED, resolutionRoot)
 	{
 		_fileTransferService = fileTransferService;
 		_settingsResource = settingsResource;
@@ -74,9 +74,9 @@ internal sealed class DocumentChangedEndpoint : UpstreamEndpoint
 	{
 		// An explicit upload request goes ahead even when auto-upload is off; its flag is cleared
 		// first so the request is used only once.
-		if (entry.Status.HasFlag(RegistryStatus.UPLOAD_REQUESTED))
+		if (entry.Status.HasFlag(RegistryStatus.SyncConfirmed))
 		{
-			await DbExecutor.ExecuteAsync<IRegistryPersistence>((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.UPLOAD_REQUESTED, RegistryStatus.NONE, token), cToken);
+			await DbExecutor.ExecuteAsync<IRegistryPersistence>((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.SyncConfirmed, RegistryStatus.NONE, token), cToken);
 		}
 		else if (!_settingsResource.AutoUploadChanges)
 		{
@@ -89,7 +89,7 @@ internal sealed class DocumentChangedEndpoint : UpstreamEndpoint
 			_logger.Debug("Entry " + entry.LogName + " is not tracked. Will treat it as creation at moved location instead.");
 			// A document with no backend id cannot be updated remotely, so it is uploaded as a new
 			// document.
-			await RerouteEntryToEndpointOfType(entry, RegistryChangeType.CREATED, cToken);
+			await RerouteEntryToEndpointOfType(entry, RegistryChangeType.Create, cToken);
 		}
 		else if (!entry.ExistsInFileSystem)
 		{

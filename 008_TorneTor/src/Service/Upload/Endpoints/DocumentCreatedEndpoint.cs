@@ -20,7 +20,7 @@ public sealed class DocumentCreatedEndpoint : UpstreamEndpoint, IDocumentCreated
 	private readonly ILog _logger = LogManager.GetLogger(typeof(DocumentCreatedEndpoint));
 
 	public DocumentCreatedEndpoint(DocumentRevertCreateResource revertResource, IFileTransferService fileTransferService, IResolutionRoot resolutionRoot)
-	    : base(RegistryType.DOCUMENT, RegistryChangeType.CREATED, revertResource, resolutionRoot)
+	    : base(RegistryType.Document, RegistryChangeType.Create, revertResource, resolutionRoot)
 	{
 		_fileTransferService = fileTransferService;
 	}
@@ -48,7 +48,7 @@ public sealed class DocumentCreatedEndpoint : UpstreamEndpoint, IDocumentCreated
 	public override Task ConcludeChangeInRegistryAsync(RegistryEntry entry, CancellationToken cToken)
 	{
 		// Clears only the CREATED bit, leaving other pending flags on the entry untouched.
-		entry.ChangeType &= ~RegistryChangeType.CREATED;
-		return DbExecutor.ExecuteAsync<IRegistryPersistence>((IRegistryPersistence registryPersistence, CancellationToken token) => registryPersistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.CREATED, RegistryChangeType.NONE, token), cToken);
+		entry.ChangeType &= ~RegistryChangeType.Create;
+		return DbExecutor.ExecuteAsync<IRegistryPersistence>((IRegistryPersistence registryPersistence, CancellationToken token) => registryPersistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.Create, RegistryChangeType.NONE, token), cToken);
 	}
 }

@@ -35,7 +35,7 @@ internal sealed class DocumentDeletedEndpoint : UpstreamEndpoint
 	private readonly ILog _logger = LogManager.GetLogger(typeof(DocumentDeletedEndpoint));
 
 	public DocumentDeletedEndpoint(IDocumentRevertDeleteResource documentRevertDelete, IDocumentRestClient documentRestClient, IFolderRestClient folderRestClient, ICollectionRestClient collectionRestClient, IFileSystemResource fileSystemResource, IResolutionRoot resolutionRoot, IRegistryPersistenceResource registryPersistenceResource)
-	    : base(RegistryType.DOCUMENT, RegistryChangeType.DELETED, documentRevertDelete, resolutionRoot)
+	    : base(RegistryType.Document, RegistryChangeType.DELETED, documentRevertDelete, resolutionRoot)
 	{
 		_documentRestClient = documentRestClient;
 		_folderRestClient = folderRestClient;
@@ -105,7 +105,7 @@ internal sealed class DocumentDeletedEndpoint : UpstreamEndpoint
 		RegistryEntry entryParent = await DbExecutor.InvokeAsync((IRegistryPersistence persistence, CancellationToken token) => persistence.LoadByIdAsync(entry.ParentId, token), cToken);
 		// Only a folder parent with a backend id can be removed from; any other parent only logs
 		// an error.
-		if (entryParent.FileType == RegistryType.FOLDER && entryParent.BackendId != null)
+		if (entryParent.FileType == RegistryType.Folder && entryParent.BackendId != null)
 		{
 			_logger.Debug($"Removing document {entry.LogName} from folder {entryParent.LogName}.");
 			await _folderRestClient.RemoveDocumentAsync(entry.UserId, entry.BackendId, entryParent.BackendId, createNewVersionOfParentFolder: true, cToken);

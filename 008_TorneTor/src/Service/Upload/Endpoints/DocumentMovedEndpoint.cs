@@ -35,7 +35,7 @@ namespace TorneTor.Service.Upload.Endpoints
         private readonly IDocumentsRestClient _documentsRestClient;
         private readonly ILog _logger = LogManager.GetLogger(typeof(DocumentMovedEndpoint));
         /// <inheritdoc />
-        public DocumentMovedEndpoint(DocumentRevertMoveResource documentRevertMove, IDocumentRestClient documentRestClient, IFolderRestClient folderRestClient, ICollectionRestClient collectionRestClient, IFileSystemResource fileSystemResource, Ninject.Syntax.IResolutionRoot resolutionRoot, IPlaceholderIntegrityResource placeholderIntegrityResource, IRegistryPersistenceResource registryPersistenceResource, IFilePinResource filePinResource, IDocumentsRestClient documentsRestClient) : base(RegistryType.File, RegistryChangeType.UpdatedLocation, documentRevertMove, resolutionRoot)
+        public DocumentMovedEndpoint(DocumentRevertMoveResource documentRevertMove, IDocumentRestClient documentRestClient, IFolderRestClient folderRestClient, ICollectionRestClient collectionRestClient, IFileSystemResource fileSystemResource, Ninject.Syntax.IResolutionRoot resolutionRoot, IPlaceholderIntegrityResource placeholderIntegrityResource, IRegistryPersistenceResource registryPersistenceResource, IFilePinResource filePinResource, IDocumentsRestClient documentsRestClient) : base(RegistryType.Document, RegistryChangeType.Moved, documentRevertMove, resolutionRoot)
         {
             _documentRestClient = documentRestClient;
             _folderRestClient = folderRestClient;
@@ -59,9 +59,9 @@ namespace TorneTor.Service.Upload.Endpoints
         /// <inheritdoc />
         public override async Task ConcludeChangeInRegistryAsync(RegistryEntry entry, CancellationToken cToken)
         {
-            // Clears only the UpdatedLocation flag; other pending change flags on the entry stay
+            // Clears only the Moved flag; other pending change flags on the entry stay
             // set for their own endpoints.
-            entry.ChangeType = entry.ChangeType & ~RegistryChangeType.UpdatedLocation;
+            entry.ChangeType = entry.ChangeType & ~RegistryChangeType.Moved;
             await DbExecutor.ExecuteAsync<IRegistryPersistence>((persistence, token) => persistence.MarkAsMovedAsync(entry.Id, entry.ParentId, token), cToken);
         }
 
@@ -92,7 +92,7 @@ namespace TorneTor.Service.Upload.Endpoints
             if (!entry.HasBackendConnection)
             {
                 _logger.Warn($"Entry {entry.LogName} is not tracked. Will treat it as creation at moved location instead.");
-                await RerouteEntryToEndpointOfType(entry, RegistryChangeType.New, cToken);
+                await RerouteEntryToEndpointOfType(entry, RegistryChangeType.Create, cToken);
                 return false;
             }
 

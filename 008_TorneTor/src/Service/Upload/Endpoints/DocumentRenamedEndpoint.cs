@@ -25,7 +25,7 @@ namespace TorneTor.Service.Upload.Endpoints
         private readonly ILog _logger = LogManager.GetLogger(typeof(DocumentRenamedEndpoint));
 
         public DocumentRenamedEndpoint(DocumentRevertRenameResource revertRenameResource, IDocumentRestClient documentRestClient, IFileSystemResource fileSystemResource, Ninject.Syntax.IResolutionRoot resolutionRoot, IPlaceholderIntegrityResource placeholderIntegrityResource, IFilePinResource filePinResource)
-            : base(RegistryType.File, RegistryChangeType.UpdatedName, revertRenameResource, resolutionRoot)
+            : base(RegistryType.Document, RegistryChangeType.Rename, revertRenameResource, resolutionRoot)
         {
             _documentRestClient = documentRestClient;
             _fileSystemResource = fileSystemResource;
@@ -46,7 +46,7 @@ namespace TorneTor.Service.Upload.Endpoints
                 if (!entry.HasBackendConnection)
                 {
                     _logger.Debug($"Entry {entry.LogName} is not tracked and cannot be renamed remotely. Will treat it as creation instead.");
-                    await RerouteEntryToEndpointOfType(entry, RegistryChangeType.New, cToken);
+                    await RerouteEntryToEndpointOfType(entry, RegistryChangeType.Create, cToken);
                     return;
                 }
 
@@ -79,8 +79,8 @@ namespace TorneTor.Service.Upload.Endpoints
 
         public override Task ConcludeChangeInRegistryAsync(RegistryEntry entry, CancellationToken cToken)
         {
-            // Clears only the UpdatedName flag and persists the name and version together.
-            entry.ChangeType = entry.ChangeType & ~RegistryChangeType.UpdatedName;
+            // Clears only the Rename flag and persists the name and version together.
+            entry.ChangeType = entry.ChangeType & ~RegistryChangeType.Rename;
             return DbExecutor.ExecuteAsync<IRegistryPersistence>((registryPersistence, token) => registryPersistence.MarkAsRenamedAsync(entry.EntityId, entry.FileName, entry.Version, token), cToken);
         }
     }

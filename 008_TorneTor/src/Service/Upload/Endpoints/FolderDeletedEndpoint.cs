@@ -22,7 +22,7 @@ namespace TorneTor.Service.Upload.Endpoints
         private readonly ILog           _logger = LogManager.GetLogger(typeof(FolderDeletedEndpoint));
 
         public FolderDeletedEndpoint(IFolderRevertDeleteResource folderRevertDelete, IFolderRestClient folderRestClient, IResolutionRoot resolutionRoot)
-            : base(RegistryType.Folder, RegistryChangeType.FolderDeleted, folderRevertDelete, resolutionRoot)
+            : base(RegistryType.Folder, RegistryChangeType.DELETED, folderRevertDelete, resolutionRoot)
         {
             _folderRestClient = folderRestClient;
         }
@@ -74,9 +74,9 @@ namespace TorneTor.Service.Upload.Endpoints
         {
             try
             {
-                // Folders holding encrypted documents use the erase call, which reports the
+                // Folders marked for erasing use the erase call, which reports the
                 // children the server left in place instead of deleting the folder outright.
-                if (entry.Status.HasFlag(RegistryStatus.ContainsEncryptedDocuments))
+                if (entry.Status.HasFlag(RegistryStatus.ERASE_REQUESTED))
                 {
                     HashSet<string> remainingDocuments = null, remainingFolders = null;
                     var response = await _folderRestClient.EraseFolderAsync(entry.UserId, entry.BackendId, ignoreFolderChildren: true, cToken);

@@ -26,7 +26,7 @@ namespace TorneTor.Service.Upload.Endpoints
 
         public FolderRenamedEndpoint(FolderRevertRenameResource folderRevertRename, IResolutionRoot resolutionRoot, IFileSystemResource fileSystemResource,
                                         IPlaceholderIntegrityResource placeholderResource, IFolderRestClient folderRestClient)
-            : base(RegistryType.Folder, RegistryChangeType.FolderRenamed, folderRevertRename, resolutionRoot)
+            : base(RegistryType.Folder, RegistryChangeType.Rename, folderRevertRename, resolutionRoot)
         {
             _fileSystemResource          = fileSystemResource;
             _placeholderIntegrityResource = placeholderResource;
@@ -40,7 +40,7 @@ namespace TorneTor.Service.Upload.Endpoints
             if (entry.HasBackendConnection == false)
             {
                 _logger.Debug("Entry " + entry.LogName + " is not tracked. Will treat it as creation at moved location instead.");
-                await RerouteEntryToEndpointOfType(entry, RegistryChangeType.FolderCreated, cToken);
+                await RerouteEntryToEndpointOfType(entry, RegistryChangeType.Create, cToken);
                 return;
             }
 
@@ -77,7 +77,7 @@ namespace TorneTor.Service.Upload.Endpoints
         /// </summary>
         public override Task ConcludeChangeInRegistryAsync(RegistryEntry entry, CancellationToken cToken)
         {
-            entry.ChangeType &= ~RegistryChangeType.FolderRenamed;
+            entry.ChangeType &= ~RegistryChangeType.Rename;
 
             return DbExecutor.ExecuteAsync<IRegistryPersistence>((persistence, token) => persistence.MarkAsRenamedAsync(entry.EntityId, entry.FileName, 0, token), cToken);
         }

@@ -90,7 +90,7 @@ namespace TorneTor.Service.Upload.Endpoints
             // likewise swaps just this change type for None.
             entry.ChangeType &= ~HandledChangeType;
 
-            return DbExecutor.ExecuteAsync<IRegistryPersistence>((persistence, token) => persistence.UpdateChangeTypeByIdAsync(entry.Id, HandledChangeType, RegistryChangeType.None, token), cToken);
+            return DbExecutor.ExecuteAsync<IRegistryPersistence>((persistence, token) => persistence.UpdateChangeTypeByIdAsync(entry.Id, HandledChangeType, RegistryChangeType.NONE, token), cToken);
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using TorneTor.Model.Registry;
+
 namespace TorneTor.Persistence.Db.Update.Scripts
 {
     [DbUpdateVersion(18)]
@@ -19,10 +21,10 @@ namespace TorneTor.Persistence.Db.Update.Scripts
                 $"UPDATE Registry\r\n" +
                 $"SET\r\n" +
                 $"	Right = CASE\r\n" +
-                $"		WHEN Status & {V18_OWNED_REGISTRY_STATUS} <> 0 THEN {(int)RegistryRight.owner_right}\r\n" +
-                $"		WHEN FileType = {(int)RegistryFileType.Directory} THEN {(int)RegistryRight.walk_right}\r\n" +
-                $"		WHEN FileType = {(int)RegistryFileType.HtmlShortcut} THEN {(int)RegistryRight.owner_right}\r\n" +
-                $"		ELSE {(int)RegistryRight.read_right}\r\n" +
+                $"		WHEN Status & {V18_OWNED_REGISTRY_STATUS} <> 0 THEN {(int)RegistryRight.OWNER}\r\n" +
+                $"		WHEN FileType = {(int)RegistryFileType.Directory} THEN {(int)RegistryRight.VIEWER}\r\n" +
+                $"		WHEN FileType = {(int)RegistryFileType.HtmlShortcut} THEN {(int)RegistryRight.OWNER}\r\n" +
+                $"		ELSE {(int)RegistryRight.VIEWER}\r\n" +
                 $"	END,\r\n" +
                 $"	Status = CASE\r\n" +
                 $"		WHEN Status & {V18_OWNED_REGISTRY_STATUS} <> 0 THEN Status & ~{V18_OWNED_REGISTRY_STATUS}\r\n" +

@@ -1,3 +1,5 @@
+using TorneTor.Model.Registry;
+
 namespace TorneTor.Persistence.Db.Update.Scripts
 {
     [DbUpdateVersion(19)]
@@ -16,11 +18,11 @@ namespace TorneTor.Persistence.Db.Update.Scripts
                 $"UPDATE Registry\r\n" +
                 $"SET\r\n" +
                 $"	RightTargetId = CASE\r\n" +
-                $"		WHEN Right = {(int)RegistryRight.owner_right} THEN UserId\r\n" +
+                $"		WHEN Right = {(int)RegistryRight.OWNER} THEN UserId\r\n" +
                 $"	    ELSE NULL\r\n" +
                 $"	END,\r\n" +
                 $"	RightShareType = CASE\r\n" +
-                $"	    WHEN Right = {(int)RegistryRight.owner_right} THEN {(int)SharePermission.INVALID}\r\n" +
+                $"	    WHEN Right = {(int)RegistryRight.OWNER} THEN {(int)SharePermission.INVALID}\r\n" +
                 $"	    ELSE 0\r\n" +
                 $"	END;");
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace TorneTor.Model
+namespace TorneTor.Model.ChangeTracking
 {
     /// <summary>
     /// Tracks changes made to properties of an object and records the changed property names.
@@ -11,6 +11,16 @@ namespace TorneTor.Model
         /// Contains the names of changed values.
         /// </summary>
         private ISet<string> _changedValues;
+
+        /// <summary>
+        /// Contains the new values of changed properties that are not flag enums, by name.
+        /// </summary>
+        private IDictionary<string, object> _defaultChanges;
+
+        /// <summary>
+        /// Contains the bits added and removed on changed flag enum properties, by name.
+        /// </summary>
+        private IDictionary<string, FlagsChange> _flagsChanges;
 
         /// <summary>
         /// Indicates if the tracker is currently tracking changes.
@@ -35,6 +45,8 @@ namespace TorneTor.Model
         {
             // The set is kept and emptied, so later changes reuse it.
             _changedValues?.Clear();
+            _defaultChanges?.Clear();
+            _flagsChanges?.Clear();
         }
 
         /// <summary>
@@ -44,6 +56,8 @@ namespace TorneTor.Model
         public void ResetChange(string attributeName)
         {
             _changedValues?.Remove(attributeName);
+            _defaultChanges?.Remove(attributeName);
+            _flagsChanges?.Remove(attributeName);
         }
 
         /// <summary>
@@ -51,6 +65,16 @@ namespace TorneTor.Model
         /// </summary>
         /// <returns>An empty set if no changes were recorded, otherwise the set of recorded changes.</returns>
         public ISet<string> ChangedProperties => _changedValues ?? new HashSet<string>();
+
+        /// <summary>
+        /// The changed properties that are not flag enums, with their new values.
+        /// </summary>
+        public IDictionary<string, object> DefaultChanges => _defaultChanges ?? new Dictionary<string, object>();
+
+        /// <summary>
+        /// The changed flag enum properties, with the bits added and removed since the last reset.
+        /// </summary>
+        public IDictionary<string, FlagsChange> FlagsChanges => _flagsChanges ?? new Dictionary<string, FlagsChange>();
 
         /// <summary>
         /// Checks if the attribute value has changed.
@@ -72,6 +96,42 @@ namespace TorneTor.Model
             _changedValues.Add(name);
         }
 
+        private void NoteDefaultChange(string name, object value)
+        {
+            _defaultChanges ??= new Dictionary<string, object>();
+            _defaultChanges[name] = value;
+        }
+
+        private void NoteFlagsChange(string name, long oldBits, long newBits)
+        {
+            _flagsChanges ??= new Dictionary<string, FlagsChange>();
+            if (!_flagsChanges.TryGetValue(name, out var change))
+            {
+                change = new FlagsChange();
+                _flagsChanges.Add(name, change);
+            }
+
+            // The bits are kept relative to the value before the first change: a bit set and
+            // cleared again is neither added nor removed.
+            long added = newBits & ~oldBits;
+            long removed = oldBits & ~newBits;
+            change.BitsAdded = (change.BitsAdded & ~removed) | added;
+            change.BitsRemoved = (change.BitsRemoved & ~added) | removed;
+        }
+
+        private static bool IsFlagsEnum(Type type)
+        {
+            return type.IsEnum && type.IsDefined(typeof(FlagsAttribute), false);
+        }
+
+        private static long ToBits<T>(T value)
+        {
+            // Enums on ulong keep their upper bit, which becomes the sign bit of the long.
+            return Type.GetTypeCode(typeof(T)) == TypeCode.UInt64
+                ? unchecked((long)Convert.ToUInt64(value))
+                : Convert.ToInt64(value);
+        }
+
         /// <summary>
         /// Records that a value is being set. If the value did not actually change, the method simply sets the value.
         /// </summary>
@@ -87,6 +147,15 @@ namespace TorneTor.Model
             // recorded, even for real changes.
             if (IsTrackingChanges && !EqualityComparer<T>.Default.Equals(target, value))
             {
+                // Flag enums record the bits that changed, every other type its new value.
+                if (IsFlagsEnum(typeof(T)))
+                {
+                    NoteFlagsChange(name, ToBits(target), ToBits(value));
+                }
+                else
+                {
+                    NoteDefaultChange(name, value);
+                }
                 NoteChange(name);
             }
             // The assignment happens in every case, whether or not tracking is on or the value
