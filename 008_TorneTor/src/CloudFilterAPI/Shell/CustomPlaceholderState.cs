@@ -42,8 +42,8 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
     private static readonly List<IconStatus> _syncStatusOrder = new(10)
     {
         IconStatus.SYNCINITIAL,
-        IconStatus.SYNCERROR,
-        IconStatus.CONFLICTED,
+        IconStatus.ERROR,
+        IconStatus.CONFLICT,
         IconStatus.PRIVATE,
         IconStatus.ORGANIZATION,
         IconStatus.PENDINGDELETE,
@@ -136,7 +136,7 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
         foreach (IconStatus status in Enum.GetValues(typeof(IconStatus)))
         {
             // Skip global no state
-            if (status == IconStatus.NONE || status == (IconStatus)int.MinValue)
+            if (status == IconStatus.OK || status == (IconStatus)int.MinValue)
                 continue;
 
             try
@@ -185,13 +185,13 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
         // The combined flags are split into single states. Each state's Id is its integer enum
         // value.
         return placeholderStateInfo.Status.GetFlags()
-                                   .Where(o => o != IconStatus.NONE && o != (IconStatus)int.MinValue)
+                                   .Where(o => o != IconStatus.OK && o != (IconStatus)int.MinValue)
                                    .OrderBy(o =>
                                    {
                                        int index = _syncStatusOrder.IndexOf(o);
 
                                        // States that are not in _syncStatusOrder sort last. For
-                                       // example, PIN|SYNCERROR|SYNCUPLOAD is ordered SYNCERROR
+                                       // example, PIN|ERROR|SYNCUPLOAD is ordered ERROR
                                        // (1), PIN (6), then SYNCUPLOAD.
                                        return index != -1 ? index : int.MaxValue;
                                    })
@@ -225,8 +225,8 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
             IconStatus.ORGANIZATION => IconResourceIndex.TENANT,
             IconStatus.PRIVATE => IconResourceIndex.STATE_PRIVATE,
             IconStatus.PENDINGDELETE => IconResourceIndex.STATE_PENDING_DELETE,
-            IconStatus.CONFLICTED => IconResourceIndex.STATE_CONFLICT,
-            IconStatus.SYNCERROR => IconResourceIndex.STATE_ERROR,
+            IconStatus.CONFLICT => IconResourceIndex.STATE_CONFLICT,
+            IconStatus.ERROR => IconResourceIndex.STATE_ERROR,
             IconStatus.SYNCINITIAL => IconResourceIndex.STATE_SYNC_INITIAL,
             IconStatus.SYNCUPLOAD => IconResourceIndex.STATE_SYNC_UPLOAD,
             IconStatus.SYNCDOWNLOAD => IconResourceIndex.STATE_SYNC_DOWNLOAD,
