@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.Caching;
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.Parser;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Shell.ContextMenu;
 using TorneTor.Service.Activity;
