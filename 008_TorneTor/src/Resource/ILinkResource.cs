@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.Model.Registry;
-using TorneTor.Persistence.Documents;
 using TorneTor.Rest.Clients.PublicLink;
 
 namespace TorneTor.Resource;

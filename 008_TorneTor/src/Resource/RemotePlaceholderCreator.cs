@@ -225,7 +225,7 @@ namespace TorneTor.Resource
         return null;
       }
 
-      var folder = await _folderRestClient.GetFolderAsync(userId, parentFolderId, FolderFields.GetDefaultWith(FolderOptionalFields.PATH), cToken);
+      var folder = await _folderRestClient.GetFolderAsync(userId, parentFolderId, FolderFields.GetDefaultWith(FolderOptionalFields.Path), cToken);
 
       if (folder == null)
       {

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using TorneTor.Rest.Clients.Documents.Metadata;
-using TorneTor.Rest.Clients.Folders.Metadata;
-using TorneTor.Rest.Clients.Shared.Metadata;
 
 namespace TorneTor.FileSystem.Util
 {

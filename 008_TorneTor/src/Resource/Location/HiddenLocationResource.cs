@@ -264,7 +264,7 @@ namespace TorneTor.Resource.Location
 
             try
             {
-                Folder movedFolder = await _folderRestClient.GetFolderAsync(userId, folderId, FolderFields.GetDefaultWith(FolderOptionalFields.path), cToken);
+                Folder movedFolder = await _folderRestClient.GetFolderAsync(userId, folderId, FolderFields.GetDefaultWith(FolderOptionalFields.Path), cToken);
                 // A NotFoundException counts as a deleted folder; other failures propagate to the
                 // caller.
                 return BuildHiddenFolderPath(tenant.BackendId, movedFolder);

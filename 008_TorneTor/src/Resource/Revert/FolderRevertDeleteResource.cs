@@ -11,8 +11,6 @@ using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Integrity;
 using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Folders;
-using TorneTor.Rest.Util;
-using TorneTor.Rest.Util.Ninject;
 using TorneTor.Service.Status;
 using log4net;
 using static Vanara.PInvoke.CldApi;

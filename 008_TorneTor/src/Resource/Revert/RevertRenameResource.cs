@@ -14,7 +14,6 @@ using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Documents;
 using TorneTor.Rest.Clients.Documents.Metadata;
 using TorneTor.Rest.Clients.Folders;
-using TorneTor.Rest.Clients.Folders.Shares;
 using TorneTor.Rest.Exceptions;
 using TorneTor.Utils;
 using log4net;

@@ -6,7 +6,6 @@ using TorneTor.Persistence.Registry;
 using TorneTor.Persistence.User;
 using TorneTor.Resource.Collections;
 using TorneTor.Rest.Clients.Timeline;
-using TorneTor.Rest.Clients.Utils;
 using TorneTor.Rest.Exceptions;
 
 namespace TorneTor.Service.Timeline.Endpoints

@@ -72,7 +72,7 @@ namespace TorneTor.Service.Timeline.Endpoints
                 return;
             }
 
-            var folder = await _folderRestClient.GetFolderAsync(userId, folderId, FolderFields.GetDefaultWith(FolderOptionalFields.COLLECTION), cToken);
+            var folder = await _folderRestClient.GetFolderAsync(userId, folderId, FolderFields.GetDefaultWith(FolderOptionalFields.Collection), cToken);
             // The create-or-connect call can attach the folder to a local folder that already
             // exists instead of making a new one.
             folderEntry = await _folderSyncResource.CreateOrConnectFolderAsync(folder, parentEntry.Id, cToken);
