@@ -1,8 +1,6 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Text.Json;
 using TorneTor.Rest.Clients.OAuth;
-using TorneTor.Rest.Exceptions;
 using TorneTor.Utils;
 using log4net;
 using RestSharp;
@@ -133,7 +131,7 @@ public abstract class RestClientBase(IRestClientConfiguration configuration, IOA
             return;
         }
 
-        if (response.ResponseStatus == ResponseStatus.Completed)
+        if (response.StatusCode != 0)
         {
             await errorHandler.ValidateResponseAsync(response, cToken);
         }

@@ -27,8 +27,9 @@ public static class RestErrorMapper
     {
         string request = $"{response.Request?.Method.ToString().ToUpperInvariant()} {response.Request?.Resource}";
 
-        // No answer at all: a lost connection, a timeout or a cancelled request.
-        if (response.ResponseStatus != ResponseStatus.Completed)
+        // No answer at all: a lost connection, a timeout or a cancelled request. (RestSharp marks
+        // error statuses as ResponseStatus.Error too, so the status code tells them apart.)
+        if (response.StatusCode == 0)
         {
             string failure = $"Request '{request}' failed: {response.ErrorMessage}";
             return ExceptionUtils.IsConnectionError(response.ErrorException)

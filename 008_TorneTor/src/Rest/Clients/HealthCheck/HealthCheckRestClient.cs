@@ -19,7 +19,7 @@ public class HealthCheckRestClient(IRestClientConfiguration configuration) : IHe
         };
         using RestClient client = new(new HttpClient(HttpClientSettings.CreateDefaultSocketSettings()), options, disposeHttpClient: true);
         RestResponse response = await client.ExecuteAsync(new RestRequest("health"), cToken);
-        if (response.ResponseStatus != ResponseStatus.Completed)
+        if (response.StatusCode == 0)
         {
             throw RestErrorMapper.ToException(response);
         }
