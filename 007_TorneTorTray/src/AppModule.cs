@@ -4,8 +4,6 @@ using TorneTor.Tray.Resource;
 using TorneTor.Tray.Utils;
 using TorneTor.Tray.Windows;
 using TorneTor.Tray.Windows.Main;
-using TorneTor.Tray.Windows.Notification;
-using TorneTor.Tray.Windows.Server;
 using TorneTor.Tray.Windows.Settings;
 using TorneTor.Tray.Windows.Tray;
 using TorneTor.Tray.Windows.Update;

@@ -10,7 +10,6 @@ using TorneTor.Model;
 using TorneTor.Model.Registry;
 using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
-using TorneTor.Resource.Registry;
 using TorneTor.Resource.Settings;
 using TorneTor.Model.Update;
 using TorneTor.Resource.Update;

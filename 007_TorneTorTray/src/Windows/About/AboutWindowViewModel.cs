@@ -12,7 +12,6 @@ using TorneTor.Common.Utils;
 using TorneTor.Config;
 using TorneTor.FileSystem.Util;
 using TorneTor.Localization;
-using TorneTor.Messaging;
 using TorneTor.Resource.Settings;
 using TorneTor.Resource.Update;
 using TorneTor.Resources;

@@ -6,7 +6,6 @@ using TorneTor.Persistence.Tenant;
 using TorneTor.Persistence.User;
 using TorneTor.Resource.Search;
 using TorneTor.Tray.Messaging;
-using TorneTor.Tray.Messaging.Windows.Search;
 using TorneTor.Tray.Utils;
 using TorneTor.Tray.Windows.Search.Controls;
 using TorneTor.Tray.Windows.Search.Controls.Model;
@@ -24,7 +23,6 @@ using TorneTor.Tray.ViewEventReceivers;
 using TorneTor.Utils;
 using TorneTor.Tray.ViewModelBehavior;
 using TorneTor.Utils.Entry;
-using TorneTor.Tray.Windows.Search.Controls.Model.Search.Result;
 
 namespace TorneTor.Tray.Windows.Search;
 

@@ -1,15 +1,10 @@
 using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
-using TorneTor.Network.State;
 using TorneTor.Service.Activity;
-using TorneTor.Tray.AppLogic;
-using TorneTor.Tray.Infrastructure;
 using TorneTor.Tray.Messaging;
 using TorneTor.Tray.Model;
 using TorneTor.Tray.Windows.Settings.Behaviors;
-using TorneTor.Tray.Windows.Settings.Util;
-using TorneTor.Util;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -20,10 +15,8 @@ using System.Diagnostics.CodeAnalysis;
 using TorneTor.Localization;
 using TorneTor.Resource.Settings;
 using TorneTor.Resource;
-using Uploads.Core.Infrastructure;
 using TorneTor.Utils;
 using static TorneTor.Resource.Settings.SettingKeys;
-using TorneTor.Network;
 
 namespace TorneTor.Tray.Windows.Settings.Tabs;
 

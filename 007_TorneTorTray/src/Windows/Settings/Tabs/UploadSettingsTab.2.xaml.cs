@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using TorneTor.Tray.Controls;
 using TorneTor.Tray.Utils;
 using TorneTor.Utils;
-using TorneTor.Utils.Configuration;
 
 namespace TorneTor.Tray.Windows.Settings.Tabs;
 

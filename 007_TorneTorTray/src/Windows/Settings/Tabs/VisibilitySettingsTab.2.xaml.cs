@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using TorneTor.Model.Notification;
 using TorneTor.Tray.Controls;
-using TorneTor.Utils.Configuration;
 
 namespace TorneTor.Tray.Windows.Settings.Tabs;
 

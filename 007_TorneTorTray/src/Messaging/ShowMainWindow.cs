@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace TorneTor.Tray.Messaging
+{
+    /// <summary>
+    /// Asks the window manager to show the main window; the reply is the task of showing it.
+    /// </summary>
+    public class ShowMainWindow : RequestMessage<Task>
+    {
+    }
+}
