@@ -1,3 +1,4 @@
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -7,8 +8,16 @@ namespace TorneTor.Tray.Controls {
   /// </summary>
   public partial class DocumentThumbnail : UserControl {
     public DocumentThumbnail() {
-      // The XAML holds only an empty Grid, so nothing visible renders.
       InitializeComponent();
+    }
+
+    /// <summary>
+    /// The view model loads the tooltip's preview when the tooltip first opens.
+    /// </summary>
+    private async void OnToolTipOpening(object sender, ToolTipEventArgs e) {
+      if (DataContext is IDocumentThumbnailViewModel viewModel) {
+        await viewModel.TooltipOpeningAsync(CancellationToken.None);
+      }
     }
   }
 }

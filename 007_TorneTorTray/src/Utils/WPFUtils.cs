@@ -1,5 +1,6 @@
 using TorneTor.Localization;
 using TorneTor.Tray.Controls;
+using TorneTor.Tray.ViewModelBehavior;
 using TorneTor.Tray.ViewBehaviors;
 using TorneTor.Tray.ViewBehaviors.PasswordBox;
 using TorneTor.Tray.ViewEventReceivers;
@@ -113,6 +114,41 @@ namespace TorneTor.Tray.Utils
             if (viewModel is IPasswordBoxLoadBehavior loadBehavior)
             {
                 loadBehavior.LoadPassword += (password) => passwordBox?.LoadPassword(password);
+            }
+        }
+
+        /// <summary>
+        /// Wires the view model's web view behaviours to the WebView2 control: settings are applied
+        /// and the authentication receiver hooked once the core web view exists, navigation sets
+        /// the source, and dispose tears the control down.
+        /// </summary>
+        public static void RegisterViewWebViewHandling(object viewModel, WebView2 webView)
+        {
+            if (viewModel is IWebViewSettingsBehavior settingsBehavior)
+            {
+                settingsBehavior.ApplyWebViewSettings += settings => OnApplyWebViewSettings(webView, settings);
+            }
+            if (viewModel is IWebViewNavigationBehavior navigationBehavior)
+            {
+                navigationBehavior.WebViewNavigate += uri => webView.Source = uri;
+            }
+            if (viewModel is IWebViewDisposeBehavior disposeBehavior)
+            {
+                disposeBehavior.WebViewDispose += webView.Dispose;
+            }
+            if (viewModel is IWebViewInitializeBehavior initializeBehavior)
+            {
+                initializeBehavior.WebViewInitialize += options => OnWebViewInitializeAsync(webView, options);
+            }
+            if (viewModel is IWebViewAuthenticationEventReceiver authenticationEventReceiver)
+            {
+                webView.CoreWebView2InitializationCompleted += (_, args) =>
+                {
+                    if (args.IsSuccess)
+                    {
+                        OnWebViewInitialized(webView, authenticationEventReceiver);
+                    }
+                };
             }
         }
 

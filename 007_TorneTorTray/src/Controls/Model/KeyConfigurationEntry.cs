@@ -37,6 +37,12 @@ namespace TorneTor.Tray.Controls.Model
         private readonly VK[] _clearKeys = { VK.VK_DELETE };
         private readonly VK[] _confirmKeys = { VK.VK_RETURN, VK.VK_ESCAPE };
 
+        public KeyConfigurationEntry(ISettingsResource settingsResource, ICommonKeyBindsResource commonKeyBinds)
+        {
+            _settingsResource = settingsResource;
+            _commonKeyBinds = commonKeyBinds;
+        }
+
         public string KeyBindText => KeyBind.ToDisplayString();
 
         public bool IsClearButtonVisible => KeyBind != KeyBind.None;

@@ -600,6 +600,18 @@ namespace TorneTor.Tray.Windows.Debug
         }
 
         [RelayCommand]
+        private Task OnMarkPlaceholderInSyncAsync(CancellationToken cToken)
+        {
+            return DoWithPlaceholder(p => p.SetInSync(), cToken);
+        }
+
+        [RelayCommand]
+        private Task OnMarkPlaceholderNotInSyncAsync(CancellationToken cToken)
+        {
+            return DoWithPlaceholder(p => p.SetNotInSync(), cToken);
+        }
+
+        [RelayCommand]
         private Task OnHydratePlaceholderAsync(CancellationToken cToken)
         {
             return DoWithPlaceholder(p => p.Hydrate(), cToken);

@@ -22,7 +22,7 @@ namespace TorneTor.Tray.Windows.Settings;
 /// Window view model. Setting IsActive to true in ShowAsync registers it for the close and refresh
 /// messages, and Dispose unregisters it.
 /// </summary>
-public class SettingsWindowViewModel : ObservableRecipient, ISettingsViewModel, IShowableViewBehavior, ICloseableViewBehavior, IFocusViewBehavior, IBringIntoViewBehavior, IRecipient<CloseSettingsWindow>, IRecipient<RefreshSettingsWindowAsync> {
+public partial class SettingsWindowViewModel : ObservableRecipient, ISettingsViewModel, IShowableViewBehavior, ICloseableViewBehavior, IFocusViewBehavior, IBringIntoViewBehavior, IRecipient<CloseSettingsWindow>, IRecipient<RefreshSettingsWindowAsync> {
   private readonly ILog _logger;
   private readonly IOAuthPersistence _oAuthPersistence;
 

@@ -1,0 +1,34 @@
+using System;
+using System.Windows.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace TorneTor.Tray.Windows.Debug
+{
+    /// <summary>
+    /// One action button of the placeholder debug window, offered only while its predicate holds
+    /// for the window's current state.
+    /// </summary>
+    public sealed partial class DebugWindowActionViewModel : ObservableObject
+    {
+        private readonly Func<PlaceholderDebugWindowViewModel, bool> _isAvailable;
+
+        public string Label { get; }
+
+        public ICommand Command { get; }
+
+        [ObservableProperty]
+        private bool _isAvailable;
+
+        public DebugWindowActionViewModel(string label, ICommand command, Func<PlaceholderDebugWindowViewModel, bool> isAvailable)
+        {
+            Label = label;
+            Command = command;
+            _isAvailable = isAvailable;
+        }
+
+        public void RefreshAvailable(PlaceholderDebugWindowViewModel debugWindow)
+        {
+            IsAvailable = _isAvailable(debugWindow);
+        }
+    }
+}
