@@ -35,4 +35,24 @@ public partial class LocationBrowserControl : UserControl
         InitializeComponent();
     }
 
+    /// <summary>
+    /// The bound command gets the newly selected item.
+    /// </summary>
+    private void OnSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+    {
+        SelectedItemChangedCommand?.Execute(e.NewValue);
+    }
+
+    /// <summary>
+    /// Expanding an item lets it load its children. The event bubbles, so only the item that was
+    /// expanded itself is passed on.
+    /// </summary>
+    private void OnTreeViewItemExpanded(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource == sender && sender is TreeViewItem { DataContext: LocationBrowserItemViewModel item })
+        {
+            item.TreeViewItemExpandedCommand.Execute(null);
+        }
+    }
+
 }

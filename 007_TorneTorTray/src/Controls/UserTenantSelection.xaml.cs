@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using TorneTor.Tray.Utils;
+using TorneTor.Tray.Controls.ViewModel;
 
 
 namespace TorneTor.Tray.Controls
@@ -11,12 +11,17 @@ namespace TorneTor.Tray.Controls
 	/// </summary>
 	public partial class UserTenantSelection : UserControl
 	{
-		/// <summary>
-		/// The controls in this view take their content and behaviour from the XAML alone.
-		/// </summary>
 		public UserTenantSelection()
 		{
 			InitializeComponent();
+		}
+
+		/// <summary>
+		/// Each change of the filter text lets the view model filter the listed tenants.
+		/// </summary>
+		private void OnFilterTextChanged(object sender, TextChangedEventArgs e)
+		{
+			(DataContext as UserTenantSelectionViewModel)?.FilterTextChangedCommand.Execute(null);
 		}
 	}
 }
