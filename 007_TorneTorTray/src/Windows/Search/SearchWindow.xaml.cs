@@ -1,3 +1,4 @@
+using System.Windows.Controls;
 using TorneTor.Tray.Windows.Search.Controls;
 using Ninject;
 
@@ -17,5 +18,17 @@ public partial class SearchWindow : View, ISearchWindow
         // Set after InitializeComponent so bindings in the XAML resolve against the injected view
         // model.
         this.DataContext = viewModel;
+    }
+
+    // A changed sort order or search mode lets the view model search again; the selection itself
+    // reaches it through the binding first.
+    private void OnSortOrderSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        (DataContext as SearchWindowViewModel)?.SortOrderChangedCommand.Execute(null);
+    }
+
+    private void OnSearchModeSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        (DataContext as SearchWindowViewModel)?.SearchModeChangedCommand.Execute(null);
     }
 }

@@ -7,12 +7,17 @@ namespace TorneTor.Tray.Windows.Search
   /// </summary>
   public partial class TenantBubble : UserControl
   {
-    /// <summary>
-    /// Builds the control from its markup.
-    /// </summary>
     public TenantBubble()
     {
       InitializeComponent();
+    }
+
+    /// <summary>
+    /// The view model tells the search window about a tenant the user picked.
+    /// </summary>
+    private void OnTenantSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+      (DataContext as TenantBubbleViewModel)?.TenantSelectionChangedCommand.Execute(null);
     }
   }
 }

@@ -17,7 +17,7 @@ using TorneTor.Tray.Controls.Model;
 
 namespace TorneTor.Tray.Windows.Settings.Tabs;
 
-public sealed partial class LoginSettingsTabViewModel : ObservableObject, ISettingsTabViewModel
+public sealed partial class LoginSettingsTabViewModel : ObservableObject, ISettingsTabViewModel, ITabNoActiveUserBehavior, ITabDisposableBehavior, ITabSelectedBehavior, ITabValidateBehavior, ITabRefreshBehavior
 {
     [ObservableProperty]
     private IUserTenantSelectionViewModel _userTenantControl;
