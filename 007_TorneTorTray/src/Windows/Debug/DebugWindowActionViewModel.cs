@@ -10,7 +10,7 @@ namespace TorneTor.Tray.Windows.Debug
     /// </summary>
     public sealed partial class DebugWindowActionViewModel : ObservableObject
     {
-        private readonly Func<PlaceholderDebugWindowViewModel, bool> _isAvailable;
+        private readonly Func<PlaceholderDebugWindowViewModel, bool> _availability;
 
         public string Label { get; }
 
@@ -23,12 +23,12 @@ namespace TorneTor.Tray.Windows.Debug
         {
             Label = label;
             Command = command;
-            _isAvailable = isAvailable;
+            _availability = isAvailable;
         }
 
         public void RefreshAvailable(PlaceholderDebugWindowViewModel debugWindow)
         {
-            IsAvailable = _isAvailable(debugWindow);
+            IsAvailable = _availability(debugWindow);
         }
     }
 }
