@@ -1,3 +1,4 @@
+using TorneTor.Tray.ViewModelBehavior;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +13,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace TorneTor.Tray.Windows.Dialog;
 
-public partial class CollectionFolderBrowserViewModel : DialogViewModel, ICollectionFolderBrowserViewModel
+public partial class CollectionFolderBrowserViewModel : DialogViewModel, ICollectionFolderBrowserViewModel, IShowableViewBehavior
 {
     private readonly ILog _logger = LogManager.GetLogger(typeof(CollectionFolderBrowserViewModel));
 

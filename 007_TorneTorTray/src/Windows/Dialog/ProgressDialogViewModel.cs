@@ -1,3 +1,4 @@
+using TorneTor.Tray.ViewModelBehavior;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -9,7 +10,7 @@ using TorneTor.Utils;
 namespace TorneTor.Tray.Windows.Dialog;
 
 public sealed partial class ProgressDialogViewModel
-	: ObservableObject, IProgressDialogViewModel
+	: ObservableObject, IProgressDialogViewModel, IShowableViewBehavior, ICloseableViewBehavior
 {
 	[ObservableProperty]
 	private string _progressMessage;

@@ -1,3 +1,5 @@
+using TorneTor.Tray.ViewEventReceivers;
+using TorneTor.Tray.ViewModelBehavior;
 using TorneTor.Utils.Dialog;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -6,7 +8,8 @@ using System.Threading.Tasks;
 
 namespace TorneTor.Tray.Windows.Dialog;
 
-public sealed partial class ReportErrorDialogViewModel : ObservableObject, IReportErrorDialogViewModel
+public sealed partial class ReportErrorDialogViewModel : ObservableObject, IReportErrorDialogViewModel,
+    IShowableDialogViewBehavior, IDialogResultViewBehavior, ICloseableViewBehavior, IViewClosingEventReceiver
 {
     [ObservableProperty]
     private string _title;

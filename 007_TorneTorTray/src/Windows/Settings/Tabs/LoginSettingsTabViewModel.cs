@@ -106,7 +106,7 @@ public sealed partial class LoginSettingsTabViewModel : ObservableObject, ISetti
             // Uses the page's own token from LoadAsync, not a caller's token, so the load can be
             // cancelled from Dispose. Before LoadAsync runs, Token is the default token, which
             // never cancels.
-            await UserTenantControl.LoadAsync(new UserTenantSelectionSettings(hideCreateNewSubWhenNecessary: true, showTenantCreationHint: true, setRefreshButtonFirst: true), Token);
+            await UserTenantControl.LoadAsync(new UserTenantSelectionSettings(IsLogoutEnabled: true, IsLoginEnabled: true, SortTenantList: true), Token);
         }
         catch (OperationCanceledException)
         {
