@@ -19,7 +19,7 @@ using System.Windows;
 namespace TorneTor.Tray.Windows.Settings.Tabs
 {
     [SuppressMessage("ReSharper", "InconsistentNaming")]
-    public sealed partial class AdvancedSettingsTabViewModel : ObservableValidator, IDisposable, ITabValidateBehavior, ISettingsTabViewModel, ITabNoActiveUserBehavior
+    public sealed partial class AdvancedSettingsTabViewModel : ObservableValidator, IDisposable, ITabValidateBehavior, ISettingsTabViewModel, ITabNoActiveUserBehavior, ITabDisposableBehavior
     {
         /// <summary>
         /// Smallest accepted file size limit in MiB, also used as the fallback for unparsable
