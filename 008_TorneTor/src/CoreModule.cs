@@ -1,3 +1,4 @@
+using TorneTor.Utils;
 using Ninject.Modules;
 
 namespace TorneTor
@@ -11,6 +12,12 @@ namespace TorneTor
         {
             // A single Core instance is shared, so StartAsync and Stop act on the same services.
             Bind<ICore>().To<Core>().InSingletonScope();
+
+            // Utils
+            Bind<ILogUtils>().To<LogUtils>();
+            Bind<IProcessUtils>().To<ProcessUtils>();
+            Bind<IDataProtectionUtils>().To<DataProtectionUtils>();
+            Bind<IProxySettingsUtils>().To<ProxySettingsUtils>();
         }
     }
 }

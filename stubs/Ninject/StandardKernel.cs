@@ -1,4 +1,5 @@
 // Stand-in for Ninject (not served): the kernel; loads modules and builds objects by constructor injection.
+// Overrides: a later module's Rebind<T>() replaces the bindings of T loaded before it; two Bind<T>() throw on resolve.
 
 using System.Reflection;
 using Ninject.Modules;
@@ -8,7 +9,10 @@ using Ninject.Syntax;
 namespace Ninject;
 
 /// <summary>
-/// Loads the given modules, then resolves types: a bound service builds its binding's target
+/// Loads the given modules in order, then resolves types. A service bound twice throws when it is
+/// resolved, as in Ninject; a module overrides an earlier module's binding only explicitly, with
+/// <c>Rebind&lt;T&gt;()</c> (how a test kernel puts stand-ins in place of host seams after the
+/// program's modules). A bound service builds its binding's target
 /// (once per binding in singleton scope, else on every request); an unbound concrete class is built
 /// transiently; <see cref="IKernel"/> and <see cref="IResolutionRoot"/> are the kernel itself.
 /// Constructor parameters are resolved the same way, except those named by an <see cref="IParameter"/>
@@ -32,6 +36,10 @@ public class StandardKernel : IKernel
                 {
                     list = new List<Binding>();
                     _bindings.Add(binding.Service, list);
+                }
+                if (binding.IsRebind)
+                {
+                    list.Clear();
                 }
                 list.Add(binding);
             }
@@ -116,7 +124,7 @@ public class StandardKernel : IKernel
 
     private object Build(Type type, IParameter[] parameters, List<Step> path)
     {
-        ConstructorInfo constructor = SelectConstructor(type, path);
+        ConstructorInfo constructor = SelectConstructor(type, parameters, path);
         ParameterInfo[] infos = constructor.GetParameters();
         var arguments = new object[infos.Length];
         for (int i = 0; i < infos.Length; i++)
@@ -142,7 +150,12 @@ public class StandardKernel : IKernel
         return constructor.Invoke(BindingFlags.DoNotWrapExceptions, null, arguments, null);
     }
 
-    private static ConstructorInfo SelectConstructor(Type type, List<Step> path)
+    /// <summary>
+    /// As Ninject: the constructor marked [Inject], else the one with the most parameters that can
+    /// all be resolved (bound, a buildable class, the kernel, or given by name); when none can,
+    /// the longest, so that resolving its parameters reports what is missing.
+    /// </summary>
+    private ConstructorInfo SelectConstructor(Type type, IParameter[] parameters, List<Step> path)
     {
         ConstructorInfo[] constructors = type.GetConstructors();
         ConstructorInfo[] marked = constructors.Where(o => o.IsDefined(typeof(InjectAttribute), false)).ToArray();
@@ -158,14 +171,30 @@ public class StandardKernel : IKernel
         {
             throw new ActivationException($"Cannot resolve {Describe(path)}: {Name(type)} has no public constructor.");
         }
-        int most = constructors.Max(o => o.GetParameters().Length);
-        ConstructorInfo[] longest = constructors.Where(o => o.GetParameters().Length == most).ToArray();
+        ConstructorInfo[] candidates = constructors
+            .Where(o => o.GetParameters().All(p => IsResolvable(p, parameters)))
+            .ToArray();
+        if (candidates.Length == 0)
+        {
+            candidates = constructors;
+        }
+        int most = candidates.Max(o => o.GetParameters().Length);
+        ConstructorInfo[] longest = candidates.Where(o => o.GetParameters().Length == most).ToArray();
         if (longest.Length > 1)
         {
             throw new ActivationException(
                 $"Cannot resolve {Describe(path)}: {Name(type)} has several public constructors with {most} parameters; mark one [Inject].");
         }
         return longest[0];
+    }
+
+    private bool IsResolvable(ParameterInfo info, IParameter[] parameters)
+    {
+        return parameters.Any(o => o != null && o.Name == info.Name)
+            || info.ParameterType == typeof(IKernel)
+            || info.ParameterType == typeof(IResolutionRoot)
+            || _bindings.ContainsKey(info.ParameterType)
+            || IsBuildable(info.ParameterType);
     }
 
     /// <summary>A class the kernel can build by calling a constructor (not strings, arrays or delegates).</summary>

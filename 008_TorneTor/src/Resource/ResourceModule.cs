@@ -16,6 +16,7 @@ using TorneTor.Persistence.Registry.Resource;
 using TorneTor.Resource.InitialSync;
 using TorneTor.Resource.Rights;
 using TorneTor.Resource.Integrity;
+using TorneTor.Resource.Integrity.Utils;
 using StorageTrackerResource = TorneTor.Resource.InitialSync.StorageTrackerResource;
 using TorneTor.Resource.Integrity.InitialSync;
 using TorneTor.Resource.Collections;
@@ -68,6 +69,7 @@ namespace TorneTor.Resource
       Bind<IDesktopIniResource>().To<DesktopIniResource>().InSingletonScope();
       Bind<ISettingsResource>().To<SettingsResource>().InSingletonScope();
       Bind<IDistributorInfoResource>().To<DistributorInfoResource>();
+      Bind<IConfigurationResource>().To<ConfigurationResource>();
       Bind<IAssetsResource>().To<AssetsResource>();
       Bind<IConstantsResource>().To<ConstantsResource>();
       Bind<IRegistryPersistenceResource>().To<RegistryPersistenceResource>();
@@ -77,6 +79,7 @@ namespace TorneTor.Resource
       Bind<IInitialSyncResource>().To<InitialSyncResource>();
       Bind<IIntegrityResource>().To<IntegrityResource>();
       Bind<IPlaceholderIntegrityResource>().To<PlaceholderIntegrityResource>();
+      Bind<IIntegrityUtils>().To<IntegrityUtils>();
       // The placeholder info store and the open handle tracker are singletons. Every consumer must
       // see the same instance for the state they hold to stay consistent.
       Bind<IPlaceholderInfoStoreResource>().To<PlaceholderInfoStoreResource>().InSingletonScope();

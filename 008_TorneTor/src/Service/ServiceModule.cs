@@ -45,6 +45,7 @@ public class ServiceModule : NinjectModule
         this.Bind<UserSyncService>().ToSelf().InSingletonScope();
         this.Bind<UserStatusService>().ToSelf().InSingletonScope();
         this.Bind<UserSettingsService>().ToSelf().InSingletonScope();
+        this.Bind<IFixTenantOAuthAction>().To<FixTenantOAuthAction>();
 
         this.Bind<IFileTransferService>().To<FileTransferService>().InSingletonScope();
         this.Bind<IActivityService>().To<ActivityService>().InSingletonScope();

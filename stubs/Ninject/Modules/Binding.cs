@@ -17,6 +17,9 @@ public sealed class Binding
 
     internal bool IsSingleton { get; set; }
 
+    /// <summary>Declared with Rebind: replaces the bindings of <see cref="Service"/> loaded before it.</summary>
+    internal bool IsRebind { get; set; }
+
     internal object SingletonLock { get; } = new object();
 
     internal object SingletonInstance { get; set; }

@@ -1,4 +1,5 @@
-// Stand-in for Ninject (not served): the base class of the project's modules; Load() declares bindings.
+// Stand-in for Ninject (not served): the base class of the project's modules; Load() declares bindings
+// with Bind<T>(), or with Rebind<T>() to replace the bindings of T loaded before (a test's stand-ins).
 
 using Ninject.Syntax;
 
@@ -31,6 +32,19 @@ public abstract class NinjectModule : INinjectModule
     protected IBindingToSyntax<TService> Bind<TService>()
     {
         var binding = new Binding(typeof(TService));
+        _bindings.Add(binding);
+        return new BindingBuilder<TService>(binding);
+    }
+
+    /// <summary>
+    /// Like <see cref="Bind{TService}"/>, but first removes every binding of
+    /// <typeparamref name="TService"/> loaded before this one (from earlier modules or earlier in
+    /// this one), as Ninject's Rebind does. Used by a module loaded after the program's modules
+    /// to replace one of their bindings, e.g. a test's stand-in for a host seam.
+    /// </summary>
+    protected IBindingToSyntax<TService> Rebind<TService>()
+    {
+        var binding = new Binding(typeof(TService)) { IsRebind = true };
         _bindings.Add(binding);
         return new BindingBuilder<TService>(binding);
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.Logging;
 using TorneTor.Utils;
 using log4net;
 using Ninject;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.Config;
 using TorneTor.FileSystem.Util;
-using TorneTor.Logging;
 using TorneTor.Utils;
 using log4net;
 using Microsoft.Data.Sqlite;

@@ -1,10 +1,8 @@
 using Dapper;
 using TorneTor.Persistence.Db;
-using TorneTor.Persistence.Db.Table;
 using TorneTor.Persistence.Db.Update;
 using TorneTor.Persistence.Utils;
 using TorneTor.Resource.Settings;
-using TorneTor.Utils.Extensions;
 using Ninject;
 using Ninject.Modules;
 using TorneTor.FileSystem.Util;
@@ -19,22 +17,7 @@ using System.Diagnostics;
 using System.Data.Common;
 using System.Runtime.ExceptionServices;
 using TorneTor.Persistence;
-using TorneTor.Persistence.Db.Debug;
 using TorneTor.Localization.Features.Persistence;
-using DesktopClient.CloudFileSystem;
-using TorneTor.Persistence.Db.Execution;
-using TorneTor.Persistence.Db.FullTextSearch.Persistence;
-using TorneTor.Persistence.Db.Service;
-using TorneTor.Resource.Download;
-using TorneTor.Persistence.Db.Service.Sync.Resync;
-using TorneTor.Persistence.Db.Service.Upload;
-using TorneTor.Persistence.Db.Service.UserSettings;
-using TorneTor.Persistence.Db.Tag;
-using TorneTor.Persistence.Db.Watcher;
-using TorneTor.Resource.Desktop;
-using TorneTor.Resource.Text;
-using TorneTor.Persistence.Db.Service.Upload.DailyNotesFolder;
-using TorneTor.Persistence.Db.Service.Upload.Executor;
 using System.Threading.Tasks;
 
 namespace TorneTor.Resource.Persistence

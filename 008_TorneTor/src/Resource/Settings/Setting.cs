@@ -170,6 +170,22 @@ public partial class Setting<T> : ISetting where T : IConvertible
         _value = _valueFromRegistryCallback.Invoke();
     }
 
+    /// <summary>
+    /// From the stored type to the type a caller reads; a null string stays null.
+    /// </summary>
+    private static TValue ConvertValue<TValue>(T value) where TValue : IConvertible
+    {
+        return (TValue)Convert.ChangeType(value, typeof(TValue));
+    }
+
+    /// <summary>
+    /// From the type a caller writes to the stored type; a null string stays null.
+    /// </summary>
+    private static T ConvertValue<TValue>(TValue value) where TValue : IConvertible
+    {
+        return (T)Convert.ChangeType(value, typeof(T));
+    }
+
     public override string ToString()
     {
         var stringValue = _value?.ToString();
