@@ -1,4 +1,3 @@
-using TorneTor.Notification.Windows;
 using TorneTor.Persistence.Registry;
 using TorneTor.Model.Update;
 using TorneTor.Resource.Update;

@@ -30,7 +30,7 @@ public sealed class DbConnectionProvider
         {
             try
             {
-                return _connectionFactory.Create(openMode: mode);
+                return _connectionFactory.Create(mode);
             }
             catch (ObjectDisposedException e)
             {

@@ -1,4 +1,3 @@
-using TorneTor.Common.Types;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Search;

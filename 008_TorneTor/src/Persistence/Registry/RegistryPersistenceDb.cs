@@ -688,7 +688,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     public Task<int> SearchCountAsync(SearchParams searchParams, CancellationToken cToken)
     {
         var prefix = searchParams.Scope?.FilePath == null ? "%" : LikePathPrefix(searchParams.Scope.FilePath);
-        var searchedTypes = searchParams.Mode == SearchMode.Document
+        var searchedTypes = searchParams.Mode == SearchMode.DOCUMENTS
             ? new[] { RegistryType.Document }
             : new[] { RegistryType.Collection, RegistryType.Folder };
 
@@ -699,7 +699,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     public Task<IEnumerable<RegistryEntry>> SearchAsync(SearchParams searchParams, CancellationToken cToken)
     {
         var prefix = searchParams.Scope?.FilePath == null ? "%" : LikePathPrefix(searchParams.Scope.FilePath);
-        var searchedTypes = searchParams.Mode == SearchMode.Document
+        var searchedTypes = searchParams.Mode == SearchMode.DOCUMENTS
             ? new[] { RegistryType.Document }
             : new[] { RegistryType.Collection, RegistryType.Folder };
         var order = GetOfflineSortOrder(searchParams.Order);

@@ -321,7 +321,7 @@ namespace TorneTor.Resource.Persistence
             // Always run a statistics update and a WAL checkpoint
             try
             {
-                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, allowWriteAccess: false);
+                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, disablePooling: false);
                 await connection.ExecuteAsync(new CommandDefinition("PRAGMA optimize;", flags: CommandFlags.Buffered, cancellationToken: cToken));
                 // TRUNCATE resets the WAL file to zero bytes after copying its pages back, which
                 // frees disk space; it needs no other readers or writers to complete.
@@ -342,7 +342,7 @@ namespace TorneTor.Resource.Persistence
         {
             try
             {
-                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, allowWriteAccess: false);
+                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, disablePooling: false);
                 // FULL waits for writers and copies every WAL frame into the database but leaves
                 // the WAL file at its current size.
                 await connection.ExecuteAsync(new CommandDefinition("PRAGMA wal_checkpoint(FULL)", flags: CommandFlags.Buffered, cancellationToken: cToken));
@@ -360,7 +360,7 @@ namespace TorneTor.Resource.Persistence
         {
             try
             {
-                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, allowWriteAccess: false);
+                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, disablePooling: false);
                 if (!await ShouldVacuumAsync(connection, cToken))
                 {
                     return;
