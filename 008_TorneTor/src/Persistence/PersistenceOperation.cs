@@ -3,20 +3,14 @@ using Microsoft.Data.Sqlite;
 namespace TorneTor.Persistence;
 
 /// <summary>
-/// One open transaction and the connection it runs on. The operation owns both: disposing it
-/// disposes the transaction first, then the connection.
+/// One open transaction with the connection it runs on, shared by the stores enlisted in it.
+/// Disposing it disposes both; a transaction not committed by then is rolled back.
 /// </summary>
-public sealed class PersistenceOperation : IAsyncDisposable
+public sealed class PersistenceOperation(SqliteTransaction transaction, SqliteConnection connection) : IAsyncDisposable
 {
-    public PersistenceOperation(SqliteTransaction transaction, SqliteConnection connection)
-    {
-        Transaction = transaction;
-        Connection = connection;
-    }
+    public SqliteTransaction Transaction { get; } = transaction;
 
-    public SqliteTransaction Transaction { get; }
-
-    public SqliteConnection Connection { get; }
+    public SqliteConnection Connection { get; } = connection;
 
     public Task CommitAsync(CancellationToken cToken)
     {
