@@ -29,7 +29,7 @@ public static class Obfuscator
     /// </summary>
     /// <param name="filePath"></param>
     /// <returns></returns>
-    public static string Path(string filePath)
+    public static string Path(this string filePath)
     {
         return Path(filePath, false);
     }

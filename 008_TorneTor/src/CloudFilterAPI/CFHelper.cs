@@ -31,7 +31,7 @@ public static class CFHelper
         };
     }
 
-    public static string DescribeRequest(in CF_CALLBACK_INFO info)
+    public static string DescribeRequest(this in CF_CALLBACK_INFO info)
     {
         return $"ConnectionKey: {KeyValue(info.ConnectionKey)} "
             + $"TransferKey: {KeyValue(info.TransferKey)} "

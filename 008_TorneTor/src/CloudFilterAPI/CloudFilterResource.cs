@@ -157,11 +157,11 @@ public class CloudFilterResource : ICloudFilterResource
             try
             {
                 var policyFlags = new CloudProviderPolicyFlags(
-                    hardlinks: CF_HARDLINK_POLICY.CF_HARDLINK_POLICY_NONE,
-                    hydrationPrimary: CF_HYDRATION_POLICY_PRIMARY.CF_HYDRATION_POLICY_FULL,
-                    hydrationModifier: CF_HYDRATION_POLICY_MODIFIER.CF_HYDRATION_POLICY_AUTO_DEHYDRATION_ALLOWED,
-                    inSync: CF_INSYNC_POLICY.CF_INSYNC_POLICY_PRESERVE_INSYNC_FOR_SYNC_ENGINE,
-                    populationPrimary: CF_POPULATION_POLICY_PRIMARY.CF_POPULATION_POLICY_FULL);
+                    HardlinkPolicy: CF_HARDLINK_POLICY.CF_HARDLINK_POLICY_NONE,
+                    HydrationPolicyPrimary: CF_HYDRATION_POLICY_PRIMARY.CF_HYDRATION_POLICY_FULL,
+                    HydrationPolicyModifier: CF_HYDRATION_POLICY_MODIFIER.CF_HYDRATION_POLICY_AUTO_DEHYDRATION_ALLOWED,
+                    InSyncPolicy: CF_INSYNC_POLICY.CF_INSYNC_POLICY_PRESERVE_INSYNC_FOR_SYNC_ENGINE,
+                    PopulationPolicy: CF_POPULATION_POLICY_PRIMARY.CF_POPULATION_POLICY_FULL);
 
                 // An empty ApplicationVersion falls back to 1.0. A non-empty string that cannot be
                 // parsed throws from the Version constructor, and that exception is not caught

@@ -167,7 +167,7 @@ namespace TorneTor.Notification
         {
             // The combined notice links to the action center and expires after 10 seconds. It goes
             // straight to the sender, so it is never counted against the limit itself.
-            _notificationSender.Show(ToastSettings.WinSetting(NotificationSeverity.INFO, Messages.NotificationsMultiple, winSettingUri: "ms-actioncenter:", overrideMessage: true, DateTimeOffset.UtcNow.Add(TimeSpan.FromSeconds(MULTI_MESSAGE_DISPLAY_TIMEOUT_SECONDS))));
+            _notificationSender.Show(ToastSettings.WinSetting(NotificationSeverity.INFO, Messages.NotificationsMultiple, winSetting: "ms-actioncenter:", expiresOnReboot: true, DateTimeOffset.UtcNow.Add(TimeSpan.FromSeconds(MULTI_MESSAGE_DISPLAY_TIMEOUT_SECONDS))));
         }
     }
 }

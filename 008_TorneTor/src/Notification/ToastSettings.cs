@@ -151,7 +151,7 @@ namespace TorneTor.Notification
             // At most two lines of the message are shown.
             builder.AddText(Message,
                                 AdaptiveTextStyle.Default,
-                                maxLines: 2);
+                                hintMaxLines: 2);
 
 
             if (!string.IsNullOrEmpty(Footer))

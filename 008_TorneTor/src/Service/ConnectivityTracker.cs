@@ -128,7 +128,7 @@ public sealed class ConnectivityTracker : IConnectivityTracker, IAsyncDisposable
         {
             _logger.Debug("We have lost connection to the backend! Notifying subscribers...");
             Notifications.ShowToast?.Invoke(
-                ToastSettings.Warn(Messages.FailedToConnectTryAgain, TAG_CONNECTION_NOTIFICATION, persistent: true));
+                ToastSettings.Warn(Messages.FailedToConnectTryAgain, TAG_CONNECTION_NOTIFICATION, expiresOnReboot: true));
             await TryNotifySubscribersAsync(false);
             // Polling starts only after subscribers have been told of the loss.
             StartConnectivityCheckTimer();

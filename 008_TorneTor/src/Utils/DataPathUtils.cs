@@ -133,14 +133,14 @@ namespace TorneTor.Utils
             Path.Combine(DataDir, CONFLICTS);
 
         /// <seealso cref="EnsureIsAbsolutePath"/>
-        public static string GetFullPath(RegistryEntry entry) => GetFullPath(entry.FilePath);
+        public static string GetFullPath(this RegistryEntry entry) => GetFullPath(entry.FilePath);
 
         /// <summary>
         /// Returns the full path to <paramref name="relativeVfsPath"/> on the sync folder base dir.
         /// This is the only path you should display to the user (it's the underlying path TorneTor manages).
         /// </summary>
         /// <seealso cref="EnsureIsAbsolutePath"/>
-        public static string GetFullPath(string relativeVfsPath) => EnsureIsAbsolutePath(relativeVfsPath);
+        public static string GetFullPath(this string relativeVfsPath) => EnsureIsAbsolutePath(relativeVfsPath);
 
         /// <summary>
         /// Converts a relative TorneTor path into an absolute FS path on the client,
@@ -148,7 +148,7 @@ namespace TorneTor.Utils
         /// </summary>
         /// <seealso cref="GetRelativePath(string, string)"/>
         /// <seealso cref="IsSubPathOf"/>
-        public static string EnsureIsAbsolutePath(string path)
+        public static string EnsureIsAbsolutePath(this string path)
         {
             // A path made only of slashes, such as "\\" or "/", maps to the sync root itself.
             if (path is null) return null;
@@ -206,7 +206,7 @@ namespace TorneTor.Utils
             return Path.DirectorySeparatorChar + path.Trim('\\');
         }
 
-        public static string EnsureIsInternalRelativePath(string path)
+        public static string EnsureIsInternalRelativePath(this string path)
         {
             ArgumentNullException.ThrowIfNull(path, nameof(path));
 
@@ -247,7 +247,7 @@ namespace TorneTor.Utils
             CreateBaseDir();
         }
 
-        public static bool IsSubPathOf(string basePath, string testIsSubPath)
+        public static bool IsSubPathOf(this string basePath, string testIsSubPath)
         {
             // Blank input is never a sub path.
             if (string.IsNullOrWhiteSpace(basePath) || string.IsNullOrWhiteSpace(testIsSubPath))
@@ -327,7 +327,7 @@ namespace TorneTor.Utils
         /// <summary>
         /// Enumerates the cumulative parent paths for <paramref name="path"/> using yield return.
         /// </summary>
-        public static IEnumerable<string> GetAllParentPaths(string path)
+        public static IEnumerable<string> GetAllParentPaths(this string path)
         {
             // Example: "a\b\c" yields "\a", "\a\b", "\a\b\c"; empty segments are skipped.
             var current = Path.DirectorySeparatorChar.ToString();

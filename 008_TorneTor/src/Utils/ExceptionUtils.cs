@@ -8,7 +8,7 @@ namespace TorneTor.Utils
         /// <summary>
         /// Reference: https://learn.microsoft.com/en-us/dotnet/api/microsoft.windows.cloudfilters.cfexception.humanreadablecode
         /// </summary>
-        public static bool IsTransientIOError(Exception e)
+        public static bool IsTransientIOError(this Exception e)
         {
             // Aggregates count as transient if any inner exception is, checked recursively.
             switch (e)
@@ -38,7 +38,7 @@ namespace TorneTor.Utils
         /// <summary>
         /// Determines whether the exception could have been caused by a loss of (Web|Sockets) Http connection.
         /// </summary>
-        public static bool IsConnectionError(Exception e) => IsNotConnectedException(e);
+        public static bool IsConnectionError(this Exception e) => IsNotConnectedException(e);
 
         /// <summary>
         /// Recursive
@@ -62,7 +62,7 @@ namespace TorneTor.Utils
                 && placeholderException.Result == Vanara.PInvoke.HRESULT.HRESULT_FROM_WIN32((Vanara.PInvoke.Win32Error)388u))
                 return true;
 
-            if (e is HttpRequestException httpRequestException && httpRequestException.IsConnectionError())
+            if (e is HttpRequestException httpRequestException && HttpRequestExceptionExtensions.IsConnectionError(httpRequestException))
             {
                 return true;
             }

@@ -14,7 +14,7 @@ public static class PathUtils
     /// </summary>
     /// <param name="path"></param>
     /// <returns></returns>
-    public static bool HasExtendedPathPrefix(string path)
+    public static bool HasExtendedPathPrefix(this string path)
     {
         ArgumentNullException.ThrowIfNull(path);
 
@@ -33,7 +33,7 @@ public static class PathUtils
     /// </summary>
     /// <param name="path"></param>
     /// <returns></returns>
-    public static string RemoveExtendedPathPrefixIfNecessary(string path)
+    public static string RemoveExtendedPathPrefixIfNecessary(this string path)
     {
         ArgumentNullException.ThrowIfNull(path);
 

@@ -169,13 +169,13 @@ public class LocalFileCrawler : ILocalFileCrawler
     }
 
     /// <summary>
-    /// Only changed and attribute-changed events count as pending here; other event types do not
-    /// stop the crawl from emitting.
+    /// Changed and attribute-changed events are left out here; any other pending event type
+    /// (created, deleted, renamed) stops the crawl from emitting.
     /// </summary>
     private Task<bool> HasAnyPendingFileSystemEventsAsync(string path, CancellationToken cToken) => _integrityUtils
         .HasAnyPendingFileSystemEventsAsync(
             path: path,
-            withMask: FileSystemEventType.CHANGED | FileSystemEventType.ATTRIBUTE_CHANGED,
+            exceptTypeField: FileSystemEventType.CHANGED | FileSystemEventType.ATTRIBUTE_CHANGED,
             cToken: cToken);
 
     private async Task<RegistryEntry> EntryOnPathAsync(

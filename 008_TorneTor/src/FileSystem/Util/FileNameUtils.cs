@@ -83,7 +83,7 @@ public static partial class FileNameUtils
         return fileName.Length > MAX_NAME_LENGTH;
     }
 
-    public static bool IsIgnored(string filePath)
+    public static bool IsIgnored(this string filePath)
     {
         if (string.IsNullOrWhiteSpace(filePath))
         {
@@ -178,7 +178,7 @@ public static partial class FileNameUtils
         return string.Format(DELETED_SUFFIX_TEMPLATE, path, Guid.NewGuid().ToString().Substring(0, 8));
     }
 
-    public static bool IsObsoletePath(string directoryPath)
+    public static bool IsObsoletePath(this string directoryPath)
     {
         if (string.IsNullOrWhiteSpace(directoryPath))
         {

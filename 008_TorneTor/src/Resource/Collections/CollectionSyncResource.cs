@@ -249,7 +249,7 @@ namespace TorneTor.Resource.Collections
             if (skipDocuments is not null && skipDocuments.Any() || skipFolders is not null && skipFolders.Any())
             {
                 //folder is not completly removed, for example when "Move (TorneTor) to ..." has been selected
-                await _collectionRevertDelete.RevertChangeAsync(collectionEntry, cToken: cToken, skipSubdirectories: true);
+                await _collectionRevertDelete.RevertChangeAsync(collectionEntry, errorCode: null, cToken: cToken);
                 return;
             }
             else

@@ -69,9 +69,9 @@ public class ConfirmUploadResource : IConfirmUploadResource
 
         // Clears every upload-blocking status bit and marks the entry ready, then refreshes its
         // shell status.
-        await _registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.ErrorMask, add: RegistryStatus.SyncConfirmed, cToken);
+        await _registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.ErrorMask, statesToAdd: RegistryStatus.SyncConfirmed, cToken);
         // Refreshed after persisting so the displayed status reads the new flags.
-        _syncStatusResource.UpdateSyncStatusById(entry.Id, tag: nameof(ConfirmUploadAsync));
+        _syncStatusResource.UpdateSyncStatusById(entry.Id, source: nameof(ConfirmUploadAsync));
         _logger.Info("User confirmed upload for " + entry.LogName);
         return true;
     }

@@ -28,12 +28,12 @@ public sealed class DocumentStatusResource : IDocumentStatusResource
     /// </summary>
     public async Task SetDocumentStatusUnlockedAsync(RegistryEntry entry, CancellationToken cToken)
     {
-        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.Locked | RegistryStatus.LockedOwner | RegistryStatus.UploadChanges, add: RegistryStatus.NONE, cToken);
+        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, statesToRemove: RegistryStatus.Locked | RegistryStatus.LockedOwner | RegistryStatus.UploadChanges, statesToAdd: RegistryStatus.NONE, cToken);
         // Entries are reloaded by backend id because several local entries can share one, and each
         // needs its status refreshed.
         foreach (var changedEntry in await _registryPersistence.LoadByBackendIdAsync(entry.BackendId, cToken))
         {
-            _placeholderStatusService.UpdateSyncStatusById(changedEntry.Id, tag: nameof(SetDocumentStatusUnlockedAsync));
+            _placeholderStatusService.UpdateSyncStatusById(changedEntry.Id, source: nameof(SetDocumentStatusUnlockedAsync));
         }
     }
 
@@ -49,21 +49,21 @@ public sealed class DocumentStatusResource : IDocumentStatusResource
             locks |= RegistryStatus.UploadChanges;
         }
 
-        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.NONE, add: locks, cToken);
+        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, statesToRemove: RegistryStatus.NONE, statesToAdd: locks, cToken);
 
         foreach (var changedEntry in await _registryPersistence.LoadByBackendIdAsync(entry.BackendId, cToken))
         {
-            _placeholderStatusService.UpdateSyncStatusById(changedEntry.Id, tag: nameof(SetDocumentStatusLockedOwnedAsync));
+            _placeholderStatusService.UpdateSyncStatusById(changedEntry.Id, source: nameof(SetDocumentStatusLockedOwnedAsync));
         }
     }
 
     public async Task SetDocumentStatusLockedNotOwnedAsync(RegistryEntry entry, CancellationToken cToken)
     {
         // Adds only Locked; an owner flag already set is not cleared here.
-        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, remove: RegistryStatus.NONE, add: RegistryStatus.Locked, cToken);
+        await _registryPersistence.UpdateStatusByBackendIdAsync(entry.BackendId, statesToRemove: RegistryStatus.NONE, statesToAdd: RegistryStatus.Locked, cToken);
         foreach (var changedEntry in await _registryPersistence.LoadByBackendIdAsync(entry.BackendId, cToken))
         {
-            _placeholderStatusService.UpdateSyncStatusById(changedEntry.Id, tag: nameof(SetDocumentStatusLockedNotOwnedAsync));
+            _placeholderStatusService.UpdateSyncStatusById(changedEntry.Id, source: nameof(SetDocumentStatusLockedNotOwnedAsync));
         }
     }
 }

@@ -7,7 +7,8 @@ public enum ErrorLevel
 {
     WARN,
     ERROR,
-    CRITICAL
+    CRITICAL,
+    HANDLED
 }
 
 public interface IUncaughtExceptionResource

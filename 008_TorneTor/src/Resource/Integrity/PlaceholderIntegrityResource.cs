@@ -215,5 +215,5 @@ public class PlaceholderIntegrityResource(
     /// No state at all means the path is not a placeholder.
     /// </summary>
     private bool IsValidPlaceholder(PlaceholderState placeholderState) =>
-        placeholderState != PlaceholderState.NO_STATES && !placeholderState.HasFlag(PlaceholderState.INVALID);
+        placeholderState != PlaceholderState.NONE && !placeholderState.HasFlag(PlaceholderState.INVALID);
 }

@@ -100,8 +100,8 @@ public class RefreshResource : IRefreshResource
 
             // Local integrity and crawled events are settled before the server check, so the
             // remote pass sees local state that matches the disk.
-            await _integrityResource.EnsureDirectoryIntegrityAsync(fullDirectoryPath, ignoreArchivedStatus: false, cTokenSource.Token);
-            await _localFileCrawlerResource.FlushCrawledEventsAsync(fullDirectoryPath, ignoreArchives: false, cTokenSource.Token);
+            await _integrityResource.EnsureDirectoryIntegrityAsync(fullDirectoryPath, recursive: false, cTokenSource.Token);
+            await _localFileCrawlerResource.FlushCrawledEventsAsync(fullDirectoryPath, recursive: false, cTokenSource.Token);
             await _remoteIntegrityResource.EnsureIntegrityAsync(entry, cTokenSource.Token);
 
             // Runs last, after remote entries have been created, so newly synced children are also

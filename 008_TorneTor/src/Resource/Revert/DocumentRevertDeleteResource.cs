@@ -59,7 +59,7 @@ public class DocumentRevertDeleteResource : IDocumentRevertDeleteResource
             {
                 // Status and change type change together in one transaction so the entry is never
                 // half marked.
-                await persistence.UpdateStatusByIdAsync(entry.Id, status: RegistryStatus.DELETED, statusToRemove: RegistryStatus.NONE, token);
+                await persistence.UpdateStatusByIdAsync(entry.Id, statesToRemove: RegistryStatus.NONE, statesToAdd: RegistryStatus.DELETED, token);
                 await persistence.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.DELETED, RegistryChangeType.CHANGED, token);
             }, cToken);
             return;
@@ -83,15 +83,15 @@ public class DocumentRevertDeleteResource : IDocumentRevertDeleteResource
             if (errorCode == ErrorCodes.ERROR_CF_NOT_IN_SYNC)
             {
                 await registryPersistence.UpdateStatusAsync(entry.EntityId,
-                    status: RegistryStatus.NONE,
-                    statusToRemove: RegistryStatus.ENTITY_NOT_FOUND,
+                    statesToRemove: RegistryStatus.ENTITY_NOT_FOUND,
+                    statesToAdd: RegistryStatus.NONE,
                     token);
             }
             else if (errorCode == ErrorCodes.ERROR_CLOUD_FILE_INVALID_REQUEST)
             {
                 await registryPersistence.UpdateStatusAsync(entry.EntityId,
-                    status: RegistryStatus.NONE,
-                    statusToRemove: RegistryStatus.EXISTING_UPLOAD_CONFLICT,
+                    statesToRemove: RegistryStatus.EXISTING_UPLOAD_CONFLICT,
+                    statesToAdd: RegistryStatus.NONE,
                     token);
             }
             // Runs last in the transaction so the unique name is chosen from the status already

@@ -42,7 +42,7 @@ namespace TorneTor.Resource.Suspension
         /// Resume always runs, even after a failed preparation, cancellation or exception. A resume
         /// failure overrides any earlier result. The work is skipped when preparation fails.
         /// </summary>
-        public async Task<SuspensionResult> RunSuspendedAsync(ActivityStatus? operationStatus, Func<CancellationToken, Task<bool>> work, CancellationToken cToken)
+        public async Task<SuspensionResult> RunSuspendedAsync(ActivityStatus operationStatus, Func<CancellationToken, Task<bool>> work, CancellationToken cToken)
         {
             _activityService.ApplyOperationalStatus(operationStatus);
             var result = SuspensionResult.SUCCESS;

@@ -1,5 +1,6 @@
 using TorneTor.Localization;
 using TorneTor.Notification;
+using TorneTor.Model.Registry;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Documents.Conflict;
 using System;

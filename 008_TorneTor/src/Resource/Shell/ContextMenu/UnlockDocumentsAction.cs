@@ -28,7 +28,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
         protected override async Task<ExecutionResult> ExecuteAsync(RegistryEntry entry, CancellationToken cToken) {
             // Any result other than SUCCESS counts as a failure, with a warning shown only for a
             // single selection.
-            if (await _lockResource.UnlockAsync(entry, cToken) == ILockResource.UnlockResult.SUCCESS) {
+            if (await _lockResource.UnlockAsync(entry, cToken) == UnlockResult.OK) {
                 //When selected by the user, do not autolock the document
                 _autoLockService.PauseAutoLockOnPath(entry.FilePath);
                 //Multiple calls would spam toasts

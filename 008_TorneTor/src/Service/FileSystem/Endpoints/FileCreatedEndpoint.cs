@@ -79,7 +79,7 @@ namespace TorneTor.Service.FileSystem.Endpoints
             // path can be converted.
             if (_fileUtils.PathExists(fsEvent.Path))
             {
-                await _placeholderResource.CreateIgnoredPlaceholderAsync(fsEvent.Path, cToken, convertToIgnoredFile: true);
+                await _placeholderResource.CreateIgnoredPlaceholderAsync(fsEvent.Path, cToken, updateStatus: true);
                 _logger.Info(
                     $"File create event for file or directory '{Obfuscator.Path(fsEvent.Path)}' which matches ignored pattern or was created at an invalid location. File was converted to ignored placeholder.");
             }

@@ -195,7 +195,7 @@ namespace TorneTor.Service.FileSystem.Endpoints
             // Order matters: the placeholder is converted before its registry entry is deleted,
             // keeping the item off the sync path.
             await _placeholderResource.CreateIgnoredPlaceholderAsync(fsEvent.NewPath, cToken,
-                convertToIgnoredFile: true);
+                updateStatus: true);
             RegistryEntry existingEntry =
                 await _placeholderResource.GetEntryForPathOrPlaceholderIdentityAsync(fsEvent.PlaceholderId,
                     fsEvent.Path, cToken);

@@ -379,7 +379,7 @@ namespace TorneTor.Service.FileSystem.Utils {
             switch (entry.FileType) {
                 case RegistryType.Document:
                     if (!File.Exists(fullPath)) {
-                        _ = await _fileTransferService.EnsureDownloadExistsAsync(registryPersistence, fileTransferPersistence, entry.Id, cToken);
+                        await _fileTransferService.EnsureDownloadExistsAsync(registryPersistence, fileTransferPersistence, entry.Id, cToken);
                     }
                     break;
                 case RegistryType.Folder:
