@@ -67,7 +67,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
     {
         return _dbExecutor
             .InvokeAsync(
-                (p, token) => GetEntryForPlaceholderAsync(p, placeholderPath, token), cToken);
+                (IRegistryPersistence p, CancellationToken token) => GetEntryForPlaceholderAsync(p, placeholderPath, token), cToken);
     }
 
     /// <inheritdoc />
@@ -92,7 +92,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
 
         return _dbExecutor
             .InvokeAsync(
-                (p, token) => GetEntryForPathOrPlaceholderIdentityAsync(
+                (IRegistryPersistence p, CancellationToken token) => GetEntryForPathOrPlaceholderIdentityAsync(
                     p, placeholderIdentity, placeholderPath, token), cToken);
     }
 
@@ -149,7 +149,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
     {
         return _dbExecutor
             .InvokeAsync(
-                (p, token) => GetEntryForPlaceholderIdentity(p, placeholderIdentity, placeholderPath, token), cToken);
+                (IRegistryPersistence p, CancellationToken token) => GetEntryForPlaceholderIdentity(p, placeholderIdentity, placeholderPath, token), cToken);
     }
 
     /// <inheritdoc />
@@ -399,7 +399,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
         if (conversionFlags.HasFlag(CF_CONVERT_FLAGS.CF_CONVERT_FLAG_MARK_IN_SYNC))
         {
             return _dbExecutor.ExecuteAsync(
-                (p, token) => p.UpdateStatusByIdAsync(
+                (IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(
                     entry.Id,
                     RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC,
                     RegistryStatus.PLACEHOLDER_IN_SYNC,
@@ -679,7 +679,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
         // The status bits are swapped: the in-sync flag is set and the unfilled flag is cleared.
         // The in-sync method below does the reverse, which mirrors the convert path above.
         return _dbExecutor.ExecuteAsync(
-            (p, token) => p.UpdateStatusByIdAsync(
+            (IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(
                 entry.Id, RegistryStatus.PLACEHOLDER_IN_SYNC, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC,
                 token), cToken);
     }
@@ -707,7 +707,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
         _placeholderUtils.SetPlaceholderInSync(placeholder);
 
         return _dbExecutor.ExecuteAsync(
-            (p, token) => p.UpdateStatusByIdAsync(
+            (IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(
                 entry.Id, RegistryStatus.INVALID_UNFILLED_OR_IN_SYNC, RegistryStatus.PLACEHOLDER_IN_SYNC,
                 token), cToken);
     }

@@ -71,8 +71,7 @@ public class TokenRecoveryResource : ITokenRecoveryResource
                 var result = Notifications.ShowQuestionWindow?.Invoke(
                     LoginResourceMessages.TokenDecryptFailureQuestionTitle,
                     LoginResourceMessages.TokenDecryptFailureQuestionMessage,
-                    string.Format(LoginResourceMessages.TokenDecryptFailureQuestionDescription, user.Email),
-                    openInWindow: false);
+                    string.Format(LoginResourceMessages.TokenDecryptFailureQuestionDescription, user.Email));
 
                 // A missing question handler or a null result is treated as confirmation to sign
                 // in again.

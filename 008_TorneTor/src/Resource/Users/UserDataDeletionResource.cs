@@ -44,7 +44,7 @@ namespace TorneTor.Resource.Users {
     /// dependency sort is applied because nothing user-related is kept.
     /// </summary>
     public async Task PurgeAllUserDataAsync (CancellationToken cToken) {
-      await using SqliteConnection connection = await _connectionFactory.CreateAsync(SqliteOpenMode.ReadWrite, cToken, noPooling: true);
+      await using SqliteConnection connection = await _connectionFactory.CreateAsync(SqliteOpenMode.ReadWrite, cToken, disablePooling: true);
 
       var allPersistences = _persistenceResource.GetAllPersistences();
       foreach (var persistence in allPersistences) {
@@ -68,7 +68,7 @@ namespace TorneTor.Resource.Users {
     }
 
     private async Task PurgeUserDataExceptRegistryAsync(string[] userIds, CancellationToken cToken) {
-      await using SqliteConnection connection = await _connectionFactory.CreateAsync(SqliteOpenMode.ReadWrite, cToken, noPooling: true);
+      await using SqliteConnection connection = await _connectionFactory.CreateAsync(SqliteOpenMode.ReadWrite, cToken, disablePooling: true);
 
       // OAuth goes first. It and the registry are excluded from the sorted set below, so neither
       // is deleted twice.
@@ -97,7 +97,7 @@ namespace TorneTor.Resource.Users {
     }
 
     private async Task PurgeUserRegistryBatchedAsync(string[] userIds, CancellationToken cToken, IProgress<double> progress = null) {
-      await using SqliteConnection connection = await _connectionFactory.CreateAsync(SqliteOpenMode.ReadWrite, cToken, noPooling: true);
+      await using SqliteConnection connection = await _connectionFactory.CreateAsync(SqliteOpenMode.ReadWrite, cToken, disablePooling: true);
 
       var registryPersistence = _kernel.SafeGet<IRegistryPersistence>();
       registryPersistence.ApplySharedConnection(connection);

@@ -176,7 +176,7 @@ namespace TorneTor.Service.Transfer
         {
             // File was sent and meanwhile written to the collection's timeline. The collection was already updated
             // in the registry with status "Added", so that the cleanup occurs. Therefore we need to remove that entry.
-            string otherEntityEntityId = await _registryPersistence.GetEntityIdForBackendIdAsync(response.Id, RegistryType.Document, cToken);
+            string otherEntityEntityId = await _registryPersistence.GetEntityIdForBackendIdAsync(response.Id, [RegistryType.Document], cToken);
             if (otherEntityEntityId != null)
             {
                 // Flags the timeline-added duplicate as ignored instead of deleting its row, which
