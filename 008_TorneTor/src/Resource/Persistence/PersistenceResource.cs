@@ -1,10 +1,8 @@
 using Dapper;
 using TorneTor.Persistence.Db;
-using TorneTor.Persistence.Db.Table;
 using TorneTor.Persistence.Db.Update;
 using TorneTor.Persistence.Utils;
 using TorneTor.Resource.Settings;
-using TorneTor.Utils.Extensions;
 using Ninject;
 using Ninject.Modules;
 using TorneTor.FileSystem.Util;
@@ -19,22 +17,7 @@ using System.Diagnostics;
 using System.Data.Common;
 using System.Runtime.ExceptionServices;
 using TorneTor.Persistence;
-using TorneTor.Persistence.Db.Debug;
 using TorneTor.Localization.Features.Persistence;
-using DesktopClient.CloudFileSystem;
-using TorneTor.Persistence.Db.Execution;
-using TorneTor.Persistence.Db.FullTextSearch.Persistence;
-using TorneTor.Persistence.Db.Service;
-using TorneTor.Resource.Download;
-using TorneTor.Persistence.Db.Service.Sync.Resync;
-using TorneTor.Persistence.Db.Service.Upload;
-using TorneTor.Persistence.Db.Service.UserSettings;
-using TorneTor.Persistence.Db.Tag;
-using TorneTor.Persistence.Db.Watcher;
-using TorneTor.Resource.Desktop;
-using TorneTor.Resource.Text;
-using TorneTor.Persistence.Db.Service.Upload.DailyNotesFolder;
-using TorneTor.Persistence.Db.Service.Upload.Executor;
 using System.Threading.Tasks;
 
 namespace TorneTor.Resource.Persistence
@@ -338,7 +321,7 @@ namespace TorneTor.Resource.Persistence
             // Always run a statistics update and a WAL checkpoint
             try
             {
-                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, allowWriteAccess: false);
+                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, disablePooling: false);
                 await connection.ExecuteAsync(new CommandDefinition("PRAGMA optimize;", flags: CommandFlags.Buffered, cancellationToken: cToken));
                 // TRUNCATE resets the WAL file to zero bytes after copying its pages back, which
                 // frees disk space; it needs no other readers or writers to complete.
@@ -359,7 +342,7 @@ namespace TorneTor.Resource.Persistence
         {
             try
             {
-                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, allowWriteAccess: false);
+                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, disablePooling: false);
                 // FULL waits for writers and copies every WAL frame into the database but leaves
                 // the WAL file at its current size.
                 await connection.ExecuteAsync(new CommandDefinition("PRAGMA wal_checkpoint(FULL)", flags: CommandFlags.Buffered, cancellationToken: cToken));
@@ -377,7 +360,7 @@ namespace TorneTor.Resource.Persistence
         {
             try
             {
-                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, allowWriteAccess: false);
+                await using var connection = await _dbConnectionProvider.GetConnectionAsync(cToken, SqliteOpenMode.ReadWrite, disablePooling: false);
                 if (!await ShouldVacuumAsync(connection, cToken))
                 {
                     return;
