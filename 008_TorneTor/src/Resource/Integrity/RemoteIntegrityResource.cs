@@ -285,8 +285,8 @@ public class RemoteIntegrityResource : IRemoteIntegrityResource
     {
         try
         {
-            var collectionId = parentEntry.FileType == RegistryType.Collection ? parentEntry.BackendId : "none";
-            return await _foldersRestClient.GetFoldersAsync(FolderFetchParams.AllInFolderAndCollectionWithSharings(parentEntry.UserId, parentEntry.CollectionId, collectionId), cToken);
+            var folderId = parentEntry.FileType == RegistryType.Collection ? "none" : parentEntry.BackendId;
+            return await _foldersRestClient.GetFoldersAsync(FolderFetchParams.AllInFolderAndCollectionWithSharings(parentEntry.UserId, parentEntry.CollectionId, folderId), cToken);
         }
         catch (ForbiddenException)
         {

@@ -223,7 +223,7 @@ namespace TorneTor.Resource.Tenants
             // This uses the same filter as EnsureTenantAllDataAvailableAsync, so the offered
             // tenants match the ones that would be stored.
             TenantData[] availableTenants = tenantResponse.Tenants.Where(t => t.IsSyncable() && FileNameUtils.IsValidName(t.CleanName())).ToArray();
-            return new(tenantResponse.DefaultTenantId, availableTenants);
+            return new() { DefaultTenantId = tenantResponse.DefaultTenantId, Tenants = availableTenants };
         }
 
         public async Task<UserTenantResponse[]> FetchAllAvailableUserTenantsAsync(CancellationToken cToken)

@@ -67,7 +67,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             // For a trash deletion the document may still be reachable on the server. Only
             // NotFoundException lets the local delete go ahead; any other exception propagates and
             // fails the event.
-            if (entry.Details.TryGetValue("trash", out object deleteToTrashValue) && (deleteToTrashValue as bool?) == true)
+            if (entry.GetStringDetailOrNull("trash") == "true")
             {
                 try
                 {
