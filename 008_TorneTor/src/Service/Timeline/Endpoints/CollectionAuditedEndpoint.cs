@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.Model.Registry;
-using TorneTor.NLog;
 using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Timeline;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.NLog;
 using TorneTor.Persistence.Registry;
 using TorneTor.Persistence.User;
 using TorneTor.Resource.Collections;

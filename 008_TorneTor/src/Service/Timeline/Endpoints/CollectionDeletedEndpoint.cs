@@ -1,9 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.NLog;
 using TorneTor.Persistence.Db;
-using TorneTor.Persistence.Folder;
 using TorneTor.Persistence.LocationVisibility;
 using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Timeline;

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.Model.Registry;
-using TorneTor.NLog;
 using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Timeline;
 using TorneTor.Service.Status;

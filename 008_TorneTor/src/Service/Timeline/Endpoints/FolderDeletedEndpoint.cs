@@ -8,7 +8,6 @@ using TorneTor.Persistence.Registry;
 using TorneTor.Resource;
 using TorneTor.Rest.Clients.Timeline;
 using TorneTor.Rest.Exceptions;
-using TorneTor.Service.Config;
 using TorneTor.Utils.SyncEvents;
 using log4net;
 

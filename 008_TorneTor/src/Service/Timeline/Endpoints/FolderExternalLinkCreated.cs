@@ -4,7 +4,6 @@ using TorneTor.Model.Registry;
 using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Timeline;
-using TorneTor.Service.Config;
 using TorneTor.Service.Status;
 using TorneTor.Utils.SyncEvents;
 using log4net;

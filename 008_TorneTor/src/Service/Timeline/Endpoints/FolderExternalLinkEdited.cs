@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Timeline;
-using TorneTor.Service.Config;
 using TorneTor.Utils.SyncEvents;
 using log4net;
 

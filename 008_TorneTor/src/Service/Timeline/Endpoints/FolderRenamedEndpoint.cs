@@ -8,7 +8,6 @@ using TorneTor.Resource;
 using TorneTor.Rest.Clients.Folders;
 using TorneTor.Rest.Clients.Timeline;
 using TorneTor.Rest.Exceptions;
-using TorneTor.Service.Config;
 using TorneTor.Utils;
 using TorneTor.Utils.SyncEvents;
 using log4net;

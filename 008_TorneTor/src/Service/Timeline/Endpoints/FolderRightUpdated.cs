@@ -5,7 +5,6 @@ using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Rights;
 using TorneTor.Rest.Clients.Timeline;
-using TorneTor.Service.Config;
 using TorneTor.Utils.SyncEvents;
 using log4net;
 

@@ -7,7 +7,6 @@ using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Folders;
 using TorneTor.Rest.Clients.Folders;
 using TorneTor.Rest.Clients.Timeline;
-using TorneTor.Service.Config;
 using TorneTor.Service.Status;
 using TorneTor.Utils.SyncEvents;
 using log4net;
