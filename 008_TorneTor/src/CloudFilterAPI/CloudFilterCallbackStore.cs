@@ -47,7 +47,9 @@ public static class CloudFilterCallbackStore
             new CloudFilterCallback<DeletePlaceholdersEndpoint>(CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_DELETE),
             new CloudFilterCallback<CancelFetchDataEndpoint>(CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_CANCEL_FETCH_DATA),
             new CloudFilterCallback<OpenPlaceholderEndpoint>(CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_FILE_OPEN_COMPLETION),
-            new CloudFilterCallback<ClosePlaceholderEndpoint>(CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_FILE_CLOSE_COMPLETION)
+            new CloudFilterCallback<ClosePlaceholderEndpoint>(CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_FILE_CLOSE_COMPLETION),
+            new CloudFilterCallback<DehydratePlaceholderEndpoint>(CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_DEHYDRATE),
+            new CloudFilterCallback<DehydrateCompletionPlaceholderEndpoint>(CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_DEHYDRATE_COMPLETION)
         };
 
         foreach (var callback in _cfCallbacks)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using TorneTor.CloudFileSystem;
 using TorneTor.CloudFilterAPI;
-using TorneTor.FileSystem.Extension;
 using TorneTor.FileSystem.Util;
 using TorneTor.Localization.Features.Resource;
 using TorneTor.Notification;

@@ -17,6 +17,7 @@ using Vanara.Extensions;
 using Vanara.PInvoke;
 using Windows.Storage;
 using Windows.Storage.Provider;
+using FileAttributes = System.IO.FileAttributes;
 
 namespace TorneTor.CloudFilterAPI.Shell;
 

@@ -1,8 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.CloudFilterAPI.Placeholders;
-using TorneTor.FileSystem.CallbackManager;
-using TorneTor.FileSystem.ProgressReport;
 using TorneTor.FileSystem.Util;
 using TorneTor.Persistence.Registry;
 

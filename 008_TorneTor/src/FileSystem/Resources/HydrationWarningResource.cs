@@ -1,9 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.Common.Utils;
-using TorneTor.Exceptions;
 using TorneTor.FileSystem.Exceptions;
-using TorneTor.FileSystem.ProgressReport;
 using TorneTor.Localization.Features.CFCallbacks;
 using TorneTor.Model.Registry;
 using TorneTor.Notification;

@@ -1,5 +1,4 @@
 using TorneTor.Persistence.Registry;
-using TorneTor.Utils.Exceptions;
 
 namespace TorneTor.Resource.Documents;
 

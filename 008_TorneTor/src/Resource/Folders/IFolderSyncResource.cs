@@ -3,7 +3,6 @@ using TorneTor.Model.Collection;
 using TorneTor.Model.Folder;
 using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Folders;
-using TorneTor.Utils.Exceptions;
 
 namespace TorneTor.Resource.Folders;
 

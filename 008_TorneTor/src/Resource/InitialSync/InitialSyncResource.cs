@@ -12,8 +12,6 @@ using TorneTor.Resource.Integrity;
 using TorneTor.Resource.Integrity.InitialSync;
 using TorneTor.Resource.Revert;
 using TorneTor.Service.Activity;
-using TorneTor.Service.InitialSync;
-using TorneTor.Sync;
 using TorneTor.Utils;
 using log4net;
 

@@ -153,7 +153,7 @@ namespace TorneTor.Resource.Location
             {
                 return entry.DisplayName;
             }
-            var tenant = await _dbExecutor.InvokeAsync<ITenantPersistence, Persistence.Tenant.Tenant>((o, token) => o.LoadByUserIdAsync(entry.UserId, token), cToken);
+            var tenant = await _dbExecutor.InvokeAsync<ITenantPersistence, TorneTor.Persistence.Tenant.Tenant>((o, token) => o.LoadByUserIdAsync(entry.UserId, token), cToken);
             return tenant.CleanName();
         }
 

@@ -276,7 +276,7 @@ namespace TorneTor.Resource.Tenants
             var existingTenant = await tenantPersistence.LoadAsync(tenantData.Id, cToken);
             if (existingTenant == null)
             {
-                var tenant = new Persistence.Tenant.Tenant
+                var tenant = new TorneTor.Persistence.Tenant.Tenant
                 {
                     Name = tenantData.CleanName(),
                     Id = tenantData.Id,

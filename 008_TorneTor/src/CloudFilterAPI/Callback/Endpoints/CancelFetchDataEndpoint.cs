@@ -1,4 +1,3 @@
-using TorneTor.ExceptionHandling;
 using TorneTor.FileSystem;
 using TorneTor.Resource;
 using TorneTor.Utils;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.ExceptionHandling;
 using TorneTor.FileSystem;
 using TorneTor.FileSystem.Fetch;
 using TorneTor.Resource;

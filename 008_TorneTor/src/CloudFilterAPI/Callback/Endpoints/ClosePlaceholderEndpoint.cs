@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.ExceptionHandling;
 using TorneTor.FileSystem;
 using TorneTor.Resource;
 using TorneTor.Utils;

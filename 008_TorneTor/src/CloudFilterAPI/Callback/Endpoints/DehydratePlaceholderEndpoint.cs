@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.ExceptionHandling;
 using Vanara.PInvoke;
 using TorneTor.Utils;
 using static Vanara.PInvoke.CldApi;

@@ -1,8 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.ExceptionHandling;
 using TorneTor.FileSystem;
-using TorneTor.FileSystem.OpenHandle;
 using TorneTor.FileSystem.Util;
 using TorneTor.Localization;
 using TorneTor.Notification;

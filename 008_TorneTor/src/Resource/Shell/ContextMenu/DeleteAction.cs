@@ -5,7 +5,6 @@ using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Settings;
 using TorneTor.Resource.Users;
-using TorneTor.Util;
 using TorneTor.Utils;
 using TorneTor.Utils.Dialog;
 

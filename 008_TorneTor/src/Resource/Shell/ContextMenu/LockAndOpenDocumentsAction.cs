@@ -3,7 +3,6 @@ using TorneTor.Model.Registry;
 using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Documents;
-using TorneTor.Resource.Util;
 using TorneTor.Utils;
 
 namespace TorneTor.Resource.Shell.ContextMenu

@@ -2,9 +2,7 @@ using TorneTor.Model.Registry;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Documents;
 using TorneTor.Resource.Integrity;
-using TorneTor.Resource.Util;
 using TorneTor.Service.Activity;
-using TorneTor.Util;
 
 namespace TorneTor.Resource.Shell.ContextMenu
 {

@@ -11,9 +11,9 @@ namespace TorneTor.Resource.Shell.ContextMenu {
 
         private readonly IRegistryPersistence _registryPersistence;
         private readonly Service.Status.ISyncCustomShellStatusService _statusSyncService;
-        private readonly Persistence.Registry.Resource.IRegistryEntryResource _registryEntryResource;
+        private readonly TorneTor.Persistence.Registry.Resource.IRegistryEntryResource _registryEntryResource;
 
-        public RetryAction(IRegistryPersistence registryPersistence, Service.Status.ISyncCustomShellStatusService statusSyncService, Persistence.Registry.Resource.IRegistryEntryResource registryEntryResource) {
+        public RetryAction(IRegistryPersistence registryPersistence, Service.Status.ISyncCustomShellStatusService statusSyncService, TorneTor.Persistence.Registry.Resource.IRegistryEntryResource registryEntryResource) {
             _registryPersistence = registryPersistence;
             _statusSyncService = statusSyncService;
             _registryEntryResource = registryEntryResource;

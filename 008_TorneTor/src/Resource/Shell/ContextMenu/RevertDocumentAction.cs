@@ -15,9 +15,9 @@ namespace TorneTor.Resource.Shell.ContextMenu {
     class RevertDocumentAction : ASingleRegistryEntryContextMenuAction {
 
         private readonly IDocumentRevertContentResource _documentRevertContent;
-        private readonly Persistence.Registry.Resource.IRegistryEntryResource _registryEntryResource;
+        private readonly TorneTor.Persistence.Registry.Resource.IRegistryEntryResource _registryEntryResource;
 
-        public RevertDocumentAction(IDocumentRevertContentResource documentRevertContent, Persistence.Registry.Resource.IRegistryEntryResource registryEntryResource) {
+        public RevertDocumentAction(IDocumentRevertContentResource documentRevertContent, TorneTor.Persistence.Registry.Resource.IRegistryEntryResource registryEntryResource) {
             _documentRevertContent = documentRevertContent;
             _registryEntryResource = registryEntryResource;
         }

@@ -4,7 +4,6 @@ using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Revert;
 using TorneTor.Resource.Users;
 using TorneTor.Service.Activity;
-using TorneTor.Service.Revert;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -15,7 +15,6 @@ using TorneTor.Rest.Exceptions;
 using TorneTor.Service.Status;
 using TorneTor.Service.Transfer;
 using TorneTor.Utils;
-using TorneTor.Utils.Watcher.Action;
 using log4net;
 using System;
 using System.IO;

@@ -1,4 +1,3 @@
-using TorneTor.FileSystem.Common.Handling;
 using TorneTor.FileSystem.Util;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence;

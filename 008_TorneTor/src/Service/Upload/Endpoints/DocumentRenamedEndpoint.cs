@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.FileSystem.Common.Handling;
 using TorneTor.FileSystem.Util;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence;
