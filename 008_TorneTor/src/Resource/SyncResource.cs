@@ -37,10 +37,10 @@ namespace TorneTor.Resource
       _lostFoundResource = lostFoundResource;
     }
 
-    public Task<IEnumerable<Folder>> LoadTopLevelSharedFoldersFromServer(string userId, CancellationToken cToken)
+    public async Task<IEnumerable<Folder>> LoadTopLevelSharedFoldersFromServer(string userId, CancellationToken cToken)
     {
       var folderFetchParams = FolderFetchParams.TopmostSharedWithSharingsAndHasSubfolders(userId);
-      return _foldersRestClient.GetFoldersAsync(folderFetchParams, cToken);
+      return await _foldersRestClient.GetFoldersAsync(folderFetchParams, cToken);
     }
 
     public async Task<IEnumerable<Collection>> LoadCollectionsFromServerAsync(string userId, CancellationToken cToken)

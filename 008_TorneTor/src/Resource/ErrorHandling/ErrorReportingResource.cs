@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using TorneTor.CommunicationService.Extension;
 using TorneTor.CommunicationService.Model;
 using TorneTor.Config;
 using TorneTor.Localization;
