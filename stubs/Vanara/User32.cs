@@ -4,7 +4,9 @@
 // false; MsgWaitForMultipleObjects waits on the given handles and otherwise times out), the
 // clipboard opens but holds nothing and keeps nothing, there is no foreground window, every system
 // metric is 0, and no key has a scan code or name (callers fall back to the enum names).
+// SendInput takes every event (returns the count given); nothing receives them.
 
+using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 
@@ -97,6 +99,45 @@ public static partial class User32
     {
         SM_REMOTESESSION = 0x1000,
     }
+
+    /// <summary>Type of an INPUT (INPUT_*).</summary>
+    public enum INPUTTYPE : uint
+    {
+        INPUT_MOUSE = 0,
+        INPUT_KEYBOARD = 1,
+        INPUT_HARDWARE = 2,
+    }
+
+    /// <summary>Flags of a KEYBDINPUT (KEYEVENTF_*).</summary>
+    [Flags]
+    public enum KEYEVENTF : uint
+    {
+        KEYEVENTF_EXTENDEDKEY = 0x0001,
+        KEYEVENTF_KEYUP = 0x0002,
+        KEYEVENTF_UNICODE = 0x0004,
+        KEYEVENTF_SCANCODE = 0x0008,
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct KEYBDINPUT
+    {
+        public ushort wVk;
+        public ushort wScan;
+        public KEYEVENTF dwFlags;
+        public uint time;
+        public IntPtr dwExtraInfo;
+    }
+
+    /// <summary>An input event; only the keyboard member of the union is declared.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct INPUT
+    {
+        public INPUTTYPE type;
+        public KEYBDINPUT ki;
+    }
+
+    /// <summary>Every event is taken: returns the number of events given.</summary>
+    public static uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize) => nInputs;
 
     public static bool RegisterHotKey(HWND hWnd, int id, HotKeyModifiers fsModifiers, uint vk) => true;
 
