@@ -33,9 +33,20 @@ namespace TorneTor.Service.Transfer
         private readonly ConcurrentDictionary<(string RegistryId, FileTransferDirection Direction), byte> _runningTransfers = new();
 
         /// <summary>
-        /// While set, downloads stay queued and are not started.
+        /// While set, downloads stay queued and are not started. Kept for the process, so the
+        /// settings window can clear it through <see cref="UnblockDownloads"/>.
         /// </summary>
-        public bool DiskSpaceExceeded { get; set; }
+        public bool DiskSpaceExceeded { get => _diskSpaceExceeded; set => _diskSpaceExceeded = value; }
+
+        private static volatile bool _diskSpaceExceeded;
+
+        /// <summary>
+        /// Lets queued downloads start again, e.g. after the user changed the sync folder.
+        /// </summary>
+        public static void UnblockDownloads()
+        {
+            _diskSpaceExceeded = false;
+        }
 
         public FileTransferService(IDbExecutor dbExecutor, IResolutionRoot resolutionRoot, IUncaughtExceptionResource uncaughtExceptionResource)
             : base(uncaughtExceptionResource, Constants.FileTransferInterval)
