@@ -80,7 +80,8 @@ namespace TorneTor.Tray.Controls
 			{
 				return;
 			}
-			KeyBind keyBind = new KeyBind(pressedVk, activeModifiers);
+			// WPF's ModifierKeys carry the same bits as the Win32 MOD_ flags (Alt 1, Control 2, Shift 4, Windows 8).
+			KeyBind keyBind = new KeyBind(pressedVk, (User32.HotKeyModifiers)activeModifiers);
 			// A forbidden combination is dropped silently and the previous binding stays.
 			if (IsKeyBindForbidden(keyBind))
 			{
