@@ -24,7 +24,7 @@ namespace TorneTor.Tests.Accounts;
 /// the process environment and the settings hub stand in). The database lives in a temporary folder set through an
 /// in-memory registry.
 /// </summary>
-[Collection(ServerCollection.Name)]
+[Collection(EngineCollection.Name)]
 public sealed class UserSettingsResourceTests(ServerFixture server) : IDisposable
 {
     private readonly string _dataDirectory = CreateDataDirectory();

@@ -13,7 +13,7 @@ namespace TorneTor.Tests.Rest;
 /// The server's account errors reach the user's stored status and role (RestClientErrorHandler),
 /// and the caller gets the matching exception.
 /// </summary>
-[Collection(ServerCollection.Name)]
+[Collection(EngineCollection.Name)]
 public class AccountErrorTests(ServerFixture server)
 {
     private readonly StandardKernel _kernel = RestClientKernel.Create();

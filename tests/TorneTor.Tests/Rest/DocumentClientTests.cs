@@ -9,7 +9,7 @@ using TorneTor.Tests.Support;
 
 namespace TorneTor.Tests.Rest;
 
-[Collection(ServerCollection.Name)]
+[Collection(EngineCollection.Name)]
 public class DocumentClientTests(ServerFixture server) : IDisposable
 {
     private readonly StandardKernel _kernel = RestClientKernel.Create();

@@ -9,7 +9,7 @@ using TorneTor.Utils;
 
 namespace TorneTor.Tests.Rest;
 
-[Collection(ServerCollection.Name)]
+[Collection(EngineCollection.Name)]
 public class OAuthClientTests(ServerFixture server)
 {
     private readonly StandardKernel _kernel = RestClientKernel.Create();

@@ -9,10 +9,10 @@ using TorneTor.Utils;
 namespace TorneTor.Tests.Support;
 
 /// <summary>
-/// The server stand-in, started in-process once for the "Server" collection. Points the program's
+/// The server stand-in, started in-process once for the <see cref="EngineCollection"/>. Points the program's
 /// configuration at it (restServerUri, authServerUri) and accepts its self-signed certificate
 /// (disableCertificateCheck). The settings are process-wide, so every test that talks to the
-/// server belongs to the collection. Tests make their own users and data, through the API or the
+/// server belongs to that collection. Tests make their own users and data, through the API or the
 /// server's /_test routes (stubs/Server/README.md).
 /// </summary>
 public sealed class ServerFixture : IAsyncLifetime
@@ -81,10 +81,4 @@ public sealed class ServerFixture : IAsyncLifetime
     {
         return CallAsync(HttpMethod.Post, "/_test/tokens", new { UserId = userId });
     }
-}
-
-[CollectionDefinition(Name)]
-public class ServerCollection : ICollectionFixture<ServerFixture>
-{
-    public const string Name = "Server";
 }
