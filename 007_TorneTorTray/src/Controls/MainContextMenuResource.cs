@@ -38,7 +38,7 @@ public class MainContextMenuResource : IMainContextMenuResource
     private IContextMenuBuilder CreateBuilder()
     {
         return ContextMenuBuilder.Create()
-                                 .AddMenuItem(Extensions.Settings, PerformAction(ContextMenuActionType.CmatOpenSettings), RefreshItem(ContextMenuActionType.CmatOpenSettings))
+                                 .AddMenuItem(TorneTor.Localization.Extensions.Settings, PerformAction(ContextMenuActionType.CmatOpenSettings), RefreshItem(ContextMenuActionType.CmatOpenSettings))
                                  .AddMenuItem(Messages.About, PerformAction(ContextMenuActionType.CmatShowAboutWindow), RefreshItem(ContextMenuActionType.CmatShowAboutWindow))
                                  .AddMenuItem(Messages.CheckForUpdates, PerformAction(ContextMenuActionType.CmatCheckForUpdate), RefreshItem(ContextMenuActionType.CmatCheckForUpdate))
                                  .AddMenuItem(Messages.Help, PerformAction(ContextMenuActionType.CmatOpenHelpUrl), RefreshItem(ContextMenuActionType.CmatOpenHelpUrl))

@@ -34,8 +34,8 @@ public class RegistryEntryContextMenuResource : IRegistryEntryContextMenuResourc
     {
         _entry = entryWrapper;
         return ContextMenuBuilder.Create()
-                          .AddMenuItem(Extensions.Open, new AsyncRelayCommand(OpenLocalDocumentAsync))
-                            .AddMenuItem(Extensions.OpenInWebApp, new AsyncRelayCommand(OnOpenInWebAppAsync), OnRefreshOpenWebAppItem).RefreshOnOpen()
+                          .AddMenuItem(TorneTor.Localization.Extensions.Open, new AsyncRelayCommand(OpenLocalDocumentAsync))
+                            .AddMenuItem(TorneTor.Localization.Extensions.OpenInWebApp, new AsyncRelayCommand(OnOpenInWebAppAsync), OnRefreshOpenWebAppItem).RefreshOnOpen()
                           .BuildForWPF();
     }
 
@@ -44,8 +44,8 @@ public class RegistryEntryContextMenuResource : IRegistryEntryContextMenuResourc
         _entry = entryWrapper;
 
         return ContextMenuBuilder.Create()
-                          .AddMenuItem(Extensions.Open, new AsyncRelayCommand(OpenLocalDocumentAsync))
-                          .AddMenuItem(Extensions.OpenInWebApp, new AsyncRelayCommand(OnOpenInWebAppAsync), OnRefreshOpenWebAppItem).RefreshOnOpen()
+                          .AddMenuItem(TorneTor.Localization.Extensions.Open, new AsyncRelayCommand(OpenLocalDocumentAsync))
+                          .AddMenuItem(TorneTor.Localization.Extensions.OpenInWebApp, new AsyncRelayCommand(OnOpenInWebAppAsync), OnRefreshOpenWebAppItem).RefreshOnOpen()
                           .BuildForWPF();
 
     }
@@ -62,10 +62,10 @@ public class RegistryEntryContextMenuResource : IRegistryEntryContextMenuResourc
         }
         else
         {
-            builder.AddMenuItem(Extensions.Open, new AsyncRelayCommand(OpenLocalDocumentAsync));
+            builder.AddMenuItem(TorneTor.Localization.Extensions.Open, new AsyncRelayCommand(OpenLocalDocumentAsync));
             builder.AddMenuItem(Messages.ShowDocument, new AsyncRelayCommand(ShowDocumentInExplorerAsync));
             // Only the web app entry gets a refresh callback. The other entries stay visible.
-            builder.AddMenuItem(Extensions.OpenInWebApp, new AsyncRelayCommand(OnOpenInWebAppAsync), OnRefreshOpenWebAppItem);
+            builder.AddMenuItem(TorneTor.Localization.Extensions.OpenInWebApp, new AsyncRelayCommand(OnOpenInWebAppAsync), OnRefreshOpenWebAppItem);
         }
 
         // RefreshOnOpen is applied whichever branch built the entries.

@@ -34,12 +34,12 @@ namespace TorneTor.Tray.Resource
             // Both update flags may be present; each one then shows its own toast.
             if (argumentList.IndexOf("/notifyUpdated") != -1)
             {
-                Notifications.ShowToast?.Invoke(ToastSettings.Info(string.Format(AppMessages.NotificationUpdateComplete, Assets.ApplicationName, Constants.ApplicationVersion), showOnceAndCloseOnClick: true));
+                Notifications.ShowToast?.Invoke(ToastSettings.Info(string.Format(AppMessages.NotificationUpdateComplete, Assets.ApplicationName, Constants.ApplicationVersion), tag: null, expiresOnReboot: true));
             }
 
             if (argumentList.IndexOf("/notifyUpdatedWithReboot") != -1)
             {
-                Notifications.ShowToast?.Invoke(ToastSettings.Warn(string.Format(AppMessages.NotificationUpdateComplete, Assets.ApplicationName, Constants.ApplicationVersion), showOnceAndCloseOnClick: true, message2: AppMessages.NotificationUpdateRequiresReboot));
+                Notifications.ShowToast?.Invoke(ToastSettings.Warn(string.Format(AppMessages.NotificationUpdateComplete, Assets.ApplicationName, Constants.ApplicationVersion), expiresOnReboot: true, footer: AppMessages.NotificationUpdateRequiresReboot));
             }
         }
 

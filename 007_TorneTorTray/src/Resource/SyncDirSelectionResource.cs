@@ -145,8 +145,8 @@ namespace TorneTor.Tray.Resource
                     SyncDirSelectionResourceMessages.SyncDirNotFoundMessage,
                     string.Format(SyncDirSelectionResourceMessages.SyncDirNotFoundDescription, DataPathUtils.SyncBaseDir, Messages.Change),
                     false,
-                    negativeButtonText: Messages.Retry,
-                    positiveButtonText: Messages.Change);
+                    cancelButtonText: Messages.Retry,
+                    okButtonText: Messages.Change);
 
                 // The positive button is "Change", yet confirming it retries: the loop re-checks
                 // the folder and asks again while it is still missing.
@@ -160,8 +160,8 @@ namespace TorneTor.Tray.Resource
                     SyncDirSelectionResourceMessages.DoubleCheckDeletionMessage,
                     string.Format(SyncDirSelectionResourceMessages.DoubleCheckDeletionDescription, Messages.Yes, Messages.Quit),
                     false,
-                    negativeButtonText: null,
-                    positiveButtonText: Messages.Quit);
+                    cancelButtonText: null,
+                    okButtonText: Messages.Quit);
 
                 // The positive button is "Quit", so confirming here means going ahead with the
                 // change; declining or getting no dialog result stops startup.

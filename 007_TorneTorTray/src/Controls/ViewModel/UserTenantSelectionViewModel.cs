@@ -83,7 +83,7 @@ namespace TorneTor.Tray.Controls.ViewModel
         private readonly IActivityService _activityService;
         private readonly ILogoutResource _logoutResource;
         private readonly IConnectivityTracker _connectivityTracker;
-        private UserTenantSelectionSettings _controlSettings = null!;
+        private UserTenantSelectionSettings _controlSettings = default;
 
         public UserTenantSelectionViewModel(IUserPersistence userPersistence,
             ITenantSyncResource tenantSyncResource,

@@ -7,6 +7,7 @@ using TorneTor.Notification;
 using TorneTor.Persistence.Registry;
 using TorneTor.Tray.Controls;
 using TorneTor.Tray.Extensions;
+using TorneTor.Tray.Messaging;
 using TorneTor.Utils;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -59,7 +60,7 @@ public sealed partial class ContextBubbleViewModel : ObservableObject, IContextB
                 break;
 
             default:
-                throw new ArgumentException($"Scope can only be set to tenants, collections or folders", nameof(SearchScope));
+                throw new ArgumentException($"Scope can only be set to tenants, collections or folders", nameof(scope));
         }
     }
 

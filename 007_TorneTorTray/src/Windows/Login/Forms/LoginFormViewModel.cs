@@ -236,7 +236,7 @@ public partial class LoginFormViewModel :
 
     // _defaultWebViewSettings is only set by StartLogin, so StartLogin has to run before the web
     // view finishes initializing.
-    ApplyWebViewSettings?.Invoke(_defaultWebViewSettings!);
+    ApplyWebViewSettings?.Invoke(_defaultWebViewSettings!.Value);
   }
 
   private string? ExtractCodeFromRedirectUri(Uri redirectUri)

@@ -25,6 +25,8 @@ public class Link
     public int? DownloadLimit { get; set; }
 
     public int Downloads { get; set; }
+
+    public int Views { get; set; }
 }
 
 /// <summary>
