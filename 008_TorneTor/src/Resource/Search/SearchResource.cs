@@ -43,15 +43,15 @@ namespace TorneTor.Resource.Search
         }
 
         /// <summary>
-        /// Results come from the local registry database. If the first attempt throws, the error is
-        /// logged and the same query runs once more. An exception from that second run reaches the
-        /// caller.
+        /// Results come from the server. If that throws, e.g. while offline, the error is logged and
+        /// the query runs against the local registry database instead. An exception from that
+        /// second run reaches the caller.
         /// </summary>
         public async Task<EntrySearchResults> SearchAsync(SearchParams searchParams, CancellationToken cToken)
         {
             try
             {
-                return await GetSearchResultsFromDbAsync(searchParams, cToken);
+                return await GetSearchResultsFromServer(searchParams, cToken);
             }
             catch (System.Exception exception)
             {
