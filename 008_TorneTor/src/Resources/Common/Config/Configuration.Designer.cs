@@ -77,7 +77,7 @@ namespace TorneTor.Resources.Common.Config {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to https://127.0.0.1:5443/report.
+        ///   Looks up a localized string similar to https://127.0.0.1:5443/reports.
         /// </summary>
         internal static string reportUploadUrl {
             get {
