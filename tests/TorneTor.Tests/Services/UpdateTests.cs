@@ -88,6 +88,24 @@ public sealed class UpdateTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TheRegularCheckFindsTheUpdateAfterItsIntervalUntilItIsStopped()
+    {
+        await _server.PublishUpdateAsync("stable", "9.3.0.0", "1.0.0.0", "r"u8.ToArray());
+        using var stop = new CancellationTokenSource();
+
+        await _engine.Get<IRegularUpdateCheckResource>().StartRegularUpdateCheckAsync(1, stop.Token);
+
+        // The tray has just checked at its start, so the first regular check waits an interval.
+        Assert.Empty(_shown);
+        for (int i = 0; i < 120 && _shown.Count == 0; i++)
+        {
+            await Task.Delay(25);
+        }
+        stop.Cancel();
+        Assert.Equal("9.3.0.0", Assert.Single(_shown).Info.Version);
+    }
+
+    [Fact]
     public async Task ABundleOtherThanTheOneTheIndexNamesIsRefused()
     {
         await _server.PublishUpdateAsync("stable", "9.1.0.0", "1.0.0.0", "bundle the index names"u8.ToArray());
@@ -99,6 +117,8 @@ public sealed class UpdateTests : IAsyncLifetime
 
         Assert.False(await updates.VerifyDownloadedBundleAsync(LinkOf(update), CancellationToken.None));
         updates.CleanupUpdate();
+        // The update window then offers a new download; installing without a bundle is refused.
+        await Assert.ThrowsAsync<FileNotFoundException>(() => updates.UpdateFromBundleAndRestartAsync(false));
     }
 
     [Theory]

@@ -25,6 +25,11 @@ public class Link
     public int? DownloadLimit { get; set; }
 
     public int Downloads { get; set; }
+
+    /// <summary>
+    /// How often a folder's or collection's link was opened.
+    /// </summary>
+    public int Views { get; set; }
 }
 
 /// <summary>
