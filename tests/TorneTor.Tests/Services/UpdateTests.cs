@@ -155,6 +155,25 @@ public sealed class UpdateTests : IAsyncLifetime
         Assert.Equal(ClientUpdate.CRITICAL_UPDATE_GRACE_DAYS, again.DaysLeftToUpdate);
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AnAskedForCheckTellsWhenTheClientIsUpToDateOrTheIndexCannotBeReached(bool reachable)
+    {
+        var toasts = new List<IToastSettings>();
+        Notifications.ShowToast = toasts.Add;
+        using var index = new DistributorConfigurationScope(new Dictionary<string, string>
+        {
+            ["updateIndexUrl"] = (reachable ? _server.BaseUrl : "https://127.0.0.1:1") + "/update/index.json"
+        });
+
+        ClientUpdateDialogResult result = await _engine.Get<IUpdateResource>().CheckForUpdatesInteractivelyAsync(CancellationToken.None);
+
+        Assert.Same(ClientUpdateDialogResult.NoUpdate, result);
+        Assert.Equal(reachable ? TorneTor.Localization.Messages.UpToDateTile : TorneTor.Localization.Messages.UpdateCheckFailedNetwork,
+            Assert.Single(toasts).Message);
+    }
+
     [Fact]
     public async Task AnUnreachableIndexReportsTheLostConnectionAndOffersNothing()
     {
