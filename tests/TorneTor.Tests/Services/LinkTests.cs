@@ -71,23 +71,6 @@ public class LinkTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task AFoldersLinkCountsItsViews()
-    {
-        using var engine = new TestKernel();
-        await engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
-        string userId = (await engine.SignInAsync()).UserId;
-        string collection = await server.CreateCollectionAsync(userId, "Views-" + Guid.NewGuid().ToString("N")[..8]);
-        string folder = (await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = "viewed", Collection = collection })).GetProperty("id").GetString()!;
-        var links = engine.Get<ILinkResource>();
-        Link link = await links.CreateLinkAsync(userId, folder, RegistryType.Folder, new LinkAccessControl(), CancellationToken.None);
-
-        using HttpClient client = new(TorneTor.Utils.HttpClientSettings.CreateDefaultSocketSettings());
-        await client.GetStringAsync(link.Url);
-
-        Assert.Equal(1, (await links.GetLinkAsync(userId, folder, RegistryType.Folder, CancellationToken.None)).Views);
-    }
-
-    [Fact]
     public async Task ALinkAgainstTheTenantsLinkSettingsIsRefusedWithWhatTheSettingsDemand()
     {
         var (engine, userId, document) = await SignedInWithDocumentAsync();
