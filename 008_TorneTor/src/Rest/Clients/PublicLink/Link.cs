@@ -26,6 +26,9 @@ public class Link
 
     public int Downloads { get; set; }
 
+    /// <summary>
+    /// How often a folder's or collection's link was opened.
+    /// </summary>
     public int Views { get; set; }
 }
 
