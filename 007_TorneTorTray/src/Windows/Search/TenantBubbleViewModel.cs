@@ -39,8 +39,11 @@ namespace TorneTor.Tray.Windows.Search
         SearchTenants.Add(tenant);
       }
 
-      // Empty input leaves no selection, so HasTenant and UserId turn false and null.
+      // Empty input leaves no selection, so HasTenant and UserId turn false and null. Like
+      // SelectTenant, a programmatic change that sends no notice.
+      _suppressTenantSelectionEvent = true;
       SelectedTenant = SearchTenants.Count > 0 ? SearchTenants[0] : null;
+      _suppressTenantSelectionEvent = false;
     }
 
     public bool UpdateOnScopeChange(Persistence.Registry.RegistryEntry scope)

@@ -321,6 +321,8 @@ public partial class LoginFormViewModel :
       IsInPrivateModeEnabled = true,
       AdditionalBrowserArguments = GetProxyCommandLineSwitch()
     };
+    // The view binds these before StartLogin runs; it takes them over before the web view is created.
+    OnPropertyChanged(nameof(CreationProperties));
 
     _defaultWebViewSettings = new WebViewSettings
     {

@@ -10,7 +10,8 @@ namespace TorneTor.Tray.Windows.Settings.Tabs;
 public partial class VisibilitySettingsTab : TabItem
 {
     /// <summary>
-    /// The XAML declares no content, so after InitializeComponent this tab is an empty TabItem.
+    /// The location browser and the save status come from the XAML; the view model is the tab's
+    /// DataContext.
     /// </summary>
     public VisibilitySettingsTab()
     {
