@@ -48,6 +48,8 @@ public class View : Window, IView
             hideableViewBehavior.RequestHide += OnRequestHide;
         if(newViewModel is IFocusViewBehavior focusViewBehavior)
             focusViewBehavior.RequestFocus += OnRequestFocus;
+        if(newViewModel is IBringIntoViewBehavior bringIntoViewBehavior)
+            bringIntoViewBehavior.RequestBringIntoView += OnRequestBringIntoView;
         if(newViewModel is IViewClosingEventReceiver viewClosingEventReceiver)
             _closingEventReceiver = viewClosingEventReceiver;
         if(newViewModel is IForegroundViewBehavior foregroundViewBehavior)
@@ -107,6 +109,11 @@ public class View : Window, IView
     private void OnRequestFocus()
     {
         Focus();
+    }
+
+    private void OnRequestBringIntoView()
+    {
+        BringIntoView();
     }
 
     private void OnRequestForeground()
