@@ -46,6 +46,8 @@ public sealed partial class TenantSelectionDialogViewModel : DialogViewModel, IS
         // stays open.
         await UserTenantControl.ApplyCurrentTenantSelectionAsync(Token);
 
+        // Set before Close, so the closing handler keeps true instead of writing false.
+        DialogResult = true;
         Close();
     }
 

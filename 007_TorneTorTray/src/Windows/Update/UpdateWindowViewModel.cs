@@ -77,6 +77,7 @@ namespace TorneTor.Tray.Windows.Update
             if (info == null)
             {
                 SwitchUIState(UpdateWindowUIState.INVALID_UPDATE_INFO);
+                RequestShow?.Invoke();
                 return await ShowDialogAsync();
             }
 
