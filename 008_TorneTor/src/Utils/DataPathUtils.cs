@@ -156,12 +156,14 @@ namespace TorneTor.Utils
             if (string.IsNullOrWhiteSpace(path.Trim('\\').Trim('/')))
                 return SyncBaseDir;
 
-            // Check if full path has been given
-            if (Path.IsPathFullyQualified(path))
+            // Check if full path has been given. A relative path starts with a separator ("\\a"); where
+            // the root is a lone separator ("/a") that is a full path too, so there only a path in
+            // the sync folder counts as full.
+            if (Path.IsPathFullyQualified(path) && (Path.GetPathRoot(path).Length > 1 || IsPathInSyncDir(path)))
                 return PrependExtendedPathPrefixIfNecessary(path);
 
             // If not, then add the sync folder path (prevent double slashes)
-            path = path.Trim('\\');
+            path = path.Trim(Path.DirectorySeparatorChar);
             // Relative paths are joined to the sync root with overlapping leading folders merged,
             // then given the extended prefix if they reach 260 characters.
             return PrependExtendedPathPrefixIfNecessary(CombinePartiallyOverlappingPaths(SyncBaseDir, path));
@@ -186,7 +188,7 @@ namespace TorneTor.Utils
             {
                 // Example: base "C:\Sync", path "C:\Sync\a\b.txt" gives "\a\b.txt". This is a
                 // plain prefix test, so "C:\Sync2\x" also matches.
-                return Path.DirectorySeparatorChar + path.Remove(0, baseDir.Length).Trim('\\');
+                return Path.DirectorySeparatorChar + path.Remove(0, baseDir.Length).Trim(Path.DirectorySeparatorChar);
             }
 
             // Fully qualified paths outside the base are not relative to it, so they yield null.

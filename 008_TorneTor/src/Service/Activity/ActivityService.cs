@@ -12,7 +12,7 @@ using TorneTor.Resource.ErrorHandling;
 using TorneTor.Resource.Settings;
 using TorneTor.Resource.Users;
 using log4net;
-using Microsoft.Toolkit.Uwp.Notifications;
+using TorneTor.Notification;
 
 namespace TorneTor.Service.Activity
 {
@@ -156,7 +156,7 @@ namespace TorneTor.Service.Activity
             }
 
             // Remove potential warning that was shown during the initial sync
-            ToastNotificationManagerCompat.History.Remove("initial_sync_warning", "WARNING");
+            Notifications.ClearToast?.Invoke("initial_sync_warning", "WARNING");
 
             // Forces a poll so the status behind the override shows without waiting for the
             // interval.
