@@ -56,7 +56,8 @@ namespace TorneTor.CloudFilterAPI.Callback
         /// </summary>
         protected OpResult ErrorOpResult(NTStatus completionStatus, string errorMessage, OpErrorCodes errorCode = OpErrorCodes.NONE)
         {
-            Logger.Warn($"Failing cloud op ({completionStatus}): {errorMessage}");
+            // The status code, not NTStatus.ToString: that asks the system (FormatMessage) for its text.
+            Logger.Warn($"Failing cloud op (0x{(uint)completionStatus:X8}): {errorMessage}");
             return new OpResult(
                 result: CF_OPERATION_PARAMETERS.Create(
                     GetParamInstanceWithStatus(completionStatus).GetValueOrDefault()
