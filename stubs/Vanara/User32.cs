@@ -41,6 +41,7 @@ public static partial class User32
         VK_F = 0x46,
         VK_H = 0x48,
         VK_I = 0x49,
+        VK_L = 0x4C,
         VK_N = 0x4E,
         VK_O = 0x4F,
         VK_P = 0x50,

@@ -31,7 +31,7 @@ public sealed class LocalSyncSetup : IDisposable
     private readonly ServerFixture _server;
     private bool _servicesStarted;
 
-    private LocalSyncSetup(ServerFixture server)
+    private LocalSyncSetup(ServerFixture server, INinjectModule[] testSeams)
     {
         _server = server;
         // The shell's registration of the sync root goes through WinRT (StorageFolder), which only
@@ -42,7 +42,7 @@ public sealed class LocalSyncSetup : IDisposable
         WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_OVERRIDE_BASE_DIR_PATH, SyncDir);
         WindowsRegistryUtils.SetValueAtPoliciesHklmPath("DataDirPath", Path.Combine(Engine.DataDirectory, "Data"));
         DataPathUtils.Load();
-        Kernel = new StandardKernel([.. TestKernel.EngineModules(), new HostSeamsModule(), new LocalSyncSeamsModule()]);
+        Kernel = new StandardKernel([.. TestKernel.EngineModules(), new HostSeamsModule(), new LocalSyncSeamsModule(), .. testSeams]);
     }
 
     public TestKernel Engine { get; }
@@ -63,10 +63,11 @@ public sealed class LocalSyncSetup : IDisposable
     /// <summary>
     /// Signs a new user in and starts the sync; with <paramref name="startServices"/> false the user
     /// services (polling, uploads) are not started, so only what a test calls runs.
+    /// <paramref name="testSeams"/> rebind further host seams for a test.
     /// </summary>
-    public static async Task<LocalSyncSetup> StartAsync(ServerFixture server, bool startServices = true)
+    public static async Task<LocalSyncSetup> StartAsync(ServerFixture server, bool startServices = true, params INinjectModule[] testSeams)
     {
-        var sync = new LocalSyncSetup(server);
+        var sync = new LocalSyncSetup(server, testSeams);
         try
         {
             await sync.Get<IPersistenceResource>().InitializeDbPersistenceAsync(sync.Engine.DatabasePath, CancellationToken.None);
