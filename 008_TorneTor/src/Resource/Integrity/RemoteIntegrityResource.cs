@@ -258,10 +258,10 @@ public class RemoteIntegrityResource : IRemoteIntegrityResource
 
     private async Task<IList<DocumentSyncMetadata>> FetchAllDocumentsInAsync(RegistryEntry parentEntry, CancellationToken cToken)
     {
-        // Documents directly under a collection are fetched with the collection's backend id; for
-        // any other parent, "none" is passed as the collection id.
-        var collectionId = parentEntry.FileType == RegistryType.Collection ? parentEntry.BackendId : "none";
-        var fetchAction = new FetchDocumentsInFolderOrCollectionAction(_documentsRestClient, parentEntry, collectionId);
+        // Documents directly under a collection are fetched with the folder id "none" (the
+        // collection's root); for a folder, with the folder's backend id.
+        var folderBackendId = parentEntry.FileType == RegistryType.Collection ? "none" : parentEntry.BackendId;
+        var fetchAction = new FetchDocumentsInFolderOrCollectionAction(_documentsRestClient, parentEntry, folderBackendId);
         var fetchedDocuments = new List<DocumentSyncMetadata>();
 
         // Batches are collected in arrival order; the handler does not remove duplicates across
