@@ -32,7 +32,7 @@ public class HotKeyTests(ServerFixture server)
     [Fact]
     public async Task TheLockHotKeyLocksTheDocumentSelectedInExplorer()
     {
-        using var sync = await LocalSyncSetup.StartAsync(server, startServices: false, new SelectionSeam());
+        using var sync = await LocalSyncSetup.StartAsync(server, startServices: false, testSeams: new SelectionSeam());
         string collection = await sync.CreateCollectionAsync("Hot keys");
         string documentId = await sync.UploadDocumentAsync(collection, "report.txt", "text");
         SelectionSeam.Selection = [sync.Open("TorneTor", "Hot keys", "report.txt")];

@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using TorneTor.CloudFilterAPI;
+using TorneTor.Resource.Cleanup;
 using TorneTor.Resource.InitialSync;
 using TorneTor.Resource.Persistence;
 using TorneTor.Resource.Tenants;
@@ -63,9 +64,11 @@ public sealed class LocalSyncSetup : IDisposable
     /// <summary>
     /// Signs a new user in and starts the sync; with <paramref name="startServices"/> false the user
     /// services (polling, uploads) are not started, so only what a test calls runs.
-    /// <paramref name="testSeams"/> rebind further host seams for a test.
+    /// <paramref name="testSeams"/> rebind further host seams for a test; <paramref name="beforeStart"/>
+    /// gets the sync folder (created) to leave there what an earlier run left.
     /// </summary>
-    public static async Task<LocalSyncSetup> StartAsync(ServerFixture server, bool startServices = true, params INinjectModule[] testSeams)
+    public static async Task<LocalSyncSetup> StartAsync(ServerFixture server, bool startServices = true,
+        Action<string>? beforeStart = null, params INinjectModule[] testSeams)
     {
         var sync = new LocalSyncSetup(server, testSeams);
         try
@@ -73,6 +76,9 @@ public sealed class LocalSyncSetup : IDisposable
             await sync.Get<IPersistenceResource>().InitializeDbPersistenceAsync(sync.Engine.DatabasePath, CancellationToken.None);
             sync.Tokens = await sync.SignInAsync();
 
+            Directory.CreateDirectory(sync.SyncDir);
+            beforeStart?.Invoke(sync.SyncDir);
+            sync.Get<ILocalCleanupResource>().EnqueueObsoleteFoldersForDeletionInBackground(false, CancellationToken.None);
             await sync.Get<ICloudFilterResource>().InitAsync(CancellationToken.None);
             await sync.Get<IInitialSyncResource>().RunInitialSync(CancellationToken.None);
             if (await sync.Get<IUserResource>().HasActiveUserAsync(CancellationToken.None))
