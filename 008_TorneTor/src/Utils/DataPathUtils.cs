@@ -192,7 +192,9 @@ namespace TorneTor.Utils
             }
 
             // Fully qualified paths outside the base are not relative to it, so they yield null.
-            if (Path.IsPathFullyQualified(path))
+            // Where the root is a lone separator, "/a" is also how a relative path starts (see
+            // EnsureIsAbsolutePath), so it is taken as one.
+            if (Path.IsPathFullyQualified(path) && Path.GetPathRoot(path).Length > 1)
             {
                 return null;
             }
@@ -205,7 +207,7 @@ namespace TorneTor.Utils
             }
 
             // 3) Assume the path is already a sub path
-            return Path.DirectorySeparatorChar + path.Trim('\\');
+            return Path.DirectorySeparatorChar + path.Trim(Path.DirectorySeparatorChar);
         }
 
         public static string EnsureIsInternalRelativePath(this string path)

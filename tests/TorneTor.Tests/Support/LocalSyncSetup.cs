@@ -3,9 +3,12 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using TorneTor.CloudFilterAPI;
+using TorneTor.CloudFilterAPI.Shell;
+using TorneTor.Model.Registry;
 using TorneTor.Resource.Cleanup;
 using TorneTor.Resource.InitialSync;
 using TorneTor.Resource.Persistence;
+using TorneTor.Resource.Settings;
 using TorneTor.Resource.Tenants;
 using TorneTor.Resource.Users;
 using TorneTor.Rest.Clients.OAuth;
@@ -78,6 +81,8 @@ public sealed class LocalSyncSetup : IDisposable
 
             Directory.CreateDirectory(sync.SyncDir);
             beforeStart?.Invoke(sync.SyncDir);
+            // As the tray before the engine's start (AppCore).
+            sync.Get<ISettingsResource>().LoadSettings();
             sync.Get<ILocalCleanupResource>().EnqueueObsoleteFoldersForDeletionInBackground(false, CancellationToken.None);
             await sync.Get<ICloudFilterResource>().InitAsync(CancellationToken.None);
             await sync.Get<IInitialSyncResource>().RunInitialSync(CancellationToken.None);
@@ -226,8 +231,9 @@ public sealed class LocalSyncSetup : IDisposable
 /// <summary>
 /// The host seams the sync start reaches beyond <see cref="HostSeamsModule"/>: the COM dispatcher,
 /// which runs shell and WinRT calls on a WPF dispatcher thread (WindowsBase, only on Windows), and
-/// the storage tracker of offline changes (WinRT StorageLibraryChangeTracker). A WinRT call off
-/// Windows leaves a half-made WinRT module whose finalizer ends the process, so none is made.
+/// the storage tracker of offline changes (WinRT StorageLibraryChangeTracker) and the shell's item
+/// states (WinRT StorageProviderItemProperties). A WinRT call off Windows leaves a half-made WinRT
+/// module whose finalizer ends the process, so none is made.
 /// </summary>
 public sealed class LocalSyncSeamsModule : NinjectModule
 {
@@ -235,6 +241,7 @@ public sealed class LocalSyncSeamsModule : NinjectModule
     {
         Rebind<ICOMDispatchingService>().To<TestCOMDispatchingService>().InSingletonScope();
         Rebind<IStorageTrackerResource>().To<TestStorageTrackerResource>();
+        Rebind<ICustomPlaceholderState>().To<TestCustomPlaceholderState>().InSingletonScope();
     }
 }
 
@@ -282,4 +289,36 @@ public sealed class TestCOMDispatchingService : ICOMDispatchingService
 public sealed class TestStorageTrackerResource : IStorageTrackerResource
 {
     public Task<bool> FlushTrackerEventsForDirectoryAsync(string dirPath, CancellationToken cToken) => Task.FromResult(true);
+}
+
+/// <summary>
+/// Keeps the item states the engine hands to the shell, by full path; the check of the states'
+/// icons and messages at start is the engine's own.
+/// </summary>
+public sealed class TestCustomPlaceholderState(CustomPlaceholderState engineStates) : ICustomPlaceholderState
+{
+    private readonly Dictionary<string, IconStatus> _states = new();
+
+    public IconStatus? StateOf(string fullPath)
+    {
+        lock (_states)
+        {
+            return _states.TryGetValue(fullPath, out var state) ? state : null;
+        }
+    }
+
+    public void PrepareCustomStates() => engineStates.PrepareCustomStates();
+
+    public Task SetFileStatesAsync(CustomPlaceholderStateInfo status, string placeHolderPath, CancellationToken cToken) => SetAsync(status, placeHolderPath);
+
+    public Task SetFolderStatesAsync(CustomPlaceholderStateInfo status, string placeHolderPath, CancellationToken cToken) => SetAsync(status, placeHolderPath);
+
+    private Task SetAsync(CustomPlaceholderStateInfo status, string placeHolderPath)
+    {
+        lock (_states)
+        {
+            _states[DataPathUtils.EnsureIsAbsolutePath(placeHolderPath)] = status.Status;
+        }
+        return Task.CompletedTask;
+    }
 }
