@@ -651,15 +651,15 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
 
         // The tenant is taken to be the first segment of the internal relative path. For example,
         // "\A\x\y" and "\B\z" differ at "A" versus "B", so that is a move to another tenant.
-        string[] destinationParts = destinationInternalPath.Trim('\\').Split(@"\");
+        string[] destinationParts = destinationInternalPath.Trim(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
         if (destinationParts.Length == 0)
         {
             return false;
         }
 
-        // The entry's stored FilePath is compared in the same backslash-separated form as the
+        // The entry's stored FilePath is compared in the same separator-separated form as the
         // destination, and without regard to case.
-        string[] entryParts = entry.FilePath.Trim('\\').Split(@"\");
+        string[] entryParts = entry.FilePath.Trim(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
         if (entryParts.Length == 0)
         {
             return false;
