@@ -156,7 +156,7 @@ namespace TorneTor.Utils
             if (string.IsNullOrWhiteSpace(path.Trim('\\').Trim('/')))
                 return SyncBaseDir;
 
-            // Check if full path has been given. A relative path starts with a separator ("\\a"); where
+            // Check if full path has been given. A relative path starts with a separator ("\a"); where
             // the root is a lone separator ("/a") that is a full path too, so there only a path in
             // the sync folder counts as full.
             if (Path.IsPathFullyQualified(path) && (Path.GetPathRoot(path).Length > 1 || IsPathInSyncDir(path)))

@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
 using TorneTor.Notification;
 using TorneTor.Resource.FolderOperation;
 using TorneTor.Tests.Support;
@@ -14,20 +12,6 @@ namespace TorneTor.Tests.LocalSync;
 [Collection(EngineCollection.Name)]
 public class PlaceholderOperationRuleTests(ServerFixture server)
 {
-    private async Task<string> UploadAsAsync(string userId, string collectionId, string name)
-    {
-        using HttpClient client = new(TorneTor.Utils.HttpClientSettings.CreateDefaultSocketSettings());
-        using var form = new MultipartFormDataContent();
-        var file = new ByteArrayContent(Encoding.UTF8.GetBytes("their text"));
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-        form.Add(file, "file", name);
-        form.Add(new StringContent(name), "name");
-        form.Add(new StringContent(collectionId), "collection");
-        using var response = await client.PostAsync($"{server.BaseUrl}/_test/as/{userId}/documents", form);
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString()!;
-    }
-
     [Fact]
     public async Task OperationsAreAllowedOrRefusedByTypeOwnershipLockAndPlace()
     {
@@ -36,7 +20,7 @@ public class PlaceholderOperationRuleTests(ServerFixture server)
         await sync.UploadDocumentAsync(collection, "own.txt", "mine");
         string other = await server.CreateUserAsync();
         await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collection}?actor={sync.UserId}", new { Type = "user", Id = other, Right = "editor" });
-        string theirs = await UploadAsAsync(other, collection, "theirs.txt");
+        string theirs = await sync.UploadDocumentAsync(collection, "theirs.txt", "their text", other);
         await server.CallAsync(HttpMethod.Post, $"/_test/as/{other}/documents/{theirs}/lock");
 
         string tenantDir = sync.Open("TorneTor");

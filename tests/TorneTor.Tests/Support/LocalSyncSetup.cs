@@ -2,6 +2,9 @@ using System.Configuration;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Web;
+using Ninject;
+using Ninject.Modules;
 using TorneTor.CloudFilterAPI;
 using TorneTor.CloudFilterAPI.Shell;
 using TorneTor.Model.Registry;
@@ -11,14 +14,11 @@ using TorneTor.Resource.Persistence;
 using TorneTor.Resource.Settings;
 using TorneTor.Resource.Tenants;
 using TorneTor.Resource.Users;
+using TorneTor.Rest.Clients;
 using TorneTor.Rest.Clients.OAuth;
 using TorneTor.Service;
-using TorneTor.Utils;
-using System.Web;
-using Ninject;
-using Ninject.Modules;
-using TorneTor.Rest.Clients;
 using TorneTor.Service.Dispatching;
+using TorneTor.Utils;
 using Vanara.PInvoke;
 
 namespace TorneTor.Tests.Support;
@@ -139,9 +139,10 @@ public sealed class LocalSyncSetup : IDisposable
     }
 
     /// <summary>
-    /// A new document of the user in the collection's root on the server; returns its id.
+    /// A new document of the user (or of <paramref name="asUserId"/>) in the collection's root on the
+    /// server; returns its id.
     /// </summary>
-    public async Task<string> UploadDocumentAsync(string collectionId, string name, string content)
+    public async Task<string> UploadDocumentAsync(string collectionId, string name, string content, string? asUserId = null)
     {
         using HttpClient client = new(HttpClientSettings.CreateDefaultSocketSettings());
         using var form = new MultipartFormDataContent();
@@ -150,7 +151,7 @@ public sealed class LocalSyncSetup : IDisposable
         form.Add(file, "file", name);
         form.Add(new StringContent(name), "name");
         form.Add(new StringContent(collectionId), "collection");
-        using var response = await client.PostAsync($"{_server.BaseUrl}/_test/as/{UserId}/documents", form);
+        using var response = await client.PostAsync($"{_server.BaseUrl}/_test/as/{asUserId ?? UserId}/documents", form);
         string answer = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, answer);
         return JsonDocument.Parse(answer).RootElement.GetProperty("id").GetString()!;
