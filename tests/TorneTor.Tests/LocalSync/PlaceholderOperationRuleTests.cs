@@ -7,26 +7,51 @@ namespace TorneTor.Tests.LocalSync;
 /// <summary>
 /// The rules by which the engine allows or refuses moving, renaming and deleting placeholders
 /// (PlaceholderOperationResource, asked by the delete and rename callbacks and the shell), on a
-/// synced tree with an own document and another user's locked document in a shared collection.
+/// synced tree with an own document, another user's locked document in a shared collection and a
+/// document of an archived collection.
 /// </summary>
 [Collection(EngineCollection.Name)]
 public class PlaceholderOperationRuleTests(ServerFixture server)
 {
     [Fact]
-    public async Task OperationsAreAllowedOrRefusedByTypeOwnershipLockAndPlace()
+    public async Task OperationsAreAllowedOrRefusedByTypeOwnershipLockArchivingAndPlace()
     {
-        using var sync = await LocalSyncSetup.StartAsync(server, startServices: false);
+        // Users of the tenant may not change archived documents (its "unarchiving" setting, read at sign-in).
+        TorneTor.Server.Tenant tenant;
+        lock (server.Server.Store.Gate)
+        {
+            var store = server.Server.Store;
+            tenant = store.Tenants.Values.FirstOrDefault(o => o.Name == store.Options.DefaultTenantName) ?? store.AddTenant(store.Options.DefaultTenantName);
+            tenant.Settings["unarchiving"] = false;
+        }
+        LocalSyncSetup sync;
+        try
+        {
+            sync = await LocalSyncSetup.StartAsync(server, startServices: false);
+        }
+        finally
+        {
+            lock (server.Server.Store.Gate)
+            {
+                tenant.Settings["unarchiving"] = true;
+            }
+        }
+        using var _ = sync;
         string collection = await sync.CreateCollectionAsync("Rules");
         await sync.UploadDocumentAsync(collection, "own.txt", "mine");
         string other = await server.CreateUserAsync();
         await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collection}?actor={sync.UserId}", new { Type = "user", Id = other, Right = "editor" });
         string theirs = await sync.UploadDocumentAsync(collection, "theirs.txt", "their text", other);
         await server.CallAsync(HttpMethod.Post, $"/_test/as/{other}/documents/{theirs}/lock");
+        string archive = await sync.CreateCollectionAsync("Archive");
+        await sync.UploadDocumentAsync(archive, "old.txt", "kept");
+        await server.CallAsync(HttpMethod.Put, $"/_test/collections/{archive}?actor={sync.UserId}", new { Archived = true });
 
         string tenantDir = sync.Open("TorneTor");
         string collectionDir = sync.Open("TorneTor", "Rules");
         string own = sync.Open("TorneTor", "Rules", "own.txt");
         string theirsPath = sync.Open("TorneTor", "Rules", "theirs.txt");
+        string archived = sync.Open("TorneTor", "Archive", "old.txt");
 
         var toasts = new List<IToastSettings>();
         Notifications.ShowToast = toasts.Add;
@@ -47,8 +72,10 @@ public class PlaceholderOperationRuleTests(ServerFixture server)
         Assert.Equal(PlaceholderOperationTestResult.PorFailTenant, await TestAsync(PlaceholderOperation.PopMove, own, Path.Combine(tenantDir, "own.txt")));
         Assert.Equal(PlaceholderOperationTestResult.PorFailLocked, await TestAsync(PlaceholderOperation.PopRename, theirsPath, Path.Combine(collectionDir, "mine now.txt")));
         Assert.Equal(PlaceholderOperationTestResult.PorFailUnowned, await TestAsync(PlaceholderOperation.PopDelete, theirsPath));
+        Assert.Equal(PlaceholderOperationTestResult.PorFailArchived, await TestAsync(PlaceholderOperation.PopDelete, archived));
+        Assert.Equal(PlaceholderOperationTestResult.PorFailArchived, await TestAsync(PlaceholderOperation.PopRename, archived, Path.Combine(Path.GetDirectoryName(archived)!, "new.txt")));
 
         // Each refused delete, move and rename is told to the user; allowed and unknown operations are not.
-        Assert.Equal(6, toasts.Count);
+        Assert.Equal(8, toasts.Count);
     }
 }
