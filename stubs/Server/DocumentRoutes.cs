@@ -86,7 +86,8 @@ public static class DocumentRoutes
             var me = c.Me();
             string? folderId = c.Q("folder");
             IEnumerable<Document> docs;
-            if (folderId != null)
+            // Folder "none" (as a folder's parent at the top) names the collection's root.
+            if (folderId != null && folderId != "none")
             {
                 s.Get(s.Folders, me, folderId);
                 docs = Visible(s, me).Where(d => d.Folders.Contains(folderId));
