@@ -1,0 +1,89 @@
+using System.Configuration;
+using TorneTor.Model.Registry;
+using TorneTor.Persistence.Db;
+using TorneTor.Persistence.Registry;
+using TorneTor.Tests.Support;
+using TorneTor.Utils;
+
+namespace TorneTor.Tests.Upload;
+
+/// <summary>
+/// A local change the server does not take is reverted by the upload service
+/// (UploadService -> the endpoint's revert resource). The watcher's events reach the registry only
+/// through placeholder identity reads (Kernel32, Windows only), so the test starts where the
+/// consumer leaves the change: a registry entry marked as created locally.
+/// </summary>
+[Collection(EngineCollection.Name)]
+public class RevertTests(ServerFixture server)
+{
+    [Fact]
+    public async Task AFolderCreatedLocallyIsMarkedAsFailedToCreateAsTheServerCannotCreateFolders()
+    {
+        using var fast = new FastSyncServices();
+        using var engine = await SyncEngine.StartAsync(userId =>
+            server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = "Projects" }));
+        string folder = Path.Combine(engine.Open("TorneTor", "Projects"), "New folder");
+        Directory.CreateDirectory(folder);
+        string entryId = await StoreLocalCreationAsync(engine, folder);
+
+        await engine.StartUserServicesAsync();
+
+        RegistryEntry entry = null!;
+        await SyncEngine.WaitForAsync(() =>
+        {
+            entry = LoadAsync(engine, entryId).GetAwaiter().GetResult();
+            return entry.ChangeType == RegistryChangeType.NONE;
+        });
+        Assert.True(entry.Status.HasFlag(RegistryStatus.ScheduledCreateFailure));
+        lock (server.Server.Store.Gate)
+        {
+            Assert.DoesNotContain(server.Server.Store.Folders.Values, o => o.Name == "New folder");
+        }
+    }
+
+    /// <summary>
+    /// The registry entry the consumer's FileCreatedEndpoint stores for a new local folder.
+    /// </summary>
+    private static Task<string> StoreLocalCreationAsync(SyncEngine engine, string folder)
+    {
+        return engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, string>(async (p, token) =>
+        {
+            string path = DataPathUtils.GetInternalRelativePath(folder);
+            RegistryEntry parent = await p.LoadByFilePathAsync(Path.GetDirectoryName(path)!, token);
+            RegistryEntry entry = RegistryEntry.CreatedNewLocalFolder(path, parent);
+            await p.StoreRegistryAsync(entry, token);
+            return entry.Id;
+        }, CancellationToken.None);
+    }
+
+    private static Task<RegistryEntry> LoadAsync(SyncEngine engine, string entryId)
+    {
+        return engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, RegistryEntry>(
+            (p, token) => p.LoadByIdAsync(entryId, token), CancellationToken.None);
+    }
+}
+
+/// <summary>
+/// Short service intervals, so the sync service's components run within a test.
+/// </summary>
+internal sealed class FastSyncServices : IDisposable
+{
+    private static readonly string[] Keys = ["syncServicesInterval", "upstreamSyncDelay", "fileSystemEventProcessingDelay"];
+    private readonly string?[] _saved = Keys.Select(k => ConfigurationManager.AppSettings[k]).ToArray();
+
+    public FastSyncServices()
+    {
+        foreach (string key in Keys)
+        {
+            ConfigurationManager.AppSettings[key] = "100";
+        }
+    }
+
+    public void Dispose()
+    {
+        for (int i = 0; i < Keys.Length; i++)
+        {
+            ConfigurationManager.AppSettings[Keys[i]] = _saved[i];
+        }
+    }
+}
