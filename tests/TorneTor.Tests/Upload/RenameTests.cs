@@ -1,0 +1,49 @@
+using System.Text.Json;
+using TorneTor.FileSystem.Local;
+using TorneTor.Service.FileSystem;
+using TorneTor.Tests.Support;
+
+namespace TorneTor.Tests.Upload;
+
+/// <summary>
+/// A local rename goes up: the consumer's rename endpoint (FileRenamedEndpoint -> MoveAction) marks
+/// the entry renamed and the upload service renames it on the server. The watcher's events reach
+/// the consumer only through placeholder identity reads (Kernel32, Windows only), so the test
+/// hands the rename event to the consumer's endpoint as the buffer would.
+/// </summary>
+[Collection(EngineCollection.Name)]
+public class RenameTests(ServerFixture server)
+{
+    [Fact]
+    public async Task AFolderRenamedLocallyIsRenamedOnTheServer()
+    {
+        using var fast = new FastSyncServices();
+        string folderId = null!;
+        using var engine = await SyncEngine.StartAsync(async userId =>
+        {
+            // Renaming a folder takes the manager's right on it (RightsResource): a collection
+            // another user shares with the manager's right.
+            string owner = await server.CreateUserAsync();
+            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{owner}/collections", new { Name = "Projects" });
+            string collectionId = collection.GetProperty("id").GetString()!;
+            JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={owner}", new { Name = "Plans", Collection = collectionId });
+            folderId = folder.GetProperty("id").GetString()!;
+            await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = userId, Right = "manager" });
+        });
+        string plans = engine.Open("TorneTor", "Projects", "Plans");
+        string drafts = Path.Combine(Path.GetDirectoryName(plans)!, "Drafts");
+        await engine.StartUserServicesAsync();
+
+        Directory.Move(plans, drafts);
+        await engine.Get<IFileSystemEventConsumerService>().InvokeEndpointWithEventAsync(
+            FileSystemEventType.RENAMED, FileSystemEvent.Rename(plans, drafts), CancellationToken.None);
+
+        await SyncEngine.WaitForAsync(() =>
+        {
+            lock (server.Server.Store.Gate)
+            {
+                return server.Server.Store.Folders[folderId].Name == "Drafts";
+            }
+        });
+    }
+}
