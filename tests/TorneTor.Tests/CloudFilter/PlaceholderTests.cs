@@ -21,14 +21,16 @@ public class PlaceholderTests(ServerFixture server)
     [Fact]
     public async Task ListingFoldersCreatesTheirServerChildrenAsPlaceholders()
     {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
         using var engine = await SyncEngine.StartAsync(async userId =>
         {
-            string collectionId = await CreateCollectionAsync(userId, "Projects");
+            string collectionId = await CreateCollectionAsync(userId, projects);
             JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = "Plans", Collection = collectionId });
             CreateDocument(userId, "plan.txt", "first plan", folderId: folder.GetProperty("id").GetString());
         });
 
-        string file = engine.Open(Tenant, "Projects", "Plans", "plan.txt");
+        string file = engine.Open(Tenant, projects, "Plans", "plan.txt");
 
         Assert.True(File.Exists(file));
         Assert.Equal("first plan".Length, new FileInfo(file).Length);
@@ -37,13 +39,15 @@ public class PlaceholderTests(ServerFixture server)
     [Fact]
     public async Task ReadingAPlaceholderWritesTheServersBytes()
     {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string reports = "Reports " + Guid.NewGuid().ToString("N")[..8];
         const string content = "the server's bytes";
         using var engine = await SyncEngine.StartAsync(async userId =>
         {
-            string collectionId = await CreateCollectionAsync(userId, "Reports");
+            string collectionId = await CreateCollectionAsync(userId, reports);
             CreateDocument(userId, "report.txt", content, collectionId: collectionId);
         });
-        string file = engine.Open(Tenant, "Reports", "report.txt");
+        string file = engine.Open(Tenant, reports, "report.txt");
         Assert.NotEqual(content, File.ReadAllText(file));
 
         var transfer = CldApiHost.RaiseFetchData(file, 0, content.Length);

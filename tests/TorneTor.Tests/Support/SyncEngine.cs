@@ -102,15 +102,19 @@ public sealed class SyncEngine : IDisposable
 
     /// <summary>
     /// Lists the folders below the sync root one after the other, as Explorer does when a user opens
-    /// them (FETCH_PLACEHOLDERS through the host); returns the full path of the last part.
+    /// them (FETCH_PLACEHOLDERS through the host; not for the root, whose on-demand population the
+    /// registration turns off); returns the full path of the last part.
     /// </summary>
     public string Open(params string[] parts)
     {
         string path = SyncDir;
-        foreach (string part in parts)
+        for (int i = 0; i < parts.Length; i++)
         {
-            CldApiHost.RaiseFetchPlaceholders(path);
-            path = Path.Combine(path, part);
+            path = Path.Combine(path, parts[i]);
+            if (i < parts.Length - 1)
+            {
+                CldApiHost.RaiseFetchPlaceholders(path);
+            }
         }
         return path;
     }

@@ -17,6 +17,8 @@ public class RenameTests(ServerFixture server)
     [Fact]
     public async Task AFolderRenamedLocallyIsRenamedOnTheServer()
     {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
         using var fast = new FastSyncServices();
         string folderId = null!;
         using var engine = await SyncEngine.StartAsync(async userId =>
@@ -24,13 +26,13 @@ public class RenameTests(ServerFixture server)
             // Renaming a folder takes the manager's right on it (RightsResource): a collection
             // another user shares with the manager's right.
             string owner = await server.CreateUserAsync();
-            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{owner}/collections", new { Name = "Projects" });
+            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{owner}/collections", new { Name = projects });
             string collectionId = collection.GetProperty("id").GetString()!;
             JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={owner}", new { Name = "Plans", Collection = collectionId });
             folderId = folder.GetProperty("id").GetString()!;
             await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = userId, Right = "manager" });
         });
-        string plans = engine.Open("TorneTor", "Projects", "Plans");
+        string plans = engine.Open("TorneTor", projects, "Plans");
         string drafts = Path.Combine(Path.GetDirectoryName(plans)!, "Drafts");
         await engine.StartUserServicesAsync();
 

@@ -19,10 +19,12 @@ public class RevertTests(ServerFixture server)
     [Fact]
     public async Task AFolderCreatedLocallyIsMarkedAsFailedToCreateAsTheServerCannotCreateFolders()
     {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
         using var fast = new FastSyncServices();
         using var engine = await SyncEngine.StartAsync(userId =>
-            server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = "Projects" }));
-        string folder = Path.Combine(engine.Open("TorneTor", "Projects"), "New folder");
+            server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = projects }));
+        string folder = Path.Combine(engine.Open("TorneTor", projects), "New folder");
         Directory.CreateDirectory(folder);
         string entryId = await StoreLocalCreationAsync(engine, folder);
 

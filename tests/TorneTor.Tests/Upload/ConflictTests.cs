@@ -1,0 +1,75 @@
+using System.Text;
+using System.Text.Json;
+using TorneTor.Model.Registry;
+using TorneTor.Persistence.Db;
+using TorneTor.Persistence.Registry;
+using TorneTor.Resource.Documents.Conflict;
+using TorneTor.Tests.Support;
+using TorneTor.Utils;
+
+namespace TorneTor.Tests.Upload;
+
+/// <summary>
+/// A document changed locally while the server got a newer version is a conflict
+/// (IConflictCreator, as the timeline's DocumentVersionChangedEndpoint and the upload's
+/// DocumentChangedEndpoint use it); keeping the local version sends it up as the resolution.
+/// Keeping the remote version or both goes through placeholder handles (Kernel32), which only
+/// Windows has.
+/// </summary>
+[Collection(EngineCollection.Name)]
+public class ConflictTests(ServerFixture server)
+{
+    [Fact]
+    public async Task ALocalChangeMeetingANewerServerVersionIsAConflictThatKeepingTheLocalVersionSendsUp()
+    {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string reports = "Reports " + Guid.NewGuid().ToString("N")[..8];
+        string documentId = null!;
+        using var engine = await SyncEngine.StartAsync(async userId =>
+        {
+            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = reports });
+            var store = server.Server.Store;
+            lock (store.Gate)
+            {
+                documentId = store.CreateDocument(store.Users[userId], "report.txt", Encoding.UTF8.GetBytes("first"), null,
+                    collection.GetProperty("id").GetString(), null).Document.Id;
+            }
+        });
+        string file = engine.Open("TorneTor", reports, "report.txt");
+        var store = server.Server.Store;
+        lock (store.Gate)
+        {
+            var document = store.Documents[documentId];
+            store.AddVersion(document, store.Users[engine.UserId], "report.txt", Encoding.UTF8.GetBytes("server's second"), null);
+        }
+        // What the consumer's FileChangedEndpoint leaves for a local edit.
+        RegistryEntry entry = await UpdateAsync(engine, file, RegistryChangeType.CHANGED);
+        var conflicts = engine.Get<IConflictCreator>();
+
+        Assert.True(await conflicts.HasLocalConflictAsync(entry, CancellationToken.None));
+        Assert.True(await conflicts.HasRemoteConflictAsync(entry, CancellationToken.None));
+        await conflicts.CreateOrUpdateConflictAsync(entry, CancellationToken.None);
+        entry = await UpdateAsync(engine, file, RegistryChangeType.NONE);
+        Assert.True(entry.IsConflict);
+        Assert.Equal(RegistryChangeType.NONE, entry.ChangeType);
+
+        Assert.True(await engine.Get<ILocalConflictResolver>().ResolveAsync(entry, CancellationToken.None));
+        entry = await UpdateAsync(engine, file, RegistryChangeType.NONE);
+        Assert.True(entry.IsResolvedConflict);
+        Assert.True(entry.Status.HasFlag(RegistryStatus.Upload));
+        Assert.Equal(RegistryChangeType.CHANGED, entry.ChangeType);
+    }
+
+    /// <summary>
+    /// Adds the change type to the file's registry entry; returns the entry as stored.
+    /// </summary>
+    private static Task<RegistryEntry> UpdateAsync(SyncEngine engine, string file, RegistryChangeType add)
+    {
+        return engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, RegistryEntry>(async (p, token) =>
+        {
+            RegistryEntry entry = await p.LoadByFilePathAsync(DataPathUtils.GetInternalRelativePath(file), token);
+            await p.UpdateChangeTypeByIdAsync(entry.Id, RegistryChangeType.NONE, add, token);
+            return await p.LoadByIdAsync(entry.Id, token);
+        }, CancellationToken.None);
+    }
+}
