@@ -16,8 +16,14 @@ namespace TorneTor.Tests.Upload;
 [Collection(EngineCollection.Name)]
 public class RevertTests(ServerFixture server)
 {
-    [Fact]
-    public async Task AFolderCreatedLocallyIsMarkedAsFailedToCreateAsTheServerCannotCreateFolders()
+    /// <summary>
+    /// A creation absorbs a later rename of the same entry (the upload service's change-type
+    /// merging), so the entry still goes to the creation's endpoint.
+    /// </summary>
+    [Theory]
+    [InlineData(RegistryChangeType.Create)]
+    [InlineData(RegistryChangeType.Create | RegistryChangeType.Rename)]
+    public async Task AFolderCreatedLocallyIsMarkedAsFailedToCreateAsTheServerCannotCreateFolders(RegistryChangeType changes)
     {
         // Collection names are unique in the server's tenant, which all tests share.
         string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
@@ -26,7 +32,7 @@ public class RevertTests(ServerFixture server)
             server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = projects }));
         string folder = Path.Combine(engine.Open("TorneTor", projects), "New folder");
         Directory.CreateDirectory(folder);
-        string entryId = await StoreLocalCreationAsync(engine, folder);
+        string entryId = await StoreLocalCreationAsync(engine, folder, changes);
 
         await engine.StartUserServicesAsync();
 
@@ -44,15 +50,17 @@ public class RevertTests(ServerFixture server)
     }
 
     /// <summary>
-    /// The registry entry the consumer's FileCreatedEndpoint stores for a new local folder.
+    /// The registry entry the consumer's FileCreatedEndpoint stores for a new local folder, with
+    /// the changes the consumer's later events added.
     /// </summary>
-    private static Task<string> StoreLocalCreationAsync(SyncEngine engine, string folder)
+    private static Task<string> StoreLocalCreationAsync(SyncEngine engine, string folder, RegistryChangeType changes)
     {
         return engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, string>(async (p, token) =>
         {
             string path = DataPathUtils.GetInternalRelativePath(folder);
             RegistryEntry parent = await p.LoadByFilePathAsync(Path.GetDirectoryName(path)!, token);
             RegistryEntry entry = RegistryEntry.CreatedNewLocalFolder(path, parent);
+            entry.ChangeType = changes;
             await p.StoreRegistryAsync(entry, token);
             return entry.Id;
         }, CancellationToken.None);
