@@ -70,13 +70,7 @@ public sealed class SyncEngine : IDisposable
                 await prepare(engine.UserId);
             }
 
-            engine.Kernel = new StandardKernel([.. TestKernel.EngineModules(), new HostSeamsModule(), new SyncHostSeamsModule()]);
-            await engine.Get<ICloudFilterResource>().InitAsync(CancellationToken.None);
-            await engine.Get<IInitialSyncResource>().RunInitialSync(CancellationToken.None);
-            if (await engine.Get<IUserResource>().HasActiveUserAsync(CancellationToken.None))
-            {
-                await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
-            }
+            await engine.StartSyncAsync();
             return engine;
         }
         catch
@@ -89,6 +83,47 @@ public sealed class SyncEngine : IDisposable
     public T Get<T>()
     {
         return Kernel.Get<T>();
+    }
+
+    /// <summary>
+    /// Stops the sync as Core.Stop does for the Cloud Filter, runs <paramref name="whileStopped"/>,
+    /// then starts the sync again with a new kernel over the same data, as when the program starts
+    /// again.
+    /// </summary>
+    public Task RestartAsync(Action? whileStopped = null)
+    {
+        StopSync();
+        whileStopped?.Invoke();
+        return StartSyncAsync();
+    }
+
+    private async Task StartSyncAsync()
+    {
+        Kernel = new StandardKernel([.. TestKernel.EngineModules(), new HostSeamsModule(), new SyncHostSeamsModule()]);
+        await Get<ICloudFilterResource>().InitAsync(CancellationToken.None);
+        await Get<IInitialSyncResource>().RunInitialSync(CancellationToken.None);
+        if (await Get<IUserResource>().HasActiveUserAsync(CancellationToken.None))
+        {
+            await Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
+        }
+    }
+
+    private void StopSync()
+    {
+        if (_servicesStarted)
+        {
+            Get<IUserServices>().Stop(CancellationToken.None).GetAwaiter().GetResult();
+            _servicesStarted = false;
+        }
+        try
+        {
+            Get<ICloudFilterResource>().Cleanup();
+        }
+        catch (DllNotFoundException)
+        {
+            // The disconnect is done; its log line formats the HRESULT through FormatMessage
+            // (kernel32), which Linux does not have.
+        }
     }
 
     /// <summary>
@@ -139,19 +174,7 @@ public sealed class SyncEngine : IDisposable
     {
         if (Kernel != null)
         {
-            if (_servicesStarted)
-            {
-                Get<IUserServices>().Stop(CancellationToken.None).GetAwaiter().GetResult();
-            }
-            try
-            {
-                Get<ICloudFilterResource>().Cleanup();
-            }
-            catch (DllNotFoundException)
-            {
-                // The disconnect is done; its log line formats the HRESULT through FormatMessage
-                // (kernel32), which Linux does not have.
-            }
+            StopSync();
         }
         ConfigurationManager.AppSettings["registerSyncProviderWithShell"] = "true";
         Machine.Dispose();
