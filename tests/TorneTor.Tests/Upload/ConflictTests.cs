@@ -12,36 +12,21 @@ namespace TorneTor.Tests.Upload;
 /// <summary>
 /// A document changed locally while the server got a newer version is a conflict
 /// (IConflictCreator, as the timeline's DocumentVersionChangedEndpoint and the upload's
-/// DocumentChangedEndpoint use it); keeping the local version sends it up as the resolution.
-/// Keeping the remote version or both goes through placeholder handles (Kernel32), which only
+/// DocumentChangedEndpoint use it). Keeping the local version sends it up as the resolution;
+/// keeping the remote version first downloads it beside the document. Putting the remote version
+/// in place (keep remote) and keeping both go through placeholder handles (Kernel32), which only
 /// Windows has.
 /// </summary>
 [Collection(EngineCollection.Name)]
 public class ConflictTests(ServerFixture server)
 {
+    private const string ServerVersion = "the server's second version";
+
     [Fact]
     public async Task ALocalChangeMeetingANewerServerVersionIsAConflictThatKeepingTheLocalVersionSendsUp()
     {
-        // Collection names are unique in the server's tenant, which all tests share.
-        string reports = "Reports " + Guid.NewGuid().ToString("N")[..8];
-        string documentId = null!;
-        using var engine = await SyncEngine.StartAsync(async userId =>
-        {
-            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = reports });
-            var store = server.Server.Store;
-            lock (store.Gate)
-            {
-                documentId = store.CreateDocument(store.Users[userId], "report.txt", Encoding.UTF8.GetBytes("first"), null,
-                    collection.GetProperty("id").GetString(), null).Document.Id;
-            }
-        });
-        string file = engine.Open("TorneTor", reports, "report.txt");
-        var store = server.Server.Store;
-        lock (store.Gate)
-        {
-            var document = store.Documents[documentId];
-            store.AddVersion(document, store.Users[engine.UserId], "report.txt", Encoding.UTF8.GetBytes("server's second"), null);
-        }
+        var (engine, file) = await StartWithNewerServerVersionAsync();
+        using var _ = engine;
         // What the consumer's FileChangedEndpoint leaves for a local edit.
         RegistryEntry entry = await UpdateAsync(engine, file, RegistryChangeType.CHANGED);
         var conflicts = engine.Get<IConflictCreator>();
@@ -58,6 +43,47 @@ public class ConflictTests(ServerFixture server)
         Assert.True(entry.IsResolvedConflict);
         Assert.True(entry.Status.HasFlag(RegistryStatus.Upload));
         Assert.Equal(RegistryChangeType.CHANGED, entry.ChangeType);
+    }
+
+    [Fact]
+    public async Task TheServersVersionOfAConflictIsDownloadedBesideTheDocument()
+    {
+        var (engine, file) = await StartWithNewerServerVersionAsync();
+        using var _ = engine;
+        RegistryEntry entry = await UpdateAsync(engine, file, RegistryChangeType.CHANGED);
+
+        var download = await engine.Get<IRemoteConflictVersionDownloader>().DownloadRemoteConflictVersionAsync(entry, CancellationToken.None);
+
+        Assert.Equal(2, download.RemoteVersion);
+        Assert.Equal(ServerVersion, File.ReadAllText(download.TmpPath));
+        Assert.StartsWith(DataPathUtils.GetDocumentConflictDirectory(entry), download.TmpPath);
+    }
+
+    /// <summary>
+    /// A document of the user listed locally (version 1), then a second version on the server.
+    /// </summary>
+    private async Task<(SyncEngine Engine, string File)> StartWithNewerServerVersionAsync()
+    {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string reports = "Reports " + Guid.NewGuid().ToString("N")[..8];
+        string documentId = null!;
+        var engine = await SyncEngine.StartAsync(async userId =>
+        {
+            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = reports });
+            var store = server.Server.Store;
+            lock (store.Gate)
+            {
+                documentId = store.CreateDocument(store.Users[userId], "report.txt", Encoding.UTF8.GetBytes("first"), null,
+                    collection.GetProperty("id").GetString(), null).Document.Id;
+            }
+        });
+        string file = engine.Open("TorneTor", reports, "report.txt");
+        var store = server.Server.Store;
+        lock (store.Gate)
+        {
+            store.AddVersion(store.Documents[documentId], store.Users[engine.UserId], "report.txt", Encoding.UTF8.GetBytes(ServerVersion), null);
+        }
+        return (engine, file);
     }
 
     /// <summary>
