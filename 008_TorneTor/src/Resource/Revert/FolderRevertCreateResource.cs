@@ -71,9 +71,9 @@ namespace TorneTor.Resource.Revert
             var anyChildFailedTemporarily = false;
             foreach (var child in childrenMovedToFolder)
             {
-                // The trailing backslash keeps siblings with a common prefix apart, e.g. "A\Docs2"
+                // The trailing separator keeps siblings with a common prefix apart, e.g. "A\Docs2"
                 // is not treated as lying under "A\Docs". The comparison ignores case.
-                if (processedPaths.Any(path => child.FilePath.StartsWith(path + "\\", StringComparison.OrdinalIgnoreCase)))
+                if (processedPaths.Any(path => child.FilePath.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                 {
                     continue;
                 }
