@@ -156,10 +156,8 @@ namespace TorneTor.Utils
             if (string.IsNullOrWhiteSpace(path.Trim('\\').Trim('/')))
                 return SyncBaseDir;
 
-            // Check if full path has been given. A relative path starts with a separator ("\a"); where
-            // the root is a lone separator ("/a") that is a full path too, so there only a path in
-            // the sync folder counts as full.
-            if (Path.IsPathFullyQualified(path) && (Path.GetPathRoot(path).Length > 1 || IsPathInSyncDir(path)))
+            // Check if full path has been given
+            if (IsFullPath(path))
                 return PrependExtendedPathPrefixIfNecessary(path);
 
             // If not, then add the sync folder path (prevent double slashes)
@@ -192,9 +190,7 @@ namespace TorneTor.Utils
             }
 
             // Fully qualified paths outside the base are not relative to it, so they yield null.
-            // Where the root is a lone separator, "/a" is also how a relative path starts (see
-            // EnsureIsAbsolutePath), so it is taken as one.
-            if (Path.IsPathFullyQualified(path) && Path.GetPathRoot(path).Length > 1)
+            if (IsFullPath(path))
             {
                 return null;
             }
@@ -209,6 +205,15 @@ namespace TorneTor.Utils
             // 3) Assume the path is already a sub path
             return Path.DirectorySeparatorChar + path.Trim(Path.DirectorySeparatorChar);
         }
+
+        /// <summary>
+        /// A relative TorneTor path starts with a separator ("\a\b"). Where the file system's root is
+        /// that separator ("/"), such a path is fully qualified as well, so there it counts as a full
+        /// path only within the sync folder.
+        /// </summary>
+        private static bool IsFullPath(string path) =>
+            Path.IsPathFullyQualified(path)
+            && (Path.GetPathRoot(path) != Path.DirectorySeparatorChar.ToString() || IsPathInSyncDir(path));
 
         public static string EnsureIsInternalRelativePath(this string path)
         {

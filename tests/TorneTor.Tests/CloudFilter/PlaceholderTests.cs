@@ -1,0 +1,73 @@
+using System.Text;
+using System.Text.Json;
+using TorneTor.Tests.Support;
+using Vanara.PInvoke;
+
+namespace TorneTor.Tests.CloudFilter;
+
+/// <summary>
+/// The sync root connected at start (CloudFilterResource.InitAsync) answers the host's callbacks:
+/// a listed folder gets its server children as placeholders (FetchPlaceholdersEndpoint), an
+/// opened file gets its server bytes (FetchDataEndpoint).
+/// </summary>
+[Collection(EngineCollection.Name)]
+public class PlaceholderTests(ServerFixture server)
+{
+    /// <summary>
+    /// The server's default tenant, which the sign-in's tenant folder is named after.
+    /// </summary>
+    private const string Tenant = "TorneTor";
+
+    [Fact]
+    public async Task ListingFoldersCreatesTheirServerChildrenAsPlaceholders()
+    {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
+        using var engine = await SyncEngine.StartAsync(async userId =>
+        {
+            string collectionId = await CreateCollectionAsync(userId, projects);
+            JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = "Plans", Collection = collectionId });
+            CreateDocument(userId, "plan.txt", "first plan", folderId: folder.GetProperty("id").GetString());
+        });
+
+        string file = engine.Open(Tenant, projects, "Plans", "plan.txt");
+
+        Assert.True(File.Exists(file));
+        Assert.Equal("first plan".Length, new FileInfo(file).Length);
+    }
+
+    [Fact]
+    public async Task ReadingAPlaceholderWritesTheServersBytes()
+    {
+        // Collection names are unique in the server's tenant, which all tests share.
+        string reports = "Reports " + Guid.NewGuid().ToString("N")[..8];
+        const string content = "the server's bytes";
+        using var engine = await SyncEngine.StartAsync(async userId =>
+        {
+            string collectionId = await CreateCollectionAsync(userId, reports);
+            CreateDocument(userId, "report.txt", content, collectionId: collectionId);
+        });
+        string file = engine.Open(Tenant, reports, "report.txt");
+        Assert.NotEqual(content, File.ReadAllText(file));
+
+        var transfer = CldApiHost.RaiseFetchData(file, 0, content.Length);
+
+        Assert.Equal(content.Length, transfer.BytesWritten);
+        Assert.Equal(content, File.ReadAllText(file));
+    }
+
+    private async Task<string> CreateCollectionAsync(string userId, string name)
+    {
+        JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = name });
+        return collection.GetProperty("id").GetString()!;
+    }
+
+    private void CreateDocument(string userId, string name, string content, string? collectionId = null, string? folderId = null)
+    {
+        var store = server.Server.Store;
+        lock (store.Gate)
+        {
+            store.CreateDocument(store.Users[userId], name, Encoding.UTF8.GetBytes(content), null, collectionId, folderId);
+        }
+    }
+}
