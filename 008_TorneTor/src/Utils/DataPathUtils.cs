@@ -156,8 +156,10 @@ namespace TorneTor.Utils
             if (string.IsNullOrWhiteSpace(path.Trim('\\').Trim('/')))
                 return SyncBaseDir;
 
-            // Check if full path has been given
-            if (Path.IsPathFullyQualified(path))
+            // Check if full path has been given. Where the file system's root is the separator
+            // itself, a relative path (e.g. "/Tenant/a.txt") is rooted too: it counts as full only
+            // below the sync folder.
+            if (Path.IsPathFullyQualified(path) && (Path.GetPathRoot(path) != Path.DirectorySeparatorChar.ToString() || SyncBaseDir.IsSubPathOf(path)))
                 return PrependExtendedPathPrefixIfNecessary(path);
 
             // If not, then add the sync folder path (prevent double slashes)

@@ -109,7 +109,7 @@ public class TimelinePersistenceDb : SQLitePersistence, ITimelinePersistence
             new
             {
                 entry.Id,
-                userId,
+                UserId = userId,
                 entry.Creator,
                 entry.Type,
                 Status = TimelineEntryStatus.NEW,

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.Localization;
 using TorneTor.Model.Registry;
+using TorneTor.Notification;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.FileSystemEvents;
 using TorneTor.Persistence.Registry;
@@ -12,7 +13,6 @@ using TorneTor.Resource.ErrorHandling;
 using TorneTor.Resource.Settings;
 using TorneTor.Resource.Users;
 using log4net;
-using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace TorneTor.Service.Activity
 {
@@ -32,6 +32,7 @@ namespace TorneTor.Service.Activity
         private readonly IDbExecutor _dbExecutor;
         private readonly IUserResource _userResource;
         private readonly ISettingsResource _settingsResource;
+        private readonly IToastSender _toastSender;
 
         private readonly ILog _logger = LogManager.GetLogger(typeof(ActivityService));
 
@@ -84,13 +85,15 @@ namespace TorneTor.Service.Activity
             IConnectivityTracker connectivityTracker,
             ISettingsResource settingsResource,
             IDbExecutor dbExecutor,
-            IUserResource userResource)
+            IUserResource userResource,
+            IToastSender toastSender)
         : base(uncaughtExceptionResource, TimeSpan.FromSeconds(ACTIVITY_SERVICE_UPDATE_INTERVAL_SECONDS))
         {
             _connectivityTracker = connectivityTracker;
             _dbExecutor = dbExecutor;
             _userResource = userResource;
             _settingsResource = settingsResource;
+            _toastSender = toastSender;
         }
 
         public override Task InitializeAsync(CancellationToken cToken)
@@ -156,7 +159,7 @@ namespace TorneTor.Service.Activity
             }
 
             // Remove potential warning that was shown during the initial sync
-            ToastNotificationManagerCompat.History.Remove("initial_sync_warning", "WARNING");
+            _toastSender.Clear("initial_sync_warning", "WARNING");
 
             // Forces a poll so the status behind the override shows without waiting for the
             // interval.

@@ -1,0 +1,78 @@
+using TorneTor.Model.Registry;
+using TorneTor.Persistence.Db;
+using TorneTor.Persistence.Registry;
+using TorneTor.Persistence.Registry.Resource;
+using TorneTor.Persistence.Timeline;
+using TorneTor.Persistence.User;
+using TorneTor.Resource.Tenants;
+using TorneTor.Rest.Clients.Collections;
+using TorneTor.Service.Sync;
+using TorneTor.Tests.Support;
+
+namespace TorneTor.Tests.Timeline;
+
+/// <summary>
+/// The server's changes reach the engine through its timeline: TimelineSyncService polls and stores
+/// the entries, TimelineDispatcherService (a SyncService component) hands them to the endpoints.
+/// Endpoints that create, rename, move or delete files read the placeholder state through Kernel32
+/// and run on Windows only; these tests take the changes that end in the registry.
+/// </summary>
+[Collection(EngineCollection.Name)]
+public class TimelineTests(ServerFixture server)
+{
+    [Fact]
+    public async Task ChangesMadeOnTheServerReachTheRegistryAfterAPoll()
+    {
+        using var engine = new TestKernel();
+        string userId = (await engine.StartSignedInAsync()).UserId;
+        string collectionId = await SyncedCollectionAsync(engine, userId, "Projects");
+        await server.CallAsync(HttpMethod.Put, $"/_test/collections/{collectionId}?actor={userId}", new { Archived = true });
+        await server.AsAsync(userId, HttpMethod.Post, $"/links/collection/{collectionId}", new { });
+
+        await PollAsync(engine);
+        await ApplyAsync(engine);
+
+        var collection = await LoadCollectionAsync(engine, collectionId);
+        var events = await engine.InvokeAsync<ITimelinePersistence, IEnumerable<TorneTor.Rest.Clients.Timeline.TimelineEntry>>((p, t) => p.GetEventsNotWithStatusAsync(TimelineEntryStatus.FINISHED, t));
+        Assert.True(collection.Status.HasFlag(RegistryStatus.ARCHIVED));
+        Assert.True(collection.Status.HasFlag(RegistryStatus.Linked));
+        Assert.Empty(events);
+    }
+
+    /// <summary>
+    /// A collection of the user, in the registry and in the sync folder as the listing of its tenant
+    /// folder leaves it; the timeline so far is what that listing already holds.
+    /// </summary>
+    private async Task<string> SyncedCollectionAsync(TestKernel engine, string userId, string name)
+    {
+        await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
+        var created = await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = name });
+        string collectionId = created.GetProperty("id").GetString()!;
+        var collection = await engine.Get<ICollectionRestClient>().GetCollectionAsync(userId, collectionId, CancellationToken.None);
+        await engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, IUserGroupPersistence, RegistryEntry>(async (registry, groups, token) =>
+        {
+            var tenant = await registry.LoadTenantForUserAsync(userId, token);
+            return await engine.Get<IRegistryPersistenceResource>().CreateCollectionEntryAsync(registry, groups, collection, tenant, token);
+        }, CancellationToken.None);
+        await PollAsync(engine);
+        await engine.Get<IDbExecutor>().ExecuteAsync<ITimelinePersistence>((p, t) => p.DeleteAllAsync(t), CancellationToken.None);
+        return collectionId;
+    }
+
+    private static Task<RegistryEntry> LoadCollectionAsync(TestKernel engine, string collectionId)
+    {
+        return engine.InvokeAsync<IRegistryPersistence, RegistryEntry>((p, t) => p.LoadCollectionByBackendIdAsync(collectionId, t));
+    }
+
+    private static Task PollAsync(TestKernel engine)
+    {
+        return ((TimelineSyncService)engine.Get<ITimelineSyncService>()).TestRunDirectAsync(CancellationToken.None);
+    }
+
+    private static async Task ApplyAsync(TestKernel engine)
+    {
+        var dispatcher = engine.Get<ITimelineDispatcherService>();
+        await dispatcher.InitializeAsync(CancellationToken.None);
+        await dispatcher.ForceRunDirectAsync(CancellationToken.None);
+    }
+}
