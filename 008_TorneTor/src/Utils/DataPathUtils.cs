@@ -163,7 +163,7 @@ namespace TorneTor.Utils
                 return PrependExtendedPathPrefixIfNecessary(path);
 
             // If not, then add the sync folder path (prevent double slashes)
-            path = path.Trim('\\');
+            path = path.Trim('\\', Path.DirectorySeparatorChar);
             // Relative paths are joined to the sync root with overlapping leading folders merged,
             // then given the extended prefix if they reach 260 characters.
             return PrependExtendedPathPrefixIfNecessary(CombinePartiallyOverlappingPaths(SyncBaseDir, path));
