@@ -3,6 +3,7 @@ using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
 using TorneTor.Persistence.Registry.Resource;
 using TorneTor.Persistence.Timeline;
+using TorneTor.Rest.Clients.Timeline;
 using TorneTor.Persistence.User;
 using TorneTor.Resource.Tenants;
 using TorneTor.Rest.Clients.Collections;
@@ -33,10 +34,50 @@ public class TimelineTests(ServerFixture server)
         await ApplyAsync(engine);
 
         var collection = await LoadCollectionAsync(engine, collectionId);
-        var events = await engine.InvokeAsync<ITimelinePersistence, IEnumerable<TorneTor.Rest.Clients.Timeline.TimelineEntry>>((p, t) => p.GetEventsNotWithStatusAsync(TimelineEntryStatus.FINISHED, t));
+        var events = await engine.InvokeAsync<ITimelinePersistence, IEnumerable<TimelineEntry>>((p, t) => p.GetEventsNotWithStatusAsync(TimelineEntryStatus.FINISHED, t));
         Assert.True(collection.Status.HasFlag(RegistryStatus.ARCHIVED));
         Assert.True(collection.Status.HasFlag(RegistryStatus.Linked));
         Assert.Empty(events);
+    }
+
+    [Fact]
+    public async Task EntriesMadeObsoleteByALaterOneForTheSameDocumentAreSkipped()
+    {
+        using var engine = new TestKernel();
+        string userId = (await engine.StartSignedInAsync()).UserId;
+        string collectionId = (await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = "Unsynced" })).GetProperty("id").GetString()!;
+        string deleted = await server.UploadAsAsync(userId, "gone.txt", "x", collection: collectionId);
+        string renamed = await server.UploadAsAsync(userId, "kept.txt", "x", collection: collectionId);
+        foreach (string name in new[] { "gone-1.txt", "gone-2.txt" })
+        {
+            await server.AsAsync(userId, HttpMethod.Put, $"/documents/{deleted}/name", new { Name = name });
+        }
+        foreach (string name in new[] { "kept-1.txt", "kept-2.txt" })
+        {
+            await server.AsAsync(userId, HttpMethod.Put, $"/documents/{renamed}/name", new { Name = name });
+        }
+        await server.AsAsync(userId, HttpMethod.Delete, $"/documents/{deleted}");
+
+        await PollAsync(engine);
+        await ApplyAsync(engine);
+
+        var events = await engine.InvokeAsync<ITimelinePersistence, IEnumerable<TimelineEntry>>((p, t) => p.GetEventsNotWithStatusAsync(TimelineEntryStatus.NEW, t));
+        var skipped = (await engine.InvokeAsync<ITimelinePersistence, IEnumerable<TimelineEntry>>((p, t) => p.GetEventsWithStatusAsync(TimelineEntryStatus.SKIPPED, t))).Select(e => e.Id).ToHashSet();
+        var finished = (await engine.InvokeAsync<ITimelinePersistence, IEnumerable<TimelineEntry>>((p, t) => p.GetEventsWithStatusAsync(TimelineEntryStatus.FINISHED, t))).Select(e => e.Id).ToHashSet();
+        var statuses = events
+            .Where(e => e.GetStringDetailOrNull("document-id") is { } id && (id == deleted || id == renamed))
+            .Select(e => (e.GetStringDetail("document-id") == deleted ? "deleted" : "renamed", e.Type, skipped.Contains(e.Id) ? TimelineEntryStatus.SKIPPED : finished.Contains(e.Id) ? TimelineEntryStatus.FINISHED : TimelineEntryStatus.FAILED))
+            .ToList();
+        Assert.Equal(
+        [
+            ("deleted", "document-added-to-collection", TimelineEntryStatus.SKIPPED),
+            ("renamed", "document-added-to-collection", TimelineEntryStatus.FINISHED),
+            ("deleted", "document-renamed", TimelineEntryStatus.SKIPPED),
+            ("deleted", "document-renamed", TimelineEntryStatus.SKIPPED),
+            ("renamed", "document-renamed", TimelineEntryStatus.SKIPPED),
+            ("renamed", "document-renamed", TimelineEntryStatus.FINISHED),
+            ("deleted", "document-deleted", TimelineEntryStatus.FINISHED)
+        ], statuses);
     }
 
     /// <summary>
