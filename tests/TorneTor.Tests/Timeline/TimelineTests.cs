@@ -80,15 +80,43 @@ public class TimelineTests(ServerFixture server)
         ], statuses);
     }
 
+    [Theory]
+    [InlineData("self", "editor", RegistryRight.EDIT)]
+    [InlineData("other", "editor", RegistryRight.VIEWER)]
+    [InlineData("self", "owner", RegistryRight.VIEWER)]
+    public async Task ARightChangedOnTheServerIsTakenOnlyWhenItIsTheAccountsOwnAndNotOwnership(string sharee, string right, RegistryRight expected)
+    {
+        using var engine = new TestKernel();
+        string userId = (await engine.StartSignedInAsync()).UserId;
+        string owner = await server.CreateUserAsync();
+        string other = await server.CreateUserAsync();
+        string collectionId = (await server.AsAsync(owner, HttpMethod.Post, "/collections", new { Name = "Shared " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = userId, Right = "viewer" });
+        await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = other, Right = "viewer" });
+        await SyncCollectionAsync(engine, userId, collectionId);
+        await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = sharee == "self" ? userId : other, Right = right });
+
+        await PollAsync(engine);
+        await ApplyAsync(engine);
+
+        Assert.Equal(expected, (await LoadCollectionAsync(engine, collectionId)).Right);
+    }
+
     /// <summary>
     /// A collection of the user, in the registry and in the sync folder as the listing of its tenant
     /// folder leaves it; the timeline so far is what that listing already holds.
     /// </summary>
     private async Task<string> SyncedCollectionAsync(TestKernel engine, string userId, string name)
     {
-        await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
         var created = await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = name });
         string collectionId = created.GetProperty("id").GetString()!;
+        await SyncCollectionAsync(engine, userId, collectionId);
+        return collectionId;
+    }
+
+    private static async Task SyncCollectionAsync(TestKernel engine, string userId, string collectionId)
+    {
+        await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
         var collection = await engine.Get<ICollectionRestClient>().GetCollectionAsync(userId, collectionId, CancellationToken.None);
         await engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, IUserGroupPersistence, RegistryEntry>(async (registry, groups, token) =>
         {
@@ -97,7 +125,6 @@ public class TimelineTests(ServerFixture server)
         }, CancellationToken.None);
         await PollAsync(engine);
         await engine.Get<IDbExecutor>().ExecuteAsync<ITimelinePersistence>((p, t) => p.DeleteAllAsync(t), CancellationToken.None);
-        return collectionId;
     }
 
     private static Task<RegistryEntry> LoadCollectionAsync(TestKernel engine, string collectionId)
