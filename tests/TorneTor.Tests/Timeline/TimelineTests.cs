@@ -25,7 +25,7 @@ public class TimelineTests(ServerFixture server)
     public async Task ChangesMadeOnTheServerReachTheRegistryAfterAPoll()
     {
         using var engine = new TestKernel();
-        string userId = (await engine.StartSignedInAsync()).UserId;
+        string userId = await StartAsync(engine);
         string collectionId = await SyncedCollectionAsync(engine, userId, "Projects");
         await server.CallAsync(HttpMethod.Put, $"/_test/collections/{collectionId}?actor={userId}", new { Archived = true });
         await server.AsAsync(userId, HttpMethod.Post, $"/links/collection/{collectionId}", new { });
@@ -44,7 +44,7 @@ public class TimelineTests(ServerFixture server)
     public async Task EntriesMadeObsoleteByALaterOneForTheSameDocumentAreSkipped()
     {
         using var engine = new TestKernel();
-        string userId = (await engine.StartSignedInAsync()).UserId;
+        string userId = await StartAsync(engine);
         string collectionId = (await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = "Unsynced" })).GetProperty("id").GetString()!;
         string deleted = await server.UploadAsAsync(userId, "gone.txt", "x", collection: collectionId);
         string renamed = await server.UploadAsAsync(userId, "kept.txt", "x", collection: collectionId);
@@ -87,7 +87,7 @@ public class TimelineTests(ServerFixture server)
     public async Task ARightChangedOnTheServerIsTakenOnlyWhenItIsTheAccountsOwnAndNotOwnership(string sharee, string right, RegistryRight expected)
     {
         using var engine = new TestKernel();
-        string userId = (await engine.StartSignedInAsync()).UserId;
+        string userId = await StartAsync(engine);
         string owner = await server.CreateUserAsync();
         string other = await server.CreateUserAsync();
         string collectionId = (await server.AsAsync(owner, HttpMethod.Post, "/collections", new { Name = "Shared " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
@@ -100,6 +100,27 @@ public class TimelineTests(ServerFixture server)
         await ApplyAsync(engine);
 
         Assert.Equal(expected, (await LoadCollectionAsync(engine, collectionId)).Right);
+    }
+
+    [Fact]
+    public async Task JoiningAndLeavingAGroupOnTheServerReachesTheAccountsGroups()
+    {
+        using var engine = new TestKernel();
+        string userId = await StartAsync(engine);
+        string joined = (await server.CallAsync(HttpMethod.Post, $"/_test/groups?actor={userId}", new { Name = "Joined" })).GetProperty("id").GetString()!;
+        string left = (await server.CallAsync(HttpMethod.Post, $"/_test/groups?actor={userId}", new { Name = "Left" })).GetProperty("id").GetString()!;
+        await server.CallAsync(HttpMethod.Put, $"/_test/groups/{left}/members/{userId}?actor={userId}");
+        await PollAsync(engine);
+        await ApplyAsync(engine);
+        await server.CallAsync(HttpMethod.Put, $"/_test/groups/{joined}/members/{userId}?actor={userId}");
+        await server.CallAsync(HttpMethod.Delete, $"/_test/groups/{left}/members/{userId}?actor={userId}");
+
+        await PollAsync(engine);
+        await ApplyAsync(engine);
+
+        var groups = await engine.InvokeAsync<IUserGroupPersistence, IEnumerable<string>>((p, t) => p.GetGroupsForUserAsync(userId, t));
+        Assert.Contains(joined, groups);
+        Assert.DoesNotContain(left, groups);
     }
 
     /// <summary>
@@ -137,10 +158,20 @@ public class TimelineTests(ServerFixture server)
         return ((TimelineSyncService)engine.Get<ITimelineSyncService>()).TestRunDirectAsync(CancellationToken.None);
     }
 
+    /// <summary>
+    /// A signed-in account whose SyncService components are initialized, as UserServices does
+    /// before any service runs (the dispatcher's configuration names the entry types polled).
+    /// </summary>
+    private static async Task<string> StartAsync(TestKernel engine)
+    {
+        string userId = (await engine.StartSignedInAsync()).UserId;
+        await engine.Get<ITimelineDispatcherService>().InitializeAsync(CancellationToken.None);
+        return userId;
+    }
+
     private static async Task ApplyAsync(TestKernel engine)
     {
         var dispatcher = engine.Get<ITimelineDispatcherService>();
-        await dispatcher.InitializeAsync(CancellationToken.None);
         await dispatcher.ForceRunDirectAsync(CancellationToken.None);
     }
 }
