@@ -1,5 +1,11 @@
 using System.Text.Json;
+using System.Web;
+using TorneTor.Notification;
 using TorneTor.Persistence.OAuth;
+using TorneTor.Resource.Users;
+using TorneTor.Rest.Clients;
+using TorneTor.Rest.Clients.User;
+using TorneTor.Utils;
 using TorneTor.Persistence.User;
 using TorneTor.Rest.Clients.OAuth;
 using TorneTor.Service.User;
@@ -43,6 +49,46 @@ public class TokenTests(ServerFixture server)
 
         Assert.Equal(second, OwnerOnServer(await LoadTokenAsync(engine, second)));
         Assert.Equal(first, OwnerOnServer(await LoadTokenAsync(engine, first)));
+    }
+
+    [Fact]
+    public async Task SigningInAgainAfterTheTokensAreLostGivesEveryAccountOfTheLoginANewToken()
+    {
+        var (email, first, second) = await TwoTenantsAccountsAsync();
+        using var engine = new TestKernel();
+        await engine.StartSignedInAsync(email);
+        OAuthInfo lostFirst = await LoadTokenAsync(engine, first);
+        OAuthInfo lostSecond = await LoadTokenAsync(engine, second);
+        bool? signedInAgain = null;
+        // The re-authentication window as the tray's login window runs it for the e-mail asked for.
+        Notifications.ShowLoginWindowForReAuth = (title, reAuthEmail) =>
+        {
+            signedInAgain = ReAuthAsync(engine, reAuthEmail).GetAwaiter().GetResult();
+            return signedInAgain.Value;
+        };
+
+        engine.Get<ITokenRecoveryResource>().RecoverTokenInBackground(first, CancellationToken.None);
+
+        Assert.True(await AccountSync.EventuallyAsync(() => Task.FromResult(signedInAgain != null)));
+        Assert.True(signedInAgain);
+        OAuthInfo newFirst = await LoadTokenAsync(engine, first);
+        OAuthInfo newSecond = await LoadTokenAsync(engine, second);
+        Assert.NotEqual(lostFirst.AccessToken, newFirst.AccessToken);
+        Assert.NotEqual(lostSecond.AccessToken, newSecond.AccessToken);
+        Assert.Equal(first, OwnerOnServer(newFirst));
+        Assert.Equal(second, OwnerOnServer(newSecond));
+    }
+
+    private static async Task<bool> ReAuthAsync(TestKernel engine, string email)
+    {
+        var handler = (SocketsHttpHandler)HttpClientSettings.CreateDefaultSocketSettings();
+        handler.AllowAutoRedirect = false;
+        using HttpClient client = new(handler);
+        using var redirect = await client.GetAsync(engine.Get<OAuthClientConfiguration>().GetLoginPageUriWithMail(email));
+        string code = HttpUtility.ParseQueryString(redirect.Headers.Location!.Query)["code"]!;
+        OAuthInfo tokens = await engine.Get<IOAuthTokenProvider>().GetOAuthTokenForCodeAsync(code, CancellationToken.None);
+        UserData user = await engine.Get<IUserRestClient>().GetLoggedInUserDataAsync(tokens, CancellationToken.None);
+        return await engine.Get<ILoginResource>().ReAuthForCredentialsAsync(tokens, user, CancellationToken.None);
     }
 
     /// <summary>
