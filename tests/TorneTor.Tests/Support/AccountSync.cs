@@ -1,7 +1,15 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using TorneTor.CloudFilterAPI.Placeholders;
 using TorneTor.Persistence.Db;
+using TorneTor.Persistence.Registry;
+using TorneTor.Persistence.Registry.Resource;
+using TorneTor.Persistence.Timeline;
+using TorneTor.Persistence.User;
+using TorneTor.Resource.Tenants;
+using TorneTor.Rest.Clients.Collections;
+using TorneTor.Service.Sync;
 using TorneTor.Resource.Persistence;
 using TorneTor.Rest.Clients.OAuth;
 using TorneTor.Utils;
@@ -33,6 +41,26 @@ public static class AccountSync
         engine.UseSyncDirectory();
         await engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
         return await engine.SignInAsync(email);
+    }
+
+    /// <summary>
+    /// The user's collection, in the registry and in the sync folder as the listing of its tenant
+    /// folder leaves it (the tenant folders are made first); the timeline so far is what that
+    /// listing already holds. Returns the collection's entry.
+    /// </summary>
+    public static async Task<RegistryEntry> SyncCollectionAsync(this TestKernel engine, string userId, string collectionId)
+    {
+        await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
+        var collection = await engine.Get<ICollectionRestClient>().GetCollectionAsync(userId, collectionId, CancellationToken.None);
+        var entry = await engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, IUserGroupPersistence, RegistryEntry>(async (registry, groups, token) =>
+        {
+            var tenant = await registry.LoadTenantForUserAsync(userId, token);
+            return await engine.Get<IRegistryPersistenceResource>().CreateCollectionEntryAsync(registry, groups, collection, tenant, token);
+        }, CancellationToken.None);
+        engine.Get<IPlaceholderResource>().CreatePlaceholderForEntry(entry);
+        await ((TimelineSyncService)engine.Get<ITimelineSyncService>()).TestRunDirectAsync(CancellationToken.None);
+        await engine.Get<IDbExecutor>().ExecuteAsync<ITimelinePersistence>((p, t) => p.DeleteAllAsync(t), CancellationToken.None);
+        return entry;
     }
 
     public static Task<T> InvokeAsync<TPersistence, T>(this TestKernel engine, Func<TPersistence, CancellationToken, Task<T>> call)

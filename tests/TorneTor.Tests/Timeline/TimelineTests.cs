@@ -93,7 +93,7 @@ public class TimelineTests(ServerFixture server)
         string collectionId = (await server.AsAsync(owner, HttpMethod.Post, "/collections", new { Name = "Shared " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
         await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = userId, Right = "viewer" });
         await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = other, Right = "viewer" });
-        await SyncCollectionAsync(engine, userId, collectionId);
+        await engine.SyncCollectionAsync(userId, collectionId);
         await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = sharee == "self" ? userId : other, Right = right });
 
         await PollAsync(engine);
@@ -131,21 +131,8 @@ public class TimelineTests(ServerFixture server)
     {
         var created = await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = name });
         string collectionId = created.GetProperty("id").GetString()!;
-        await SyncCollectionAsync(engine, userId, collectionId);
+        await engine.SyncCollectionAsync(userId, collectionId);
         return collectionId;
-    }
-
-    private static async Task SyncCollectionAsync(TestKernel engine, string userId, string collectionId)
-    {
-        await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
-        var collection = await engine.Get<ICollectionRestClient>().GetCollectionAsync(userId, collectionId, CancellationToken.None);
-        await engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, IUserGroupPersistence, RegistryEntry>(async (registry, groups, token) =>
-        {
-            var tenant = await registry.LoadTenantForUserAsync(userId, token);
-            return await engine.Get<IRegistryPersistenceResource>().CreateCollectionEntryAsync(registry, groups, collection, tenant, token);
-        }, CancellationToken.None);
-        await PollAsync(engine);
-        await engine.Get<IDbExecutor>().ExecuteAsync<ITimelinePersistence>((p, t) => p.DeleteAllAsync(t), CancellationToken.None);
     }
 
     private static Task<RegistryEntry> LoadCollectionAsync(TestKernel engine, string collectionId)
