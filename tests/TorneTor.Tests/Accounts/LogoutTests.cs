@@ -47,16 +47,25 @@ public class LogoutTests(ServerFixture server)
         Assert.Equal(250, engine.Get<ISettingsResource>().FileSizeLimitMB);
     }
 
-    [Fact]
-    public async Task AnAccountWhoseRefreshTokenIsSpentIsMarkedDeletedAndSignedOut()
+    [Theory]
+    [InlineData("refresh-token-spent", "deleted")]
+    [InlineData("blocked", "blocked")]
+    public async Task AnAccountTheServerNoLongerServesIsMarkedByTheStatusCheckAndSignedOut(string cause, string status)
     {
         using var engine = new TestKernel();
         var tokens = await engine.StartSignedInAsync();
         string tenantFolder = await SyncTenantFolderAsync(engine, tokens.UserId);
-        lock (server.Server.Store.Gate)
+        if (cause == "blocked")
         {
-            server.Server.Store.AccessTokens[tokens.AccessToken] = (tokens.UserId, DateTime.UtcNow.AddMinutes(-1));
-            server.Server.Store.RefreshTokens.Remove(tokens.RefreshToken);
+            await server.CallAsync(HttpMethod.Put, $"/_test/users/{tokens.UserId}", new { Status = "blocked" });
+        }
+        else
+        {
+            lock (server.Server.Store.Gate)
+            {
+                server.Server.Store.AccessTokens[tokens.AccessToken] = (tokens.UserId, DateTime.UtcNow.AddMinutes(-1));
+                server.Server.Store.RefreshTokens.Remove(tokens.RefreshToken);
+            }
         }
         bool loginShown = false;
         Notifications.ShowLoginWindow = () => loginShown = true;
@@ -65,7 +74,7 @@ public class LogoutTests(ServerFixture server)
         UserData marked = await LoadUserAsync(engine, tokens.UserId);
         await engine.Get<SyncService>().TestRunDirectAsync(CancellationToken.None);
 
-        Assert.Equal("deleted", marked.Status);
+        Assert.Equal(status, marked.Status);
         Assert.Null(await LoadUserAsync(engine, tokens.UserId));
         Assert.Null(await engine.InvokeAsync<IOAuthPersistence, OAuthInfo>((p, t) => p.LoadOAuthDataAsync(tokens.UserId, t)));
         Assert.False(Directory.Exists(tenantFolder));
