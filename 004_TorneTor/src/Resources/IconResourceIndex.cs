@@ -58,5 +58,6 @@ namespace TorneTor.Resources
         STATE_PINNED = 321,
         STATE_UNPINNED = 322,
         STATE_ADDED = 323,
+        STATE_SYNC = 324,
     }
 }

@@ -156,14 +156,12 @@ namespace TorneTor.Utils
             if (string.IsNullOrWhiteSpace(path.Trim('\\').Trim('/')))
                 return SyncBaseDir;
 
-            // Check if full path has been given. Where the file system's root is the separator
-            // itself, a relative path (e.g. "/Tenant/a.txt") is rooted too: it counts as full only
-            // below the sync folder.
-            if (Path.IsPathFullyQualified(path) && (Path.GetPathRoot(path) != Path.DirectorySeparatorChar.ToString() || SyncBaseDir.IsSubPathOf(path)))
+            // Check if full path has been given
+            if (IsFullPath(path))
                 return PrependExtendedPathPrefixIfNecessary(path);
 
             // If not, then add the sync folder path (prevent double slashes)
-            path = path.Trim('\\', Path.DirectorySeparatorChar);
+            path = path.Trim(Path.DirectorySeparatorChar);
             // Relative paths are joined to the sync root with overlapping leading folders merged,
             // then given the extended prefix if they reach 260 characters.
             return PrependExtendedPathPrefixIfNecessary(CombinePartiallyOverlappingPaths(SyncBaseDir, path));
@@ -188,11 +186,11 @@ namespace TorneTor.Utils
             {
                 // Example: base "C:\Sync", path "C:\Sync\a\b.txt" gives "\a\b.txt". This is a
                 // plain prefix test, so "C:\Sync2\x" also matches.
-                return Path.DirectorySeparatorChar + path.Remove(0, baseDir.Length).Trim('\\');
+                return Path.DirectorySeparatorChar + path.Remove(0, baseDir.Length).Trim(Path.DirectorySeparatorChar);
             }
 
             // Fully qualified paths outside the base are not relative to it, so they yield null.
-            if (Path.IsPathFullyQualified(path))
+            if (IsFullPath(path))
             {
                 return null;
             }
@@ -205,8 +203,17 @@ namespace TorneTor.Utils
             }
 
             // 3) Assume the path is already a sub path
-            return Path.DirectorySeparatorChar + path.Trim('\\');
+            return Path.DirectorySeparatorChar + path.Trim(Path.DirectorySeparatorChar);
         }
+
+        /// <summary>
+        /// A relative TorneTor path starts with a separator ("\a\b"). Where the file system's root is
+        /// that separator ("/"), such a path is fully qualified as well, so there it counts as a full
+        /// path only within the sync folder.
+        /// </summary>
+        private static bool IsFullPath(string path) =>
+            Path.IsPathFullyQualified(path)
+            && (Path.GetPathRoot(path) != Path.DirectorySeparatorChar.ToString() || IsPathInSyncDir(path));
 
         public static string EnsureIsInternalRelativePath(this string path)
         {

@@ -236,6 +236,18 @@ public sealed class CustomPlaceholderState : ICustomPlaceholderState
             IconStatus.PIN => IconResourceIndex.STATE_PINNED,
             IconStatus.UNPIN => IconResourceIndex.STATE_UNPINNED,
             IconStatus.ADDED => IconResourceIndex.STATE_ADDED,
+            IconStatus.ARCHIVED => IconResourceIndex.STATE_ARCHIVED,
+            IconStatus.CHANGED => IconResourceIndex.STATE_CHANGED,
+            IconStatus.IGNORED => IconResourceIndex.STATE_IGNORED,
+            IconStatus.LOCKED => IconResourceIndex.STATE_LOCKED,
+            IconStatus.LOCKED_OWNED => IconResourceIndex.STATE_LOCKED_OWNED,
+            IconStatus.AUDITED => IconResourceIndex.STATE_AUDITED,
+            IconStatus.EXTERNAL_LINK => IconResourceIndex.STATE_EXTERNAL_LINK,
+            IconStatus.EXTERNAL_LINK_AGGREGATED => IconResourceIndex.STATE_EXTERNAL_LINK_AGGREGATED,
+            IconStatus.COLLECTION => IconResourceIndex.COLLECTION,
+            IconStatus.TENANT => IconResourceIndex.TENANT,
+            IconStatus.SHARED => IconResourceIndex.SHARED,
+            IconStatus.SYNC => IconResourceIndex.STATE_SYNC,
             _ => throw new ArgumentException($"Invalid icon status {status}", nameof(status))
         };
     }
