@@ -48,9 +48,10 @@ public class LogoutTests(ServerFixture server)
     }
 
     [Theory]
-    [InlineData("refresh-token-spent", "deleted")]
-    [InlineData("blocked", "blocked")]
-    public async Task AnAccountTheServerNoLongerServesIsMarkedByTheStatusCheckAndSignedOut(string cause, string status)
+    [InlineData("refresh-token-spent", "deleted", "user")]
+    [InlineData("blocked", "blocked", "user")]
+    [InlineData("guest", "active", "guest")]
+    public async Task AnAccountTheServerNoLongerServesIsMarkedByTheStatusCheckAndSignedOut(string cause, string status, string role)
     {
         using var engine = new TestKernel();
         var tokens = await engine.StartSignedInAsync();
@@ -58,6 +59,10 @@ public class LogoutTests(ServerFixture server)
         if (cause == "blocked")
         {
             await server.CallAsync(HttpMethod.Put, $"/_test/users/{tokens.UserId}", new { Status = "blocked" });
+        }
+        else if (cause == "guest")
+        {
+            await server.CallAsync(HttpMethod.Put, $"/_test/users/{tokens.UserId}", new { Role = "guest" });
         }
         else
         {
@@ -75,6 +80,7 @@ public class LogoutTests(ServerFixture server)
         await engine.Get<SyncService>().TestRunDirectAsync(CancellationToken.None);
 
         Assert.Equal(status, marked.Status);
+        Assert.Equal(role, marked.Role);
         Assert.Null(await LoadUserAsync(engine, tokens.UserId));
         Assert.Null(await engine.InvokeAsync<IOAuthPersistence, OAuthInfo>((p, t) => p.LoadOAuthDataAsync(tokens.UserId, t)));
         Assert.False(Directory.Exists(tenantFolder));

@@ -45,11 +45,10 @@ public class TenantSyncTests(ServerFixture server)
         Assert.Contains(groupId, await engine.InvokeAsync<IUserGroupPersistence, IEnumerable<string>>((p, t) => p.GetGroupsForUserAsync(userId, t)));
     }
 
-    [Theory]
-    [InlineData("guest")]
-    [InlineData("admin")]
-    public async Task ARoleChangedOnTheServerReachesTheStoredAccountAtTheNextStatusCheck(string role)
+    [Fact]
+    public async Task ARoleChangedOnTheServerReachesTheStoredAccountAtTheNextStatusCheck()
     {
+        const string role = "admin";
         using var engine = new TestKernel();
         var tokens = await engine.StartSignedInAsync();
         await server.CallAsync(HttpMethod.Put, $"/_test/users/{tokens.UserId}", new { Role = role });
