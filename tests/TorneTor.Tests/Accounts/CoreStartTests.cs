@@ -40,7 +40,7 @@ public class CoreStartTests(ServerFixture server)
             Directory.CreateDirectory(Constants.LocalDataPath);
             await engine.Get<TorneTor.Resource.Persistence.IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
             var tokens = await engine.SignInAsync();
-            await server.AsAsync(tokens.UserId, HttpMethod.Post, "/collections", new { Name = "Started" });
+            await server.AsAsync(tokens.UserId, HttpMethod.Post, "/collections", new { Name = "Started " + Guid.NewGuid().ToString("N")[..8] });
             var kernel = new StandardKernel([.. TestKernel.EngineModules(), new HostSeamsModule(), new ProgramHostSeamsModule()]);
             kernel.Get<ISettingsResource>().LoadSettings();
             var core = kernel.Get<ICore>();

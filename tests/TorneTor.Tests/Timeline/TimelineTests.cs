@@ -1,12 +1,8 @@
 using TorneTor.Model.Registry;
-using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
-using TorneTor.Persistence.Registry.Resource;
 using TorneTor.Persistence.Timeline;
 using TorneTor.Rest.Clients.Timeline;
 using TorneTor.Persistence.User;
-using TorneTor.Resource.Tenants;
-using TorneTor.Rest.Clients.Collections;
 using TorneTor.Service.Sync;
 using TorneTor.Tests.Support;
 
@@ -26,7 +22,8 @@ public class TimelineTests(ServerFixture server)
     {
         using var engine = new TestKernel();
         string userId = await StartAsync(engine);
-        string collectionId = await SyncedCollectionAsync(engine, userId, "Projects");
+        string collectionId = (await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = "Projects " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        await engine.SyncCollectionAsync(userId, collectionId);
         await server.CallAsync(HttpMethod.Put, $"/_test/collections/{collectionId}?actor={userId}", new { Archived = true });
         await server.AsAsync(userId, HttpMethod.Post, $"/links/collection/{collectionId}", new { });
 
@@ -45,7 +42,7 @@ public class TimelineTests(ServerFixture server)
     {
         using var engine = new TestKernel();
         string userId = await StartAsync(engine);
-        string collectionId = (await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = "Unsynced" })).GetProperty("id").GetString()!;
+        string collectionId = (await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = "Unsynced " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
         string deleted = await server.UploadAsAsync(userId, "gone.txt", "x", collection: collectionId);
         string renamed = await server.UploadAsAsync(userId, "kept.txt", "x", collection: collectionId);
         foreach (string name in new[] { "gone-1.txt", "gone-2.txt" })
@@ -123,18 +120,6 @@ public class TimelineTests(ServerFixture server)
         Assert.DoesNotContain(left, groups);
     }
 
-    /// <summary>
-    /// A collection of the user, in the registry and in the sync folder as the listing of its tenant
-    /// folder leaves it; the timeline so far is what that listing already holds.
-    /// </summary>
-    private async Task<string> SyncedCollectionAsync(TestKernel engine, string userId, string name)
-    {
-        var created = await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = name });
-        string collectionId = created.GetProperty("id").GetString()!;
-        await engine.SyncCollectionAsync(userId, collectionId);
-        return collectionId;
-    }
-
     private static Task<RegistryEntry> LoadCollectionAsync(TestKernel engine, string collectionId)
     {
         return engine.InvokeAsync<IRegistryPersistence, RegistryEntry>((p, t) => p.LoadCollectionByBackendIdAsync(collectionId, t));
@@ -156,9 +141,12 @@ public class TimelineTests(ServerFixture server)
         return userId;
     }
 
-    private static async Task ApplyAsync(TestKernel engine)
+    /// <summary>
+    /// A run of the dispatcher (ForceRunDirectAsync: TestRunDirectAsync pauses the component, and a
+    /// paused dispatcher handles nothing).
+    /// </summary>
+    private static Task ApplyAsync(TestKernel engine)
     {
-        var dispatcher = engine.Get<ITimelineDispatcherService>();
-        await dispatcher.ForceRunDirectAsync(CancellationToken.None);
+        return engine.Get<ITimelineDispatcherService>().ForceRunDirectAsync(CancellationToken.None);
     }
 }
