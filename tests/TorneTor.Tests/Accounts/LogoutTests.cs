@@ -101,7 +101,7 @@ public class LogoutTests(ServerFixture server)
 
         engine.Get<ITokenRecoveryResource>().RecoverTokenInBackground(lost.UserId, CancellationToken.None);
 
-        Assert.True(await AccountSync.EventuallyAsync(async () => await LoadUserAsync(engine, lost.UserId) == null));
+        Assert.True(await Poll.UntilAsync(async () => await LoadUserAsync(engine, lost.UserId) == null));
         Assert.Null(await engine.InvokeAsync<IRegistryPersistence, RegistryEntry>((p, t) => p.LoadTenantForUserAsync(lost.UserId, t)));
         Assert.False(Directory.Exists(lostFolder));
         Assert.NotNull(await LoadUserAsync(engine, kept.UserId));

@@ -1,9 +1,7 @@
 using System.Text.Json;
-using System.Web;
 using TorneTor.Notification;
 using TorneTor.Persistence.OAuth;
 using TorneTor.Resource.Users;
-using TorneTor.Rest.Clients;
 using TorneTor.Rest.Clients.User;
 using TorneTor.Utils;
 using TorneTor.Persistence.User;
@@ -69,7 +67,7 @@ public class TokenTests(ServerFixture server)
 
         engine.Get<ITokenRecoveryResource>().RecoverTokenInBackground(first, CancellationToken.None);
 
-        Assert.True(await AccountSync.EventuallyAsync(() => Task.FromResult(signedInAgain != null)));
+        Assert.True(await Poll.UntilAsync(() => signedInAgain != null));
         Assert.True(signedInAgain);
         OAuthInfo newFirst = await LoadTokenAsync(engine, first);
         OAuthInfo newSecond = await LoadTokenAsync(engine, second);
@@ -81,12 +79,7 @@ public class TokenTests(ServerFixture server)
 
     private static async Task<bool> ReAuthAsync(TestKernel engine, string email)
     {
-        var handler = (SocketsHttpHandler)HttpClientSettings.CreateDefaultSocketSettings();
-        handler.AllowAutoRedirect = false;
-        using HttpClient client = new(handler);
-        using var redirect = await client.GetAsync(engine.Get<OAuthClientConfiguration>().GetLoginPageUriWithMail(email));
-        string code = HttpUtility.ParseQueryString(redirect.Headers.Location!.Query)["code"]!;
-        OAuthInfo tokens = await engine.Get<IOAuthTokenProvider>().GetOAuthTokenForCodeAsync(code, CancellationToken.None);
+        OAuthInfo tokens = await engine.Kernel.GetTokensAsync(email);
         UserData user = await engine.Get<IUserRestClient>().GetLoggedInUserDataAsync(tokens, CancellationToken.None);
         return await engine.Get<ILoginResource>().ReAuthForCredentialsAsync(tokens, user, CancellationToken.None);
     }

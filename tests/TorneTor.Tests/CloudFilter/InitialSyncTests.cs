@@ -1,4 +1,3 @@
-using System.Text.Json;
 using TorneTor.Tests.Support;
 
 namespace TorneTor.Tests.CloudFilter;
@@ -15,11 +14,8 @@ public class InitialSyncTests(ServerFixture server)
     {
         // Collection names are unique in the server's tenant, which all tests share.
         string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
-        using var engine = await SyncEngine.StartAsync(async userId =>
-        {
-            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = projects });
-            await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = "Plans", Collection = collection.GetProperty("id").GetString() });
-        });
+        using var engine = await LocalSyncSetup.StartAsync(server, startServices: false, beforeStart: async sync =>
+            await server.CreateFolderAsync(sync.UserId, "Plans", await sync.CreateCollectionAsync(projects)));
         string plans = engine.Open("TorneTor", projects, "Plans");
         Assert.True(Directory.Exists(plans));
 

@@ -1,5 +1,3 @@
-using System.Text;
-using System.Text.Json;
 using TorneTor.Tests.Support;
 using Vanara.PInvoke;
 
@@ -23,11 +21,10 @@ public class PlaceholderTests(ServerFixture server)
     {
         // Collection names are unique in the server's tenant, which all tests share.
         string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
-        using var engine = await SyncEngine.StartAsync(async userId =>
+        using var engine = await LocalSyncSetup.StartAsync(server, startServices: false, beforeStart: async sync =>
         {
-            string collectionId = await CreateCollectionAsync(userId, projects);
-            JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = "Plans", Collection = collectionId });
-            CreateDocument(userId, "plan.txt", "first plan", folderId: folder.GetProperty("id").GetString());
+            string folderId = await server.CreateFolderAsync(sync.UserId, "Plans", await sync.CreateCollectionAsync(projects));
+            await server.CreateDocumentAsync(sync.UserId, null, "plan.txt", "first plan", folderId);
         });
 
         string file = engine.Open(Tenant, projects, "Plans", "plan.txt");
@@ -42,11 +39,8 @@ public class PlaceholderTests(ServerFixture server)
         // Collection names are unique in the server's tenant, which all tests share.
         string reports = "Reports " + Guid.NewGuid().ToString("N")[..8];
         const string content = "the server's bytes";
-        using var engine = await SyncEngine.StartAsync(async userId =>
-        {
-            string collectionId = await CreateCollectionAsync(userId, reports);
-            CreateDocument(userId, "report.txt", content, collectionId: collectionId);
-        });
+        using var engine = await LocalSyncSetup.StartAsync(server, startServices: false, beforeStart: async sync =>
+            await sync.UploadDocumentAsync(await sync.CreateCollectionAsync(reports), "report.txt", content));
         string file = engine.Open(Tenant, reports, "report.txt");
         Assert.NotEqual(content, File.ReadAllText(file));
 
@@ -54,20 +48,5 @@ public class PlaceholderTests(ServerFixture server)
 
         Assert.Equal(content.Length, transfer.BytesWritten);
         Assert.Equal(content, File.ReadAllText(file));
-    }
-
-    private async Task<string> CreateCollectionAsync(string userId, string name)
-    {
-        JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = name });
-        return collection.GetProperty("id").GetString()!;
-    }
-
-    private void CreateDocument(string userId, string name, string content, string? collectionId = null, string? folderId = null)
-    {
-        var store = server.Server.Store;
-        lock (store.Gate)
-        {
-            store.CreateDocument(store.Users[userId], name, Encoding.UTF8.GetBytes(content), null, collectionId, folderId);
-        }
     }
 }

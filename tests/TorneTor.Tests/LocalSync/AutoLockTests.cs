@@ -1,4 +1,3 @@
-using System.Configuration;
 using TorneTor.Tests.Support;
 using TorneTor.Utils;
 using Vanara.PInvoke;
@@ -16,31 +15,23 @@ public class AutoLockTests(ServerFixture server)
     [Fact]
     public async Task ADocumentOpenedByAnIncludedProgramIsLockedOnTheServer()
     {
-        ConfigurationManager.AppSettings["autoLockSyncInterval"] = "200";
-        ConfigurationManager.AppSettings["autoLockHandleDelay"] = "100";
-        try
+        using var fast = new AppSettingsScope().Set("autoLockSyncInterval", "200").Set("autoLockHandleDelay", "100");
+        using var sync = await LocalSyncSetup.StartAsync(server, beforeStart: _ =>
         {
-            using var sync = await LocalSyncSetup.StartAsync(server, beforeStart: _ =>
-            {
-                WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_ENABLE_AUTOLOCK_FEATURE, "true");
-                WindowsRegistryUtils.SetValueAtPoliciesHklmPath("OverrideEnableAutoLock", "true");
-                // The program that opens the file is this one (CldApiHost passes this process).
-                WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_AUTO_LOCK_IMAGE_NAMES, Path.GetFileName(Environment.ProcessPath));
-            });
-            string collection = await sync.CreateCollectionAsync("Auto");
-            string documentId = await sync.UploadDocumentAsync(collection, "open.txt", "text");
-            string document = sync.Open("TorneTor", "Auto", "open.txt");
+            WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_ENABLE_AUTOLOCK_FEATURE, "true");
+            WindowsRegistryUtils.SetValueAtPoliciesHklmPath("OverrideEnableAutoLock", "true");
+            // The program that opens the file is this one (CldApiHost passes this process).
+            WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_AUTO_LOCK_IMAGE_NAMES, Path.GetFileName(Environment.ProcessPath));
+            return Task.CompletedTask;
+        });
+        string collection = await sync.CreateCollectionAsync("Auto");
+        string documentId = await sync.UploadDocumentAsync(collection, "open.txt", "text");
+        string document = sync.Open("TorneTor", "Auto", "open.txt");
 
-            var parameters = new CF_CALLBACK_PARAMETERS();
-            Assert.True(CldApiHost.Raise(document, CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_FILE_OPEN_COMPLETION, in parameters).CallbackInvoked);
+        var parameters = new CF_CALLBACK_PARAMETERS();
+        Assert.True(CldApiHost.Raise(document, CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NOTIFY_FILE_OPEN_COMPLETION, in parameters).CallbackInvoked);
 
-            Assert.True(await LocalSyncSetup.EventuallyAsync(async () =>
-                (await sync.GetDocumentAsync(documentId)).GetProperty("locked-by").GetString() == sync.UserId));
-        }
-        finally
-        {
-            ConfigurationManager.AppSettings["autoLockSyncInterval"] = "5000";
-            ConfigurationManager.AppSettings["autoLockHandleDelay"] = "3000";
-        }
+        Assert.True(await Poll.UntilAsync(async () =>
+            (await sync.GetDocumentAsync(documentId)).GetProperty("locked-by").GetString() == sync.UserId));
     }
 }

@@ -14,16 +14,17 @@ public class CleanupTests(ServerFixture server)
     public async Task TheStartDeletesObsoleteFoldersAndKeepsAUsersFolderNamedLikeThem()
     {
         string obsolete = null!, users = null!;
-        using var sync = await LocalSyncSetup.StartAsync(server, beforeStart: syncDir =>
+        using var sync = await LocalSyncSetup.StartAsync(server, beforeStart: sync =>
         {
-            obsolete = FileNameUtils.GetObsoletePath(Path.Combine(syncDir, "Old tenant"));
-            users = Path.Combine(syncDir, "Notes.deleted");
+            obsolete = FileNameUtils.GetObsoletePath(Path.Combine(sync.SyncDir, "Old tenant"));
+            users = Path.Combine(sync.SyncDir, "Notes.deleted");
             Directory.CreateDirectory(Path.Combine(obsolete, "Collection"));
             File.WriteAllText(Path.Combine(obsolete, "Collection", "a.txt"), "left behind");
             Directory.CreateDirectory(users);
+            return Task.CompletedTask;
         });
 
-        Assert.True(await LocalSyncSetup.EventuallyAsync(() => Task.FromResult(!Directory.Exists(obsolete))));
+        Assert.True(await Poll.UntilAsync(() => !Directory.Exists(obsolete)));
         Assert.True(Directory.Exists(users));
     }
 }

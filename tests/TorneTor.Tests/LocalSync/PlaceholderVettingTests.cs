@@ -16,7 +16,7 @@ public class PlaceholderVettingTests(ServerFixture server)
     private static async Task<NTStatus?> AnswerAsync(CldApiHost.TransferReport report)
     {
         Assert.True(report.CallbackInvoked);
-        await LocalSyncSetup.EventuallyAsync(() => Task.FromResult(report.LastCompletionStatus != null));
+        await Poll.UntilAsync(() => report.LastCompletionStatus != null);
         return report.LastCompletionStatus;
     }
 

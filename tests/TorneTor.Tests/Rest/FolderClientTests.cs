@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Ninject;
 using TorneTor.Rest.Clients.Collections;
 using TorneTor.Rest.Clients.Documents;
@@ -19,10 +18,10 @@ public class FolderClientTests(ServerFixture server) : IDisposable
     {
         string userId = await _kernel.SignInNewUserAsync(server);
         Collection collection = await _kernel.Get<ICollectionsRestClient>().CreateCollectionAsync(userId, "Folders " + Guid.NewGuid(), CancellationToken.None);
-        string parent = await CreateFolderAsync(userId, "Projects", collection.Id, null);
-        string child = await CreateFolderAsync(userId, "Beta", collection.Id, parent);
-        await CreateFolderAsync(userId, "Alpha", collection.Id, parent);
-        await CreateFolderAsync(userId, "Deeper", collection.Id, child);
+        string parent = await server.CreateFolderAsync(userId, "Projects", collection.Id);
+        string child = await server.CreateFolderAsync(userId, "Beta", collection.Id, parent);
+        await server.CreateFolderAsync(userId, "Alpha", collection.Id, parent);
+        await server.CreateFolderAsync(userId, "Deeper", collection.Id, child);
         await _kernel.Get<IDocumentsRestClient>().UploadDocumentAsync(userId, "plan.txt", _file, null, null, parent, CancellationToken.None);
 
         IList<Folder> topLevel = await _kernel.Get<IFoldersRestClient>().GetFoldersAsync(
@@ -37,12 +36,6 @@ public class FolderClientTests(ServerFixture server) : IDisposable
         Assert.All(children, f => Assert.Equal((parent, collection.Id), (f.Parent, f.Collection)));
         Assert.Equal([false, true], children.Select(f => f.HasSubfolders!.Value));
         Assert.Equal("plan.txt", Assert.Single(documents.Documents).Name);
-    }
-
-    private async Task<string> CreateFolderAsync(string userId, string name, string collectionId, string? parentId)
-    {
-        JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = name, Collection = collectionId, Parent = parentId });
-        return folder.GetProperty("id").GetString()!;
     }
 
     public void Dispose()

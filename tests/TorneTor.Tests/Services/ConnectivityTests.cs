@@ -41,8 +41,7 @@ public class ConnectivityTests(ServerFixture server)
         // The tracker takes its check interval when it is made.
         using var settings = new AppSettingsScope().Set("connectivityCheckInterval", "50");
         using var engine = new TestKernel();
-        await engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
-        var tokens = await engine.SignInAsync();
+        var tokens = await engine.StartSignedInAsync();
         int port = FreePort();
         ServerHost? own = await ServerHost.StartAsync(port);
         settings.Set("restServerUri", own.BaseUrl);

@@ -29,7 +29,6 @@ public sealed class ErrorReportTests : IAsyncLifetime
 
     public ErrorReportTests(ServerFixture server)
     {
-        WinRTModuleOffWindows.Prepare();
         _server = server;
         _settings.Set("localDataPathFormat", Path.Combine(_engine.DataDirectory, "{0}"));
         _distributor = DistributorConfigurationScope.PointAt(server);

@@ -1,10 +1,8 @@
-using System.Text.Json;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.LocationVisibility;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Location;
-using TorneTor.Resource.Persistence;
 using TorneTor.Tests.Support;
 
 namespace TorneTor.Tests.Services;
@@ -24,8 +22,7 @@ public sealed class HiddenLocationTests(ServerFixture server) : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await _engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(_engine.DatabasePath, CancellationToken.None);
-        _userId = (await _engine.SignInAsync()).UserId;
+        _userId = (await _engine.StartSignedInAsync()).UserId;
         lock (server.Server.Store.Gate)
         {
             _tenantId = server.Server.Store.Users[_userId].TenantId;
@@ -44,20 +41,14 @@ public sealed class HiddenLocationTests(ServerFixture server) : IAsyncLifetime
     private Task<IEnumerable<HiddenLocationEntry>> HiddenAsync()
         => _engine.Get<IDbExecutor>().InvokeAsync((IHiddenLocationPersistence p, CancellationToken token) => p.GetAllAsync(token), CancellationToken.None);
 
-    private async Task<string> CreateFolderAsync(string name, string collection, string? parent = null)
-    {
-        JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={_userId}", new { Name = name, Collection = collection, Parent = parent });
-        return folder.GetProperty("id").GetString()!;
-    }
-
     [Fact]
     public async Task AHiddenFolderMovedOnTheServerIsKeptHiddenAtItsNewPlace()
     {
         string collection = await server.CreateCollectionAsync(_userId, "Moves-" + Guid.NewGuid().ToString("N")[..8]);
-        string from = await CreateFolderAsync("from", collection);
-        string to = await CreateFolderAsync("to", collection);
-        string moved = await CreateFolderAsync("moved", collection, from);
-        string below = await CreateFolderAsync("below", collection, moved);
+        string from = await server.CreateFolderAsync(_userId, "from", collection);
+        string to = await server.CreateFolderAsync(_userId, "to", collection);
+        string moved = await server.CreateFolderAsync(_userId, "moved", collection, from);
+        string below = await server.CreateFolderAsync(_userId, "below", collection, moved);
         var executor = _engine.Get<IDbExecutor>();
         // The tenant as the tenant sync keeps it, the folders as hiding them left them.
         await executor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.InsertEntryAsync(

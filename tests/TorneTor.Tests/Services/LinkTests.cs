@@ -1,7 +1,6 @@
 using System.Text.Json;
 using TorneTor.Model.Registry;
 using TorneTor.Resource;
-using TorneTor.Resource.Persistence;
 using TorneTor.Rest.Clients.PublicLink;
 using TorneTor.Rest.Exceptions;
 using TorneTor.Tests.Support;
@@ -18,10 +17,9 @@ public class LinkTests(ServerFixture server)
     private async Task<(TestKernel Engine, string UserId, string Document)> SignedInWithDocumentAsync()
     {
         var engine = new TestKernel();
-        await engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
-        string userId = (await engine.SignInAsync()).UserId;
+        string userId = (await engine.StartSignedInAsync()).UserId;
         string collection = await server.CreateCollectionAsync(userId, "Links-" + Guid.NewGuid().ToString("N")[..8]);
-        string document = await server.CreateDocumentAsync(userId, collection, "shared.txt", "public bytes"u8.ToArray());
+        string document = await server.CreateDocumentAsync(userId, collection, "shared.txt", "public bytes");
         return (engine, userId, document);
     }
 

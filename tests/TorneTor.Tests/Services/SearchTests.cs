@@ -1,7 +1,6 @@
 using TorneTor.Model.Document;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Registry;
-using TorneTor.Resource.Persistence;
 using TorneTor.Resource.Search;
 using TorneTor.Tests.Support;
 
@@ -16,9 +15,7 @@ public class SearchTests(ServerFixture server)
     private static async Task<(TestKernel Engine, string UserId)> SignedInEngineAsync()
     {
         var engine = new TestKernel();
-        await engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
-        var tokens = await engine.SignInAsync();
-        return (engine, tokens.UserId);
+        return (engine, (await engine.StartSignedInAsync()).UserId);
     }
 
     [Fact]
@@ -67,8 +64,8 @@ public class SearchTests(ServerFixture server)
         using var _ = engine;
         string tag = Guid.NewGuid().ToString("N")[..8];
         string collection = await server.CreateCollectionAsync(userId, "Beta " + tag);
-        await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = "Alpha " + tag, Collection = collection });
-        await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={userId}", new { Name = "Gamma " + tag, Collection = collection });
+        await server.CreateFolderAsync(userId, "Alpha " + tag, collection);
+        await server.CreateFolderAsync(userId, "Gamma " + tag, collection);
 
         var search = engine.Get<ISearchResource>();
         var all = await search.SearchAsync(new SearchParams(userId, tag, null, 0, 20, SearchOrder.NAME_ASC, SearchMode.LOCATIONS), CancellationToken.None);

@@ -24,7 +24,6 @@ public sealed class UncaughtExceptionTests : IAsyncLifetime
 
     public UncaughtExceptionTests()
     {
-        WinRTModuleOffWindows.Prepare();
         WindowsRegistryUtils.SetValueAtPoliciesHklmPath("DataDirPath", _engine.DataDirectory);
         DataPathUtils.Load();
         Notifications.ShowFatalErrorDialogWindow = text =>

@@ -50,7 +50,7 @@ public class HotKeyTests(ServerFixture server)
 
             hotKeys.ConfiguredHotKeyActions[new Guid("D8546C84-FD9E-49AC-B545-D16E7167660A")].Execute(CancellationToken.None);
 
-            Assert.True(await LocalSyncSetup.EventuallyAsync(async () =>
+            Assert.True(await Poll.UntilAsync(async () =>
                 (await sync.GetDocumentAsync(documentId)).GetProperty("locked-by").GetString() == sync.UserId));
         }
         finally

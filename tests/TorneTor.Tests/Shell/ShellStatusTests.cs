@@ -20,8 +20,8 @@ public class ShellStatusTests(ServerFixture server)
     {
         using var sync = await LocalSyncSetup.StartAsync(server);
 
-        Assert.True(await LocalSyncSetup.EventuallyAsync(() => Task.FromResult(
-            sync.Get<ITorneTorSyncProvider>().GetProviderStatus() == CF_SYNC_PROVIDER_STATUS.CF_PROVIDER_STATUS_IDLE)));
+        Assert.True(await Poll.UntilAsync(() =>
+            sync.Get<ITorneTorSyncProvider>().GetProviderStatus() == CF_SYNC_PROVIDER_STATUS.CF_PROVIDER_STATUS_IDLE));
     }
 
     [Fact]
@@ -35,7 +35,6 @@ public class ShellStatusTests(ServerFixture server)
         await sync.Get<IContextMenuResource>().PerformActionAsync(ContextMenuActionType.CmatLock, [document], CancellationToken.None);
 
         var states = (TestCustomPlaceholderState)sync.Get<ICustomPlaceholderState>();
-        Assert.True(await LocalSyncSetup.EventuallyAsync(() => Task.FromResult(
-            states.StateOf(document)?.HasFlag(IconStatus.LOCKED_OWNED) == true), 15000));
+        Assert.True(await Poll.UntilAsync(() => states.StateOf(document)?.HasFlag(IconStatus.LOCKED_OWNED) == true));
     }
 }

@@ -1,6 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
-using System.Text.Json;
 using TorneTor.CloudFilterAPI.Placeholders;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
@@ -17,8 +14,9 @@ using TorneTor.Utils;
 namespace TorneTor.Tests.Support;
 
 /// <summary>
-/// Set-up shared by the account and timeline tests (helper E1a): a sync folder of the test, a
-/// signed-in engine, changes made on the server as a user, and registry look-ups.
+/// A signed-in engine of the engine's modules alone (no Cloud Filter connection, no services
+/// started): a sync folder of the test, a user's collection in the registry and database look-ups.
+/// <see cref="LocalSyncSetup"/> starts the sync as the program does.
 /// </summary>
 public static class AccountSync
 {
@@ -34,7 +32,8 @@ public static class AccountSync
     }
 
     /// <summary>
-    /// A new database with a signed-in e-mail in a sync directory of the test.
+    /// A new database with a signed-in e-mail (<see cref="SignIn.SignInAsync(TestKernel, string?)"/>)
+    /// in a sync directory of the test.
     /// </summary>
     public static async Task<OAuthInfo> StartSignedInAsync(this TestKernel engine, string? email = null)
     {
@@ -67,56 +66,5 @@ public static class AccountSync
         where TPersistence : TorneTor.Persistence.ISQLitePersistence
     {
         return engine.Get<IDbExecutor>().InvokeAsync<TPersistence, T>((p, token) => call(p, token), CancellationToken.None);
-    }
-
-    /// <summary>
-    /// A document-API call made on the server as the user (not through the engine).
-    /// </summary>
-    public static Task<JsonElement> AsAsync(this ServerFixture server, string userId, HttpMethod method, string route, object? body = null)
-    {
-        return server.CallAsync(method, $"/_test/as/{userId}{route}", body);
-    }
-
-    /// <summary>
-    /// Uploads a new document on the server as the user into a collection (or folder); returns its id.
-    /// </summary>
-    public static async Task<string> UploadAsAsync(this ServerFixture server, string userId, string name, string content, string? collection = null, string? folder = null)
-    {
-        using HttpClient client = new(HttpClientSettings.CreateDefaultSocketSettings());
-        using MultipartFormDataContent form = new();
-        var file = new ByteArrayContent(Encoding.UTF8.GetBytes(content));
-        file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-        form.Add(file, "file", name);
-        form.Add(new StringContent(name), "name");
-        if (collection != null)
-        {
-            form.Add(new StringContent(collection), "collection");
-        }
-        if (folder != null)
-        {
-            form.Add(new StringContent(folder), "folder");
-        }
-
-        using HttpResponseMessage response = await client.PostAsync($"{server.BaseUrl}/_test/as/{userId}/documents", form);
-        string answer = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, answer);
-        return JsonDocument.Parse(answer).RootElement.GetProperty("id").GetString()!;
-    }
-
-    /// <summary>
-    /// Polls until the condition holds (the engine works in the background), at most the timeout.
-    /// </summary>
-    public static async Task<bool> EventuallyAsync(Func<Task<bool>> condition, int timeoutMs = 5000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (DateTime.UtcNow < end)
-        {
-            if (await condition())
-            {
-                return true;
-            }
-            await Task.Delay(50);
-        }
-        return await condition();
     }
 }

@@ -2,8 +2,12 @@ using System.Security.Cryptography;
 using System.Text;
 using Ninject.Modules;
 using TorneTor.CloudFileSystem.Resource;
+using TorneTor.CloudFilterAPI.Shell;
+using TorneTor.Model.Registry;
 using TorneTor.Notification;
 using TorneTor.Resource;
+using TorneTor.Resource.InitialSync;
+using TorneTor.Service.Dispatching;
 using TorneTor.Utils;
 using Windows.Storage.Provider;
 
@@ -11,7 +15,11 @@ namespace TorneTor.Tests.Support;
 
 /// <summary>
 /// Loaded after the engine's modules: replaces the host seams, which reach what only a Windows
-/// desktop has, with plain stand-ins. Nothing else of the engine is replaced.
+/// desktop has, with plain stand-ins. Nothing else of the engine is replaced. A WinRT call off
+/// Windows fails (see <see cref="WinRTActivation"/>), so the WinRT-only seams are replaced too:
+/// the storage tracker of offline changes (StorageLibraryChangeTracker) and the shell's item states
+/// (StorageProviderItemProperties); the COM dispatcher, a WPF dispatcher loop, runs the work on the
+/// caller's thread.
 /// </summary>
 public sealed class HostSeamsModule : NinjectModule
 {
@@ -22,6 +30,9 @@ public sealed class HostSeamsModule : NinjectModule
         Rebind<IToastSender>().To<TestToastSender>().InSingletonScope();
         Rebind<IClientToasts>().To<TestClientToasts>().InSingletonScope();
         Rebind<IEnvironmentResource>().To<TestEnvironmentResource>();
+        Rebind<ICOMDispatchingService>().To<InlineCOMDispatchingService>().InSingletonScope();
+        Rebind<IStorageTrackerResource>().To<TestStorageTrackerResource>();
+        Rebind<ICustomPlaceholderState>().To<TestCustomPlaceholderState>().InSingletonScope();
     }
 }
 
@@ -132,4 +143,82 @@ public sealed class ProcessExitException : Exception
     }
 
     public int ExitCode { get; }
+}
+
+/// <summary>
+/// Runs what is dispatched on the caller's thread.
+/// </summary>
+public sealed class InlineCOMDispatchingService : ICOMDispatchingService
+{
+    public bool IsPaused => false;
+
+    public void Dispatch(Action action) => action();
+
+    public Task DispatchAsync(Func<CancellationToken, Task> action, CancellationToken cToken) => action(cToken);
+
+    public Task<T> DispatchAsync<T>(Func<CancellationToken, Task<T>> action, CancellationToken cToken) => action(cToken);
+
+    public Task InitializeAsync(CancellationToken cToken) => Task.CompletedTask;
+
+    public void StartService()
+    {
+    }
+
+    public Task StopServiceAsync(CancellationToken cToken) => Task.CompletedTask;
+
+    public Task PauseAndWaitPausedAsync(CancellationToken cToken) => Task.CompletedTask;
+
+    public bool ResumeService() => true;
+
+    public void RequestRun(string caller = null!)
+    {
+    }
+
+    public void RequestRunAndWaitCompleted(CancellationToken cToken)
+    {
+    }
+
+    public void Dispose()
+    {
+    }
+}
+
+/// <summary>
+/// A new sync folder: no changes were made while the program was not running.
+/// </summary>
+public sealed class TestStorageTrackerResource : IStorageTrackerResource
+{
+    public Task<bool> FlushTrackerEventsForDirectoryAsync(string dirPath, CancellationToken cToken) => Task.FromResult(true);
+}
+
+/// <summary>
+/// Keeps the item states the engine hands to the shell, by full path; the check of the states'
+/// icons and messages at start is the engine's own.
+/// </summary>
+public sealed class TestCustomPlaceholderState(CustomPlaceholderState engineStates) : ICustomPlaceholderState
+{
+    private readonly Dictionary<string, IconStatus> _states = new();
+
+    public IconStatus? StateOf(string fullPath)
+    {
+        lock (_states)
+        {
+            return _states.TryGetValue(fullPath, out var state) ? state : null;
+        }
+    }
+
+    public void PrepareCustomStates() => engineStates.PrepareCustomStates();
+
+    public Task SetFileStatesAsync(CustomPlaceholderStateInfo status, string placeHolderPath, CancellationToken cToken) => SetAsync(status, placeHolderPath);
+
+    public Task SetFolderStatesAsync(CustomPlaceholderStateInfo status, string placeHolderPath, CancellationToken cToken) => SetAsync(status, placeHolderPath);
+
+    private Task SetAsync(CustomPlaceholderStateInfo status, string placeHolderPath)
+    {
+        lock (_states)
+        {
+            _states[DataPathUtils.EnsureIsAbsolutePath(placeHolderPath)] = status.Status;
+        }
+        return Task.CompletedTask;
+    }
 }

@@ -1,4 +1,6 @@
 using System.Web;
+using Ninject;
+using Ninject.Syntax;
 using TorneTor.Resource.Users;
 using TorneTor.Rest.Clients;
 using TorneTor.Rest.Clients.OAuth;
@@ -9,22 +11,31 @@ namespace TorneTor.Tests.Support;
 public static class SignIn
 {
     /// <summary>
-    /// Signs an e-mail in as the login window does: the server's sign-in page answers the engine's
-    /// login address with a code, the engine exchanges it for tokens and
-    /// <see cref="ILoginResource.LoginAsync"/> stores the account, its tenants and tokens. The
-    /// database must be initialized. Returns the tokens, which name the signed-in account.
+    /// The login window's part of a sign-in: the server's sign-in page answers the engine's login
+    /// address for the e-mail with a code, which the engine exchanges for tokens.
     /// </summary>
-    public static async Task<OAuthInfo> SignInAsync(this TestKernel engine, string? email = null)
+    public static async Task<OAuthInfo> GetTokensAsync(this IResolutionRoot kernel, string email)
     {
-        email ??= $"user-{Guid.NewGuid():N}@example.test";
         var handler = (SocketsHttpHandler)HttpClientSettings.CreateDefaultSocketSettings();
         handler.AllowAutoRedirect = false;
         using HttpClient client = new(handler);
-        using var response = await client.GetAsync(engine.Get<OAuthClientConfiguration>().GetLoginPageUriWithMail(email));
+        using var response = await client.GetAsync(kernel.Get<OAuthClientConfiguration>().GetLoginPageUriWithMail(email));
         string code = HttpUtility.ParseQueryString(response.Headers.Location!.Query)["code"]!;
+        return await kernel.Get<IOAuthTokenProvider>().GetOAuthTokenForCodeAsync(code, CancellationToken.None);
+    }
 
-        OAuthInfo tokens = await engine.Get<IOAuthTokenProvider>().GetOAuthTokenForCodeAsync(code, CancellationToken.None);
-        await engine.Get<ILoginResource>().LoginAsync(tokens, CancellationToken.None);
+    /// <summary>
+    /// Signs an e-mail (a new one if none is given) in as the login window does: the tokens from
+    /// <see cref="GetTokensAsync"/>, then <see cref="ILoginResource.LoginAsync"/> stores the account,
+    /// its tenants and tokens. The database must be initialized. Returns the tokens, which name the
+    /// signed-in account.
+    /// </summary>
+    public static async Task<OAuthInfo> SignInAsync(this IResolutionRoot kernel, string? email = null)
+    {
+        OAuthInfo tokens = await kernel.GetTokensAsync(email ?? $"user-{Guid.NewGuid():N}@example.test");
+        await kernel.Get<ILoginResource>().LoginAsync(tokens, CancellationToken.None);
         return tokens;
     }
+
+    public static Task<OAuthInfo> SignInAsync(this TestKernel engine, string? email = null) => engine.Kernel.SignInAsync(email);
 }

@@ -15,7 +15,8 @@ namespace TorneTor.Tests.Support;
 /// <summary>
 /// The engine as the program joins it: a kernel from the engine's own modules, then
 /// <see cref="HostSeamsModule"/>, which replaces (Rebind) only the host seams: DPAPI, the sync-root
-/// registration with the shell, toasts and the process exit. The registry is an in-memory one
+/// registration with the shell, toasts, the process exit, the COM dispatcher, the storage tracker
+/// and the shell's item states. The registry is an in-memory one
 /// (<see cref="WindowsRegistryUtils.OverwriteRegistryIO"/>) in which an administrator has set the
 /// database directory to a new temporary folder, so <see cref="DataPathUtils.DatabasePath"/> is a
 /// file of this test.
@@ -25,8 +26,14 @@ namespace TorneTor.Tests.Support;
 /// </summary>
 public sealed class TestKernel : IDisposable
 {
-    public TestKernel()
+    private readonly INinjectModule[] _testSeams;
+
+    /// <summary>
+    /// <paramref name="testSeams"/> rebind further host seams for a test, after <see cref="HostSeamsModule"/>.
+    /// </summary>
+    public TestKernel(params INinjectModule[] testSeams)
     {
+        _testSeams = testSeams;
         DataDirectory = Path.Combine(Path.GetTempPath(), "tornetor-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(DataDirectory);
 
@@ -65,7 +72,7 @@ public sealed class TestKernel : IDisposable
     public void Restart()
     {
         SqliteConnection.ClearAllPools();
-        Kernel = new StandardKernel([.. EngineModules(), new HostSeamsModule()]);
+        Kernel = new StandardKernel([.. EngineModules(), new HostSeamsModule(), .. _testSeams]);
     }
 
     public InMemoryRegistryIO Registry { get; }

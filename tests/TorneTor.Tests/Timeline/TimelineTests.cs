@@ -22,7 +22,7 @@ public class TimelineTests(ServerFixture server)
     {
         using var engine = new TestKernel();
         string userId = await StartAsync(engine);
-        string collectionId = (await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = "Projects " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        string collectionId = await server.CreateCollectionAsync(userId, "Projects " + Guid.NewGuid().ToString("N")[..8]);
         await engine.SyncCollectionAsync(userId, collectionId);
         await server.CallAsync(HttpMethod.Put, $"/_test/collections/{collectionId}?actor={userId}", new { Archived = true });
         await server.AsAsync(userId, HttpMethod.Post, $"/links/collection/{collectionId}", new { });
@@ -42,9 +42,9 @@ public class TimelineTests(ServerFixture server)
     {
         using var engine = new TestKernel();
         string userId = await StartAsync(engine);
-        string collectionId = (await server.AsAsync(userId, HttpMethod.Post, "/collections", new { Name = "Unsynced " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
-        string deleted = await server.UploadAsAsync(userId, "gone.txt", "x", collection: collectionId);
-        string renamed = await server.UploadAsAsync(userId, "kept.txt", "x", collection: collectionId);
+        string collectionId = await server.CreateCollectionAsync(userId, "Unsynced " + Guid.NewGuid().ToString("N")[..8]);
+        string deleted = await server.CreateDocumentAsync(userId, collectionId, "gone.txt", "x");
+        string renamed = await server.CreateDocumentAsync(userId, collectionId, "kept.txt", "x");
         foreach (string name in new[] { "gone-1.txt", "gone-2.txt" })
         {
             await server.AsAsync(userId, HttpMethod.Put, $"/documents/{deleted}/name", new { Name = name });
@@ -87,7 +87,7 @@ public class TimelineTests(ServerFixture server)
         string userId = await StartAsync(engine);
         string owner = await server.CreateUserAsync();
         string other = await server.CreateUserAsync();
-        string collectionId = (await server.AsAsync(owner, HttpMethod.Post, "/collections", new { Name = "Shared " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        string collectionId = await server.CreateCollectionAsync(owner, "Shared " + Guid.NewGuid().ToString("N")[..8]);
         await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = userId, Right = "viewer" });
         await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = other, Right = "viewer" });
         await engine.SyncCollectionAsync(userId, collectionId);

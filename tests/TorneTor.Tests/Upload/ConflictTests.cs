@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
@@ -62,21 +61,13 @@ public class ConflictTests(ServerFixture server)
     /// <summary>
     /// A document of the user listed locally (version 1), then a second version on the server.
     /// </summary>
-    private async Task<(SyncEngine Engine, string File)> StartWithNewerServerVersionAsync()
+    private async Task<(LocalSyncSetup Engine, string File)> StartWithNewerServerVersionAsync()
     {
         // Collection names are unique in the server's tenant, which all tests share.
         string reports = "Reports " + Guid.NewGuid().ToString("N")[..8];
         string documentId = null!;
-        var engine = await SyncEngine.StartAsync(async userId =>
-        {
-            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = reports });
-            var store = server.Server.Store;
-            lock (store.Gate)
-            {
-                documentId = store.CreateDocument(store.Users[userId], "report.txt", Encoding.UTF8.GetBytes("first"), null,
-                    collection.GetProperty("id").GetString(), null).Document.Id;
-            }
-        });
+        var engine = await LocalSyncSetup.StartAsync(server, startServices: false, beforeStart: async sync =>
+            documentId = await sync.UploadDocumentAsync(await sync.CreateCollectionAsync(reports), "report.txt", "first"));
         string file = engine.Open("TorneTor", reports, "report.txt");
         var store = server.Server.Store;
         lock (store.Gate)
@@ -89,7 +80,7 @@ public class ConflictTests(ServerFixture server)
     /// <summary>
     /// Adds the change type to the file's registry entry; returns the entry as stored.
     /// </summary>
-    private static Task<RegistryEntry> UpdateAsync(SyncEngine engine, string file, RegistryChangeType add)
+    private static Task<RegistryEntry> UpdateAsync(LocalSyncSetup engine, string file, RegistryChangeType add)
     {
         return engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, RegistryEntry>(async (p, token) =>
         {

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using TorneTor.FileSystem.Local;
 using TorneTor.Service.FileSystem;
 using TorneTor.Tests.Support;
@@ -19,18 +18,16 @@ public class RenameTests(ServerFixture server)
     {
         // Collection names are unique in the server's tenant, which all tests share.
         string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
-        using var fast = new FastSyncServices();
+        using var fast = LocalSyncSetup.FastSyncServices();
         string folderId = null!;
-        using var engine = await SyncEngine.StartAsync(async userId =>
+        using var engine = await LocalSyncSetup.StartAsync(server, startServices: false, beforeStart: async sync =>
         {
             // Renaming a folder takes the manager's right on it (RightsResource): a collection
             // another user shares with the manager's right.
             string owner = await server.CreateUserAsync();
-            JsonElement collection = await server.CallAsync(HttpMethod.Post, $"/_test/as/{owner}/collections", new { Name = projects });
-            string collectionId = collection.GetProperty("id").GetString()!;
-            JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={owner}", new { Name = "Plans", Collection = collectionId });
-            folderId = folder.GetProperty("id").GetString()!;
-            await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = userId, Right = "manager" });
+            string collectionId = await server.CreateCollectionAsync(owner, projects);
+            folderId = await server.CreateFolderAsync(owner, "Plans", collectionId);
+            await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={owner}", new { Type = "user", Id = sync.UserId, Right = "manager" });
         });
         string plans = engine.Open("TorneTor", projects, "Plans");
         string drafts = Path.Combine(Path.GetDirectoryName(plans)!, "Drafts");
@@ -40,12 +37,12 @@ public class RenameTests(ServerFixture server)
         await engine.Get<IFileSystemEventConsumerService>().InvokeEndpointWithEventAsync(
             FileSystemEventType.RENAMED, FileSystemEvent.Rename(plans, drafts), CancellationToken.None);
 
-        await SyncEngine.WaitForAsync(() =>
+        Assert.True(await Poll.UntilAsync(() =>
         {
             lock (server.Server.Store.Gate)
             {
                 return server.Server.Store.Folders[folderId].Name == "Drafts";
             }
-        });
+        }));
     }
 }

@@ -1,4 +1,3 @@
-using System.Configuration;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
@@ -27,9 +26,8 @@ public class RevertTests(ServerFixture server)
     {
         // Collection names are unique in the server's tenant, which all tests share.
         string projects = "Projects " + Guid.NewGuid().ToString("N")[..8];
-        using var fast = new FastSyncServices();
-        using var engine = await SyncEngine.StartAsync(userId =>
-            server.CallAsync(HttpMethod.Post, $"/_test/as/{userId}/collections", new { Name = projects }));
+        using var fast = LocalSyncSetup.FastSyncServices();
+        using var engine = await LocalSyncSetup.StartAsync(server, startServices: false, beforeStart: sync => sync.CreateCollectionAsync(projects));
         string folder = Path.Combine(engine.Open("TorneTor", projects), "New folder");
         Directory.CreateDirectory(folder);
         string entryId = await StoreLocalCreationAsync(engine, folder, changes);
@@ -37,11 +35,11 @@ public class RevertTests(ServerFixture server)
         await engine.StartUserServicesAsync();
 
         RegistryEntry entry = null!;
-        await SyncEngine.WaitForAsync(() =>
+        Assert.True(await Poll.UntilAsync(async () =>
         {
-            entry = LoadAsync(engine, entryId).GetAwaiter().GetResult();
+            entry = await LoadAsync(engine, entryId);
             return entry.ChangeType == RegistryChangeType.NONE;
-        });
+        }));
         Assert.True(entry.Status.HasFlag(RegistryStatus.ScheduledCreateFailure));
         lock (server.Server.Store.Gate)
         {
@@ -53,7 +51,7 @@ public class RevertTests(ServerFixture server)
     /// The registry entry the consumer's FileCreatedEndpoint stores for a new local folder, with
     /// the changes the consumer's later events added.
     /// </summary>
-    private static Task<string> StoreLocalCreationAsync(SyncEngine engine, string folder, RegistryChangeType changes)
+    private static Task<string> StoreLocalCreationAsync(LocalSyncSetup engine, string folder, RegistryChangeType changes)
     {
         return engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, string>(async (p, token) =>
         {
@@ -66,34 +64,9 @@ public class RevertTests(ServerFixture server)
         }, CancellationToken.None);
     }
 
-    private static Task<RegistryEntry> LoadAsync(SyncEngine engine, string entryId)
+    private static Task<RegistryEntry> LoadAsync(LocalSyncSetup engine, string entryId)
     {
         return engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, RegistryEntry>(
             (p, token) => p.LoadByIdAsync(entryId, token), CancellationToken.None);
-    }
-}
-
-/// <summary>
-/// Short service intervals, so the sync service's components run within a test.
-/// </summary>
-internal sealed class FastSyncServices : IDisposable
-{
-    private static readonly string[] Keys = ["syncServicesInterval", "upstreamSyncDelay", "fileSystemEventProcessingDelay"];
-    private readonly string?[] _saved = Keys.Select(k => ConfigurationManager.AppSettings[k]).ToArray();
-
-    public FastSyncServices()
-    {
-        foreach (string key in Keys)
-        {
-            ConfigurationManager.AppSettings[key] = "100";
-        }
-    }
-
-    public void Dispose()
-    {
-        for (int i = 0; i < Keys.Length; i++)
-        {
-            ConfigurationManager.AppSettings[Keys[i]] = _saved[i];
-        }
     }
 }
