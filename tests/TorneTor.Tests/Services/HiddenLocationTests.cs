@@ -4,14 +4,14 @@ using TorneTor.Persistence.LocationVisibility;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Location;
 using TorneTor.Tests.Support;
+using TorneTor.Utils;
 
 namespace TorneTor.Tests.Services;
 
 /// <summary>
-/// Location visibility (IHiddenLocationResource). Applying the visibility tab's changes suspends
-/// the sync, which resets the WinRT storage change tracker on the WPF dispatcher, so that part runs
-/// on Windows only; what runs here is how the tab's check marks become hidden locations and how a
-/// hidden folder that moved on the server keeps its place in the hidden list.
+/// Location visibility (IHiddenLocationResource): applying the visibility tab's changes (with the
+/// sync suspended through the COM dispatcher, a host seam), how the tab's check marks become hidden
+/// locations and how a hidden folder that moved on the server keeps its place in the hidden list.
 /// </summary>
 [Collection(EngineCollection.Name)]
 public sealed class HiddenLocationTests(ServerFixture server) : IAsyncLifetime
@@ -40,6 +40,22 @@ public sealed class HiddenLocationTests(ServerFixture server) : IAsyncLifetime
 
     private Task<IEnumerable<HiddenLocationEntry>> HiddenAsync()
         => _engine.Get<IDbExecutor>().InvokeAsync((IHiddenLocationPersistence p, CancellationToken token) => p.GetAllAsync(token), CancellationToken.None);
+
+    [Fact]
+    public async Task HidingACollectionInTheVisibilityTabRemovesItLocallyAndKeepsItHidden()
+    {
+        string collection = await server.CreateCollectionAsync(_userId, "Hidden-" + Guid.NewGuid().ToString("N")[..8]);
+        RegistryEntry entry = await _engine.SyncCollectionAsync(_userId, collection);
+        Assert.True(Directory.Exists(entry.GetFullPath()));
+
+        bool applied = await _engine.Get<IHiddenLocationResource>().ApplyVisibilityChangesAsync(
+            [Node(_tenantId, RegistryType.TENANT, null, false, Node(collection, RegistryType.Collection, false, true))], CancellationToken.None);
+
+        Assert.True(applied);
+        Assert.False(Directory.Exists(entry.GetFullPath()));
+        Assert.Null(await _engine.InvokeAsync<IRegistryPersistence, RegistryEntry>((p, t) => p.LoadCollectionByBackendIdAsync(collection, t)));
+        Assert.Equal([(collection, $"/{_tenantId}")], (await HiddenAsync()).Select(o => (o.BackendId, o.Path)));
+    }
 
     [Fact]
     public async Task AHiddenFolderMovedOnTheServerIsKeptHiddenAtItsNewPlace()
