@@ -19,15 +19,6 @@ namespace TorneTor.Tests.Services;
 [Collection(EngineCollection.Name)]
 public class ConnectivityTests(ServerFixture server)
 {
-    private static async Task WaitForAsync(Func<bool> condition)
-    {
-        for (int i = 0; i < 200 && !condition(); i++)
-        {
-            await Task.Delay(25);
-        }
-        Assert.True(condition());
-    }
-
     private static int FreePort()
     {
         using TcpListener listener = new(IPAddress.Loopback, 0);
@@ -61,12 +52,12 @@ public class ConnectivityTests(ServerFixture server)
             // A request of the engine fails; its error handling reports the lost connection.
             var error = await Assert.ThrowsAnyAsync<Exception>(() => engine.Get<IUserRestClient>().GetLoggedInUserDataAsync(tokens, CancellationToken.None));
             Assert.Equal(ErrorLevel.WARN, await engine.Get<IUncaughtExceptionResource>().HandleExceptionAsync(error, CancellationToken.None));
-            await WaitForAsync(() => changes.Count == 1);
+            Assert.True(await Poll.UntilAsync(() => changes.Count == 1));
             Assert.False(tracker.IsConnectedToBackend);
             Assert.False(await engine.Get<ITestConnectionResource>().TestConnectionWithCurrentSettingsAsync());
 
             own = await ServerHost.StartAsync(port);
-            await WaitForAsync(() => changes.Count == 2);
+            Assert.True(await Poll.UntilAsync(() => changes.Count == 2));
             Assert.Equal([false, true], changes);
             Assert.True(tracker.IsConnectedToBackend);
         }
@@ -96,7 +87,7 @@ public class ConnectivityTests(ServerFixture server)
 
         tracker.SetDisconnected();
         tracker.SetDisconnected();
-        await WaitForAsync(() => changes.Count == 1);
+        Assert.True(await Poll.UntilAsync(() => changes.Count == 1));
         Assert.Throws<NotConnectedException>(tracker.ThrowIfNotConnected);
         await tracker.DisposeAsync();
         settings.Set("restServerUri", server.BaseUrl);

@@ -97,10 +97,7 @@ public sealed class UpdateTests : IAsyncLifetime
 
         // The tray has just checked at its start, so the first regular check waits an interval.
         Assert.Empty(_shown);
-        for (int i = 0; i < 120 && _shown.Count == 0; i++)
-        {
-            await Task.Delay(25);
-        }
+        await Poll.UntilAsync(() => _shown.Count > 0, 3000);
         stop.Cancel();
         Assert.Equal("9.3.0.0", Assert.Single(_shown).Info.Version);
     }

@@ -1,4 +1,3 @@
-using System.Configuration;
 using TorneTor.FileSystem.Local;
 using TorneTor.Tests.Support;
 using TorneTor.Utils;
@@ -42,19 +41,12 @@ public class ExpectedFileSystemEventsTests : IDisposable
     public async Task AnExpectationThatOutlivesTheProcessingDelayNoLongerHidesAUserChange()
     {
         string file = Path.Combine(_syncDir, "Tenant", "a.txt");
-        ConfigurationManager.AppSettings["fileSystemEventProcessingDelay"] = "1";
-        try
-        {
-            _expected.Expect(FileSystemEventType.CHANGED, file);
-            await Task.Delay(20);
-            _expected.FilterExpectedEvents([FileSystemEvent.Created(file)]);
+        using var delay = new AppSettingsScope().Set("fileSystemEventProcessingDelay", "1");
+        _expected.Expect(FileSystemEventType.CHANGED, file);
+        await Task.Delay(20);
+        _expected.FilterExpectedEvents([FileSystemEvent.Created(file)]);
 
-            Assert.Single(_expected.FilterExpectedEvents([FileSystemEvent.Changed(file)]));
-        }
-        finally
-        {
-            ConfigurationManager.AppSettings["fileSystemEventProcessingDelay"] = "1000";
-        }
+        Assert.Single(_expected.FilterExpectedEvents([FileSystemEvent.Changed(file)]));
     }
 
     [Fact]
