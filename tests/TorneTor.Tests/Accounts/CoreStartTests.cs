@@ -25,9 +25,7 @@ public class CoreStartTests(ServerFixture server)
     public async Task StartingTheEngineSyncsTheSignedInAccountAndStopEndsItsServices()
     {
         using var engine = new TestKernel();
-        string syncDir = Path.Combine(engine.DataDirectory, "Sync");
-        WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_OVERRIDE_BASE_DIR_PATH, syncDir);
-        DataPathUtils.Load();
+        string syncDir = engine.SetSyncDirectoryByPolicy();
         using var settings = new AppSettingsScope()
             .Set("localDataPathFormat", Path.Combine(engine.DataDirectory, "{0}"))
             .Set("registerSyncProviderWithShell", "false");

@@ -32,6 +32,18 @@ public static class AccountSync
     }
 
     /// <summary>
+    /// As an administrator does (OverrideBaseDirPath): the folder "Sync" in the test's data folder
+    /// is the sync directory, not created.
+    /// </summary>
+    public static string SetSyncDirectoryByPolicy(this TestKernel engine)
+    {
+        string syncDir = Path.Combine(engine.DataDirectory, "Sync");
+        WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_OVERRIDE_BASE_DIR_PATH, syncDir);
+        DataPathUtils.Load();
+        return syncDir;
+    }
+
+    /// <summary>
     /// A new database with a signed-in e-mail (<see cref="SignIn.SignInAsync(TestKernel, string?)"/>)
     /// in a sync directory of the test.
     /// </summary>

@@ -37,10 +37,8 @@ public sealed class LocalSyncSetup : IDisposable
         _server = server;
         _startServices = startServices;
         Engine = new TestKernel(testSeams);
-        SyncDir = Path.Combine(Engine.DataDirectory, "Sync");
-        WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_OVERRIDE_BASE_DIR_PATH, SyncDir);
         WindowsRegistryUtils.SetValueAtPoliciesHklmPath("DataDirPath", Path.Combine(Engine.DataDirectory, "Data"));
-        DataPathUtils.Load();
+        SyncDir = Engine.SetSyncDirectoryByPolicy();
     }
 
     /// <summary>

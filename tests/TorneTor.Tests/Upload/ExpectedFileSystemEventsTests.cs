@@ -18,9 +18,7 @@ public class ExpectedFileSystemEventsTests : IDisposable
 
     public ExpectedFileSystemEventsTests()
     {
-        _syncDir = Path.Combine(_engine.DataDirectory, "Sync");
-        WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_OVERRIDE_BASE_DIR_PATH, _syncDir);
-        DataPathUtils.Load();
+        _syncDir = _engine.SetSyncDirectoryByPolicy();
         _expected = _engine.Get<IExpectedFileSystemEvents>();
     }
 
