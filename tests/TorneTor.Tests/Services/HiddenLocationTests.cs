@@ -1,19 +1,17 @@
-using System.Text.Json;
 using TorneTor.Model.Registry;
 using TorneTor.Persistence.Db;
 using TorneTor.Persistence.LocationVisibility;
 using TorneTor.Persistence.Registry;
 using TorneTor.Resource.Location;
-using TorneTor.Resource.Persistence;
 using TorneTor.Tests.Support;
+using TorneTor.Utils;
 
 namespace TorneTor.Tests.Services;
 
 /// <summary>
-/// Location visibility (IHiddenLocationResource). Applying the visibility tab's changes suspends
-/// the sync, which resets the WinRT storage change tracker on the WPF dispatcher, so that part runs
-/// on Windows only; what runs here is how the tab's check marks become hidden locations and how a
-/// hidden folder that moved on the server keeps its place in the hidden list.
+/// Location visibility (IHiddenLocationResource): applying the visibility tab's changes (with the
+/// sync suspended through the COM dispatcher, a host seam), how the tab's check marks become hidden
+/// locations and how a hidden folder that moved on the server keeps its place in the hidden list.
 /// </summary>
 [Collection(EngineCollection.Name)]
 public sealed class HiddenLocationTests(ServerFixture server) : IAsyncLifetime
@@ -24,8 +22,7 @@ public sealed class HiddenLocationTests(ServerFixture server) : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await _engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(_engine.DatabasePath, CancellationToken.None);
-        _userId = (await _engine.SignInAsync()).UserId;
+        _userId = (await _engine.StartSignedInAsync()).UserId;
         lock (server.Server.Store.Gate)
         {
             _tenantId = server.Server.Store.Users[_userId].TenantId;
@@ -44,20 +41,30 @@ public sealed class HiddenLocationTests(ServerFixture server) : IAsyncLifetime
     private Task<IEnumerable<HiddenLocationEntry>> HiddenAsync()
         => _engine.Get<IDbExecutor>().InvokeAsync((IHiddenLocationPersistence p, CancellationToken token) => p.GetAllAsync(token), CancellationToken.None);
 
-    private async Task<string> CreateFolderAsync(string name, string collection, string? parent = null)
+    [Fact]
+    public async Task HidingACollectionInTheVisibilityTabRemovesItLocallyAndKeepsItHidden()
     {
-        JsonElement folder = await server.CallAsync(HttpMethod.Post, $"/_test/folders?actor={_userId}", new { Name = name, Collection = collection, Parent = parent });
-        return folder.GetProperty("id").GetString()!;
+        string collection = await server.CreateCollectionAsync(_userId, "Hidden-" + Guid.NewGuid().ToString("N")[..8]);
+        RegistryEntry entry = await _engine.SyncCollectionAsync(_userId, collection);
+        Assert.True(Directory.Exists(entry.GetFullPath()));
+
+        bool applied = await _engine.Get<IHiddenLocationResource>().ApplyVisibilityChangesAsync(
+            [Node(_tenantId, RegistryType.TENANT, null, false, Node(collection, RegistryType.Collection, false, true))], CancellationToken.None);
+
+        Assert.True(applied);
+        Assert.False(Directory.Exists(entry.GetFullPath()));
+        Assert.Null(await _engine.InvokeAsync<IRegistryPersistence, RegistryEntry>((p, t) => p.LoadCollectionByBackendIdAsync(collection, t)));
+        Assert.Equal([(collection, $"/{_tenantId}")], (await HiddenAsync()).Select(o => (o.BackendId, o.Path)));
     }
 
     [Fact]
     public async Task AHiddenFolderMovedOnTheServerIsKeptHiddenAtItsNewPlace()
     {
         string collection = await server.CreateCollectionAsync(_userId, "Moves-" + Guid.NewGuid().ToString("N")[..8]);
-        string from = await CreateFolderAsync("from", collection);
-        string to = await CreateFolderAsync("to", collection);
-        string moved = await CreateFolderAsync("moved", collection, from);
-        string below = await CreateFolderAsync("below", collection, moved);
+        string from = await server.CreateFolderAsync(_userId, "from", collection);
+        string to = await server.CreateFolderAsync(_userId, "to", collection);
+        string moved = await server.CreateFolderAsync(_userId, "moved", collection, from);
+        string below = await server.CreateFolderAsync(_userId, "below", collection, moved);
         var executor = _engine.Get<IDbExecutor>();
         // The tenant as the tenant sync keeps it, the folders as hiding them left them.
         await executor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.InsertEntryAsync(

@@ -1,4 +1,3 @@
-using System.Configuration;
 using TorneTor.FileSystem.Local;
 using TorneTor.Tests.Support;
 using TorneTor.Utils;
@@ -19,9 +18,7 @@ public class ExpectedFileSystemEventsTests : IDisposable
 
     public ExpectedFileSystemEventsTests()
     {
-        _syncDir = Path.Combine(_engine.DataDirectory, "Sync");
-        WindowsRegistryUtils.SetValueAtPoliciesHklmPath(AppEnvironmentUtils.REGISTRY_OVERRIDE_BASE_DIR_PATH, _syncDir);
-        DataPathUtils.Load();
+        _syncDir = _engine.SetSyncDirectoryByPolicy();
         _expected = _engine.Get<IExpectedFileSystemEvents>();
     }
 
@@ -42,19 +39,12 @@ public class ExpectedFileSystemEventsTests : IDisposable
     public async Task AnExpectationThatOutlivesTheProcessingDelayNoLongerHidesAUserChange()
     {
         string file = Path.Combine(_syncDir, "Tenant", "a.txt");
-        ConfigurationManager.AppSettings["fileSystemEventProcessingDelay"] = "1";
-        try
-        {
-            _expected.Expect(FileSystemEventType.CHANGED, file);
-            await Task.Delay(20);
-            _expected.FilterExpectedEvents([FileSystemEvent.Created(file)]);
+        using var delay = new AppSettingsScope().Set("fileSystemEventProcessingDelay", "1");
+        _expected.Expect(FileSystemEventType.CHANGED, file);
+        await Task.Delay(20);
+        _expected.FilterExpectedEvents([FileSystemEvent.Created(file)]);
 
-            Assert.Single(_expected.FilterExpectedEvents([FileSystemEvent.Changed(file)]));
-        }
-        finally
-        {
-            ConfigurationManager.AppSettings["fileSystemEventProcessingDelay"] = "1000";
-        }
+        Assert.Single(_expected.FilterExpectedEvents([FileSystemEvent.Changed(file)]));
     }
 
     [Fact]
