@@ -33,7 +33,7 @@ public class UserSettingsResource : IUserSettingsResource
             await persistence.ClearSettingsAsync(userId, token);
             foreach (var setting in settings)
             {
-                await persistence.InsertAsync(setting.Name, userId, setting.Enabled, token);
+                await persistence.InsertOrUpdate(setting.Name, userId, setting.Enabled, token);
             }
         }, cToken);
         _logger.Debug($"Stored the settings of user {userId}.");
