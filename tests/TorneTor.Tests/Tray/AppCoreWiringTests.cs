@@ -19,13 +19,12 @@ public class AppCoreWiringTests
     [Fact]
     public void EveryDependencyOfAppCoreButTheUISideResolves()
     {
-        using var engine = new TestKernel();
-        var kernel = new StandardKernel([new AppModule(), .. TestKernel.EngineModules(), new HostSeamsModule()]);
+        using var engine = new TestKernel(new AppModule());
         Type[] uiSide = [typeof(IWindowManager), typeof(ITrayIcon), typeof(ISyncEventTracker), typeof(IAppNotifications), typeof(IResourceAssemblyUtils)];
 
         foreach (var parameter in typeof(AppCore).GetConstructors().Single().GetParameters().Where(p => !uiSide.Contains(p.ParameterType)))
         {
-            Assert.NotNull(kernel.Get(parameter.ParameterType));
+            Assert.NotNull(engine.Kernel.Get(parameter.ParameterType));
         }
     }
 }
