@@ -1,7 +1,13 @@
 using TorneTor.Config;
+using TorneTor.Tests.Support;
 
 namespace TorneTor.Tests.Common;
 
+/// <summary>
+/// Loading writes into the process's appSettings, which the engine's start writes too, so these
+/// run in the engine's collection, not beside it.
+/// </summary>
+[Collection(EngineCollection.Name)]
 public class PropertyUtilsTests
 {
     [Fact]
