@@ -145,11 +145,11 @@ namespace TorneTor.Tray.Resource
                     SyncDirSelectionResourceMessages.SyncDirNotFoundMessage,
                     string.Format(SyncDirSelectionResourceMessages.SyncDirNotFoundDescription, DataPathUtils.SyncBaseDir, Messages.Change),
                     false,
-                    cancelButtonText: Messages.Retry,
-                    okButtonText: Messages.Change);
+                    cancelButtonText: Messages.Change,
+                    okButtonText: Messages.Retry);
 
-                // The positive button is "Change", yet confirming it retries: the loop re-checks
-                // the folder and asks again while it is still missing.
+                // Confirming "Retry" re-checks the folder and asks again while it is still missing;
+                // "Change" goes on to the deletion question.
                 if (result?.UserConfirmed ?? false)
                 {
                     continue;
@@ -160,11 +160,11 @@ namespace TorneTor.Tray.Resource
                     SyncDirSelectionResourceMessages.DoubleCheckDeletionMessage,
                     string.Format(SyncDirSelectionResourceMessages.DoubleCheckDeletionDescription, Messages.Yes, Messages.Quit),
                     false,
-                    cancelButtonText: null,
-                    okButtonText: Messages.Quit);
+                    cancelButtonText: Messages.Quit,
+                    okButtonText: Messages.Yes);
 
-                // The positive button is "Quit", so confirming here means going ahead with the
-                // change; declining or getting no dialog result stops startup.
+                // Confirming "Yes" goes ahead with the change; "Quit" or getting no dialog result
+                // stops startup.
                 if (!(doubleCheckResult?.UserConfirmed ?? false))
                 {
                     return false;

@@ -37,6 +37,17 @@ public class CoreShellConnectionTests
 		Assert.Empty(action.Paths);
 	}
 
+	[Fact]
+	public async Task ASecondStartGivesUpWithinItsBoundWhileNoEngineServesThePipe()
+	{
+		string intercomName = "TorneTor.Tests." + Guid.NewGuid().ToString("N");
+
+		Task call = Task.Run(() => CoreShellConnection.Create(intercomName).OpenSettingsWindow());
+
+		Assert.Same(call, await Task.WhenAny(call, Task.Delay(TimeSpan.FromSeconds(30))));
+		await Assert.ThrowsAnyAsync<Exception>(() => call);
+	}
+
 	private class RecordingShellService : ShellCommunication.ShellCommunicationBase
 	{
 		public List<RequestContextMenuAction> Requests { get; } = new();

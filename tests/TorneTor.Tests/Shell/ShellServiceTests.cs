@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
 using TorneTor.Communication.Shell.Service;
+using TorneTor.Notification;
 using TorneTor.Resource.Shell.ContextMenu;
 using TorneTor.Tests.Support;
 
@@ -82,6 +83,22 @@ public class ShellServiceTests(ServerFixture server)
         await ipc.Client.PerformContextMenuActionAsync(new RequestContextMenuAction { Action = Action(ContextMenuActionType.CmatLock, document) });
 
         Assert.Equal(sync.UserId, (await sync.GetDocumentAsync(documentId)).GetProperty("locked-by").GetString());
+    }
+
+    [Fact]
+    public async Task TheDebugActionOfTheContextMenuOpensThePlaceholderDebugWindowOnTheSelectedPath()
+    {
+        using var sync = await LocalSyncSetup.StartAsync(server, startServices: false);
+        string collection = await sync.CreateCollectionAsync("Probes");
+        await sync.UploadDocumentAsync(collection, "probe.txt", "text");
+        string document = sync.Open("TorneTor", "Probes", "probe.txt");
+        var shown = new List<string>();
+        Notifications.ShowPlaceholderDebugWindow = shown.Add;
+        await using var ipc = await ShellIpc.StartAsync(sync);
+
+        await ipc.Client.PerformContextMenuActionAsync(new RequestContextMenuAction { Action = Action(ContextMenuActionType.CmatDebugPlaceholder, document) });
+
+        Assert.Equal(Path.GetFullPath(document), Assert.Single(shown));
     }
 
     [Fact]

@@ -9,6 +9,12 @@ namespace TorneTor.Communication.Shell.Client;
 /// </summary>
 public class CoreShellConnection
 {
+	/// <summary>
+	/// The longest wait for the pipe and for the call: the engine serves the pipe only once it has
+	/// started, and a second instance must not wait for ever before it shuts down.
+	/// </summary>
+	private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
+
 	private readonly string _intercomName;
 
 	private CoreShellConnection(string intercomName)
@@ -23,7 +29,8 @@ public class CoreShellConnection
 
 	/// <summary>
 	/// Asks the running engine to show its settings window, through the open-settings context menu
-	/// action. Blocks until the engine has handled the call.
+	/// action. Blocks until the engine has handled the call, at most <see cref="Timeout"/> to connect
+	/// and twice that for the whole call; past that it throws.
 	/// </summary>
 	public void OpenSettingsWindow()
 	{
@@ -34,7 +41,7 @@ public class CoreShellConnection
 				ConnectCallback = async (_, cToken) =>
 				{
 					var pipe = new NamedPipeClientStream(".", _intercomName, PipeDirection.InOut, PipeOptions.Asynchronous);
-					await pipe.ConnectAsync(cToken);
+					await pipe.ConnectAsync(Timeout, cToken);
 					return pipe;
 				}
 			}
@@ -44,6 +51,6 @@ public class CoreShellConnection
 		client.PerformContextMenuAction(new RequestContextMenuAction
 		{
 			Action = new ContextMenuAction { Type = ContextMenuActionType.CmatOpenSettings }
-		});
+		}, deadline: DateTime.UtcNow.Add(Timeout + Timeout));
 	}
 }
