@@ -4,7 +4,7 @@ namespace TorneTor.Model.Registry;
 /// State of an entry, stored as a bit set in the Registry.Status INTEGER column. Bits 0 to 47 hold
 /// states, bits 48 to 63 hold errors (see <see cref="ErrorMask"/>). The values are persisted, so
 /// they must not be renumbered. Bit 4 (the owned flag moved into the Right column by DB version 18)
-/// and bit 21 (the hydrating flag removed by DB version 20) stay free.
+/// and bit 21 (the hydrating flag removed by DB version 20) stay free, as do bits 37 and 38.
 /// </summary>
 [Flags]
 public enum RegistryStatus : long
@@ -72,8 +72,15 @@ public enum RegistryStatus : long
     EXISTS_IN_FILE_SYSTEM = 1L << 34,
     IS_PLACEHOLDER = 1L << 35,
     ONLINE_ONLY = 1L << 36,
-    FETCHED = 1L << 37,
-    FETCHING = 1L << 38,
+    /// <summary>
+    /// A listed directory: its children came from the server (the same state as <see cref="Synced"/>).
+    /// </summary>
+    FETCHED = Synced,
+    /// <summary>
+    /// A directory whose children are still to be listed from the server (the same state as
+    /// <see cref="Download"/>).
+    /// </summary>
+    FETCHING = Download,
     Warning = 1L << 39,
     BulkUpload = 1L << 40,
     /// <summary>

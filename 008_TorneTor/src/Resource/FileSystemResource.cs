@@ -106,7 +106,8 @@ public class FileSystemResource : IFileSystemResource
     }
 
     /// <summary>
-    /// The registry takes the server's dates and size; a file on disk takes the dates too.
+    /// The registry takes the server's dates and size; a file on disk takes the dates too. A server
+    /// name that differs from the entry's renames the file and its entry first.
     /// </summary>
     public Task UpdateMetadataAsync(IDocumentBasicMetadata documentMetadata, RegistryEntry fileRegistry, CancellationToken cToken)
     {
@@ -115,6 +116,12 @@ public class FileSystemResource : IFileSystemResource
 
         return _dbExecutor.ExecuteAsync<IRegistryPersistence>(async (registryPersistence, token) =>
         {
+            var name = documentMetadata.CleanName();
+            if (name != fileRegistry.FileName)
+            {
+                await this.RenameAsync(registryPersistence, fileRegistry, name, token);
+            }
+
             await registryPersistence.UpdateMetadataAsync(fileRegistry.Id, versionDate, creationDate, documentMetadata.Size, token);
 
             var fullPath = fileRegistry.GetFullPath();

@@ -1,4 +1,5 @@
 using TorneTor.Model.Registry;
+using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
 using TorneTor.Persistence.Timeline;
 using TorneTor.Rest.Clients.Timeline;
@@ -120,6 +121,45 @@ public class TimelineTests(ServerFixture server)
         Assert.DoesNotContain(left, groups);
     }
 
+    [Fact]
+    public async Task ADocumentRenamedOnTheServerTakesItsNewNameInTheSyncFolder()
+    {
+        string harbour = "Harbour " + Guid.NewGuid().ToString("N")[..8];
+        using var sync = await LocalSyncSetup.StartAsync(server, startServices: false);
+        string collectionId = await sync.CreateCollectionAsync(harbour);
+        string documentId = await sync.UploadDocumentAsync(collectionId, "berth-fees.txt", "fees");
+        string file = sync.Open("TorneTor", harbour, "berth-fees.txt");
+        string other = await AnotherEditorAsync(sync.UserId, collectionId);
+        await SkipTimelineSoFarAsync(sync.Engine);
+        await server.AsAsync(other, HttpMethod.Put, $"/documents/{documentId}/name", new { Name = "berth-fees-2031.txt" });
+
+        await PollAsync(sync.Engine);
+        await ApplyAsync(sync.Engine);
+
+        var entry = Assert.Single(await sync.Engine.InvokeAsync<IRegistryPersistence, IEnumerable<RegistryEntry>>((p, t) => p.LoadByBackendIdAsync(documentId, RegistryType.Document, t)));
+        Assert.Equal("berth-fees-2031.txt", entry.FileName);
+        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(file)!, "berth-fees-2031.txt")));
+        Assert.False(File.Exists(file));
+    }
+
+    [Fact]
+    public async Task AListedFolderReceivesADocumentAddedToItOnTheServer()
+    {
+        string cellar = "Cellar " + Guid.NewGuid().ToString("N")[..8];
+        using var sync = await LocalSyncSetup.StartAsync(server, startServices: false);
+        string collectionId = await sync.CreateCollectionAsync(cellar);
+        string folderId = await server.CreateFolderAsync(sync.UserId, "Barrels", collectionId);
+        string folder = sync.Open("TorneTor", cellar, "Barrels");
+        string other = await AnotherEditorAsync(sync.UserId, collectionId);
+        await SkipTimelineSoFarAsync(sync.Engine);
+        await server.CreateDocumentAsync(other, null, "barrel-labels.txt", "labels", folderId);
+
+        await PollAsync(sync.Engine);
+        await ApplyAsync(sync.Engine);
+
+        Assert.True(File.Exists(Path.Combine(folder, "barrel-labels.txt")));
+    }
+
     private static Task<RegistryEntry> LoadCollectionAsync(TestKernel engine, string collectionId)
     {
         return engine.InvokeAsync<IRegistryPersistence, RegistryEntry>((p, t) => p.LoadCollectionByBackendIdAsync(collectionId, t));
@@ -139,6 +179,24 @@ public class TimelineTests(ServerFixture server)
         string userId = (await engine.StartSignedInAsync()).UserId;
         await engine.Get<ITimelineDispatcherService>().InitializeAsync(CancellationToken.None);
         return userId;
+    }
+
+    private async Task<string> AnotherEditorAsync(string ownerId, string collectionId)
+    {
+        string other = await server.CreateUserAsync();
+        await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{collectionId}?actor={ownerId}", new { Type = "user", Id = other, Right = "editor" });
+        return other;
+    }
+
+    /// <summary>
+    /// For a started sync: the dispatcher initialized, as UserServices does, and the timeline so far
+    /// (the test's own set-up) polled and dropped.
+    /// </summary>
+    private static async Task SkipTimelineSoFarAsync(TestKernel engine)
+    {
+        await engine.Get<ITimelineDispatcherService>().InitializeAsync(CancellationToken.None);
+        await PollAsync(engine);
+        await engine.Get<IDbExecutor>().ExecuteAsync<ITimelinePersistence>((p, t) => p.DeleteAllAsync(t), CancellationToken.None);
     }
 
     /// <summary>

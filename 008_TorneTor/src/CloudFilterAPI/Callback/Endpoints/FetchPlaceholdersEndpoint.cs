@@ -446,8 +446,8 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
 
         private Task MarkFetchedAsync(RegistryEntry entry, CancellationToken cToken)
         {
-            // The status change only applies when the entry is currently FETCHING.
-            return _dbExecutor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.FETCHED, RegistryStatus.FETCHING, token), cToken);
+            // FETCHING is removed and FETCHED added, which ends the entry's initial sync.
+            return _dbExecutor.ExecuteAsync((IRegistryPersistence p, CancellationToken token) => p.UpdateStatusByIdAsync(entry.Id, RegistryStatus.FETCHING, RegistryStatus.FETCHED, token), cToken);
         }
 
         private static CF_OPERATION_PARAMETERS.TRANSFERPLACEHOLDERS CreateEmptyPayload(CF_OPERATION_TRANSFER_PLACEHOLDERS_FLAGS flags)
