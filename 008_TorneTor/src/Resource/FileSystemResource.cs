@@ -106,8 +106,8 @@ public class FileSystemResource : IFileSystemResource
     }
 
     /// <summary>
-    /// The registry takes the server's dates and size; a file on disk takes the dates too. A server
-    /// name that differs from the entry's renames the file and its entry first.
+    /// The registry takes the server's dates, size and version; a file on disk takes the dates too.
+    /// A server name that differs from the entry's renames the file and its entry first.
     /// </summary>
     public Task UpdateMetadataAsync(IDocumentBasicMetadata documentMetadata, RegistryEntry fileRegistry, CancellationToken cToken)
     {
@@ -123,6 +123,7 @@ public class FileSystemResource : IFileSystemResource
             }
 
             await registryPersistence.UpdateMetadataAsync(fileRegistry.Id, versionDate, creationDate, documentMetadata.Size, token);
+            await registryPersistence.UpdateEntryByIdAsync(fileRegistry.Id, fileRegistry.Checksum, documentMetadata.Version, RegistryStatus.NONE, token);
 
             var fullPath = fileRegistry.GetFullPath();
             if (_fileUtils.FileExists(fullPath))

@@ -12,8 +12,8 @@ namespace TorneTor.Tests.Timeline;
 /// <summary>
 /// The server's changes reach the engine through its timeline: TimelineSyncService polls and stores
 /// the entries, TimelineDispatcherService (a SyncService component) hands them to the endpoints.
-/// Endpoints that create, rename, move or delete files read the placeholder state through Kernel32
-/// and run on Windows only; these tests take the changes that end in the registry.
+/// Endpoints that move or delete files, or check their locks, read the placeholder state through
+/// Kernel32 and run on Windows only; a document added or renamed reaches the sync folder here too.
 /// </summary>
 [Collection(EngineCollection.Name)]
 public class TimelineTests(ServerFixture server)

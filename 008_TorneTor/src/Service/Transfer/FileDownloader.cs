@@ -1,19 +1,24 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
+using TorneTor.CloudFilterAPI.Placeholders;
 using TorneTor.FileSystem.Util;
+using TorneTor.Model.Registry;
+using TorneTor.Persistence.Db;
 using TorneTor.Persistence.FileTransfer;
+using TorneTor.Persistence.Registry;
 using TorneTor.Rest.Clients.Documents;
 using TorneTor.Utils;
 using log4net;
+using Vanara.PInvoke;
 
 namespace TorneTor.Service.Transfer
 {
     /// <summary>
-    /// Downloads documents: a queued download hydrates the document's placeholder, so the content
-    /// arrives through the fetch-data callback; a version for a conflict is written to a file of
-    /// its own.
+    /// Downloads documents: a queued download brings the server's current content into the
+    /// document's file; a version for a conflict is written to a file of its own.
     /// </summary>
     public class FileDownloader : IFileDownloader
     {
@@ -22,16 +27,23 @@ namespace TorneTor.Service.Transfer
         private static readonly ILog _logger = LogManager.GetLogger(typeof(FileDownloader));
 
         private readonly IDocumentRestClient _documentRestClient;
-        private readonly IPlaceholderUtils _placeholderUtils;
+        private readonly IFileUtils _fileUtils;
+        private readonly IPlaceholderConversionResource _placeholderConversionResource;
+        private readonly IDbExecutor _dbExecutor;
 
-        public FileDownloader(IDocumentRestClient documentRestClient, IPlaceholderUtils placeholderUtils)
+        public FileDownloader(IDocumentRestClient documentRestClient, IFileUtils fileUtils, IPlaceholderConversionResource placeholderConversionResource, IDbExecutor dbExecutor)
         {
             _documentRestClient = documentRestClient;
-            _placeholderUtils = placeholderUtils;
+            _fileUtils = fileUtils;
+            _placeholderConversionResource = placeholderConversionResource;
+            _dbExecutor = dbExecutor;
         }
 
         /// <summary>
-        /// Both the caller's token and the per-registry download context can cancel the download.
+        /// As a conflict's remote version is brought in: the content goes to the entry's temporary
+        /// file, hashed while it is written, replaces the document's file, which becomes an in-sync
+        /// placeholder again, and the registry takes its checksum. Both the caller's token and the
+        /// per-registry download context can cancel the download.
         /// </summary>
         public async Task DownloadDocumentAsync(FileTransferContext context, CancellationToken cToken)
         {
@@ -39,9 +51,14 @@ namespace TorneTor.Service.Transfer
             using CancellationTokenSource combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cToken, cancellationContext.Token);
 
             string path = DataPathUtils.GetFullPath(context.FilePath);
+            string tmpPath = DataPathUtils.GetDocumentTmpPath(context.UserId, context.RegistryId);
+            Directory.CreateDirectory(Path.GetDirectoryName(tmpPath));
             _logger.Debug($"Downloading document '{context.BackendId}' to '{Obfuscator.Path(path)}'");
-            var placeholder = _placeholderUtils.FromPath(path);
-            await Task.Run(() => _placeholderUtils.HydratePlaceholder(placeholder), combinedTokenSource.Token);
+            string checksum = await DownloadAsync(context.UserId, context.BackendId, tmpPath, null, combinedTokenSource.Token);
+
+            _fileUtils.MoveAndReplaceFile(tmpPath, path);
+            _placeholderConversionResource.ConvertToPlaceholder(path, context.RegistryId, CldApi.CF_CONVERT_FLAGS.CF_CONVERT_FLAG_MARK_IN_SYNC);
+            await _dbExecutor.ExecuteAsync<IRegistryPersistence>((p, token) => p.UpdateEntryByIdAsync(context.RegistryId, checksum, RegistryStatus.Synced, token), cToken);
         }
 
         /// <summary>
@@ -51,8 +68,18 @@ namespace TorneTor.Service.Transfer
         public async Task<string> DownloadDocumentToPathAsync(string userId, string backendId, long version, string tempDownloadPath, Action<long, long> progress, CancellationToken cToken)
         {
             _logger.Debug($"Downloading version {version} of document '{backendId}' to '{Obfuscator.Path(tempDownloadPath)}'");
+            await DownloadAsync(userId, backendId, tempDownloadPath, progress, cToken);
+            return tempDownloadPath;
+        }
+
+        /// <summary>
+        /// Writes the document's current content to the path; returns its SHA-1 checksum as the
+        /// registry keeps it.
+        /// </summary>
+        private async Task<string> DownloadAsync(string userId, string backendId, string path, Action<long, long> progress, CancellationToken cToken)
+        {
             using DownloadRequest downloadRequest = await _documentRestClient.DownloadDocumentAsync(userId, backendId, 0, cToken);
-            await using var fileStream = new FileStream(tempDownloadPath, FileMode.Create, FileAccess.Write, FileShare.None);
+            await using var fileStream = new HashingStream(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None), SHA1.Create(), true);
 
             var buffer = new byte[COPY_BUFFER_SIZE];
             long current = 0;
@@ -63,7 +90,7 @@ namespace TorneTor.Service.Transfer
                 current += read;
                 progress?.Invoke(current, downloadRequest.ContentLength);
             }
-            return tempDownloadPath;
+            return Convert.ToHexString(fileStream.ComputeHash());
         }
     }
 }

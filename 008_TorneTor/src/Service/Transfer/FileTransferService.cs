@@ -158,18 +158,16 @@ namespace TorneTor.Service.Transfer
                 await _dbExecutor.ExecuteAsync<IFileTransferPersistence>(
                     (persistence, token) => persistence.UpdateStatusAsync(transfer.Id, FileTransferStatus.RUNNING, token), cToken);
                 var context = new FileTransferContext(entry);
+                Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTransfer(entry, transfer.Direction, FileTransferStatus.RUNNING));
                 if (transfer.Direction == FileTransferDirection.UP)
                 {
-                    Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTransfer(entry, FileTransferDirection.UP, FileTransferStatus.RUNNING));
                     await _resolutionRoot.SafeGet<IFileUploader>().UploadDocumentAsync(context, cToken);
-                    Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTransfer(entry, FileTransferDirection.UP, FileTransferStatus.FINISHED));
                 }
                 else
                 {
-                    // The download hydrates the placeholder, whose fetch-data callback reports
-                    // the download's own sync events.
                     await _resolutionRoot.SafeGet<IFileDownloader>().DownloadDocumentAsync(context, cToken);
                 }
+                Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTransfer(entry, transfer.Direction, FileTransferStatus.FINISHED));
                 await DeleteTransferAsync(transfer, cToken);
             }
             catch (OperationCanceledException) when (cToken.IsCancellationRequested)

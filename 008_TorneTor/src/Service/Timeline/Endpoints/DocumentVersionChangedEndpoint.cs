@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
+using TorneTor.CloudFilterAPI.Placeholders;
+using TorneTor.Common.Utils;
 using TorneTor.FileSystem.Resources;
 using TorneTor.FileSystem.Util;
 using TorneTor.Model.Registry;
@@ -20,6 +22,7 @@ using TorneTor.Service.Status;
 using TorneTor.Service.Transfer;
 using TorneTor.Utils;
 using TorneTor.Utils.SyncEvents;
+using Vanara.PInvoke;
 
 namespace TorneTor.Service.Timeline.Endpoints
 {
@@ -176,10 +179,16 @@ namespace TorneTor.Service.Timeline.Endpoints
             }
             else if (!documentRegistry.IsHydrated)
             {
-                // A placeholder gets only its metadata updated. Its content is fetched when it is
-                // next hydrated.
+                // A placeholder gets only its metadata updated, its size included, so that its
+                // content, fetched when it is next hydrated, is the whole new version.
                 _logger.DebugFormat("Updating meta-data for new version {0} on not hydrated document '{1}' ({2}) in collection {3}", documentMetadata.Version, Obfuscator.Path(documentRegistry.FilePath), documentRegistry.BackendId, documentRegistry.CollectionId);
                 await _fileSystemResource.UpdateMetadataAsync(documentMetadata, documentRegistry, cToken);
+                Placeholder.FromEntry(documentRegistry.GetFullPath()).Update(documentMetadata.Size, new Kernel32.FILE_BASIC_INFO
+                {
+                    CreationTime = documentMetadata.UploadDate.SafeToFileTime(),
+                    LastWriteTime = documentMetadata.VersionDate.SafeToFileTime(),
+                    ChangeTime = documentMetadata.VersionDate.SafeToFileTime()
+                }, CldApi.CF_UPDATE_FLAGS.CF_UPDATE_FLAG_NONE);
                 await _placeholderIntegrityResource.CheckPlaceholderIntegrityAsync(documentRegistry, cToken);
             }
 
