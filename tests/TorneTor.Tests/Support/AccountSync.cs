@@ -69,9 +69,17 @@ public static class AccountSync
             return await engine.Get<IRegistryPersistenceResource>().CreateCollectionEntryAsync(registry, groups, collection, tenant, token);
         }, CancellationToken.None);
         engine.Get<IPlaceholderResource>().CreatePlaceholderForEntry(entry);
+        await engine.DropTimelineSoFarAsync();
+        return entry;
+    }
+
+    /// <summary>
+    /// Polls the timeline and drops what it holds, so that only what a test does next is applied.
+    /// </summary>
+    public static async Task DropTimelineSoFarAsync(this TestKernel engine)
+    {
         await ((TimelineSyncService)engine.Get<ITimelineSyncService>()).TestRunDirectAsync(CancellationToken.None);
         await engine.Get<IDbExecutor>().ExecuteAsync<ITimelinePersistence>((p, t) => p.DeleteAllAsync(t), CancellationToken.None);
-        return entry;
     }
 
     public static Task<T> InvokeAsync<TPersistence, T>(this TestKernel engine, Func<TPersistence, CancellationToken, Task<T>> call)

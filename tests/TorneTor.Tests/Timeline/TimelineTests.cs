@@ -1,5 +1,4 @@
 using TorneTor.Model.Registry;
-using TorneTor.Persistence.Db;
 using TorneTor.Persistence.Registry;
 using TorneTor.Persistence.Timeline;
 using TorneTor.Rest.Clients.Timeline;
@@ -195,8 +194,7 @@ public class TimelineTests(ServerFixture server)
     private static async Task SkipTimelineSoFarAsync(TestKernel engine)
     {
         await engine.Get<ITimelineDispatcherService>().InitializeAsync(CancellationToken.None);
-        await PollAsync(engine);
-        await engine.Get<IDbExecutor>().ExecuteAsync<ITimelinePersistence>((p, t) => p.DeleteAllAsync(t), CancellationToken.None);
+        await engine.DropTimelineSoFarAsync();
     }
 
     /// <summary>
