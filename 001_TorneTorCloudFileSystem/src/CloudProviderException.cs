@@ -11,7 +11,7 @@ namespace TorneTor.CloudFileSystem
         /// </summary>
         public CloudProviderException(string message, Vanara.PInvoke.HRESULT result) : base(message + ": " + result.ToString())
         {
-            base.HResult = result.Code;
+            base.HResult = (int)result;
         }
 
         /// <summary>
