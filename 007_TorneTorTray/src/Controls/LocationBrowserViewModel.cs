@@ -170,6 +170,10 @@ public partial class LocationBrowserViewModel : ObservableObject, ILocationBrows
         TopLevelItems = new ObservableCollection<LocationBrowserItemViewModel>(items.OrderBy(o => o.Name));
         IsTreeViewVisible = true;
         IsLoaded = true;
+        if (HasError)
+        {
+            SetError(null);
+        }
     }
 
     // Error Methods
