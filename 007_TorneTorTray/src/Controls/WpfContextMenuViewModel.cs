@@ -53,7 +53,14 @@ public class WpfContextMenuViewModel : ContextMenuViewModel, IWpfContextMenuView
     public override IEnumerable ItemsSource
     {
         get => Menu.ItemsSource;
-        set => Menu.ItemsSource = value;
+        set
+        {
+            if (Menu.ItemsSource == null)
+            {
+                Menu.Items.Clear();
+            }
+            Menu.ItemsSource = value;
+        }
     }
 
     #endregion
