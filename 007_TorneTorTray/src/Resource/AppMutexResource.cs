@@ -35,6 +35,11 @@ namespace TorneTor.Tray.Resource
 
                 _mutex = new Mutex(true, mutexName, out bool isGranted);
                 _logger.Debug($"Acquiring mutex name '{mutexName}' successful: {isGranted}");
+                if (!isGranted)
+                {
+                    _mutex.Dispose();
+                    _mutex = null;
+                }
                 return isGranted;
             }
             catch (Exception e)
