@@ -67,7 +67,7 @@ public class BitmapToSource : MarkupExtension
         /// Only the first bound value is used; anything that is not a Bitmap becomes null.
         /// </summary>
         public object Convert(object[] value, Type targetType, object parameter, CultureInfo culture)
-            => BitmapToSource(value[0] as System.Drawing.Bitmap);
+            => value[0] is System.Drawing.Bitmap bitmap ? BitmapToSource(bitmap) : null;
 
         public object[] ConvertBack(object value, Type[] targetType, object parameter, CultureInfo culture)
             => throw new NotSupportedException();
