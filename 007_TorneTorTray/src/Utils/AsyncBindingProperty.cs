@@ -51,7 +51,7 @@ namespace TorneTor.Tray.Utils
                 await task;
             }
             catch { }
-            Task = task;
+            OnPropertyChanged(string.Empty);
         }
     }
 }
