@@ -194,13 +194,13 @@ namespace TorneTor.Tray.Utils
         }
 
         /// <summary>
-        /// The created environment is discarded, so EnsureCoreWebView2Async below starts with its
-        /// default environment, not with these options.
+        /// The created environment is passed to EnsureCoreWebView2Async below, so the web view
+        /// starts with these options.
         /// </summary>
         private static async Task OnWebViewInitializeAsync(WebView2 webView, CoreWebView2EnvironmentOptions? settings)
         {
-            await CoreWebView2Environment.CreateAsync(null, null, settings);
-            await webView.EnsureCoreWebView2Async();
+            CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, null, settings);
+            await webView.EnsureCoreWebView2Async(environment);
         }
 
         public void CopyTextToClipboard(string text)
