@@ -512,6 +512,12 @@ namespace TorneTor.Tray.Windows.Debug
                 return;
             }
 
+            if (_registryEntry == null)
+            {
+                Notifications.ShowToast?.Invoke(ToastSettings.Error("No registry entry found for file path '" + CurrentPlaceholderPath + "'."));
+                return;
+            }
+
             // Recursive mode matches entries by this entry's FilePath used as a prefix, not only
             // this one entry.
             if (IsRecurseChecked)
