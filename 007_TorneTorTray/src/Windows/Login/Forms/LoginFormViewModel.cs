@@ -340,7 +340,7 @@ public partial class LoginFormViewModel :
       IsPinchZoomEnabled = false,
       IsSwipeNavigationEnabled = false,
       IsReputationCheckingRequired = false,
-      IsScriptEnabled = false,
+      IsScriptEnabled = true,
       IsStatusBarEnabled = false,
       IsZoomControlEnabled = false,
       UserAgent = _configuration.UserAgent
