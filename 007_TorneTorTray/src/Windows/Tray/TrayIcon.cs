@@ -115,6 +115,7 @@ namespace TorneTor.Tray.Windows.Tray
         {
             _icon.Icon = new System.Drawing.Icon(Assets.menu_sync_status_not_logged_in, SystemInformation.SmallIconSize);
             _icon.Text = string.Format(TorneTor.Localization.Messages.TrayTooltipNotLoggedIn, Assets.ApplicationName);
+            ShowTrayIcon();
         }
 
         private void ShowTrayIcon()
