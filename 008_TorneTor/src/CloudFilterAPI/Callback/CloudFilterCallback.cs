@@ -70,7 +70,15 @@ namespace TorneTor.CloudFilterAPI.Callback
             if (_disposed)
                 return;
 
-            _callbackDisposalLock.EnterReadLock();
+            try
+            {
+                _callbackDisposalLock.EnterReadLock();
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+
             try
             {
                 DoHandleCFCallback(callbackInfo, callbackParams);
