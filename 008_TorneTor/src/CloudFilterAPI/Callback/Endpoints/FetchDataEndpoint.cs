@@ -282,7 +282,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
             // Each outer pass fills the buffer, then hands that block to Windows in one transfer
             // and moves offset forward by the same amount. For example, 200,000 required bytes go
             // out as blocks of 81,920, 81,920 and 36,160. The loop ends once totalCount reaches
-            // requiredLength, or when disposal stops it.
+            // requiredLength, when disposal stops it, or when the stream ends early.
             while (totalCount < requiredLength && !_disposed)
             {
                 cToken.ThrowIfCancellationRequested();
@@ -314,6 +314,12 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
                 if (_disposed)
                 {
                     break;
+                }
+
+                if (totalCountLoop == 0)
+                {
+                    Logger.Error($"Fetch placeholder data for {entry.LogName} failed: stream ended after {totalCount}B of {requiredLength}B.");
+                    return new DownloadOpResult(Success: false, Result: ErrorOpResult(CFNTStatus.STATUS_CLOUD_FILE_UNSUCCESSFUL, $"Fetch data for {entry.LogName} failed: data stream ended early."));
                 }
 
                 cToken.ThrowIfCancellationRequested();
