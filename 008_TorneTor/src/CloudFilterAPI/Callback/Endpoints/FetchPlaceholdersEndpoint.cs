@@ -232,9 +232,8 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
                 RegistryEntry[]? children = await FetchAllChildEntriesForAsync(entry, cToken);
                 if (children == null)
                 {
-                    // A background fetch that did not succeed returns no result here, and nothing
-                    // is sent from this method.
-                    return OpResult.NoResult;
+                    // A background fetch that did not succeed is answered with an error status.
+                    return ErrorOpResult(CFNTStatus.STATUS_CLOUD_FILE_UNSUCCESSFUL, $"Fetching placeholders for " + entry.LogName + " failed.");
                 }
 
                 uint placeholdersCreatedTotal = CreatePlaceholders(children);
@@ -271,7 +270,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
         private async Task<RegistryEntry[]?> FetchAllChildEntriesForAsync(RegistryEntry entry, CancellationToken cToken)
         {
             FetchResult fetchResult = await _cloudViewBackgroundFetcher.FetchAsync(entry, cToken);
-            if (fetchResult != FetchResult.OK)
+            if (fetchResult == FetchResult.FAILED)
             {
                 Logger.Debug($"Placeholder fetch from this callback failed with status {fetchResult}");
                 return null;
