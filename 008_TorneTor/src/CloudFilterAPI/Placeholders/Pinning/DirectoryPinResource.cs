@@ -214,7 +214,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
         {
             RegistryEntry? currentEntry = entry;
 
-            do
+            while (currentEntry != null && currentEntry.Id != rootEntry.Id)
             {
                 await ProcessDirectoryPinError(currentEntry, cToken);
                 RegistryEntry? parentEntry =
@@ -222,7 +222,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
                             p.LoadByIdAsync(currentEntry.ParentId, token),
                         cToken);
                 currentEntry = parentEntry;
-            } while (currentEntry != null && currentEntry.Id != rootEntry.Id);
+            }
 
             await ProcessDirectoryPinError(rootEntry, cToken);
         }
