@@ -336,14 +336,10 @@ namespace TorneTor.CloudFilterAPI.Placeholders
 			CFNativeHelper.ObtainReadDataHandleAndDo(_path,
 			                                         handle =>
 			                                         {
-				                                         // Hydration starts at OnDiskDataSize and runs to end
-				                                         // of file (length -1). For example, with 4096 bytes
-				                                         // on disk the requested range starts at byte 4096.
-				                                         // The size comes from the cached info, so it
-				                                         // reflects the last Refresh, and reading it here can
-				                                         // itself trigger the first Refresh inside the
-				                                         // callback.
-				                                         var result = CldApi.CfHydratePlaceholder(handle, OnDiskDataSize, -1,
+				                                         // Hydration starts at byte 0 and runs to end of
+				                                         // file (length -1), so every range that is not yet
+				                                         // on disk is requested, wherever it lies.
+				                                         var result = CldApi.CfHydratePlaceholder(handle, 0, -1,
 				                                                                                  CF_HYDRATE_FLAGS.CF_HYDRATE_FLAG_NONE,
 				                                                                                  IntPtr.Zero);
 				                                         if(result.Succeeded == false)
