@@ -24,7 +24,7 @@ public sealed record PlaceholderCreateInfos(PlaceholderCreateInfo[] CreateInfos)
 
     public void Dispose()
     {
-        foreach (var o in CreateInfos)
+        foreach (var o in CreateInfos ?? [])
             o?.Dispose();
     }
 
