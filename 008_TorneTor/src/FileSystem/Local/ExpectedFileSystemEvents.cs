@@ -37,8 +37,9 @@ namespace TorneTor.FileSystem.Local
         /// </summary>
         private volatile ConcurrentDictionary<string, ExpectedEvent> _expectedEvents = new ConcurrentDictionary<string, ExpectedEvent>();
         /// <summary>
-        /// Serializes Remove and ClearExpected so the dictionary is not swapped between Remove's
-        /// lookup and its delete, which would make that delete fail and throw.
+        /// Serializes Expect, Remove and ClearExpected so an occurrence is never added to an entry
+        /// that Remove is deleting or to a dictionary that ClearExpected is replacing, and the
+        /// dictionary is not swapped between Remove's lookup and its delete.
         /// </summary>
         private readonly Lock _lock = new Lock();
 
@@ -100,8 +101,11 @@ namespace TorneTor.FileSystem.Local
             // "createdc:\sync\a.txt". Expects, CountOnPath and Remove build the same key and must
             // stay in step with this.
             var eventKey = (fsEvent.Type + eventPath + eventNewPath).ToLower();
-            var expectedEvent = AddOrGetExpectedEvent(eventKey);
-            expectedEvent.AddEventOccurrence();
+            using (_lock.EnterScope())
+            {
+                var expectedEvent = AddOrGetExpectedEvent(eventKey);
+                expectedEvent.AddEventOccurrence();
+            }
         }
 
         private ExpectedEvent AddOrGetExpectedEvent(string eventKey)
