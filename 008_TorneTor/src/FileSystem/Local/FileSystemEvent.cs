@@ -220,5 +220,10 @@ namespace TorneTor.FileSystem.Local
         {
             return Id == other.Id && Path == other.Path && NewPath == other.NewPath && Type == other.Type;
         }
+
+        public override readonly int GetHashCode()
+        {
+            return HashCode.Combine(Id, Path, NewPath, Type);
+        }
     }
 }
