@@ -179,6 +179,8 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
         int flushAttempts = 0;
         bool warnedThisIteration = false;
         var drain = new List<FileSystemEvent>();
+        // Prepared batch of a failed write, written again on the next attempt
+        FileSystemEvent[] pendingEvents = null;
 
         // Until we have stopped (indicated by _isRunning == false) or we did a forced flush once
         while ((forceFlushOnce) || _isRunning)
@@ -186,7 +188,7 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
             // Check if we have been cancelled during flushing
             cToken.ThrowIfCancellationRequested();
 
-            if (Size == 0)
+            if (Size == 0 && pendingEvents == null)
             {
                 // If forced flush requested do not repeat and return
                 if (forceFlushOnce)
@@ -215,13 +217,17 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
             try
             {
                 IsFlushing = true;
-                // Move the buffered events to the flush list
-                await FillDrain(drain);
+                if (pendingEvents == null)
+                {
+                    // Move the buffered events to the flush list
+                    await FillDrain(drain);
 
-                // Do some things like setting IDs or disk IDs before writing to the database
-                OnPreFlushEvents(drain);
+                    // Do some things like setting IDs or disk IDs before writing to the database
+                    OnPreFlushEvents(drain);
+                    pendingEvents = drain.ToArray();
+                }
 
-                var events = drain.ToArray();
+                var events = pendingEvents;
                 var drainCount = events.Length;
                 // The result is the count the persistence layer reports as written, compared
                 // against what was drained.
@@ -229,6 +235,7 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
                     // Write on database
                     await _dbExecutor.InvokeAsync<IFileSystemEventPersistence, int>(
                         (p, token) => p.FlushEventQueueAsync(events, token), cToken);
+                pendingEvents = null;
 
                 if (persistedEventsBackGreaterZero != drainCount)
                 {
@@ -265,8 +272,8 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
 
                 _logger.Warn($"Error (Attempt: {flushAttempts}) during event queue flush. Waiting a bit before retry.",
                     e);
-                // Drained events are cleared in the finally and are not put back, so a failed
-                // write discards that batch.
+                // The prepared batch of a failed write is kept and written again on the next
+                // attempt.
                 await Task.Delay(TimeSpan.FromSeconds(WAIT_FOR_SECONDS_AFTER_FAILED_FLUSH), cToken);
             }
             finally
@@ -317,6 +324,12 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
             // TryDequeue can fail when another flush took the element after the Size check.
             while (!_eventBuffer.TryDequeue(out fsEvent))
             {
+                // Another flush emptied the buffer in the meantime
+                if (Size == 0)
+                {
+                    return;
+                }
+
                 // The retry count spans the whole fill, not each element, so five failures across
                 // one drain throw.
                 if (retrievalAttempts >= MAX_FAILED_RETRIEVAL_ATTEMPTS_BEFORE_EXCEPTION)
@@ -447,11 +460,13 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
         }
            
         // Be aware that the dir events need to be inserted before the file events
-        int eventIndex = baseIndex;
+        int eventIndex = baseIndex + 1;
         int insertCount = 0;
         foreach (var childDirEvent in subDirEvents)
         {
-            allEvents.Insert(eventIndex, childDirEvent);
+            var childEvent = childDirEvent;
+            PrepareEventPlaceholderIdentity(ref childEvent);
+            allEvents.Insert(eventIndex, childEvent);
             eventIndex++;
             // This is the actual inserted amount
             insertCount++;
@@ -459,7 +474,9 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
 
         foreach (var childDirEvent in subFileEvents)
         {
-            allEvents.Insert(eventIndex, childDirEvent);
+            var childEvent = childDirEvent;
+            PrepareEventPlaceholderIdentity(ref childEvent);
+            allEvents.Insert(eventIndex, childEvent);
             eventIndex++;
             // This is the actual inserted amount
             insertCount++;
