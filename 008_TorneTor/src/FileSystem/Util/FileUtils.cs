@@ -235,7 +235,7 @@ namespace TorneTor.FileSystem.Util
                 }
 
                 // Taken before the move because the move changes what exists.
-                var targetExists = PathExists(src);
+                var targetExists = PathExists(dst);
 
                 PerformIOOpWithRetry(() => Directory.Move(src, dst));
 
