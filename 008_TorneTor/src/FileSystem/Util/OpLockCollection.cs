@@ -86,7 +86,15 @@ namespace TorneTor.FileSystem.Util
         {
             var lockCollection = new OpLockCollection();
 
-            lockCollection.LockFailed = !await lockCollection.LoadAndLockAsync(lockedPaths, flags, cToken);
+            try
+            {
+                lockCollection.LockFailed = !await lockCollection.LoadAndLockAsync(lockedPaths, flags, cToken);
+            }
+            catch
+            {
+                lockCollection.ReleaseAllLocks();
+                throw;
+            }
             // After a failure the dictionary is nulled, so later ReleaseAllLocks or Dispose calls
             // return early.
             if (lockCollection.LockFailed)
