@@ -122,7 +122,7 @@ public static class RegistryEntryExtensions
 
         newFileName = entry.GetFileWithoutConflictMarker();
 
-        return newFileName != entry.FileName;
+        return newFileName != null && newFileName != entry.FileName;
     }
 
     /// <summary>
@@ -272,10 +272,9 @@ public static class RegistryEntryExtensions
 
             if (!isDirty && num > 10)
             {
-                // Assumes the name contains a space. With no space, IndexOf returns -1 and the
-                // range throws.
+                // With no space, IndexOf returns -1 and the name without its extension is kept.
                 var fileNameValue = filename.IndexOf(' ');
-                var first = filename[..fileNameValue];
+                var first = fileNameValue < 0 ? filename[..^extension.Length] : filename[..fileNameValue];
 
                 return string.Concat(first, $" ({num})", extension);
             }
@@ -287,7 +286,7 @@ public static class RegistryEntryExtensions
             if (!isDirty && num > 10)
             {
                 var fileNameValue = filename.IndexOf(' ');
-                var first = filename[..fileNameValue];
+                var first = fileNameValue < 0 ? filename : filename[..fileNameValue];
 
                 return $"{first} ({num})";
             }
