@@ -30,6 +30,7 @@ namespace TorneTor.Notification
 
         private int _multiMessageCount;
         private DateTime? _multiMessageTime;
+        private DateTime _multiMessageWindowStart;
 
         /// <summary>
         /// At most one endpoint per toast type. A duplicate makes the constructor throw.
@@ -131,7 +132,7 @@ namespace TorneTor.Notification
         }
 
         /// <summary>
-        /// Rate limit. The first two toasts show. The third starts a cooldown, shows one combined
+        /// Rate limit. The first two toasts within 5 seconds show. A third within that time starts a cooldown, shows one combined
         /// notice and is hidden. Every toast within 5 seconds of that start is hidden too. The
         /// first call after the window resets the count and shows. The counter is not synchronized,
         /// so callers are expected to use one thread.
@@ -140,6 +141,11 @@ namespace TorneTor.Notification
         {
             if (!_multiMessageTime.HasValue)
             {
+                if ((_timeResource.UtcNow - _multiMessageWindowStart).TotalSeconds > MULTI_MESSAGE_COOLDOWN_SECONDS)
+                {
+                    _multiMessageCount = 0;
+                    _multiMessageWindowStart = _timeResource.UtcNow;
+                }
                 _multiMessageCount++;
                 if (_multiMessageCount > MAX_BALLON_TIPS_PER_COOLDOWN)
                 {
