@@ -257,6 +257,9 @@ namespace TorneTor.PInvoke.Shell
 		[DispId(503)]
 		void ShowBrowserBar([In, MarshalAs(UnmanagedType.Struct)] ref object pvaClsid, [In, Optional, MarshalAs(UnmanagedType.Struct)] ref object pvarShow, [In, Optional, MarshalAs(UnmanagedType.Struct)] ref object pvarSize);
 
+		[DispId(-525)]
+		int ReadyState { [DispId(-525)] get; }
+
 		[DispId(550)]
 		bool Offline
 		{
