@@ -69,7 +69,7 @@ public class DbErrorHandler : IDbErrorHandler
 	{
 		var result = Notifications.ShowQuestionWindow?.Invoke(Messages.DbErrorTitle, Messages.DbErrorMessage,
 			GetErrorText(), true, Messages.DbErrorUnderstand);
-		return result.UserConfirmed;
+		return result?.UserConfirmed == true;
 
 	}
 
