@@ -30,9 +30,9 @@ namespace TorneTor.Persistence.Db.Update
 
         public IEnumerable<DbUpdate> GetUpdates(long currentVersion, long targetVersion)
         {
-            // Only scripts strictly above the current version are kept, so with current 17 the
-            // first one must be 18.
-            var types = GetUpdateTypes().Where(t => GetSequenceNumber(t) > currentVersion)
+            // Only scripts strictly above the current version and not above the target are kept,
+            // so with current 17 the first one must be 18.
+            var types = GetUpdateTypes().Where(t => GetSequenceNumber(t) > currentVersion && GetSequenceNumber(t) <= targetVersion)
                                        .OrderBy(GetSequenceNumber);
 
             // Validation runs before any instance is created, so a gap or a missing end fails
