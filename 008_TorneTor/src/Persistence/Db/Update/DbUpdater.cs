@@ -20,6 +20,7 @@ namespace TorneTor.Persistence.Db.Update
         private readonly IDbErrorHandler _dbErrorHandler;
         private readonly IEnvironmentResource _environmentResource;
         private readonly IDbUpdateContext _updateContext;
+        private string _dbFile;
 
         public DbUpdater(IDbConnectionFactory dbConnectionFactory, IDbVersion dbVersion, IDbErrorHandler dbErrorHandler, IEnvironmentResource environmentResource,
             IDbUpdateContext updateContext)
@@ -73,6 +74,7 @@ namespace TorneTor.Persistence.Db.Update
             {
                 _logger.Debug($"Migrating current db version {currentVersion} -> {_dbVersion.TargetDbVersion}...");
                 var updates = _updateContext.GetUpdates(currentVersion, _dbVersion.TargetDbVersion);
+                _dbFile = dbFile;
                 UpdateExistingDb(updates);
                 _logger.Debug($"Database migration to version {_dbVersion.TargetDbVersion} complete.");
             }
@@ -118,9 +120,9 @@ namespace TorneTor.Persistence.Db.Update
                 return;
             }
 
-            // Opened without the file path, unlike the version check, so this uses the factory's
-            // default database.
-            using (var connection = _dbConnectionFactory.Create(SqliteOpenMode.ReadWrite))
+            // Opened with the same file path as the version check, so the checked file is the one
+            // migrated.
+            using (var connection = _dbConnectionFactory.Create(SqliteOpenMode.ReadWrite, _dbFile))
             {
                 using (var transaction = connection.BeginTransaction())
                 {
