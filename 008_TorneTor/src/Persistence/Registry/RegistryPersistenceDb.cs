@@ -227,17 +227,17 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     /// </summary>
     public Task<int> MoveChildrenAsync(string oldPath, string newPath, CancellationToken cToken)
     {
-        // SQLite counts characters and not UTF-16 units, so text elements are used to line up with
-        // substr. Surrogate pairs count as one either way.
-        var oldPathInfo = new StringInfo(oldPath);
+        // SQLite counts characters and not UTF-16 units, so code points are counted to line up with
+        // substr. Surrogate pairs count as one.
+        var oldPathLength = oldPath.EnumerateRunes().Count();
         // Only children match, not the folder itself, whose own row must be updated separately.
-        return NonQueryAsync("UPDATE Registry SET FilePath = @NewPath || substr(FilePath, @OldPathLength) WHERE FilePath LIKE @FilePath ESCAPE '|' ", new { FilePath = LikePathPrefix(oldPath), OldPathLength = oldPathInfo.LengthInTextElements + 1, NewPath = newPath }, cToken);
+        return NonQueryAsync("UPDATE Registry SET FilePath = @NewPath || substr(FilePath, @OldPathLength) WHERE FilePath LIKE @FilePath ESCAPE '|' ", new { FilePath = LikePathPrefix(oldPath), OldPathLength = oldPathLength + 1, NewPath = newPath }, cToken);
     }
 
     public Task<int> MoveChildrenAndUpdateCollectionIdAsync(string oldPath, string newPath, string collectionId, CancellationToken cToken)
     {
-        var oldPathInfo = new StringInfo(oldPath);
-        return NonQueryAsync("UPDATE Registry SET FilePath = @NewPath || substr(FilePath, @OldPathLength), CollectionId = @CollectionId WHERE FilePath LIKE @FilePath ESCAPE '|' ", new { FilePath = LikePathPrefix(oldPath), OldPathLength = oldPathInfo.LengthInTextElements + 1, NewPath = newPath, CollectionId = collectionId }, cToken);
+        var oldPathLength = oldPath.EnumerateRunes().Count();
+        return NonQueryAsync("UPDATE Registry SET FilePath = @NewPath || substr(FilePath, @OldPathLength), CollectionId = @CollectionId WHERE FilePath LIKE @FilePath ESCAPE '|' ", new { FilePath = LikePathPrefix(oldPath), OldPathLength = oldPathLength + 1, NewPath = newPath, CollectionId = collectionId }, cToken);
     }
 
     public Task<RegistryEntry?> LoadRegistryAsync(string id, CancellationToken cToken)
