@@ -291,9 +291,8 @@ public abstract class SQLitePersistence
     }
 
     /// <summary>
-    /// Synchronous calls always open their own connection and never use the shared one. The active
-    /// transaction is still put on the command, so a call made while a transaction is applied pairs
-    /// that transaction with a different connection.
+    /// Synchronous calls run on the shared connection when one is applied, and otherwise open their
+    /// own connection for the one command.
     /// </summary>
     private T ExecuteOnConnection<T>(
         Func<SqliteConnection, CommandDefinition, T> action,
@@ -301,6 +300,11 @@ public abstract class SQLitePersistence
         SqliteOpenMode openMode
         )
     {
+        if (HasSharedConnection)
+        {
+            return action(_activeSharedConnection!, command);
+        }
+
         using SqliteConnection connection = _connectionProvider.GetConnection(openMode);
         return action(connection, command);
     }
