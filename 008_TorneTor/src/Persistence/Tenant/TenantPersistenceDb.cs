@@ -89,7 +89,7 @@ public class TenantPersistenceDb : SQLitePersistence, ITenantPersistence
 
     public Task<int> DeleteAllWithoutUserAsync(CancellationToken cToken)
     {
-        // A NULL TenantId in User makes NOT IN yield no rows, so nothing is deleted.
-        return NonQueryAsync("DELETE FROM Tenant WHERE Id NOT IN (SELECT TenantId FROM User)", cToken);
+        // Users with a NULL TenantId are skipped, since a NULL would make NOT IN yield no rows.
+        return NonQueryAsync("DELETE FROM Tenant WHERE Id NOT IN (SELECT TenantId FROM User WHERE TenantId IS NOT NULL)", cToken);
     }
 }
