@@ -29,11 +29,13 @@ namespace TorneTor.Persistence.User
         }
 
         /// <inheritdoc />
-        public Task StoreGroupAsync(Group group, CancellationToken cToken)
+        public async Task StoreGroupAsync(Group group, CancellationToken cToken)
         {
-            // REPLACE deletes the existing row first, which cascades to remove every membership of
-            // that group.
-            return NonQueryAsync($"INSERT OR REPLACE INTO {GROUP_TABLE} VALUES (@Id, @Name, @Color)",
+            // The existing row is updated in place rather than replaced, since deleting it would
+            // cascade to remove every membership of that group.
+            await NonQueryAsync($"INSERT OR IGNORE INTO {GROUP_TABLE} VALUES (@Id, @Name, @Color)",
+                group, cToken);
+            await NonQueryAsync($"UPDATE {GROUP_TABLE} SET Name = @Name, Color = @Color WHERE Id = @Id",
                 group, cToken);
         }
 

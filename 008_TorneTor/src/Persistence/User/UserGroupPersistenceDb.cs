@@ -33,9 +33,8 @@ namespace TorneTor.Persistence.User
         /// <inheritdoc />
         public Task StoreGroupForUserAsync(string userId, string groupId, CancellationToken cToken)
         {
-            // A plain INSERT: storing the same user and group pair twice violates the primary key
-            // and throws.
-            return NonQueryAsync($"INSERT INTO {USER_GROUP_TABLE} Values(@userId, @groupId)",
+            // A pair that is already stored is kept, since storing a group keeps its memberships.
+            return NonQueryAsync($"INSERT OR IGNORE INTO {USER_GROUP_TABLE} Values(@userId, @groupId)",
                 new { userId, groupId }, cToken);
         }
 
