@@ -35,9 +35,26 @@ class ClipboardResource : IClipboardResource
                 return null;
             }
 
-            // The handle is read as a null-terminated UTF-16 string, which matches CF_UNICODETEXT
-            // on Windows.
-            var clipboardText = Marshal.PtrToStringAuto(clipboardContent);
+            // The handle is locked and the block read as a null-terminated UTF-16 string, which
+            // matches CF_UNICODETEXT on Windows.
+            var clipboardHandle = new Kernel32.HGLOBAL(clipboardContent);
+            var lockedPointer = Kernel32.GlobalLock(clipboardHandle);
+
+            if (lockedPointer == IntPtr.Zero)
+            {
+                _logger.Warn($"Failed to lock clipboard data {Win32Error.GetLastError()}");
+                return null;
+            }
+
+            string clipboardText;
+            try
+            {
+                clipboardText = Marshal.PtrToStringAuto(lockedPointer);
+            }
+            finally
+            {
+                Kernel32.GlobalUnlock(clipboardHandle);
+            }
 
             if (string.IsNullOrEmpty(clipboardText))
             {
