@@ -73,12 +73,24 @@ public class RoamingUWPMigrationResource
 
             // Deleting the whole old roaming folder comes only after every copy succeeded; a
             // failed copy throws first and leaves the legacy files in place for the fallback.
-            _fileUtils!.DeleteDirectory(_constantsResource.RoamingDataPath, true, CancellationToken.None);
+            try
+            {
+                _fileUtils!.DeleteDirectory(_constantsResource.RoamingDataPath, true, CancellationToken.None);
+            }
+            catch (Exception e)
+            {
+                _logger!.Warn("Failed to delete legacy roaming data folder after migration", e);
+                // An intact legacy set is migrated again on the next start, so it stays in use until then.
+                if (legacyDbFilesWithWalAndShm.All(_fileUtils.FileExists))
+                {
+                    DataPathUtils.UseLegacyDbFilePath();
+                }
+            }
         }
         catch (Exception e)
         {
             _logger!.Warn("Failed to migrate database files to UWP compatible roaming location", e);
-            // Any failure keeps the app on the old database path, so a partial copy in the
+            // A failure before the copies complete keeps the app on the old database path, so a partial copy in the
             // packaged folder is not used.
             DataPathUtils.UseLegacyDbFilePath();
         }
