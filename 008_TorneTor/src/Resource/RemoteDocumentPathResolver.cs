@@ -89,7 +89,7 @@ public class RemoteDocumentPathResolver
         if (tenantPath is null)
             return null;
 
-        return Path.Combine(tenantPath, documentPath);
+        return Path.Join(tenantPath, documentPath);
     }
 
     public void ClearCache()
