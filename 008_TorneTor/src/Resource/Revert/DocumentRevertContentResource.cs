@@ -122,9 +122,9 @@ public class DocumentRevertContentResource : IDocumentRevertContentResource
                 true,
                 Messages.DocumentRevertQuestionStateChangeLabel);
 
-            // A null handler or null result counts as declined, because the null-coalesced test is
+            // A null handler or null result counts as declined, because the null-coalesced value is
             // then false.
-            if (!confirmation?.UserConfirmed ?? false)
+            if (!(confirmation?.UserConfirmed ?? false))
             {
                 _logger.Debug($"User declined to revert entry {entry.LogName}");
                 return false;
