@@ -75,7 +75,8 @@ namespace TorneTor.Resource
     public async Task<ThumbnailRequest> GetThumbnailAsync(string userId, string backendId, long version,
       uint size, CancellationToken cToken)
     {
-      if (!_connectivityTracker.IsConnectedToBackend)
+      if (!_connectivityTracker.IsConnectedToBackend
+          && !File.Exists(GetPreviewFilePath(userId, backendId, version, SizeFromRequested(size))))
       {
         _logger.Debug($"Cannot get thumbnail for '{backendId}'. Client is offline.");
         return ThumbnailRequest.NotYetAvailable;
