@@ -41,8 +41,11 @@ public class TokenRecoveryResource : ITokenRecoveryResource
             return;
         }
 
-        // Fire-and-forget; the task's errors are caught and logged inside RecoverTokenAsync.
-        _ = Task.Factory.StartNew(() => RecoverTokenAsync(userId, cToken), cToken);
+        // Fire-and-forget; the task's errors are caught and logged inside RecoverTokenAsync. A task
+        // cancelled before it starts clears the flag in the continuation.
+        _ = Task.Factory.StartNew(() => RecoverTokenAsync(userId, cToken), cToken)
+            .ContinueWith(_ => Interlocked.Exchange(ref _isRunningRecovery, false), CancellationToken.None,
+                TaskContinuationOptions.OnlyOnCanceled | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
     }
 
     public async Task RecoverTokenAsync(string userId, CancellationToken cToken)
