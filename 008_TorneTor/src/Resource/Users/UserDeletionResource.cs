@@ -58,9 +58,15 @@ namespace TorneTor.Resource.Users {
         // If the count of all user ids equals the ones being deleted we can drop everything at once. Otherwise
         // we have to selectively remove records of the user(s)
         var totalUserCount = await _dbExecutor.InvokeAsync<IOAuthPersistence, long>((p, _) => p.CountAsync(CancellationToken.None), CancellationToken.None);
-        // The OAuth row count stands for the user count. On a match, every persistence except
-        // settings is cleared at once.
-        if (totalUserCount == userIds.Length) {
+        // The OAuth row count stands for the user count. On a match, and when every OAuth row belongs
+        // to a requested id, every persistence except settings is cleared at once.
+        var purgeAll = totalUserCount == userIds.Length;
+        if (purgeAll) {
+          var requestedIds = new HashSet<string>(userIds);
+          var allOAuths = await _dbExecutor.InvokeAsync<IOAuthPersistence, IEnumerable<OAuthInfo>>((p, token) => p.GetAllOAuthDataAsync(token), CancellationToken.None);
+          purgeAll = allOAuths.All(o => requestedIds.Contains(o.UserId));
+        }
+        if (purgeAll) {
           await PurgeAllUserDataAsync();
         } else {
           await SelectivelyDeleteUserDataAsync(userIds, totalUserCount, progress);
