@@ -82,7 +82,16 @@ public sealed class ConnectivityTracker : IConnectivityTracker, IAsyncDisposable
             // tick; it is restarted only while still offline.
             PauseConnectivityCheckTimer();
 
-            bool isConnectedToBackend = await _testConnectionResource.TestConnectionWithCurrentSettingsAsync();
+            bool isConnectedToBackend;
+            try
+            {
+                isConnectedToBackend = await _testConnectionResource.TestConnectionWithCurrentSettingsAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn("Failed to test connection", ex);
+                isConnectedToBackend = false;
+            }
             if (!isConnectedToBackend)
             {
                 StartConnectivityCheckTimer();
