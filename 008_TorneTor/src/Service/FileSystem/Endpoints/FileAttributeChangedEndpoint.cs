@@ -129,6 +129,7 @@ public class FileAttributeChangedEndpoint : IFileSystemEventEndpoint
             // Reconciliation runs before the pin handling so that the IsHydrated checks below see
             // registry flags that match the placeholder.
             await SyncPlaceholderWithRegistryAsync(entry, placeholder, fsEvent, cToken);
+            entry = await _placeholderResource.GetEntryForPlaceholderAsync(relativePath, cToken) ?? entry;
             await ProcessFileAttributeChanged(entry, placeholder, attributes, cToken);
         }
     }
