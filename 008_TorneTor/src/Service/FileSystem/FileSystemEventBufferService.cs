@@ -30,13 +30,14 @@ namespace TorneTor.Service.FileSystem
         private readonly IDbExecutor _dbExecutor;
 
         private bool _printedBufferSizeWarning;
+        private FileSystemEvent[] _unflushedEvents;
 
         private int Size => _eventBuffer.Count;
 
         public event Func<CancellationToken, Task> OnBufferFlushedAsync;
 
         private bool IsFlushing { get; set; }
-        public bool IsBusy => IsFlushing || Size > 0;
+        public bool IsBusy => IsFlushing || Size > 0 || _unflushedEvents != null;
 
         public FileSystemEventBufferService(IDbExecutor dbExecutor, IUncaughtExceptionResource uncaughtExceptionResource) :
             base(uncaughtExceptionResource, Constants.FileSystemEventFlushCheckInterval)
@@ -96,7 +97,7 @@ namespace TorneTor.Service.FileSystem
 
         protected override async Task<BackgroundServiceContext> DoWorkAsync(CancellationToken cToken)
         {
-            if (Size == 0)
+            if (Size == 0 && _unflushedEvents == null)
             {
                 return BackgroundServiceContext.Default;
             }
@@ -131,6 +132,8 @@ namespace TorneTor.Service.FileSystem
                     if (++flushAttempts > MAX_FAILED_FLUSH_ATTEMPTS_BEFORE_EXCEPTION)
                     {
                         _logger.Error($"Error while flushing event queue. We reached maximum attempts ({MAX_FAILED_FLUSH_ATTEMPTS_BEFORE_EXCEPTION}). Throwing exception.", e);
+                        // The batch is given up so it does not keep IsBusy true and block later flushes.
+                        _unflushedEvents = null;
                         await _uncaughtExceptionResource.HandleExceptionAsync(e, cToken);
                         throw;
                     }
@@ -156,22 +159,31 @@ namespace TorneTor.Service.FileSystem
             {
                 // Takes everything queued so far. Events added during the flush wait for the next
                 // one.
-                FillDrain(drain);
-
-                if (drain.Count == 0)
+                if (_unflushedEvents == null)
                 {
-                    return 0;
+                    FillDrain(drain);
+
+                    if (drain.Count == 0)
+                    {
+                        return 0;
+                    }
+
+                    OnPreFlushEvents(drain);
+
+                    // The array is the batch given to persistence, and its length includes the child
+                    // events added during preprocessing.
+                    _unflushedEvents = drain.ToArray();
                 }
 
-                OnPreFlushEvents(drain);
-
-                // The array is the batch given to persistence, and its length includes the child
-                // events added during preprocessing.
-                var events = drain.ToArray();
+                var events = _unflushedEvents;
                 drainCount = events.Length;
 
-                int flushedCount = await _dbExecutor.InvokeAsync<IFileSystemEventPersistence, int>(
-                    (p, token) => p.FlushEventQueueAsync(events, token), cToken);
+                // One transaction, so a failed write leaves no rows behind and the retry does not
+                // meet its own Ids.
+                int flushedCount = 0;
+                await _dbExecutor.TransactionalAsync<IFileSystemEventPersistence>(
+                    async (p, token) => flushedCount = await p.FlushEventQueueAsync(events, token), cToken);
+                _unflushedEvents = null;
 
                 // A mismatch is only logged. The drained events have already left the queue and
                 // are not put back.
