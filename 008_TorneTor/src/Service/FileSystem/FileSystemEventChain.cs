@@ -148,9 +148,9 @@ namespace TorneTor.Service.FileSystem
 
         public void CollapseChainedRenames()
         {
-            // Duplicates share type, target and source path; the first one in list order is kept.
+            // Duplicates share type, target, source path and new path; the first one in list order is kept.
             List<FileSystemEvent> uniqueFsEvents =
-                _fsEvents.DistinctBy(fsEvents => $"{fsEvents.Type}_{fsEvents.Target}_{fsEvents.Path}").ToList();
+                _fsEvents.DistinctBy(fsEvents => $"{fsEvents.Type}_{fsEvents.Target}_{fsEvents.Path}_{fsEvents.NewPath}").ToList();
 
             List<FileSystemEvent> resultEvents =
                 uniqueFsEvents.Where(o => o.Type != FileSystemEventType.RENAMED).ToList();
@@ -303,9 +303,10 @@ namespace TorneTor.Service.FileSystem
             }
 
             resultEvents.RemoveAll(o => o.Type == FileSystemEventType.CHANGED);
-            // All changes become one change at the renamed path. It is stamped one tick after the
-            // rename so sorting places it after the rename.
-            resultEvents.Add(new FileSystemEvent(FileSystemEventType.CHANGED,
+            int renameIndex = resultEvents.IndexOf(lastRenameEventFound);
+            // All changes become one change at the renamed path, placed right after the rename. It
+            // is stamped one tick after the rename so sorting places it after the rename.
+            resultEvents.Insert(renameIndex < 0 ? resultEvents.Count : renameIndex + 1, new FileSystemEvent(FileSystemEventType.CHANGED,
                 lastRenameEventFound.NewPath, null, lastChangeEventFound.Target, lastRenameEventFound.PlaceholderId,
                 lastRenameEventFound.EventTime.AddTicks(1)));
         }
