@@ -98,6 +98,8 @@ internal class FileLocationUtils : IFileLocationUtils
         // Otherwise, regardless of how many tenants are available, validate, that the new file or folder is located
         // in a tenant subtree, not in the root or any transport folder
         var relativePath = DataPathUtils.GetInternalRelativePath(fullPath);
-        return tenants.Select(t => t.FilePath).Any(o => relativePath.StartsWith(o, StringComparison.OrdinalIgnoreCase));
+        return tenants.Select(t => t.FilePath).Any(o =>
+            relativePath.Equals(o, StringComparison.OrdinalIgnoreCase)
+            || relativePath.StartsWith(o.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
     }
 }
