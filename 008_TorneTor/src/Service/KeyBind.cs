@@ -111,7 +111,13 @@ namespace TorneTor.Service {
 
             // GetKeyNameText expects the scan code in bits 16 to 23, hence the shift. Names longer
             // than the 50-character buffer are cut.
-            var keyNameLength = User32.GetKeyNameText((int)scanCode << 16, keyNameBuffer, keyNameBuffer.Capacity);
+            int keyNameParam = (int)scanCode << 16;
+            // Bit 24 marks an extended key, so it is not named as its numeric keypad twin.
+            if (key is User32.VK.VK_PRIOR or User32.VK.VK_NEXT or User32.VK.VK_END or User32.VK.VK_HOME
+                or User32.VK.VK_LEFT or User32.VK.VK_UP or User32.VK.VK_RIGHT or User32.VK.VK_DOWN
+                or User32.VK.VK_INSERT or User32.VK.VK_DELETE)
+                keyNameParam |= 1 << 24;
+            var keyNameLength = User32.GetKeyNameText(keyNameParam, keyNameBuffer, keyNameBuffer.Capacity);
             if (keyNameLength == 0)
                 return key.ToString();
 
