@@ -89,6 +89,8 @@ public abstract class PollingBackgroundService : IBackgroundService
     {
         // LongRunning asks for a dedicated thread. The loop blocks in short delays for the whole
         // lifetime of the service.
+        _cancellationTokenSource = new CancellationTokenSource();
+        _isRunning = true;
         Task.Factory.StartNew(Run, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
     }
 
@@ -96,11 +98,10 @@ public abstract class PollingBackgroundService : IBackgroundService
     {
         _logger.Debug($"Starting execution of '{GetType().Name}' from managed thread {Environment.CurrentManagedThreadId}");
 
-        _isRunning = true;
-        // The token source is created on the loop's task, not in StartService. Until this runs,
-        // IsActive stays false and a stop request finds nothing to cancel.
-        _cancellationTokenSource = new CancellationTokenSource();
-        while (!_disposed &&! _cancellationTokenSource.IsCancellationRequested)
+        // The token source is created in DoStart, before this task runs. The loop keeps its own
+        // reference to it, so a later start cannot replace the source this loop observes.
+        CancellationTokenSource cancellationTokenSource = _cancellationTokenSource;
+        while (!_disposed &&! cancellationTokenSource.IsCancellationRequested)
         {
             TestShouldPause();
 
@@ -113,13 +114,13 @@ public abstract class PollingBackgroundService : IBackgroundService
             try
             {
                 if (!_isPaused)
-                    _runningServiceContext = await DoWorkAsync(_cancellationTokenSource.Token);
+                    _runningServiceContext = await DoWorkAsync(cancellationTokenSource.Token);
             }
-            catch (SqliteException) when (_cancellationTokenSource.IsCancellationRequested)
+            catch (SqliteException) when (cancellationTokenSource.IsCancellationRequested)
             {
                 break;
             }
-            catch (OperationCanceledException e) when (_cancellationTokenSource.IsCancellationRequested)
+            catch (OperationCanceledException e) when (cancellationTokenSource.IsCancellationRequested)
             {
                 break;
             }
@@ -130,7 +131,7 @@ public abstract class PollingBackgroundService : IBackgroundService
             }
             catch (Exception e)
             {
-                ErrorLevel level = await _uncaughtExceptionResource.HandleExceptionAsync(e, _cancellationTokenSource.Token);
+                ErrorLevel level = await _uncaughtExceptionResource.HandleExceptionAsync(e, cancellationTokenSource.Token);
                 LogServiceException(level, e);
                 // CRITICAL ends the loop for good, and the fatal "unexpected termination" log
                 // after the loop fires.
@@ -160,13 +161,14 @@ public abstract class PollingBackgroundService : IBackgroundService
                 await WaitPausedAsync();
         }
 
-        if (!_disposed && !(_cancellationTokenSource?.IsCancellationRequested ?? true))
+        if (!_disposed && !(cancellationTokenSource?.IsCancellationRequested ?? true))
         {
             _logger.Fatal($"Unexpected termination of service " + GetType().Name);
             _logger.Debug(Environment.StackTrace);
         }
 
-        _isRunning = false;
+        if (_disposed || ReferenceEquals(_cancellationTokenSource, cancellationTokenSource))
+            _isRunning = false;
     }
 
     private void LogServiceException(ErrorLevel errorLevel, Exception e)
@@ -297,11 +299,11 @@ public abstract class PollingBackgroundService : IBackgroundService
                     break;
                 }
 
-                await Task.Delay(PROBE_INTERVAL_MS, cToken);
+                await Task.Delay(PROBE_INTERVAL_MS);
             }
 
             waitForPauseCompletionSource.TrySetResult();
-        }, cToken);
+        });
 
         await waitForPauseCompletionSource.Task;
         _logger.Debug($"{GetType().Name} service paused");
@@ -317,9 +319,13 @@ public abstract class PollingBackgroundService : IBackgroundService
     {
         // Start time and duration are set before the request is counted. TestShouldPause must
         // never see the count without a duration to expire.
+        bool hasTimedPause = _pauseForTimeSpan.HasValue;
         _pausedTime = DateTime.UtcNow;
         _pauseForTimeSpan = pauseTime;
-        RequestPause();
+        // A timed pause that is still active is extended, not counted again, so one expiry
+        // resumes it.
+        if (!hasTimedPause)
+            RequestPause();
     }
 
     public virtual bool ResumeService()
@@ -350,6 +356,8 @@ public abstract class PollingBackgroundService : IBackgroundService
             }
 
             _isPaused = false;
+            // Resuming also ends a timed pause, so a later RequestPauseFor is counted again.
+            _pauseForTimeSpan = null;
             // Cancels the current sleep so the first cycle after resuming starts at once.
             StopSleeping();
         }
