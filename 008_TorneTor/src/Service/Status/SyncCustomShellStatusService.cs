@@ -103,7 +103,7 @@ namespace TorneTor.Service.Status
             {
                 // The concurrent bag is drained into a set, so an id requested several times is
                 // processed once per batch. Ids added while this runs wait for the next batch.
-                _registryIdsToUpdate = GetCurrentBatchOfEntityIds();
+                _registryIdsToUpdate.UnionWith(GetCurrentBatchOfEntityIds());
                 if (_registryIdsToUpdate.Count == 0)
                 {
                     return BackgroundServiceContext.Default;
@@ -226,7 +226,7 @@ namespace TorneTor.Service.Status
         {
             var foldersToRefresh = new HashSet<string>();
 
-            foreach (var id in _registryIdsToUpdate)
+            foreach (var id in _registryIdsToUpdate.ToList())
             {
                 // On pause, the folders collected so far are returned. The folder pass checks for
                 // a pause again before it starts.
@@ -238,6 +238,7 @@ namespace TorneTor.Service.Status
 
                 cToken.ThrowIfCancellationRequested();
                 var entry = await registryPersistence.LoadByIdAsync(id, cToken);
+                _registryIdsToUpdate.Remove(id);
                 if (entry == null)
                 {
                     continue;
