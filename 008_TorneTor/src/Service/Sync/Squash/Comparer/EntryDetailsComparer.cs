@@ -68,7 +68,7 @@ namespace TorneTor.Service.Sync.Squash.Comparer
         {
             if (entry.Details.TryGetValue(detail, out object value))
             {
-                return value.ToString();
+                return value?.ToString();
             }
 
             return null;
