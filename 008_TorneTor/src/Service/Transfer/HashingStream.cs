@@ -70,6 +70,18 @@ namespace TorneTor.Service.Transfer
             await base.DisposeAsync();
         }
 
+        /// <summary>Disposes the underlying stream if <see cref="_disposeInnerStream"/> is set.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _disposeInnerStream)
+            {
+                _target?.Dispose();
+                _hashAlgorithm?.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
+
         /// <summary>Flushes the target stream.</summary>
         public override void Flush()
         {
