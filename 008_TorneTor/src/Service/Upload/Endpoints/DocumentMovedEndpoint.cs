@@ -154,6 +154,7 @@ namespace TorneTor.Service.Upload.Endpoints
             catch (Exception ex)
             {
                 _logger.Warn($"Document {entry.LogName} cannot be moved from '{entry.PrevCollectionId}/{entry.PrevFolderId}' to '{entry.CollectionId}/{destinationFolderId}'", ex);
+                throw;
             }
         }
 
