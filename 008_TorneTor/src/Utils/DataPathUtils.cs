@@ -182,10 +182,11 @@ namespace TorneTor.Utils
             var baseDir = sourceDir.Trim('\\');
 
             // 1) Check if the path is already a sub path of the base dir
-            if (path.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+            if (path.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)
+                && (path.Length == baseDir.Length || path[baseDir.Length] == Path.DirectorySeparatorChar))
             {
-                // Example: base "C:\Sync", path "C:\Sync\a\b.txt" gives "\a\b.txt". This is a
-                // plain prefix test, so "C:\Sync2\x" also matches.
+                // Example: base "C:\Sync", path "C:\Sync\a\b.txt" gives "\a\b.txt". The prefix
+                // must end at a folder boundary, so "C:\Sync2\x" does not match.
                 return Path.DirectorySeparatorChar + path.Remove(0, baseDir.Length).Trim(Path.DirectorySeparatorChar);
             }
 
@@ -196,7 +197,7 @@ namespace TorneTor.Utils
             }
 
             // 2) Check if the partial base folders are part of the path
-            var partialBaseDir = baseDir.Substring(Path.GetPathRoot(baseDir).Length - 1).Trim('\\');
+            var partialBaseDir = sourceDir.Substring(Path.GetPathRoot(sourceDir).Length).Trim('\\');
             if (path.StartsWith(partialBaseDir, StringComparison.OrdinalIgnoreCase))
             {
                 return Path.DirectorySeparatorChar + path.Remove(0, partialBaseDir.Length).Trim('\\');
