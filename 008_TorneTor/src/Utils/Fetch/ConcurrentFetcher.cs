@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using TorneTor.Utils.Fetcher;
@@ -131,9 +132,9 @@ public class ConcurrentFetcher< TOperation > where TOperation : IFetchOperation
         {
             // Skipped after disposal because Dispose has already disposed and cleared every
             // context.
-            if( !_disposed && _runningFetches.TryRemove( fetchKey, out var result ) )
+            if( !_disposed && _runningFetches.TryRemove( new KeyValuePair< string, BackgroundFetchOperationContext >( fetchKey, runningFetch ) ) )
             {
-                result.Dispose();
+                runningFetch.Dispose();
             }
         }
 
