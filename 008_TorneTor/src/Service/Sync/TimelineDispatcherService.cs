@@ -224,7 +224,7 @@ namespace TorneTor.Service.Sync
 
         private static string GetDetailOrNull(TimelineEntry entry, string key)
         {
-            if (!entry.Details.TryGetValue(key, out object value))
+            if (!entry.Details.TryGetValue(key, out object value) || value is null)
             {
                 return null;
             }
