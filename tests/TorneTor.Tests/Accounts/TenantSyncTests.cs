@@ -46,6 +46,35 @@ public class TenantSyncTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AGroupOfTwoSignedInAccountsKeepsBothMembersAcrossTenantSyncs()
+    {
+        string[] emails = [$"first-{Guid.NewGuid():N}@example.test", $"second-{Guid.NewGuid():N}@example.test"];
+        string[] userIds = new string[emails.Length];
+        for (int i = 0; i < emails.Length; i++)
+        {
+            string tenantId = (await server.CallAsync(HttpMethod.Post, "/_test/tenants", new { Name = "Tenant " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+            userIds[i] = (await server.CallAsync(HttpMethod.Post, "/_test/users", new { Email = emails[i], TenantId = tenantId })).GetProperty("id").GetString()!;
+        }
+        string groupId = (await server.CallAsync(HttpMethod.Post, $"/_test/groups?actor={userIds[0]}", new { Name = "Team" })).GetProperty("id").GetString()!;
+        foreach (string userId in userIds)
+        {
+            await server.CallAsync(HttpMethod.Put, $"/_test/groups/{groupId}/members/{userId}?actor={userIds[0]}");
+        }
+        using var engine = new TestKernel();
+        await engine.StartSignedInAsync(emails[0]);
+        await engine.SignInAsync(emails[1]);
+
+        // The second sync stores the group and memberships that the first one stored already.
+        await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
+        await engine.Get<ITenantSyncResource>().SyncAllTenantsAsync(CancellationToken.None);
+
+        foreach (string userId in userIds)
+        {
+            Assert.Contains(groupId, await engine.InvokeAsync<IUserGroupPersistence, IEnumerable<string>>((p, t) => p.GetGroupsForUserAsync(userId, t)));
+        }
+    }
+
+    [Fact]
     public async Task ARoleChangedOnTheServerReachesTheStoredAccountAtTheNextStatusCheck()
     {
         const string role = "admin";

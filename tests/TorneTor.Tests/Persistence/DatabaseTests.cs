@@ -3,6 +3,7 @@ using Microsoft.Data.Sqlite;
 using TorneTor.Model.Registry;
 using TorneTor.Notification;
 using TorneTor.Persistence.Db;
+using TorneTor.Persistence.Registry;
 using TorneTor.Persistence.Tenant;
 using TorneTor.Resource.Persistence;
 using TorneTor.Tests.Support;
@@ -150,6 +151,25 @@ public class DatabaseTests
     /// The shape before the V18-V21 updates: the Registry without the rights columns those
     /// updates add and the indexes they create; the other tables are unchanged by them.
     /// </summary>
+    [Fact]
+    public async Task MovingAFolderWhoseNameHasACombiningMarkKeepsItsChildrensPaths()
+    {
+        using var engine = new TestKernel();
+        await engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
+        // Registry paths are stored with the Windows separator.
+        const string oldPath = "Tenant\\Cafe\u0301";
+        using (var connection = Open(engine.DatabasePath))
+        {
+            connection.Execute("INSERT INTO OAuth (UserId, AccessToken) VALUES ('u1', 'token')");
+            connection.Execute("INSERT INTO Registry (Id, UserId, FileType, Status, FilePath) VALUES ('child', 'u1', 1, 0, @Path)", new { Path = oldPath + @"\a.txt" });
+        }
+
+        await engine.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, int>((p, t) => p.MoveChildrenAsync(oldPath, @"Tenant\Moved", t), CancellationToken.None);
+
+        using var check = Open(engine.DatabasePath);
+        Assert.Equal(@"Tenant\Moved\a.txt", check.ExecuteScalar<string>("SELECT FilePath FROM Registry WHERE Id = 'child'"));
+    }
+
     private static void MakeVersion17(string dbFile)
     {
         using var connection = Open(dbFile);

@@ -72,6 +72,48 @@ public class ConnectivityTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task AServiceThatAnswersTheHealthCheckWithoutTlsLeavesTheTrackerPollingUntilTheServerAnswers()
+    {
+        using var engine = new TestKernel();
+        await engine.Get<IPersistenceResource>().InitializeDbPersistenceAsync(engine.DatabasePath, CancellationToken.None);
+        // A plain HTTP page where the server is expected: the TLS handshake fails.
+        using TcpListener portal = new(IPAddress.Loopback, 0);
+        portal.Start();
+        int portalAnswers = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using TcpClient client = await portal.AcceptTcpClientAsync();
+                await client.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\n<html>"u8.ToArray());
+                Interlocked.Increment(ref portalAnswers);
+            }
+        });
+        using var settings = new AppSettingsScope().Set("connectivityCheckInterval", "50")
+            .Set("restServerUri", "https://127.0.0.1:" + ((IPEndPoint)portal.LocalEndpoint).Port);
+        var tracker = engine.Get<IConnectivityTracker>();
+        var changes = new ConcurrentQueue<bool>();
+        tracker.OnConnectivityChanged += (connected, _) =>
+        {
+            changes.Enqueue(connected);
+            return Task.CompletedTask;
+        };
+        try
+        {
+            tracker.SetDisconnected();
+            Assert.True(await Poll.UntilAsync(() => portalAnswers > 0));
+            settings.Set("restServerUri", server.BaseUrl);
+
+            Assert.True(await Poll.UntilAsync(() => changes.Count == 2));
+            Assert.Equal([false, true], changes);
+        }
+        finally
+        {
+            await tracker.DisposeAsync();
+        }
+    }
+
+    [Fact]
     public async Task RepeatedLossReportsNotifyOnceAndDisposalStopsTheChecks()
     {
         using var engine = new TestKernel();

@@ -15,6 +15,8 @@ public class FileSystemEventChainTests
     {
         { "a change after the creation adds nothing", ["CREATED a.txt", "CHANGED a.txt"], ["CREATED a.txt"] },
         { "renames in a row are one rename", ["RENAMED a.txt b.txt", "RENAMED b.txt c.txt"], ["RENAMED a.txt c.txt"] },
+        { "a rename back and on again ends at the last name", ["RENAMED a.txt b.txt", "RENAMED b.txt a.txt", "RENAMED a.txt c.txt"], ["RENAMED a.txt c.txt"] },
+        { "a deletion after a rename and a change is kept", ["RENAMED a.txt b.txt", "CHANGED b.txt", "DELETED b.txt"], ["RENAMED a.txt b.txt", "DELETED b.txt"] },
         { "deleted here and created there is a move", ["DELETED x/a.txt", "CREATED y/a.txt"], ["RENAMED x/a.txt y/a.txt"] },
         { "a change before the deletion is dropped", ["CHANGED a.txt", "DELETED a.txt"], ["DELETED a.txt"] },
         { "a folder rename moves its children's changes", ["RENAMED/DIRECTORY d e", "CHANGED d/a.txt"], ["RENAMED d e", "CHANGED e/a.txt"] },
