@@ -4,7 +4,10 @@ namespace TorneTor.Tray.Resource
 {
     public interface IFolderBrowserDialogResource
     {
-        public FolderBrowserDialogResult ShowFolderBrowserDialog(string initialSelectedPath);
+        /// <summary>
+        /// The initial path preselects a folder in the dialog.
+        /// </summary>
+        FolderBrowserDialogResult ShowFolderBrowserDialog(string initialSelectedPath);
     }
 
     /// <summary>
