@@ -44,7 +44,7 @@ namespace TorneTor.Tray.Controls
         [ObservableProperty] private LocationBrowserMode _mode;
 
         private RegistryType _nodeType;
-        private readonly ILocationBrowserItemFactory _folderBrowserItemFactory;
+        private readonly ILocationBrowserItemFactory _itemFactory;
         private readonly IConnectivityTracker _connectivityTracker;
         private bool _hasLoadedChildren;
         private bool _suppressCheckStatePropagation;
@@ -55,9 +55,9 @@ namespace TorneTor.Tray.Controls
         private CancellationToken Token => _cancellationTokenSource.Token;
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
-        public LocationBrowserItemViewModel(ILocationBrowserItemFactory folderBrowserItemFactory, IConnectivityTracker connectivityTracker)
+        public LocationBrowserItemViewModel(ILocationBrowserItemFactory itemFactory, IConnectivityTracker connectivityTracker)
         {
-            _folderBrowserItemFactory = folderBrowserItemFactory;
+            _itemFactory = itemFactory;
             _connectivityTracker = connectivityTracker;
         }
 
@@ -173,9 +173,9 @@ namespace TorneTor.Tray.Controls
                 string folderId = FolderId ?? "none";
                 IList<LocationBrowserItemViewModel> childViewModels = _nodeType switch
                 {
-                    RegistryType.Collection => await _folderBrowserItemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
-                    RegistryType.Folder     => await _folderBrowserItemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
-                    RegistryType.TENANT       => await _folderBrowserItemFactory.LoadTopLevelForUserAsync(UserId, _browserSettings, cToken),
+                    RegistryType.Collection => await _itemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
+                    RegistryType.Folder     => await _itemFactory.LoadCollectionOrFolderChildrenAsync(UserId, CollectionId, folderId, _browserSettings, cToken),
+                    RegistryType.TENANT       => await _itemFactory.LoadTopLevelForUserAsync(UserId, _browserSettings, cToken),
                     _ => throw new InvalidOperationException($"Type {_nodeType} is not supported"),
                 };
 
@@ -381,14 +381,9 @@ namespace TorneTor.Tray.Controls
 
         public LocationStateChange ToChange()
         {
-            var id = Id;
-            var userId = UserId;
-            RegistryType nodeType = _nodeType;
-            var isSelected = IsChecked;
-            var hasChanged = HasChanged;
             // Builds a snapshot of the whole loaded subtree, in the same order as Children.
-            List<LocationStateChange> childViewModels = Children?.Select(o => o.ToChange()).ToList();
-            return new LocationStateChange(id, userId, nodeType, isSelected, hasChanged, childViewModels, Name);
+            List<LocationStateChange> childChanges = Children?.Select(o => o.ToChange()).ToList();
+            return new LocationStateChange(Id, UserId, _nodeType, IsChecked, HasChanged, childChanges, Name);
         }
 
         private void RecalculateCheckedStateFromChildren()

@@ -94,7 +94,7 @@ namespace TorneTor.Tray.Notification
 
         private ReportErrorDialogResult ReportError(string summary, string report)
         {
-            var flavor = new ReportErrorDialogSettings
+            var settings = new ReportErrorDialogSettings
             {
                 Icon = "/DesktopClient.Resources.Common;component/SVG/UI/error.svg",
                 Title = string.Format(Messages.ReportErrorTitle, Assets.ApplicationName),
@@ -113,7 +113,7 @@ namespace TorneTor.Tray.Notification
             return _appDispatcher.Invoke(() =>
             {
                 var dialogResult =
-                    WindowNotifier.Notify<ShowReportErrorDialogWindow>(new ShowReportErrorDialogWindow(flavor));
+                    WindowNotifier.Notify<ShowReportErrorDialogWindow>(new ShowReportErrorDialogWindow(settings));
                 return dialogResult;
             });
         }

@@ -118,7 +118,7 @@ namespace TorneTor.Tray.Controls.ViewModel
                 // _logoutEnabled.
                 ApplyControlSettings(controlSettings);
                 await LoadTenantsAsync(cToken);
-                RefreshLayoutAsync();
+                RefreshLayout();
             }
             finally
             {
@@ -142,7 +142,7 @@ namespace TorneTor.Tray.Controls.ViewModel
             
             ApplyControlSettings(controlSettings);
             LoadTenants(tenants);
-            RefreshLayoutAsync();
+            RefreshLayout();
         }
         
         private void ApplyControlSettings(UserTenantSelectionSettings controlSettings)
@@ -303,15 +303,15 @@ namespace TorneTor.Tray.Controls.ViewModel
         private TenantEntry GetTenantEntry(TenantData tenant, Dictionary<string, string> existingUserTenants)
         {
             // A tenant with a null Id gets both flags false.
-            var hasDuplicatesInSelection = tenant.Id != null && existingUserTenants.ContainsKey(tenant.Id);
-            var alreadyExists = tenant.Id != null && (
+            var existsLocally = tenant.Id != null && existingUserTenants.ContainsKey(tenant.Id);
+            var isEnabled = tenant.Id != null && (
                 !existingUserTenants.ContainsKey(tenant.Id)
                 || existingUserTenants[tenant.Id] == tenant.User?.Id
             );
-            return new TenantEntry(tenant, hasDuplicatesInSelection, alreadyExists);
+            return new TenantEntry(tenant, existsLocally, isEnabled);
         }
 
-        private void RefreshLayoutAsync()
+        private void RefreshLayout()
         {
             // True when more than one tenant exists in total. One user with two tenants gives
             // true, two users with one tenant each give true, and one user with one tenant gives

@@ -422,9 +422,9 @@ namespace TorneTor.Tray.Windows.Debug
             return false;
         }
 
-        private void AddAction(string label, ICommand command, Func<PlaceholderDebugWindowViewModel, bool> action)
+        private void AddAction(string label, ICommand command, Func<PlaceholderDebugWindowViewModel, bool> isAvailable)
         {
-            DebugWindowActions.Add(new DebugWindowActionViewModel(label, command, action));
+            DebugWindowActions.Add(new DebugWindowActionViewModel(label, command, isAvailable));
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ using Ninject;
 using System;
 using System.Threading;
 using System.Windows.Forms;
-using cms = TorneTor.Service.Activity.ActivityStatus;
 
 namespace TorneTor.Tray.Windows.Tray
 {
@@ -133,28 +132,28 @@ namespace TorneTor.Tray.Windows.Tray
             OnActivityStatusChanged(_activityService.ActivityStatus);
         }
 
-        private void UpdateIconState(cms status)
+        private void UpdateIconState(ActivityStatus status)
         {
             switch (status)
             {
-                case cms.ERROR:
+                case ActivityStatus.ERROR:
                     ShowError();
                     break;
-                case cms.SYNCING:
+                case ActivityStatus.SYNCING:
                     ShowSyncing();
                     break;
-                case cms.OFFLINE:
+                case ActivityStatus.OFFLINE:
                     ShowOffline();
                     break;
-                case cms.WARNING:
+                case ActivityStatus.WARNING:
                     ShowWarn();
                     break;
                 // PAUSED uses the same icon and tooltip as INITIAL_SYNC.
-                case cms.PAUSED:
-                case cms.INITIAL_SYNC:
+                case ActivityStatus.PAUSED:
+                case ActivityStatus.INITIAL_SYNC:
                     ShowInitializing();
                     break;
-                case cms.NOT_LOGGED_IN:
+                case ActivityStatus.NOT_LOGGED_IN:
                     ShowNotLoggedIn();
                     break;
                 // Any other status falls back to the neutral idle icon.
@@ -178,9 +177,9 @@ namespace TorneTor.Tray.Windows.Tray
                     return;
                 }
 
-                var user = await _userResource.HasActiveUserAsync(CancellationToken.None);
+                var hasActiveUser = await _userResource.HasActiveUserAsync(CancellationToken.None);
                 // With no active user, the login window opens instead of the main window.
-                if (!user)
+                if (!hasActiveUser)
                 {
                     WindowNotifier.Notify<ShowLoginWindow>();
                 }
@@ -195,7 +194,7 @@ namespace TorneTor.Tray.Windows.Tray
             }
         }
 
-        private void OnActivityStatusChanged(cms newActivityStatus)
+        private void OnActivityStatusChanged(ActivityStatus newActivityStatus)
         {
             UpdateIconState(newActivityStatus);
         }

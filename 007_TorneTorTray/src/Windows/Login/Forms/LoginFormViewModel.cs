@@ -94,13 +94,13 @@ public partial class LoginFormViewModel :
   {
     SetLoading(LoginWindowMessages.LoadingWebLogin);
 
-    INavigationStartingEventArgs args1 = _webViewEventArgsConverter.Convert(args);
+    INavigationStartingEventArgs startingArgs = _webViewEventArgsConverter.Convert(args);
 
     // The navigation is not cancelled, only left untracked, so its completion is later ignored as
     // an unknown ID.
-    if (!Uri.TryCreate(args1.Uri, UriKind.Absolute, out Uri? navigationUri))
+    if (!Uri.TryCreate(startingArgs.Uri, UriKind.Absolute, out Uri? navigationUri))
     {
-      _logger.Error($"Invalid navigation URI '{args1.Uri}'. Ignoring navigation step.");
+      _logger.Error($"Invalid navigation URI '{startingArgs.Uri}'. Ignoring navigation step.");
       return;
     }
 
@@ -108,19 +108,19 @@ public partial class LoginFormViewModel :
     // cancelled here and the code is never read.
     if (!IsNavigationAllowed(navigationUri))
     {
-      HandleNavigationNotAllowed(args1);
+      HandleNavigationNotAllowed(startingArgs);
       return;
     }
 
     // A redirect keeps the same navigation ID, so the old entry is removed first. Otherwise TryAdd
     // would keep the first URI, and the redirect target that carries the code would never be
     // checked.
-    if (args1.IsRedirected)
+    if (startingArgs.IsRedirected)
     {
-      _navigationSteps.TryRemove(args1.NavigationId, out _);
+      _navigationSteps.TryRemove(startingArgs.NavigationId, out _);
     }
 
-    _ = _navigationSteps.TryAdd(args1.NavigationId, navigationUri);
+    _ = _navigationSteps.TryAdd(startingArgs.NavigationId, navigationUri);
   }
 
   private void HandleNavigationNotAllowed(INavigationStartingEventArgs args)
@@ -138,9 +138,9 @@ public partial class LoginFormViewModel :
       // The web view is shown before the result is examined. A code step switches back to loading
       // just below.
       IsLoading = false;
-      INavigationCompletedEventArgs args2 = _webViewEventArgsConverter.Convert(args);
+      INavigationCompletedEventArgs completedArgs = _webViewEventArgsConverter.Convert(args);
 
-      await HandleNavigationCompletedAsync(args2);
+      await HandleNavigationCompletedAsync(completedArgs);
     }
     catch (Exception ex)
     {
@@ -262,8 +262,8 @@ public partial class LoginFormViewModel :
 
     if (!string.IsNullOrWhiteSpace(errorResponse))
     {
-      string? incorrectUsernamePassword = queryString.Get("error_description");
-      HandleLoginFailure(errorResponse, incorrectUsernamePassword);
+      string? errorDescription = queryString.Get("error_description");
+      HandleLoginFailure(errorResponse, errorDescription);
       return null;
     }
 
