@@ -43,7 +43,7 @@ namespace TorneTor.Tray.Utils
         public static T GetDescendantByType<T>(Visual element) where T : Visual
         {
             if (element == null) return null;
-            if (element.GetType() == typeof(T)) return (T)Convert.ChangeType(element, typeof(T));
+            if (element.GetType() == typeof(T)) return (T)element;
             T foundElement = null;
             if (element is FrameworkElement frameworkElement)
             {

@@ -100,8 +100,7 @@ public sealed partial class FolderBrowserItemViewModel : ObservableObject, IDisp
 
         // A collection item has a null FolderId and is sent as "none".
         string folderIdString = FolderId ?? "none";
-        string collectionIdString = CollectionId;
-        return LoadChildrenAsync(collectionIdString, folderIdString, Token);
+        return LoadChildrenAsync(CollectionId, folderIdString, Token);
     }
 
     private async Task LoadChildrenAsync(string collectionId, string folderId, CancellationToken cToken)
