@@ -12,6 +12,6 @@ public interface ITorneTorCloudFileSystem
     Task InitProviderAsync(CloudProviderSettings providerSettings, CancellationToken cToken);
     Task CleanupProviderAsync(CancellationToken cToken);
     Task UnregisterSyncRootViaWinRTAsync(string syncRootId, CancellationToken cToken);
-    Task<bool> UnregisterSyncRootViaWinRTByPathAsync(string syncRootPath, CancellationToken cToken);
+    Task<bool> UnregisterSyncRootViaWin32ByPathAsync(string syncRootPath, CancellationToken cToken);
     Task<StorageProviderSyncRootInfo?> GetWinRTSyncRootInfoByPathAsync(string syncDir, bool suppressError = false);
 }

@@ -232,8 +232,8 @@ namespace TorneTor.CloudFileSystem
 				}
 			}
 			else {
-				bool win32Unregister = _storageProviderResource.IsSyncRootRegisteredWin32(_providerSettings.SyncDir);
-				if (win32Unregister) {
+				bool registeredViaWin32 = _storageProviderResource.IsSyncRootRegisteredWin32(_providerSettings.SyncDir);
+				if (registeredViaWin32) {
 					// A failure HRESULT is thrown out of cleanup instead of being logged.
 					Vanara.PInvoke.CldApi.CfUnregisterSyncRoot(_providerSettings.SyncDir).ThrowIfFailed();
 					_logger.Debug("Sync root unregistered.");
@@ -319,7 +319,7 @@ namespace TorneTor.CloudFileSystem
 		/// <summary>
 		/// Unregister the SyncRoot with the specified sync root folder path.
 		/// </summary>
-		public async Task<bool> UnregisterSyncRootViaWinRTByPathAsync(string syncRootPath, CancellationToken cToken)
+		public async Task<bool> UnregisterSyncRootViaWin32ByPathAsync(string syncRootPath, CancellationToken cToken)
 		{
 			ArgumentException.ThrowIfNullOrWhiteSpace(syncRootPath);
 			_logger.Info($"Unregister sync root @ \"{syncRootPath}\" from shell...");

@@ -164,7 +164,7 @@ public class UnregisterProviderCommand : IUtilityCommand
         }
 
         // Unregister sync root from the shell
-        var success = await _cloudFileSystem.UnregisterSyncRootViaWinRTByPathAsync(syncRootPath, cToken);
+        var success = await _cloudFileSystem.UnregisterSyncRootViaWin32ByPathAsync(syncRootPath, cToken);
 
         // If sync root was unregistered and delete option is chosen, delete the sync root directory
         if (!success || !deleteSyncRoot)

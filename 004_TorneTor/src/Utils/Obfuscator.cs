@@ -67,10 +67,10 @@ public static class Obfuscator
         return BitConverter.ToString(md5.ComputeHash(new UTF8Encoding().GetBytes(value))).Replace("-", string.Empty)[..HASH_LENGTH];
     }
 
-    private static bool ShouldObfuscate(string directoryPath, bool force)
+    private static bool ShouldObfuscate(string value, bool force)
     {
         // Null, empty and whitespace-only input is always returned unchanged, even when force is
         // true.
-        return !string.IsNullOrWhiteSpace(directoryPath) && (force || Constants.ObfuscateLogs);
+        return !string.IsNullOrWhiteSpace(value) && (force || Constants.ObfuscateLogs);
     }
 }
