@@ -28,11 +28,11 @@ namespace TorneTor.Utils
 
             // Win32 codes other than these are treated as non-transient.
             var win32Error = Vanara.PInvoke.Win32Error.FromException(e);
-            return win32Error == 32u     // ERROR_SHARING_VIOLATION
-                   || win32Error == 300u // ERROR_OPLOCK_NOT_GRANTED
-                   || win32Error == 5u   // ERROR_ACCESS_DENIED
-                   || win32Error == 391u // ERROR_CLOUD_FILE_IN_USE
-                   || win32Error == 426u;
+            return win32Error == Vanara.PInvoke.Win32Error.ERROR_SHARING_VIOLATION
+                   || win32Error == Vanara.PInvoke.Win32Error.ERROR_OPLOCK_NOT_GRANTED
+                   || win32Error == Vanara.PInvoke.Win32Error.ERROR_ACCESS_DENIED
+                   || win32Error == Vanara.PInvoke.Win32Error.ERROR_CLOUD_FILE_IN_USE
+                   || win32Error == Vanara.PInvoke.Win32Error.ERROR_CLOUD_FILE_REQUEST_TIMEOUT;
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace TorneTor.Utils
 
             // Can occur when cloud file placeholder changes state to non standard hydration, i.e. 'PinState: Unspecified, HydrationType: Full'
             if (e is CloudFilterAPI.Placeholders.PlaceholderException placeholderException
-                && placeholderException.Result == Vanara.PInvoke.HRESULT.HRESULT_FROM_WIN32((Vanara.PInvoke.Win32Error)388u))
+                && placeholderException.Result == Vanara.PInvoke.HRESULT.HRESULT_FROM_WIN32(Vanara.PInvoke.Win32Error.ERROR_CLOUD_FILE_NETWORK_UNAVAILABLE))
                 return true;
 
             if (e is HttpRequestException httpRequestException && HttpRequestExceptionExtensions.IsConnectionError(httpRequestException))
@@ -129,11 +129,11 @@ namespace TorneTor.Utils
         {
             // Ref: https://www.sqlite.org/rescode.html#ioerr
             return sqliteException.SqliteErrorCode
-                is 5 // SQLITE_BUSY
-                or 6 // SQLITE_LOCKED
-                or 7 // SQLITE_NOMEM
-                or 10  // SQLITE_IOERR
-                or 14; // SQLITE_CANTOPEN
+                is SQLitePCL.raw.SQLITE_BUSY
+                or SQLitePCL.raw.SQLITE_LOCKED
+                or SQLitePCL.raw.SQLITE_NOMEM
+                or SQLitePCL.raw.SQLITE_IOERR
+                or SQLitePCL.raw.SQLITE_CANTOPEN;
         }
     }
 }

@@ -935,7 +935,7 @@ namespace TorneTor.FileSystem.Util
         {
             // Converts bytes to GiB, rounded to 2 places. For example, 53687091200 bytes gives
             // 50.00. -1 is passed through as the error value.
-            return GetTotalFreeSpace(path) == -1 ? -1 : Math.Round(GetTotalFreeSpace(path) / Math.Pow(1024, 3), 2);
+            return GetTotalFreeSpace(path) == ERROR_FREE_SPACE ? ERROR_FREE_SPACE : Math.Round(GetTotalFreeSpace(path) / Math.Pow(1024, 3), 2);
         }
 
         private long GetTotalFreeSpace(string path)
@@ -959,7 +959,7 @@ namespace TorneTor.FileSystem.Util
                 _logger.Warn("Failed to calculate free space for '" + Obfuscator.Path(path) + "'", e);
             }
 
-            return -1;
+            return ERROR_FREE_SPACE;
         }
 
         public Vanara.PInvoke.FileFlagsAndAttributes GetAttributes(string path)
