@@ -23,7 +23,7 @@ using static Vanara.PInvoke.CldApi;
 namespace TorneTor.CloudFilterAPI;
 
 /// <summary>
-/// Provides a base implementation of <see cref="ICloudFilterResource"/> using ClodApi.
+/// Provides a base implementation of <see cref="ICloudFilterResource"/> using CldApi.
 /// </summary>
 public class CloudFilterResource : ICloudFilterResource
 {

@@ -275,7 +275,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders
 				RefreshState();
 				RefreshInfo();
 			}
-			catch(Win32Exception e) when(e.NativeErrorCode == 376)
+			catch(Win32Exception e) when(e.NativeErrorCode == Win32Error.ERROR_NOT_A_CLOUD_FILE)
 			{
 				// Not a reparse point. DataPath is not a placeholder file.
 				throw new PlaceholderException("Not a placeholder", _path, e);
@@ -748,7 +748,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders
 				return PlaceholderState.NONE;
 			}
 
-			var expected = PlaceholderState.NONE;
+			var placeholderState = PlaceholderState.NONE;
 			// Only the five flags below are carried over; any other CF_PLACEHOLDER_STATE bit in
 			// the find data is dropped.
 			foreach(var flag in state.GetFlags())
@@ -756,23 +756,23 @@ namespace TorneTor.CloudFilterAPI.Placeholders
 				switch(flag)
 				{
 					case CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_SYNC_ROOT:
-						expected |= PlaceholderState.SYNC_ROOT;
+						placeholderState |= PlaceholderState.SYNC_ROOT;
 						break;
 
 					case CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_ESSENTIAL_PROP_PRESENT:
-						expected |= PlaceholderState.ESSENTIAL_PROP_PRESENT;
+						placeholderState |= PlaceholderState.ESSENTIAL_PROP_PRESENT;
 						break;
 
 					case CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_PARTIAL:
-						expected |= PlaceholderState.PARTIAL;
+						placeholderState |= PlaceholderState.PARTIAL;
 						break;
 
 					case CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK:
-						expected |= PlaceholderState.PARTIALLY_ON_DISK;
+						placeholderState |= PlaceholderState.PARTIALLY_ON_DISK;
 						break;
 
 					case CF_PLACEHOLDER_STATE.CF_PLACEHOLDER_STATE_IN_SYNC:
-						expected |= PlaceholderState.IN_SYNC;
+						placeholderState |= PlaceholderState.IN_SYNC;
 						break;
 				}
 			}
@@ -781,15 +781,15 @@ namespace TorneTor.CloudFilterAPI.Placeholders
 			// the IN_SYNC flag is not set by default.
 			// Setting the NOT_IN_SYNC flag manually,
 			// if no other value is set now for consistency.
-			if(!expected.HasFlag(PlaceholderState.IN_SYNC))
+			if(!placeholderState.HasFlag(PlaceholderState.IN_SYNC))
 			{
 				// Because NOT_IN_SYNC is added here and RefreshInfo ORs in the info's in-sync
 				// state afterwards, _state can hold both IN_SYNC and NOT_IN_SYNC when the two
 				// sources disagree, and IsInSync and IsNotInSync are then both true.
-				expected |= PlaceholderState.NOT_IN_SYNC;
+				placeholderState |= PlaceholderState.NOT_IN_SYNC;
 			}
 
-			return expected;
+			return placeholderState;
 		}
 
 		/// <summary>

@@ -278,8 +278,7 @@ public sealed class PlaceholderResource : IPlaceholderResource
                 "Entry \"" + fullPath + "\" already exists on the file system");
         }
 
-        string parentFsEntryPath = fullPath;
-        parentFsEntryPath = Path.GetDirectoryName(parentFsEntryPath);
+        string parentFsEntryPath = Path.GetDirectoryName(fullPath);
         // A missing parent is logged and skipped, not thrown, because the parent is expected to
         // appear later through a directory listing.
         if (!Directory.Exists(parentFsEntryPath))
@@ -314,16 +313,16 @@ public sealed class PlaceholderResource : IPlaceholderResource
 
         // The identity buffer has to stay alive until CfCreatePlaceholders returns. It is handed
         // to PlaceholderCreateInfo, which the callers dispose with using after the call.
-        var createInfo = new SafeCoTaskMemString(entry.Id);
+        var fileIdentity = new SafeCoTaskMemString(entry.Id);
 
         return new PlaceholderCreateInfo(new CF_PLACEHOLDER_CREATE_INFO
         {
             RelativeFileName = entry.DisplayName,
             FsMetadata = GetPlaceholderMetaDataForEntry(entry),
-            FileIdentity = (nint)createInfo,
-            FileIdentityLength = (uint)createInfo.Size,
+            FileIdentity = (nint)fileIdentity,
+            FileIdentityLength = (uint)fileIdentity.Size,
             Flags = flags
-        }, createInfo);
+        }, fileIdentity);
     }
 
     /// <inheritdoc />

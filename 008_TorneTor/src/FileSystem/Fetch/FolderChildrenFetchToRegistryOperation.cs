@@ -34,7 +34,7 @@ public class FolderChildrenFetchToRegistryOperation(
     IDocumentsRestClient documentsRestClient,
     IFoldersRestClient foldersRestClient,
     ICollectionsRestClient collectionsRestClient,
-    IRegistryPersistenceResource registryPersistenceUtils,
+    IRegistryPersistenceResource registryPersistenceResource,
     IDbExecutor dbExecutor,
     IFileSystemResource fileSystemResource) : AFetchOperation<RegistryEntry>, IFolderChildrenFetchToRegistryOperation
 { 
@@ -42,7 +42,7 @@ public class FolderChildrenFetchToRegistryOperation(
     private readonly IDbExecutor _dbExecutor = dbExecutor;
     private readonly IFileSystemResource _fileSystemResource = fileSystemResource;
     private readonly ICollectionsRestClient _collectionsRestClient = collectionsRestClient;
-    private readonly IRegistryPersistenceResource _registryPersistenceResource = registryPersistenceUtils;
+    private readonly IRegistryPersistenceResource _registryPersistenceResource = registryPersistenceResource;
     private readonly IDocumentsRestClient _documentsRestClient = documentsRestClient;
     private readonly IFoldersRestClient _foldersRestClient = foldersRestClient;
     

@@ -91,7 +91,7 @@ namespace TorneTor.FileSystem.Local
 
         public static FileSystemEvent? FromStorageEvent(StorageLibraryChange change)
         {
-            var isFolder = change.IsOfType(StorageItemTypes.Folder) ? EFileSystemEventTarget.DIRECTORY : EFileSystemEventTarget.FILE;
+            var target = change.IsOfType(StorageItemTypes.Folder) ? EFileSystemEventTarget.DIRECTORY : EFileSystemEventTarget.FILE;
 
             // For a move or rename this is the destination; it is moved to newPath below.
             var path = DataPathUtils.EnsureIsAbsolutePath(System.IO.Path.GetFullPath(change.Path));
@@ -123,7 +123,7 @@ namespace TorneTor.FileSystem.Local
                 ? id.ToString()
                 : null;
 
-            return new FileSystemEvent(eventType.Value, path, newPath, isFolder)
+            return new FileSystemEvent(eventType.Value, path, newPath, target)
             {
                 PlaceholderId = placeholderId
             };

@@ -231,15 +231,15 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
                 var drainCount = events.Length;
                 // The result is the count the persistence layer reports as written, compared
                 // against what was drained.
-                var persistedEventsBackGreaterZero =
+                var persistedEventCount =
                     // Write on database
                     await _dbExecutor.InvokeAsync<IFileSystemEventPersistence, int>(
                         (p, token) => p.FlushEventQueueAsync(events, token), cToken);
                 pendingEvents = null;
 
-                if (persistedEventsBackGreaterZero != drainCount)
+                if (persistedEventCount != drainCount)
                 {
-                    _logger.Warn($"Buffer contains {drainCount} events but flushed only {persistedEventsBackGreaterZero}. We might have lost some events.");
+                    _logger.Warn($"Buffer contains {drainCount} events but flushed only {persistedEventCount}. We might have lost some events.");
                 }
                 
                 if (forceFlushOnce && drainCount > 0)
@@ -472,9 +472,9 @@ public sealed class LocalFileSystemEventBuffer : IDisposable
             insertCount++;
         }
 
-        foreach (var childDirEvent in subFileEvents)
+        foreach (var childFileEvent in subFileEvents)
         {
-            var childEvent = childDirEvent;
+            var childEvent = childFileEvent;
             PrepareEventPlaceholderIdentity(ref childEvent);
             allEvents.Insert(eventIndex, childEvent);
             eventIndex++;

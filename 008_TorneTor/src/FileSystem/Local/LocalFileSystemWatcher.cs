@@ -218,8 +218,7 @@ public sealed class LocalFileSystemWatcher : ILocalFileSystemWatcher, IDisposabl
         FileSystemEventArgs rawEvent,
         EFileSystemEventTarget target)
     {
-        var evt = FileSystemEvent.FromEventArgs(rawEvent, target);
-        BufferEvent(evt);
+        BufferEvent(FileSystemEvent.FromEventArgs(rawEvent, target));
     }
 
     private void BufferEvent(FileSystemEvent fsEvent)

@@ -28,7 +28,7 @@ public class FileSystemLockResource : IFileSystemLockResource
 
     public bool IsAnyChildEntryLockedForMoveOrRename(RegistryEntry entry)
     {
-        return TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRenameAsync(entry);
+        return TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRename(entry);
     }
 
     public bool IsLockedForAttributeRead(string path)

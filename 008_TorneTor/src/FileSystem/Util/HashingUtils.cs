@@ -26,8 +26,7 @@ namespace TorneTor.FileSystem.Util
             {
                 var hashBytes = await sha1.ComputeHashAsync(fileStream, cToken);
                 // Produces 40 uppercase hex characters for SHA-1's 20 bytes.
-                string hashString = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
-                return hashString;
+                return BitConverter.ToString(hashBytes).Replace("-", string.Empty);
             }
             catch (ObjectDisposedException e)
             {

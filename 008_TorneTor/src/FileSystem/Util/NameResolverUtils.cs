@@ -243,8 +243,8 @@ namespace TorneTor.FileSystem.Util
 
             // This takes the source path rather than the destination, so the remainder is what the
             // source name holds beyond srcNameNoSuffix.
-            var dstExtWithoutSuffix = Path.GetFileNameWithoutExtension(srcPathSpan);
-            var removedSubStr = dstExtWithoutSuffix[srcNameSpan.Length..];
+            var srcNameWithoutExtension = Path.GetFileNameWithoutExtension(srcPathSpan);
+            var removedSubStr = srcNameWithoutExtension[srcNameSpan.Length..];
             if (removedSubStr.IsEmpty || removedSubStr.IsWhiteSpace())
                 return false; // only back-end attempt counter removed
             return true;

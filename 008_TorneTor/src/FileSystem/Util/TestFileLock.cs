@@ -85,19 +85,19 @@ public sealed class TestFileLock
     {
         path = DataPathUtils.EnsureIsAbsolutePath(path);
         // Sharing read and write means this only fails when another handle denies reading.
-        var writeTestFileLock = new TestFileLock(path, FileAccess.GENERIC_READ, FileShare.ReadWrite);
-        writeTestFileLock.Test();
+        var readTestFileLock = new TestFileLock(path, FileAccess.GENERIC_READ, FileShare.ReadWrite);
+        readTestFileLock.Test();
 
-        return writeTestFileLock.LockFailed;
+        return readTestFileLock.LockFailed;
     }
 
     public static bool IsFileLockedForReadData(string path)
     {
         path = DataPathUtils.EnsureIsAbsolutePath(path);
-        var writeTestFileLock = new TestFileLock(path, FileAccess.FILE_READ_DATA, FileShare.Read);
-        writeTestFileLock.Test();
+        var readTestFileLock = new TestFileLock(path, FileAccess.FILE_READ_DATA, FileShare.Read);
+        readTestFileLock.Test();
 
-        return writeTestFileLock.LockFailed;
+        return readTestFileLock.LockFailed;
     }
 
     public static bool IsEntryLockedForRead(RegistryEntry entry)
@@ -186,10 +186,10 @@ public sealed class TestFileLock
     public static bool IsLockedForAttributeWrite(string path)
     {
         path = DataPathUtils.EnsureIsAbsolutePath(path);
-        var readTestFileLock = new TestFileLock(path, FileAccess.FILE_WRITE_ATTRIBUTES, FileShare.Read);
-        readTestFileLock.Test();
+        var attributeWriteTestFileLock = new TestFileLock(path, FileAccess.FILE_WRITE_ATTRIBUTES, FileShare.Read);
+        attributeWriteTestFileLock.Test();
 
-        return readTestFileLock.LockFailed;
+        return attributeWriteTestFileLock.LockFailed;
     }
 
     public static bool IsFileLockedForMoveOrRename(string path)

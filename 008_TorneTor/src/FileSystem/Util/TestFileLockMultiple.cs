@@ -6,12 +6,12 @@ namespace TorneTor.FileSystem.Util;
 
 public sealed class TestFileLockMultiple
 {
-    public static bool IsAnyChildEntryLockedForDeleteAsync(RegistryEntry entry)
+    public static bool IsAnyChildEntryLockedForDelete(RegistryEntry entry)
     {
         return TestLockForAllChildrenOf(entry, TestFileLock.IsFileLockedForDelete, TestFileLock.IsDirectoryLockedForDelete);
     }
 
-    public static bool IsAnyChildEntryLockedForMoveOrRenameAsync(RegistryEntry entry)
+    public static bool IsAnyChildEntryLockedForMoveOrRename(RegistryEntry entry)
     {
         return TestLockForAllChildrenOf(entry, TestFileLock.IsFileLockedForMoveOrRename, TestFileLock.IsDirectoryLockedForMoveOrRename);
     }

@@ -273,8 +273,8 @@ public static class RegistryEntryExtensions
             if (!isDirty && num > 10)
             {
                 // With no space, IndexOf returns -1 and the name without its extension is kept.
-                var fileNameValue = filename.IndexOf(' ');
-                var first = fileNameValue < 0 ? filename[..^extension.Length] : filename[..fileNameValue];
+                var firstSpaceIndex = filename.IndexOf(' ');
+                var first = firstSpaceIndex < 0 ? filename[..^extension.Length] : filename[..firstSpaceIndex];
 
                 return string.Concat(first, $" ({num})", extension);
             }
@@ -285,8 +285,8 @@ public static class RegistryEntryExtensions
         {
             if (!isDirty && num > 10)
             {
-                var fileNameValue = filename.IndexOf(' ');
-                var first = fileNameValue < 0 ? filename : filename[..fileNameValue];
+                var firstSpaceIndex = filename.IndexOf(' ');
+                var first = firstSpaceIndex < 0 ? filename : filename[..firstSpaceIndex];
 
                 return $"{first} ({num})";
             }

@@ -14,7 +14,6 @@ public static class PropertyChangeTrackerExtensions
         // gives "F = (F & ~4) | 1", which leaves the other bits untouched.
         fields.AddRange(
             self.FlagsChanges.Select(o => $"{o.Key} = ({o.Key} & ~{o.Value.BitsRemoved}) | {o.Value.BitsAdded}"));
-        var fieldsArray = fields.ToArray();
-        return string.Join(", ", fieldsArray);
+        return string.Join(", ", fields);
     }
 }

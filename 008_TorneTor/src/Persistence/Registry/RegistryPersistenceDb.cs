@@ -62,7 +62,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     {
         // Fills a missing Id or EntityId before binding, so both are never NULL in the row.
         PrepareRegistryInsert(registry);
-        await NonQueryAsync("INSERT INTO Registry VALUES ( @Id, @BackendId, @EntityId, @Version, @FileName, @DisplayName, @CollectionId, @PrevCollectionId, @PrevFolderId, @ParentId, @FileType, @ChangeType, @Checksum, @Status, @LastModified, @IconOverlayStatus, @UserId, @FilePath, @VersionDate, @UploadDate, @AccessDate, @FileSize, @Right, @RightShareType, @RightTargetId)", (object)registry, cToken);
+        await NonQueryAsync("INSERT INTO Registry VALUES ( @Id, @BackendId, @EntityId, @Version, @FileName, @DisplayName, @CollectionId, @PrevCollectionId, @PrevFolderId, @ParentId, @FileType, @ChangeType, @Checksum, @Status, @LastModified, @IconOverlayStatus, @UserId, @FilePath, @VersionDate, @UploadDate, @AccessDate, @FileSize, @Right, @RightShareType, @RightTargetId)", registry, cToken);
         // Tracking is switched on for the passed entry, so its later changes are recorded.
         registry.ActivateChangeTracking();
     }
@@ -74,7 +74,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
     public async Task InsertEntryAsync(RegistryEntry registry, CancellationToken cToken)
     {
         PrepareRegistryInsert(registry);
-        await NonQueryAsync("INSERT OR REPLACE INTO Registry VALUES ( @Id, @BackendId, @EntityId, @Version, @FileName, @DisplayName, @CollectionId, @PrevCollectionId, @PrevFolderId, @ParentId, @FileType, @ChangeType, @Checksum, @Status, @LastModified, @IconOverlayStatus, @UserId, @FilePath, @VersionDate, @UploadDate, @AccessDate, @FileSize, @Right, @RightShareType, @RightTargetId)", (object)registry, cToken);
+        await NonQueryAsync("INSERT OR REPLACE INTO Registry VALUES ( @Id, @BackendId, @EntityId, @Version, @FileName, @DisplayName, @CollectionId, @PrevCollectionId, @PrevFolderId, @ParentId, @FileType, @ChangeType, @Checksum, @Status, @LastModified, @IconOverlayStatus, @UserId, @FilePath, @VersionDate, @UploadDate, @AccessDate, @FileSize, @Right, @RightShareType, @RightTargetId)", registry, cToken);
         registry.ActivateChangeTracking();
     }
 
@@ -103,7 +103,7 @@ public class RegistryPersistenceDb : SQLitePersistence, IRegistryPersistence, IR
         // Only the changed columns are written. Tracking is reset after the write, even when no
         // row matched.
         var sql = $"UPDATE {REGISTRY_TABLE_NAME} SET {registry.CreateSqlUpdateFields()} WHERE Id=@Id";
-        var affected = await NonQueryAsync(sql, (object)registry, cToken);
+        var affected = await NonQueryAsync(sql, registry, cToken);
         registry.ResetChanges();
         return affected > 0;
     }

@@ -114,7 +114,7 @@ public class TimelinePersistenceDb : SQLitePersistence, ITimelinePersistence
                 entry.Type,
                 Status = TimelineEntryStatus.NEW,
                 CreationDate = entry.CreationDate.EnsureUTC(),
-                Details = JsonSerializer.Serialize((Dictionary<string, object>)entry.Details)
+                Details = JsonSerializer.Serialize(entry.Details)
             },
             cToken);
         }
@@ -247,8 +247,8 @@ public class TimelinePersistenceDb : SQLitePersistence, ITimelinePersistence
     /// <summary>
     /// Converts to UTC first, so callers may pass local times. Precision is whole seconds.
     /// </summary>
-    private static string ToSqlDateString(DateTime startDate)
+    private static string ToSqlDateString(DateTime date)
     {
-        return startDate.EnsureUTC().ToString("yyyy-MM-dd HH:mm:ss");
+        return date.EnsureUTC().ToString("yyyy-MM-dd HH:mm:ss");
     }
 }

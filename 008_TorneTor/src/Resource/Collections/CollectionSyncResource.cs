@@ -203,7 +203,7 @@ namespace TorneTor.Resource.Collections
             // that is being deleted.
             TaskManagementUtil.CancelRegistryId(collectionEntry.Id);
 
-            if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRenameAsync(collectionEntry))
+            if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRename(collectionEntry))
                 throw new TemporaryException("A file within collection " + collectionEntry.LogName + " is currently locked.");
 
             // Shared folders are moved to the tenant and the collection folder is deleted in one
@@ -239,7 +239,7 @@ namespace TorneTor.Resource.Collections
         {
             TaskManagementUtil.CancelRegistryId(collectionEntry.Id);
 
-            if (TestFileLockMultiple.IsAnyChildEntryLockedForDeleteAsync(collectionEntry))
+            if (TestFileLockMultiple.IsAnyChildEntryLockedForDelete(collectionEntry))
                 throw new TemporaryException("Collection '" + collectionEntry.LogName +
                                              "' cannot be deleted as one or more files inside the collection are currently locked.");
 

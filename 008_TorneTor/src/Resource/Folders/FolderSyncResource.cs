@@ -854,7 +854,7 @@ namespace TorneTor.Resource.Folders
 
             // If any child is locked, the delete is abandoned as temporary, before any child is
             // checked for local changes.
-            if (TestFileLockMultiple.IsAnyChildEntryLockedForDeleteAsync(folderEntry))
+            if (TestFileLockMultiple.IsAnyChildEntryLockedForDelete(folderEntry))
             {
                 throw new TemporaryException("Could not get handle on file to delete");
             }

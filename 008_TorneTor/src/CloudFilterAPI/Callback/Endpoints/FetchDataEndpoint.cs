@@ -297,9 +297,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
                     // requiredLength minus totalCountLoop. The second cap only counts bytes within
                     // the current block, not bytes already sent in earlier blocks.
                     var bytesToRead = (int)Math.Min(buffer.Length - totalCountLoop, requiredLength - totalCountLoop);
-                    var readOffset = totalCountLoop;
-
-                    int count = await downloadRequest.DataStream.ReadAsync(buffer, readOffset, bytesToRead, cToken); // totalCountLoop = startIndex in buffer
+                    int count = await downloadRequest.DataStream.ReadAsync(buffer, totalCountLoop, bytesToRead, cToken); // totalCountLoop = startIndex in buffer
                     totalCountLoop += count;
                     // A 0-byte read means the stream has ended. Leaving here keeps an empty or
                     // short stream from spinning forever, and whatever was already read still gets
@@ -338,19 +336,19 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
                 // Progress is reported as totalCount out of requiredLength. totalCount already
                 // includes this block, so progress is reported before the block itself is
                 // transferred.
-                var transferResult = CfReportProviderProgress(Context.CallbackInfo.ConnectionKey, Context.CallbackInfo.TransferKey, requiredLength, totalCount);
-                if (transferResult.Failed)
+                var progressResult = CfReportProviderProgress(Context.CallbackInfo.ConnectionKey, Context.CallbackInfo.TransferKey, requiredLength, totalCount);
+                if (progressResult.Failed)
                 {
-                    return HandleTransferFailureHResult(transferResult, entry);
+                    return HandleTransferFailureHResult(progressResult, entry);
                 }
 
                 // Each transfer uses the current offset and exactly totalCountLoop bytes. offset
                 // only moves forward after a successful transfer, so the next block starts right
                 // after this one.
-                var transferResult2 = ExecuteCfOperation(opInfo, ref transferData);
-                if (transferResult2.Failed)
+                var transferResult = ExecuteCfOperation(opInfo, ref transferData);
+                if (transferResult.Failed)
                 {
-                    return HandleTransferFailureHResult(transferResult2, entry);
+                    return HandleTransferFailureHResult(transferResult, entry);
                 }
 
                 offset += totalCountLoop;
@@ -371,8 +369,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
 
         private OpResult RestartHydrationWithNewFileSize(long newFileSize)
         {
-            CF_OPERATION_TYPE opType = CF_OPERATION_TYPE.CF_OPERATION_TYPE_RESTART_HYDRATION;
-            CF_OPERATION_INFO opInfo = CFHelper.MakeOpInfo(opType, Context.CallbackInfo);
+            CF_OPERATION_INFO opInfo = CFHelper.MakeOpInfo(CF_OPERATION_TYPE.CF_OPERATION_TYPE_RESTART_HYDRATION, Context.CallbackInfo);
 
             // Only FileSize is set. The other metadata fields keep their default values.
             CF_FS_METADATA newMetadata = new CF_FS_METADATA

@@ -123,9 +123,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
         protected override async Task<OpResult> InvokeEndpointAsync(CancellationToken cToken)
         {
             Logger.Info($"OnFetchPlaceholders by \"{ProcessInfo.ImagePath}\"(\"{ProcessInfo.CommandLine}\") ProcID: {ProcessInfo.ProcessId} Directory: \"{Obfuscator.Path(FullPath)}\" Thread: {Environment.CurrentManagedThreadId} Session: {ProcessInfo.SessionId} Flags: {Context.CallbackParams.FetchPlaceholders.Flags} Pattern: \"{ObfuscatePattern(Context.CallbackParams.FetchPlaceholders.Pattern)}\" {CFHelper.DescribeRequest(Context.CallbackInfo)}");
-            // The method returns true when the user count is zero, despite its name, so this
-            // branch runs when no user is logged in.
-            if (await AreAnyUsersLoggedInAsync(cToken))
+            if (await AreNoUsersLoggedInAsync(cToken))
             {
                 return HandleNoUserLoggedInOnFetch();
             }
@@ -280,7 +278,7 @@ namespace TorneTor.CloudFilterAPI.Callback.Endpoints
             return (await _dbExecutor.InvokeAsync((IRegistryPersistence p, CancellationToken token) => p.LoadByParentIdAsync(entry.Id, token), cToken)).ToArray();
         }
 
-        private async Task<bool> AreAnyUsersLoggedInAsync(CancellationToken cToken)
+        private async Task<bool> AreNoUsersLoggedInAsync(CancellationToken cToken)
         {
             return await _dbExecutor.InvokeAsync((IUserPersistence p, CancellationToken token) => p.CountAsync(token), cToken) == 0;
         }

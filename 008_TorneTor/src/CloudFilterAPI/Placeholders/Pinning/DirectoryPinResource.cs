@@ -63,11 +63,11 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
 
             // Collects every directory visited, the root included, so the final status update
             // covers the whole subtree.
-            List<string> childDirectoryIds = new();
-            await CreateMissingPlaceholdersAsync(entry, childDirectoryIds, cToken);
+            List<string> visitedDirectoryIds = new();
+            await CreateMissingPlaceholdersAsync(entry, visitedDirectoryIds, cToken);
             // Runs only after every level succeeded; a failure or cancellation in the walk skips
             // it and leaves PinInProgress set on directories already visited.
-            await ConcludePinningOnDirectories(childDirectoryIds, cToken);
+            await ConcludePinningOnDirectories(visitedDirectoryIds, cToken);
         }
 
         /// <summary>
@@ -106,14 +106,14 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
         /// its child directories are queued behind the current level.
         /// </summary>
         private async Task CreateMissingPlaceholdersAsync(RegistryEntry entry,
-            IList<string> childDirectoryIds, CancellationToken cToken)
+            IList<string> visitedDirectoryIds, CancellationToken cToken)
         {
-            Queue<PinOperation> operationResult = new([new PinOperation(entry, this)]);
+            Queue<PinOperation> pendingOperations = new([new PinOperation(entry, this)]);
 
-            while (operationResult.TryDequeue(out var currentOp))
+            while (pendingOperations.TryDequeue(out var currentOp))
             {
                 cToken.ThrowIfCancellationRequested();
-                childDirectoryIds.Add(currentOp.Entry.Id);
+                visitedDirectoryIds.Add(currentOp.Entry.Id);
 
                 IEnumerable<PinOperation>? newPinOperations = await _fileUtils.PerformIOOpWithRetryAsync(
                     token => ProcessDirectoryPinOperationAsync(currentOp, entry, token), cToken);
@@ -123,7 +123,7 @@ namespace TorneTor.CloudFilterAPI.Placeholders.Pinning
                 if (newPinOperations == null) continue;
 
                 foreach (PinOperation operation in newPinOperations)
-                    operationResult.Enqueue(operation);
+                    pendingOperations.Enqueue(operation);
             }
         }
 

@@ -77,17 +77,17 @@ namespace TorneTor.Persistence.Db.Update
         /// </summary>
         public void ValidateUpdateTypes(long currentVersion, long targetVersion, IEnumerable<Type> types)
         {
-            long IdealScript = currentVersion;
+            long expectedVersion = currentVersion;
 
             foreach (var type in types)
             {
                 var scriptVersion = GetSequenceNumber(type);
-                if (scriptVersion != IdealScript + 1)
+                if (scriptVersion != expectedVersion + 1)
                 {
                     throw new OutOfOrderUpdateException(type.Name + " has out of order sequence number");
                 }
 
-                IdealScript = scriptVersion;
+                expectedVersion = scriptVersion;
 
                 if (!typeof(DbUpdate).IsAssignableFrom(type))
                 {
@@ -95,9 +95,9 @@ namespace TorneTor.Persistence.Db.Update
                 }
             }
 
-            // With no scripts, IdealScript stays at currentVersion, so this check passes only when
+            // With no scripts, expectedVersion stays at currentVersion, so this check passes only when
             // current already equals target.
-            if (IdealScript != targetVersion)
+            if (expectedVersion != targetVersion)
             {
                 throw new UnsupportedDatabaseVersionException($"Cannot find an update path from {currentVersion} to {targetVersion}");
             }

@@ -343,7 +343,7 @@ namespace TorneTor.Persistence.Registry.Resource
         {
             // All children must be movable before anything changes, because the registry paths
             // below are rewritten and the directory is moved as one step.
-            if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRenameAsync(duplicate))
+            if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRename(duplicate))
             {
                 throw new TemporaryException("Cannot create unique file or folder names as a duplicate exists for " + duplicate.LogName + " but rename failed because the file or folder is locked.");
             }

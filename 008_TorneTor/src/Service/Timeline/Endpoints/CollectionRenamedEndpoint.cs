@@ -69,7 +69,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             {
                 // A locked child would make the directory move fail. TemporaryException marks the
                 // error as retryable.
-                if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRenameAsync(collectionRegistry))
+                if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRename(collectionRegistry))
                 {
                     throw new TemporaryException("Cannot rename collection because it or any of its children is currently in use.");
                 }
@@ -77,7 +77,7 @@ namespace TorneTor.Service.Timeline.Endpoints
                 // collection's old name. Once the rename frees that name, the sibling can be
                 // restored to its plain name, so its files must not be locked either.
                 var entryToDeuniquify = await _registryPersistenceResource.FindNameConflictingSiblingEntryAsync(_registryPersistence, collectionRegistry, cToken);
-                if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRenameAsync(entryToDeuniquify))
+                if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRename(entryToDeuniquify))
                 {
                     throw new TemporaryException($"Move or rename of collection would resolve a name conflict of conflict partner {entryToDeuniquify.LogName} but we cannot rename the collection as it is currently locked");
                 }

@@ -62,7 +62,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 			}
 
 			// Test for lock of any child file
-			if (TestFileLockMultiple.IsAnyChildEntryLockedForDeleteAsync(folderEntry))
+			if (TestFileLockMultiple.IsAnyChildEntryLockedForDelete(folderEntry))
 			{
 				// A TemporaryException signals that the event can be processed later; no files
 				// have been touched at this point.

@@ -110,7 +110,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 				return;
 			}
 
-			if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRenameAsync(folderEntry))
+			if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRename(folderEntry))
 			{
 				_logger.ErrorFormat("Not able to get exclusive handles for all affected files to be moved in folder: {0}", Obfuscator.Path(folderEntry.FilePath));
 				throw new TemporaryException("Not able to get exclusive handles for all affected files to be moved.");

@@ -76,7 +76,7 @@ namespace TorneTor.Service.Timeline.Endpoints
 			}
 
 			// Test for lock of any child file
-			if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRenameAsync(registryEntry))
+			if (TestFileLockMultiple.IsAnyChildEntryLockedForMoveOrRename(registryEntry))
 			{
 				_logger.ErrorFormat("Not able to get exclusive handles for all affected files to be renamed in folder: {0}", Obfuscator.Path(registryEntry.FilePath));
 				throw new TemporaryException("Not able to get exclusive handles for all affected files to be renamed.");

@@ -80,7 +80,7 @@ namespace TorneTor.Service.Timeline.Endpoints
             {
                 // A locked child would make the removal fail partway. A TemporaryException signals
                 // that the event should be processed again later.
-                if (TestFileLockMultiple.IsAnyChildEntryLockedForDeleteAsync(folderEntry))
+                if (TestFileLockMultiple.IsAnyChildEntryLockedForDelete(folderEntry))
                 {
                     throw new TemporaryException($"Un-share of folder {folderEntry.LogName} cannot be processed at this point because on or more containing files are locked.");
                 }
