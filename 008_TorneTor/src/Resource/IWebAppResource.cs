@@ -10,7 +10,7 @@ namespace TorneTor.Resource;
 /// </summary>
 public interface IWebAppResource
 {
-    Task<bool> OpenInWebAppAsync(RegistryEntry entryWrapper, CancellationToken cToken);
-    Task<bool> OpenInWebAppAsync(IEntryWrapper entryWrapper, CancellationToken cToken);
+    Task<bool> OpenInWebAppAsync(RegistryEntry entry, CancellationToken cToken);
+    Task<bool> OpenInWebAppAsync(IEntryWrapper entry, CancellationToken cToken);
     Task<bool> OpenTrashInWebAppAsync(string userId, CancellationToken cToken);
 }

@@ -96,11 +96,11 @@ public class OpenPlaceholderHandlesResource(
             LastOpenedAt = _timeResource.UtcNow
         };
 
-        if (_openFileHandles.TryGetValue(relativePath, out Dictionary<string, PlaceholderHandle>? oldHandle))
+        if (_openFileHandles.TryGetValue(relativePath, out Dictionary<string, PlaceholderHandle>? handlesByImage))
         {
-            if (oldHandle.TryGetValue(imageName, out PlaceholderHandle? existingHandle))
+            if (handlesByImage.TryGetValue(imageName, out PlaceholderHandle? existingHandle))
                 return existingHandle;
-            oldHandle.Add(imageName, newHandle);
+            handlesByImage.Add(imageName, newHandle);
         }
         else
             _openFileHandles.Add(relativePath, new() { { imageName, newHandle } });

@@ -211,11 +211,11 @@ public class RemoteDocumentPathResolver
 
     private async ValueTask<string?> FetchFolderNameFromRegistry(string folderId, CancellationToken cToken)
     {
-        var document = await _dbExecutor.InvokeAsync<IRegistryPersistence, RegistryEntry>(
+        var folderEntry = await _dbExecutor.InvokeAsync<IRegistryPersistence, RegistryEntry>(
                        (p, token) => p.LoadFirstByBackendIdAsync(folderId, token),
                        cToken);
 
-        return document?.DisplayName;
+        return folderEntry?.DisplayName;
     }
 
     private async ValueTask<string> FetchCollectionNameAsync(string collectionId, string userId, CancellationToken cToken)

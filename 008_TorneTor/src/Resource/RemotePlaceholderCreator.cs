@@ -245,9 +245,9 @@ namespace TorneTor.Resource
         var ancestorFolders = (await _foldersRestClient.GetFoldersAsync(FolderFetchParams.ByIdWithDefault(userId, folder.Path), cToken))
           .ToDictionary(o => o.Id, o => o);
 
-        foreach (var ancestorFolder in folder.Path)
+        foreach (var ancestorFolderId in folder.Path)
         {
-          remoteFoldersToCreate.Enqueue(ancestorFolders[ancestorFolder]);
+          remoteFoldersToCreate.Enqueue(ancestorFolders[ancestorFolderId]);
         }
       }
 
@@ -256,15 +256,15 @@ namespace TorneTor.Resource
       remoteFoldersToCreate.Enqueue(folder);
 
       RegistryEntry latestFolder = null;
-      string rootRegistryId = rootParentRegistryId;
+      string parentRegistryId = rootParentRegistryId;
       while (remoteFoldersToCreate.Count > 0)
       {
         var remoteFolder = remoteFoldersToCreate.Dequeue();
         // Each folder is synced under the registry id of the entry created just before it. The
         // first folder goes under the collection or the tenant.
-        latestFolder = await _folderSyncResource.SyncFolderAsync(remoteFolder, rootRegistryId, cToken);
+        latestFolder = await _folderSyncResource.SyncFolderAsync(remoteFolder, parentRegistryId, cToken);
         // A null result from the sync throws here, which aborts the remaining folders.
-        rootRegistryId = latestFolder.Id;
+        parentRegistryId = latestFolder.Id;
       }
 
       return latestFolder;

@@ -102,9 +102,9 @@ namespace TorneTor.Resource
     {
       if (folderToSync.Path != null)
       {
-        foreach (var path in Enumerable.Reverse(folderToSync.Path))
+        foreach (var folderId in Enumerable.Reverse(folderToSync.Path))
         {
-          var existingParent = await registryPersistence.LoadFolderByIdAsync(path, cToken);
+          var existingParent = await registryPersistence.LoadFolderByIdAsync(folderId, cToken);
           if (existingParent != null)
           {
             return existingParent;

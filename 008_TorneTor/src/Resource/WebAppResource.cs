@@ -99,10 +99,10 @@ namespace TorneTor.Resource
     /// Returns false when the user has no tenant; invalid input and unsupported types throw for the
     /// callers to report.
     /// </summary>
-    private async Task<bool> DoOpenWebAppAsync(string userId, string documentId, RegistryType registryType, CancellationToken cToken)
+    private async Task<bool> DoOpenWebAppAsync(string userId, string backendId, RegistryType registryType, CancellationToken cToken)
     {
       ArgumentException.ThrowIfNullOrWhiteSpace(userId);
-      ArgumentException.ThrowIfNullOrWhiteSpace(documentId);
+      ArgumentException.ThrowIfNullOrWhiteSpace(backendId);
       if (string.IsNullOrWhiteSpace(_distributorInfoResource.WebAppUrl))
       {
         throw new ArgumentException("No WebAppUrl has been configured.");
@@ -116,7 +116,7 @@ namespace TorneTor.Resource
 
       var urlFormat = GetUrlFormatForRegistryType(registryType);
 
-      _processUtils.OpenUrl(string.Format(urlFormat, _distributorInfoResource.WebAppUrl, tenant.BackendId, documentId));
+      _processUtils.OpenUrl(string.Format(urlFormat, _distributorInfoResource.WebAppUrl, tenant.BackendId, backendId));
       return true;
     }
 

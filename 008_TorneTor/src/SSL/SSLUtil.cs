@@ -6,10 +6,10 @@ namespace TorneTor.SSL;
 public class SSLUtil
 {
     /// <summary>
-    /// Despite its name, this checks policy errors only and does no key comparison; a null
+    /// Checks policy errors only and does no key comparison; a null
     /// certificate is rejected.
     /// </summary>
-    public static bool PinPublicKey(X509Certificate certificate, SslPolicyErrors sslPolicyErrors)
+    public static bool IsCertificateAcceptable(X509Certificate certificate, SslPolicyErrors sslPolicyErrors)
     {
         if (DisableCertificateValidation())
         {

@@ -201,11 +201,11 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
             // Only the executable name is compared. For example, "C:\Tools\app.exe" is matched as
             // "app.exe", without regard to case.
             string executableName = Path.GetFileName(processName);
-            string[] whitelistItems = Constants.UnownedDocumentDeletionProcessBlacklist.Split(';', StringSplitOptions.RemoveEmptyEntries);
+            string[] blacklistedProcessNames = Constants.UnownedDocumentDeletionProcessBlacklist.Split(';', StringSplitOptions.RemoveEmptyEntries);
             // A process that matches no name in the list is allowed straight away. Only listed
             // processes go on to the admin check. For example, with the list "a.exe;b.exe", a
             // deletion by "c.exe" returns Ok here.
-            if (whitelistItems.Length != 0 && whitelistItems.All(name => !executableName.Equals(name, StringComparison.OrdinalIgnoreCase)))
+            if (blacklistedProcessNames.Length != 0 && blacklistedProcessNames.All(name => !executableName.Equals(name, StringComparison.OrdinalIgnoreCase)))
             {
                 return PlaceholderOperationTestResult.PorOk;
             }
@@ -521,10 +521,10 @@ public sealed class PlaceholderOperationResource : IPlaceholderOperationResource
 
         // The result is not null when the user has any top-level shared folder with this entry's
         // backend id, which marks the entry itself as such a folder.
-        RegistryEntry tenant = await _dbExecutor.InvokeAsync<IRegistryPersistence, RegistryEntry>(
+        RegistryEntry topLevelSharedFolder = await _dbExecutor.InvokeAsync<IRegistryPersistence, RegistryEntry>(
             (p, token) => p.GetTopLevelSharedFoldersForUserAndBackendIdAsync(entry.UserId, entry.BackendId, token), cToken);
         
-        return tenant != null;
+        return topLevelSharedFolder != null;
     }
 
     private bool IsDirectoryPinning(RegistryEntry registryEntry)

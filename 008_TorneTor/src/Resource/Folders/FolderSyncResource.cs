@@ -711,8 +711,8 @@ namespace TorneTor.Resource.Folders
             }
 
             IEnumerable<RegistryEntry> folderEntries = await sharedFolders
-                .SelectAsync((folderId) =>
-                    registryPersistence.LoadFirstByBackendIdAndDirectoryPrefixAsync(folderId.Id, rootPath, cToken))
+                .SelectAsync((sharedFolder) =>
+                    registryPersistence.LoadFirstByBackendIdAndDirectoryPrefixAsync(sharedFolder.Id, rootPath, cToken))
                 .WhereAsync(o => o != null);
 
             // Every entry under rootPath loses Synced before the folders are

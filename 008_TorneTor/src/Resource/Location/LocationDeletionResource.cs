@@ -168,8 +168,8 @@ namespace TorneTor.Resource.Location
                 return orphanedFileChanges;
             }
 
-            var allFilesAndDirectories = _fileUtils.EnumerateFiles(directoryPath);
-            foreach (var file in allFilesAndDirectories)
+            var allFiles = _fileUtils.EnumerateFiles(directoryPath);
+            foreach (var file in allFiles)
             {
                 cToken.ThrowIfCancellationRequested();
 

@@ -143,7 +143,7 @@ namespace TorneTor.Resource.Persistence
                 return Task.CompletedTask;
             }
 
-            if (ValidateExistingDbFileAsync(dbFile))
+            if (ValidateExistingDbFile(dbFile))
             {
                 return PerformHealthCheckAndUpdateAsync(dbFile, cToken);
             }
@@ -159,7 +159,7 @@ namespace TorneTor.Resource.Persistence
             }
         }
 
-        private bool ValidateExistingDbFileAsync(string dbFilePath)
+        private bool ValidateExistingDbFile(string dbFilePath)
         {
             if (!SqliteDbUtils.HasValidSqliteFormatHeader(dbFilePath))
             {

@@ -33,10 +33,10 @@ namespace TorneTor.Resource.Revert
             ArgumentNullException.ThrowIfNull(entry, nameof(entry));
             // Directory of the document's current path, e.g. "C:\Sync\B\doc.txt" gives
             // "C:\Sync\B"; the file is moved away from this folder.
-            var previousPath = System.IO.Path.GetDirectoryName(entry.FilePath);
+            var currentParentPath = System.IO.Path.GetDirectoryName(entry.FilePath);
             // Loaded before the revert, because afterwards the entry no longer points at this
             // folder.
-            var currentParent = await _registryPersistence.LoadByFilePathAsync(previousPath, cToken);
+            var currentParent = await _registryPersistence.LoadByFilePathAsync(currentParentPath, cToken);
 
             if (!await _revertMoveResource.RevertMoveAsync(entry, cToken))
             {

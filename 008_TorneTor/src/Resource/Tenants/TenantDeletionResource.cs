@@ -161,18 +161,18 @@ public class TenantDeletionResource : ITenantDeletionResource
             {
                 // Entry does not exist immediately consider it as a conflict.
                 // This happens if the client is shutdown before all files could be synced with the server.
-                var enginePath = Obfuscator.Path(filePath);
-                _logger.Debug($"No entry found for file or directory '{enginePath}'. Treating it as un-synced.");
+                var obfuscatedPath = Obfuscator.Path(filePath);
+                _logger.Debug($"No entry found for file or directory '{obfuscatedPath}'. Treating it as un-synced.");
                 orphanedFileChanges.Add(filePath);
             }
             else
             {
                 if (entry.IsLocalChange)
                 {
-                    var enginePath = Obfuscator.Path(filePath);
+                    var obfuscatedPath = Obfuscator.Path(filePath);
                     var changeType = string.Join(",", entry.ChangeType.GetFlags());
                     var status = string.Join(",", entry.Status.GetFlags());
-                    _logger.Debug($"File or directory '{enginePath}' (ChangeType: {changeType}, Status: {status}, Checksum: {entry.Checksum}) was changed. Treating it as un-synced.");
+                    _logger.Debug($"File or directory '{obfuscatedPath}' (ChangeType: {changeType}, Status: {status}, Checksum: {entry.Checksum}) was changed. Treating it as un-synced.");
                     orphanedFileChanges.Add(filePath);
                 }
             }

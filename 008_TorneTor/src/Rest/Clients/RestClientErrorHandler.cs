@@ -107,13 +107,13 @@ public class RestClientErrorHandler : IRestClientErrorHandler
         // naming the stored user's id.
         if (result.StatusCode == HttpStatusCode.Forbidden)
         {
-            bool isCode200 = IsCode200(result);
-            if (isCode200)
+            bool isGuestError = IsCode200(result);
+            if (isGuestError)
             {
-                isCode200 = await IsGuestRoleErrorMessageAsync(result, cToken);
+                isGuestError = await IsGuestRoleErrorMessageAsync(result, cToken);
             }
 
-            return isCode200;
+            return isGuestError;
         }
 
         return false;

@@ -50,7 +50,7 @@ namespace TorneTor.Service.Cleanup
                 while (_cleanupQueue.TryPeek(out string queuedPath))
                 {
                     cToken.ThrowIfCancellationRequested();
-                    if (TryCleanupPathAsync(queuedPath, cToken))
+                    if (TryCleanupPath(queuedPath, cToken))
                     {
                         _cleanupQueue.TryDequeue(out var _);
                     }
@@ -71,7 +71,7 @@ namespace TorneTor.Service.Cleanup
             return Task.FromResult(BackgroundServiceContext.Default);
         }
 
-        private bool TryCleanupPathAsync(string cleanupPath, CancellationToken cToken)
+        private bool TryCleanupPath(string cleanupPath, CancellationToken cToken)
         {
             try
             {

@@ -29,10 +29,10 @@ namespace TorneTor.Service.FileSystem
         }
 
         /// <summary>
-        /// Despite the name, this returns the earliest added match. An unknown target returns
+        /// Returns the earliest added match. An unknown target returns
         /// default.
         /// </summary>
-        public FileSystemEvent LastMatchingPaths(FileSystemEvent fsEvent)
+        public FileSystemEvent FirstMatchingPaths(FileSystemEvent fsEvent)
         {
             if (!_events.TryGetValue(fsEvent.Target, out var value))
             {

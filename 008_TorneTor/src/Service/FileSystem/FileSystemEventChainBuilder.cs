@@ -82,7 +82,7 @@ public class FileSystemEventChainBuilder
             {
                 // A rename whose paths match an earlier deletion drops that deletion from its
                 // chain, so the restored file is not deleted remotely.
-                var matchingDeletionEvent = processedDeleteEvents.LastMatchingPaths(fsEvent);
+                var matchingDeletionEvent = processedDeleteEvents.FirstMatchingPaths(fsEvent);
                 if (matchingDeletionEvent.IsValid)
                 {
                     // Remove the deletion, file is being restored
@@ -243,10 +243,10 @@ public class FileSystemEventChainBuilder
         //                    +--------+   +--------+     | When <--
         //                                                | xyz.lock is
         //                                                | renamed to
-        // Chain 3:           +--------+   +--------+    | prj.wsdoc
+        // Chain 3:           +--------+   +--------+    | prj.docx
         //                    | Delete |   | Create |    |
         // +-----------+      +--------+   +--------+    |
-        // | prj.wsdoc | ----------------------------|
+        // | prj.docx | ----------------------------|
         // +-----------+                                 |
         //           |                                  <=|
         //           |
@@ -295,34 +295,34 @@ public class FileSystemEventChainBuilder
     /// </summary>
     private FileSystemEvent? DetectMultipleCreationsAtDifferentPathsToRename(FileSystemEvent fsEvent, FileSystemEventCache processedCreationEvents, FileSystemEventCache processedDeleteEvents)
     {
-        var lastUnprocessedCreationEventWithSameNameDifferentPath = processedCreationEvents.FirstWithSameNameButDifferentPath(fsEvent);
-        if (!lastUnprocessedCreationEventWithSameNameDifferentPath.IsValid)
+        var earlierCreationWithSameName = processedCreationEvents.FirstWithSameNameButDifferentPath(fsEvent);
+        if (!earlierCreationWithSameName.IsValid)
         {
             return null;
         }
 
         // Validate, whether the deletion event already processed is part of a rename already
-        var lastProcessedDeletionEventWithSameNameDifferentPath = processedDeleteEvents.FirstWithSameNameButDifferentPath(lastUnprocessedCreationEventWithSameNameDifferentPath);
-        if (!lastProcessedDeletionEventWithSameNameDifferentPath.IsValid)
+        var deletionWithSameName = processedDeleteEvents.FirstWithSameNameButDifferentPath(earlierCreationWithSameName);
+        if (!deletionWithSameName.IsValid)
         {
             return null;
         }
 
         // Only rename via explorer is supported by Cloud Filter API!
         ReplaceChainedEvent(
-            lastUnprocessedCreationEventWithSameNameDifferentPath.Name,
-            lastUnprocessedCreationEventWithSameNameDifferentPath.Target,
-            lastUnprocessedCreationEventWithSameNameDifferentPath,
+            earlierCreationWithSameName.Name,
+            earlierCreationWithSameName.Target,
+            earlierCreationWithSameName,
             new FileSystemEvent(
                 FileSystemEventType.RENAMED,
-                lastUnprocessedCreationEventWithSameNameDifferentPath.Path,
+                earlierCreationWithSameName.Path,
                 fsEvent.Path,
                 fsEvent.Target,
                 fsEvent.PlaceholderId,
                 fsEvent.EventTime
             )
         );
-        return lastUnprocessedCreationEventWithSameNameDifferentPath;
+        return earlierCreationWithSameName;
     }
 
     /// <summary>
@@ -445,44 +445,43 @@ public class FileSystemEventChainBuilder
         }
     }
 
-    // #PLAIN-5742
     // This should prevent unneeded downloads during save-by-replace scenarios
     /*
      * When editors like Microsoft Word save a document, for each saving operation, 
      *  a new temporary file is created (.tmp), and the data is written to it:
-     * C:\Root\~$prj.wsdoc.BAK -> CREATED
-     * C:\Root\prj.wsdoc.tmp -> CREATED
-     * C:\Root\prj.wsdoc.tmp -> CHANGED
+     * C:\Root\~$prj.docx.BAK -> CREATED
+     * C:\Root\prj.docx.tmp -> CREATED
+     * C:\Root\prj.docx.tmp -> CHANGED
      * 
      * The original document is renamed to match a certain naming convention. It can either 
      *  have the .bak file extension appended or the original name becomes modified.
      * Additionally, the original file gets renamed a second time to ensure uniqueness, since 
      *  several .bak files are possible. 
-     * C:\Root\prj.wsdoc -> RENAMED (new name prj.wsdoc.bak) 
-     * C:\Root\prj.wsdoc.bak -> RENAMED (new name prj.wsdoc.001.bak)
+     * C:\Root\prj.docx -> RENAMED (new name prj.docx.bak) 
+     * C:\Root\prj.docx.bak -> RENAMED (new name prj.docx.001.bak)
      
      * The new document inherits the name of the original document and replaces it:
-     * C:\Root\prj.wsdoc.tmp -> RENAMED (new name prj.wsdoc)
+     * C:\Root\prj.docx.tmp -> RENAMED (new name prj.docx)
      */
     // FileSystemEventChain builds
     //
     // +------------+  +-------------------+  +--------------------+  +-----------+
-    // | prj.wsdoc  |  | prj.wsdoc -> bak  |  | prj.wsdoc.bak|     |  | prj.wsdoc |
+    // | prj.docx  |  | prj.docx -> bak  |  | prj.docx.bak|     |  | prj.docx |
     // +------------+  +-------------------+  +---------------+----+  +-----------+
     //      DELETED            RENAMED           RENAMED        |
     //                                                          |  +---------------------+
-    //                                                          +->| prj.wsdoc.001.bak  |
+    //                                                          +->| prj.docx.001.bak  |
     //                                                             +---------------------+
     //
     // +-------------+   +-----------+   +-----------+   +-----------+  +-----------+
-    // | prj.wsdoc.tmp |---| prj.wsdoc |---| prj.wsdoc |---| prj.wsdoc |--| prj.wsdoc |
+    // | prj.docx.tmp |---| prj.docx |---| prj.docx |---| prj.docx |--| prj.docx |
     // +-------------+   +-----------+   +-----------+   +-----------+  +-----------+
     //       CREATED          DELETED        CREATED       RENAMED       RENAMED
     //
     // The logic doesn't look for TMP suffix. The TMP could be any other suffix as
     // well. It's detected as CHANGED chain. The elements are joined with each other
     // if they match somehow. In this case a RENAMED event of the bak file extension
-    // joins the DELETED event due to the common 'wsdoc' relationship.
+    // joins the DELETED event due to the common 'docx' relationship.
     private void DetectAndHandleAtomicSaveByReplace()
     {
         // ToList takes a snapshot because ReplaceChain and RemoveChain change the dictionary while

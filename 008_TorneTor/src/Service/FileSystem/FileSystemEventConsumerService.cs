@@ -82,7 +82,7 @@ public class FileSystemEventConsumerService : ServiceComponent, IFileSystemEvent
         await _fsBufferService.FlushNowAsync(cToken);
 
         var pendingFsEvents = (await _eventPersistence.GetPendingEventsAsync(cToken)).ToArray();
-        if (!ShouldProcessNextEventBatchAsync(pendingFsEvents))
+        if (!ShouldProcessNextEventBatch(pendingFsEvents))
         {
             return;
         }
@@ -136,7 +136,7 @@ public class FileSystemEventConsumerService : ServiceComponent, IFileSystemEvent
     /// FileSystemEventProcessingDelay old, so bursts such as save-by-replace arrive complete. This
     /// assumes the pending events are ordered oldest first.
     /// </summary>
-    private bool ShouldProcessNextEventBatchAsync(IEnumerable<FileSystemEvent> pendingEvents)
+    private bool ShouldProcessNextEventBatch(IEnumerable<FileSystemEvent> pendingEvents)
     {
         // No pending events, nothing to do
         if (!pendingEvents.Any() || _fsBufferService.IsBusy)

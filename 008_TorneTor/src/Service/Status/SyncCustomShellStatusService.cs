@@ -23,7 +23,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Vanara.Extensions;
-using Indentification = TorneTor.Model.Registry.IconStatus;
 using RegistryState = TorneTor.Model.Registry.RegistryStatus;
 
 namespace TorneTor.Service.Status
@@ -42,12 +41,12 @@ namespace TorneTor.Service.Status
         private static readonly TimeSpan _iconRefreshInterval = TimeSpan.FromSeconds(10);
         private static readonly IconStatus[] _nonInheritedIconStates =
         [
-            Indentification.ERROR,
-            Indentification.ARCHIVED,
-            Indentification.AUDITED,
-            Indentification.SYNC,
-            Indentification.SHARED,
-            Indentification.EXTERNAL_LINK
+            IconStatus.ERROR,
+            IconStatus.ARCHIVED,
+            IconStatus.AUDITED,
+            IconStatus.SYNC,
+            IconStatus.SHARED,
+            IconStatus.EXTERNAL_LINK
         ];
 
         private readonly IResolutionRoot _resolutionRoot;
@@ -174,8 +173,8 @@ namespace TorneTor.Service.Status
             CancellationToken cToken,
             [CallerMemberName] string source = "Unknown")
         {
-            var resolver = Utils.ResolverUtils.SafeGet<IRegistryPersistence>(_resolutionRoot);
-            var children = await resolver.LoadByFilePathPrefixAsync(parent.FilePath, cToken);
+            var registryPersistence = Utils.ResolverUtils.SafeGet<IRegistryPersistence>(_resolutionRoot);
+            var children = await registryPersistence.LoadByFilePathPrefixAsync(parent.FilePath, cToken);
             foreach (var child in children)
             {
                 _requestedRegistryIdsToUpdate.Add(child.Id);
@@ -191,8 +190,8 @@ namespace TorneTor.Service.Status
             CancellationToken cToken,
             [CallerMemberName] string source = "Unknown")
         {
-            var resolver = Utils.ResolverUtils.SafeGet<IRegistryPersistence>(_resolutionRoot);
-            var children = await resolver.LoadByParentIdAsync(parent.Id, cToken);
+            var registryPersistence = Utils.ResolverUtils.SafeGet<IRegistryPersistence>(_resolutionRoot);
+            var children = await registryPersistence.LoadByParentIdAsync(parent.Id, cToken);
             foreach (var child in children)
             {
                 _requestedRegistryIdsToUpdate.Add(child.Id);
@@ -534,13 +533,13 @@ namespace TorneTor.Service.Status
                             {
                                 // For a conflict, the name attached is the uploader of the current
                                 // document version.
-                                var lockingUserName = await FetchDocumentUploaderNameplate(registryEntry.UserId, registryEntry.BackendId, cToken);
+                                var uploaderName = await FetchDocumentUploaderNameplate(registryEntry.UserId, registryEntry.BackendId, cToken);
 
                                 // No context entry is added when no name could be found, so the
                                 // badge is shown without a user.
-                                if (!string.IsNullOrEmpty(lockingUserName))
+                                if (!string.IsNullOrEmpty(uploaderName))
                                 {
-                                    statusContext.Add(flag, [lockingUserName]);
+                                    statusContext.Add(flag, [uploaderName]);
                                 }
                                 break;
                             }
@@ -586,9 +585,9 @@ namespace TorneTor.Service.Status
                 return null;
             }
 
-            var lockingUser = await GetUserDataAsync(userId, dMeta.Uploader, cToken);
+            var uploader = await GetUserDataAsync(userId, dMeta.Uploader, cToken);
 
-            return lockingUser != null ? lockingUser.Nameplate : Messages.UsernameplateUnknown;
+            return uploader != null ? uploader.Nameplate : Messages.UsernameplateUnknown;
         }
 
         private async Task<DocumentFullMetadata> GetDocumentMetadataAsync(string userId, string documentId, CancellationToken cToken)

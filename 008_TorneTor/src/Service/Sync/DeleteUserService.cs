@@ -46,7 +46,7 @@ namespace TorneTor.Service.Sync
 
         protected override async Task DoWorkAsync(CancellationToken cToken)
         {
-            var unSyncableUsers = await LoadUnSyncableUserIdsAsync(cToken);
+            var unSyncableUsers = await LoadUnSyncableUsersAsync(cToken);
             if (!unSyncableUsers.Any())
             {
                 return;
@@ -100,7 +100,7 @@ namespace TorneTor.Service.Sync
             }
         }
 
-        private async Task<UserData[]> LoadUnSyncableUserIdsAsync(CancellationToken cToken)
+        private async Task<UserData[]> LoadUnSyncableUsersAsync(CancellationToken cToken)
         {
             try
             {

@@ -174,12 +174,12 @@ namespace TorneTor.Service.Transfer
         {
             // File was sent and meanwhile written to the collection's timeline. The collection was already updated
             // in the registry with status "Added", so that the cleanup occurs. Therefore we need to remove that entry.
-            string otherEntityEntityId = await _registryPersistence.GetEntityIdForBackendIdAsync(response.Id, [RegistryType.Document], cToken);
-            if (otherEntityEntityId != null)
+            string otherEntityId = await _registryPersistence.GetEntityIdForBackendIdAsync(response.Id, [RegistryType.Document], cToken);
+            if (otherEntityId != null)
             {
                 // Flags the timeline-added duplicate as ignored instead of deleting its row, which
                 // frees the backend ID for this entry.
-                await _registryPersistence.UpdateStatusByEntityIdAsync(otherEntityEntityId, RegistryStatus.NONE, RegistryStatus.IgnoredState, cToken);
+                await _registryPersistence.UpdateStatusByEntityIdAsync(otherEntityId, RegistryStatus.NONE, RegistryStatus.IgnoredState, cToken);
                 return true;
             }
             return false;
@@ -285,14 +285,14 @@ namespace TorneTor.Service.Transfer
             await registryPersistence.UpdateChangeTypeByIdAsync(context.RegistryId, changeTypesToRemove, RegistryChangeType.NONE, cToken);
             RegistryEntry collection = await registryPersistence.LoadCollectionByBackendIdAsync(context.Collection, cToken);
             // Zero adds no flag when the collection is unknown locally or not archived.
-            RegistryStatus additionalRemoveStatus = (collection?.IsStatusArchived ?? false) ? RegistryStatus.ARCHIVED : 0;
+            RegistryStatus additionalAddStatus = (collection?.IsStatusArchived ?? false) ? RegistryStatus.ARCHIVED : 0;
             string path = DataPathUtils.GetFullPath(context.FilePath);
-            FileInfo fNfo = new FileInfo(path);
+            FileInfo fileInfo = new FileInfo(path);
 
             await registryPersistence.UpdateStatusByIdAsync(context.RegistryId, RegistryStatus.UploadFailedState,
-                RegistryStatus.UploadedState | additionalRemoveStatus, cToken);
+                RegistryStatus.UploadedState | additionalAddStatus, cToken);
             // Timestamps and length are read from disk at conclusion, after the rehash.
-            await registryPersistence.UpdateMetadataAsync(context.RegistryId, fNfo.LastWriteTimeUtc, fNfo.CreationTimeUtc, fNfo.Length, cToken);
+            await registryPersistence.UpdateMetadataAsync(context.RegistryId, fileInfo.LastWriteTimeUtc, fileInfo.CreationTimeUtc, fileInfo.Length, cToken);
             _syncCustomShellStatusService.UpdateSyncStatusById(context.RegistryId, nameof(ConcludeUploadAsync));
         }
 

@@ -5,7 +5,7 @@ public interface IShellCommunicationServer
 	/// <summary>
 	/// Starts the IPC server that serves the shell context menu.
 	/// </summary>
-	Task StartAsync(string applicationName, CancellationToken cToken);
+	Task StartAsync(string pipeName, CancellationToken cToken);
 
 	void Stop();
 }

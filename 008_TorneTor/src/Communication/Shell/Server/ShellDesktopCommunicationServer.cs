@@ -24,12 +24,12 @@ public class ShellDesktopCommunicationServer : IShellCommunicationServer
 		_shellCommunicationService = shellCommunicationService;
 	}
 
-	public async Task StartAsync(string applicationName, CancellationToken cToken)
+	public async Task StartAsync(string pipeName, CancellationToken cToken)
 	{
 		WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
 		builder.WebHost.UseNamedPipes();
 		builder.WebHost.ConfigureKestrel(options =>
-			options.ListenNamedPipe(applicationName, listenOptions => listenOptions.Protocols = HttpProtocols.Http2));
+			options.ListenNamedPipe(pipeName, listenOptions => listenOptions.Protocols = HttpProtocols.Http2));
 		builder.Services.AddGrpc();
 		// The engine's own service instance is served, so the calls reach the engine's resources.
 		builder.Services.AddSingleton(typeof(ShellCommunication.ShellCommunicationBase), _shellCommunicationService);
@@ -38,7 +38,7 @@ public class ShellDesktopCommunicationServer : IShellCommunicationServer
 		_app.MapGrpcService<ShellCommunication.ShellCommunicationBase>();
 
 		await _app.StartAsync(cToken);
-		_logger.Info($"Shell communication server listening on pipe {applicationName}");
+		_logger.Info($"Shell communication server listening on pipe {pipeName}");
 	}
 
 	public void Stop()

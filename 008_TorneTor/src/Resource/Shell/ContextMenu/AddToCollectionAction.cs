@@ -167,9 +167,9 @@ namespace TorneTor.Resource.Shell.ContextMenu
         {
             var fullMetadata = await _documentRestClient.GetDocumentMetadataAsync(entry.UserId, entry.BackendId, cToken);
             // Missing folder metadata is treated as the document being in no folder.
-            var isInCenterFolder = fullMetadata.Folders?.Contains(folderId) ?? false;
+            var isAlreadyInSelectedFolder = fullMetadata.Folders?.Contains(folderId) ?? false;
 
-            if (isInCenterFolder)
+            if (isAlreadyInSelectedFolder)
             {
                 Logger.Warn($"Cannot add {entry.LogName} to folder '{folderId}' because it is already in the selected folder.");
                 return ExecutionResult.FAILED;

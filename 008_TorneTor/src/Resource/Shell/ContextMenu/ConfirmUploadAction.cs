@@ -28,9 +28,9 @@ namespace TorneTor.Resource.Shell.ContextMenu
 
         protected override async Task<ExecutionResult> ExecuteAsync(RegistryEntry entry, CancellationToken cToken)
         {
-            var documentCreated = await _confirmUploadResource.ConfirmUploadAsync(entry, cToken);
+            var uploadConfirmed = await _confirmUploadResource.ConfirmUploadAsync(entry, cToken);
             // When no document was created, the entry counts as failed.
-            return documentCreated ? ExecutionResult.OK : ExecutionResult.FAILED;
+            return uploadConfirmed ? ExecutionResult.OK : ExecutionResult.FAILED;
         }
 
         protected override Task<bool> TestAvailableForPayloadAsync(RegistryEntry entry, CancellationToken cToken)

@@ -68,16 +68,16 @@ namespace TorneTor.Service.FileSystem.Endpoints
                 return;
             }
 
-            var greEntry =
+            var entryWithPlaceholderIdentity =
                 await _placeholderResource.GetEntryForPathOrPlaceholderIdentityAsync(fsEvent.PlaceholderId,
                     relativePath, cToken);
             // If the placeholder identity now belongs to an entry at another path, the item still
             // exists elsewhere and deleting it here would drop a renamed item.
-            if (greEntry != null && !greEntry.FilePath.Equals(relativePath, StringComparison.OrdinalIgnoreCase))
+            if (entryWithPlaceholderIdentity != null && !entryWithPlaceholderIdentity.FilePath.Equals(relativePath, StringComparison.OrdinalIgnoreCase))
             {
                 _logger.InfoFormat(
                     "Detected deletion of placeholder at '{0}', but registry entry {1} with placeholders' identity exists at different path. This might be a rename and not a deletion. Ignoring event.",
-                    Obfuscator.Path(relativePath), greEntry.LogName);
+                    Obfuscator.Path(relativePath), entryWithPlaceholderIdentity.LogName);
                 return;
             }
 

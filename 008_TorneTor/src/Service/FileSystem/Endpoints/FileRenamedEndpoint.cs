@@ -216,8 +216,8 @@ namespace TorneTor.Service.FileSystem.Endpoints
         {
             try
             {
-                IPlaceholder newEntry = _placeholderUtils.FromPath(newPath);
-                return newEntry != null && newEntry.IsHydrated;
+                IPlaceholder placeholder = _placeholderUtils.FromPath(newPath);
+                return placeholder != null && placeholder.IsHydrated;
             }
             catch (Exception e)
             {

@@ -89,10 +89,10 @@ namespace TorneTor.Service.Timeline.Endpoints
         /// </summary>
         private async Task<RegistryEntry?> GetOrCreateCollectionEntry(string collectionId, UserData user, CancellationToken cToken)
         {
-            var remote = await _registryPersistence.LoadCollectionByBackendIdAsync(collectionId, cToken);
-            if (remote != null)
+            var collectionEntry = await _registryPersistence.LoadCollectionByBackendIdAsync(collectionId, cToken);
+            if (collectionEntry != null)
             {
-                return remote;
+                return collectionEntry;
             }
 
             return await _collectionSyncResource.SyncCollectionAsync(user, collectionId, cToken);

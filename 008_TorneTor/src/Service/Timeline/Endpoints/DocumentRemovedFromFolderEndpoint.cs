@@ -117,17 +117,17 @@ namespace TorneTor.Service.Timeline.Endpoints
                 return (null, null);
             }
 
-            var documentUri = await _registryPersistenceResource.FindEntryInRootBranchOfAsync(_registryPersistence, documentId, folderEntry, cToken);
+            var documentEntry = await _registryPersistenceResource.FindEntryInRootBranchOfAsync(_registryPersistence, documentId, folderEntry, cToken);
 
             // An entry without a parent is treated as not found, so it never goes down the move
             // path.
-            if (documentUri?.ParentId == null)
+            if (documentEntry?.ParentId == null)
             {
                 _logger.Debug($"Document '{documentId}' could not be removed from folder '{folderId}' as the document does not exist.");
                 return (folderEntry, null);
             }
 
-            return (folderEntry, documentUri);
+            return (folderEntry, documentEntry);
         }
 
         private async Task HandleDocumentNotExistsLocallyAsync(TimelineEntry entry, string userId, string documentId, string folderId, string collectionRegistryId, CancellationToken cToken)

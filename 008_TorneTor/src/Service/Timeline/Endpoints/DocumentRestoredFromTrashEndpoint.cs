@@ -48,16 +48,16 @@ namespace TorneTor.Service.Timeline.Endpoints
             {
                 foreach (var folderId in metadata.Folders)
                 {
-                    var remoteFolder = await _registryPersistence.LoadFolderByIdAsync(folderId, cToken);
-                    if (remoteFolder is not null)
+                    var folderEntry = await _registryPersistence.LoadFolderByIdAsync(folderId, cToken);
+                    if (folderEntry is not null)
                     {
-                        var entryAdded = await _documentResource.SyncDocumentAsync(remoteFolder.Id, metadata, cToken);
+                        var entryAdded = await _documentResource.SyncDocumentAsync(folderEntry.Id, metadata, cToken);
                         // A collection is only marked handled, and the event only raised, when the
                         // folder knows its collection. A folder with no collection id still gets
                         // the document but raises no event.
-                        if (remoteFolder.CollectionId != null)
+                        if (folderEntry.CollectionId != null)
                         {
-                            handledCollections.Add(remoteFolder.CollectionId);
+                            handledCollections.Add(folderEntry.CollectionId);
                             Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTimelineEvent(entryAdded, entry));
                         }
                     }
@@ -70,10 +70,10 @@ namespace TorneTor.Service.Timeline.Endpoints
                 // folder above are skipped.
                 foreach (var collectionId in metadata.Collections.Visible.Where(c => !handledCollections.Contains(c)))
                 {
-                    var remoteCollection = await _registryPersistence.LoadCollectionByBackendIdAsync(collectionId, cToken);
-                    if (remoteCollection is not null)
+                    var collectionEntry = await _registryPersistence.LoadCollectionByBackendIdAsync(collectionId, cToken);
+                    if (collectionEntry is not null)
                     {
-                        var entryAdded = await _documentResource.SyncDocumentAsync(remoteCollection.Id, metadata, cToken);
+                        var entryAdded = await _documentResource.SyncDocumentAsync(collectionEntry.Id, metadata, cToken);
                         Notifications.SyncEventOccurredAsync?.Invoke(SyncEvent.FromTimelineEvent(entryAdded, entry));
                     }
                 }
