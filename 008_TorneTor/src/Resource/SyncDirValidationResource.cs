@@ -53,7 +53,7 @@ namespace TorneTor.Resource
       
       // https://learn.microsoft.com/en-us/windows/win32/fileio/naming-a-file?redirectedfrom=MSDN#maximum-path-length-limitation
       // 260 excluding trailing nullbyte
-      if (path.Length > 260)
+      if (path.Length > DataPathUtils.MAX_PATH_LENGTH)
       {
         NotifyOrLog(
           string.Format(SyncDirValidationResourceMessages.NotValidPathLength, Assets.ApplicationName),

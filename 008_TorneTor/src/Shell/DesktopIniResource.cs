@@ -54,7 +54,7 @@ public class DesktopIniResource : IDesktopIniResource
         await _comDispatcher.DispatchAsync(async token =>
         {
             // FCS_FORCEWRITE writes the settings even when some already exist.
-            SetFolderIcon(DataPathUtils.SyncBaseDir, resourcePath, -101,
+            SetFolderIcon(DataPathUtils.SyncBaseDir, resourcePath, -(int)IconResourceIndex.APP,
                 FCS.FCS_READ | FCS.FCS_FORCEWRITE);
             await PrepareDesktopIniAsync(desktopIniPath, token);
         }, cToken);

@@ -238,8 +238,7 @@ namespace TorneTor.Resource.ErrorHandling
             // open for writing.
             await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             {
-                var fileLength = fs.Length;
-                var readStart = fileLength;
+                var readStart = fs.Length;
 
                 // An empty file returns at once so the loop below never seeks or reads.
                 if (readStart == 0)

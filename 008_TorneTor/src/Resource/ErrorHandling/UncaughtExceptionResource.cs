@@ -166,7 +166,7 @@ public class UncaughtExceptionResource : IUncaughtExceptionResource
 
         // SQLite codes 5 and 6 are busy and locked, which are contention and are only warned
         // about.
-        if (e is SqliteException { SqliteErrorCode: 5 or 6 } or TooManyRequestsException or TemporaryException or RestClientException)
+        if (e is SqliteException { SqliteErrorCode: SQLitePCL.raw.SQLITE_BUSY or SQLitePCL.raw.SQLITE_LOCKED } or TooManyRequestsException or TemporaryException or RestClientException)
         {
             return Task.FromResult<ErrorLevel?>(ErrorLevel.WARN);
         }
@@ -244,7 +244,7 @@ public class UncaughtExceptionResource : IUncaughtExceptionResource
     private static bool IsDbOutOfDiskSpaceException(Exception e)
     {
         // SQLite code 13 is SQLITE_FULL, the disk or database is full.
-        return e is SqliteException { SqliteErrorCode: 13 };
+        return e is SqliteException { SqliteErrorCode: SQLitePCL.raw.SQLITE_FULL };
     }
 
     /// <summary>

@@ -748,8 +748,7 @@ namespace TorneTor.Resource.Folders
             var parentFolders =
                 await _foldersRestClient.GetFoldersAsync(FolderFetchParams.ByIdWithSharings(userId, parentFolderIds), cToken);
             // ToDictionary throws if the server returns the same id twice.
-            var requiredParentFolders = parentFolders.ToDictionary(f => f.Id, f => f);
-            return requiredParentFolders;
+            return parentFolders.ToDictionary(f => f.Id, f => f);
         }
 
         private async Task<Dictionary<string, Rest.Clients.Collections.Collection>> GetAllCollectionsForFolders(string userId, IEnumerable<IFolderBaseData> folders, CancellationToken cToken)
@@ -769,8 +768,7 @@ namespace TorneTor.Resource.Folders
             // Collections that cannot be synced are left out of the map that the sync root lookup
             // uses.
             var fullCollections = collections.Where(SyncUtils.CanBeSynced);
-            var requiredCollections = fullCollections.ToDictionary(c => c.Id, c => c);
-            return requiredCollections;
+            return fullCollections.ToDictionary(c => c.Id, c => c);
         }
 
         public async Task RemoveNoLongerVisibleFolderAsync(RegistryEntry folder, CancellationToken cToken)

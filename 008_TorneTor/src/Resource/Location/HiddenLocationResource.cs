@@ -585,12 +585,10 @@ namespace TorneTor.Resource.Location
             }
 
             // The type is known only if the location to synchronize is the shown location itself.
-            string userId = change.UserId;
-            FindParentBoundaryResult findParentBoundaryResult = boundaryResult;
             // A boundary above the target is an intermediate ancestor whose type is not known
             // here.
             RegistryType? knownChildType = boundaryResult.BoundaryBackendId == change.BackendId ? change.LocationType : null;
-            await MaterializeChildAsync(userId, findParentBoundaryResult, knownChildType, cToken);
+            await MaterializeChildAsync(change.UserId, boundaryResult, knownChildType, cToken);
         }
 
         private readonly struct FindParentBoundaryResult(RegistryEntry parentEntry, string boundaryBackendId)

@@ -183,9 +183,7 @@ public class RightsResource : IRightsResource
         var groups = await userGroupPersistence.GetGroupsForUserAsync(userId, cToken);
         var right = GetDirectRightOnDocument(userId, document, groups);
 
-        // The Id is read through IRemoteEntityData because IDocumentBasicMetadata is used here
-        // without it.
-        await registryPersistence.UpdateRightsByBackendIdAsync(((IRemoteEntityData)document).Id, right.Right, right.ShareType, right.TargetId, cToken);
+        await registryPersistence.UpdateRightsByBackendIdAsync(document.Id, right.Right, right.ShareType, right.TargetId, cToken);
     }
 
     private Task<RegistryRight> GetActiveRightByBackendIdAsync(string backendId, CancellationToken cToken)

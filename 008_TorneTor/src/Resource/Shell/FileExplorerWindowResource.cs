@@ -150,8 +150,7 @@ namespace TorneTor.Resource.Shell
                 if (item == null) { continue; }
                 using var autoReleaseItem = AutoReleaseCOM(item);
 
-                var path = item.Path;
-                paths.Add(path);
+                paths.Add(item.Path);
             }
 
             return paths.ToArray();
@@ -180,8 +179,7 @@ namespace TorneTor.Resource.Shell
 
                 if(!item.IsFolder) { continue; }
 
-                var path = item.Path;
-                return path;
+                return item.Path;
             }
 
             return GetPathForFolder(folderView.Folder);

@@ -10,7 +10,7 @@ public class PackageManagerResource : IPackageManagerResource
 
     public async Task UpdateAppFromPackageAsync(string packagePath, DeploymentOptions deploymentOptions)
     {
-        _logger.Info((object)("Installing package from '" + packagePath + "'"));
+        _logger.Info("Installing package from '" + packagePath + "'");
         PackageManager packageManager = new PackageManager();
         DeploymentResult result = await packageManager.AddPackageAsync(new Uri(packagePath), null, deploymentOptions);
         if (result.ExtendedErrorCode != null)

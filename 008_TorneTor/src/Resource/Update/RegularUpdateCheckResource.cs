@@ -46,6 +46,6 @@ public class RegularUpdateCheckResource : IRegularUpdateCheckResource
                 _logger.Warn("Regular update check failed", ex);
             }
         }
-        _logger.Debug((object)"Regular update check stopped");
+        _logger.Debug("Regular update check stopped");
     }
 }

@@ -200,7 +200,7 @@ public class UpdateResource : IUpdateResource
             // An update is offered only when the remote version is newer than the installed one.
             if (!ClientUpdate.IsNewerThan(_installedVersion, updateInfo.Version))
             {
-                _logger.Debug((object)("Client '" + _installedVersion + "' is up-to-date. Not triggering version update"));
+                _logger.Debug("Client '" + _installedVersion + "' is up-to-date. Not triggering version update");
                 return null;
             }
             bool isCriticalUpdate = ClientUpdate.IsCriticalUpdate(updateInfo.MinSupportedVersion, _installedVersion);
@@ -230,7 +230,7 @@ public class UpdateResource : IUpdateResource
         ArgumentException.ThrowIfNullOrWhiteSpace(UpdateBundlePath, "UpdateBundlePath");
         if (File.Exists(UpdateBundlePath))
         {
-            _logger.Warn((object)("Local bundle already exists @ " + UpdateBundlePath + ". Deleting..."));
+            _logger.Warn("Local bundle already exists @ " + UpdateBundlePath + ". Deleting...");
             // The old bundle is deleted because File.OpenWrite below does not truncate, and a
             // shorter new download over a longer old file would leave trailing bytes that break
             // the hash check.
@@ -244,7 +244,7 @@ public class UpdateResource : IUpdateResource
             HttpResponseMessage response = await client.GetAsync(updateLink.Url, HttpCompletionOption.ResponseHeadersRead, cToken);
             if (!response.IsSuccessStatusCode)
             {
-                _logger.Error((object)$"Failed to download update bundle from '{updateLink.Url}'. Server responded with {response.StatusCode}");
+                _logger.Error($"Failed to download update bundle from '{updateLink.Url}'. Server responded with {response.StatusCode}");
                 return false;
             }
             // The length is required because the progress copy reports a fraction of this total,
@@ -252,18 +252,18 @@ public class UpdateResource : IUpdateResource
             long? totalDownloadSize = response.Content?.Headers?.ContentLength;
             if (!totalDownloadSize.HasValue)
             {
-                _logger.Error((object)("Failed to download update bundle from '" + updateLink.Url + "'. Server response is missing valid content length header."));
+                _logger.Error("Failed to download update bundle from '" + updateLink.Url + "'. Server response is missing valid content length header.");
                 return false;
             }
             await using Stream dlStream = await response.Content.ReadAsStreamAsync(cToken);
             await using FileStream fsStream = File.OpenWrite(UpdateBundlePath);
             await dlStream.CopyToWithProgressAsync(fsStream, DOWNLOAD_BUFFER_SIZE, totalDownloadSize.Value, progress, cToken);
-            _logger.Debug((object)("Update package for '" + UpdateBundlePath.Path() + "' downloaded."));
+            _logger.Debug("Update package for '" + UpdateBundlePath.Path() + "' downloaded.");
             return true;
         }
         catch (Exception ex)
         {
-            _logger.Error((object)("Failed to download update bundle from '" + updateLink.Url + "'"), ex);
+            _logger.Error("Failed to download update bundle from '" + updateLink.Url + "'", ex);
             return false;
         }
     }
@@ -281,7 +281,7 @@ public class UpdateResource : IUpdateResource
         _environmentResource.RegisterRestart("/cleanUpdate " + (showRebootNotification ? "/notifyUpdatedWithReboot" : "/notifyUpdated"));
         try
         {
-            _logger.Info((object)"Installing updated package and restarting client");
+            _logger.Info("Installing updated package and restarting client");
             await _packageManagerResource.UpdateAppFromPackageAsync(UpdateBundlePath, DeploymentOptions.ForceApplicationShutdown);
         }
         catch
@@ -314,11 +314,11 @@ public class UpdateResource : IUpdateResource
         }
         if (string.IsNullOrEmpty(info.Version))
         {
-            throw new JsonException((string)$"{"UpdateInfo"} is missing {"Version"}\n{updateInfoString}");
+            throw new JsonException($"{"UpdateInfo"} is missing {"Version"}\n{updateInfoString}");
         }
         if (info.LocalizedUpdates == null)
         {
-            throw new JsonException((string)$"{"UpdateInfo"} is missing {"LocalizedUpdates"} part\n{updateInfoString}");
+            throw new JsonException($"{"UpdateInfo"} is missing {"LocalizedUpdates"} part\n{updateInfoString}");
         }
     }
 
@@ -328,22 +328,22 @@ public class UpdateResource : IUpdateResource
         // update from this location has just been applied.
         if (!_fileUtils.PathExists(UpdateBundlePath))
         {
-            _logger.Warn((object)("Attempt to clean a previous update but no update file could be found @ '" + UpdateBundlePath.Path() + "'"));
+            _logger.Warn("Attempt to clean a previous update but no update file could be found @ '" + UpdateBundlePath.Path() + "'");
             return;
         }
-        _logger.Debug((object)"Concluding client update...");
+        _logger.Debug("Concluding client update...");
         // The critical flag and date are reset only when a bundle file is present, so a cleanup
         // run without a bundle leaves the pending-critical state untouched.
         _settingsResource.CriticalUpdateAvailable = false;
         _settingsResource.CriticalUpdateAvailabilityDate = DateTime.MinValue;
         try
         {
-            _logger.Debug((object)("Deleting existing update bundle from '" + UpdateBundlePath.Path() + "'"));
+            _logger.Debug("Deleting existing update bundle from '" + UpdateBundlePath.Path() + "'");
             _fileUtils.DeleteFile(UpdateBundlePath);
         }
         catch (Exception ex)
         {
-            _logger.Error((object)"Failed to cleanup update bundle", ex);
+            _logger.Error("Failed to cleanup update bundle", ex);
         }
     }
 
@@ -360,7 +360,7 @@ public class UpdateResource : IUpdateResource
         }
         catch (Exception ex)
         {
-            _logger.Error((object)"Failed to verify downloaded bundle", ex);
+            _logger.Error("Failed to verify downloaded bundle", ex);
             return false;
         }
     }

@@ -156,7 +156,7 @@ namespace TorneTor.Service.Transfer
             {
                 await ConcludeUploadAsync(context, checksum, response.Id, INITIAL_DOCUMENT_VERSION, cToken);
             }
-            catch (SqliteException e) when (e.ErrorCode == 19) // SQLITE_CONSTRAINT - the entry could not be updated, because there is already an entity with the same new backend ID.
+            catch (SqliteException e) when (e.ErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT) // the entry could not be updated, because there is already an entity with the same new backend ID.
             {
                 // If no other registry entry holds the new backend ID, the second conclude is
                 // skipped and processing still continues with the folder failures.

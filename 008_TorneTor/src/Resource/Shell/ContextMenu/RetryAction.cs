@@ -25,7 +25,7 @@ namespace TorneTor.Resource.Shell.ContextMenu {
         /// </summary>
         protected override async Task<ExecutionResult> ExecuteAsync(RegistryEntry entry, CancellationToken cToken) {
             //Remove all error flags
-            entry.Status &= (TorneTor.Model.Registry.RegistryStatus)0xFFFFFFFFFFFF;
+            entry.Status &= ~TorneTor.Model.Registry.RegistryStatus.ErrorMask;
             // The sync status is refreshed only after the cleared flags were persisted; on a
             // failed update nothing changes.
             if (await _registryPersistence.UpdateEntryAsync(entry, cToken)) {

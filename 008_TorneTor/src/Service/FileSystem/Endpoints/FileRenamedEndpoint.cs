@@ -117,7 +117,7 @@ namespace TorneTor.Service.FileSystem.Endpoints
                 // Clears the status bits covered by this mask and sets no new ones, then flags the
                 // entry as needing a pointer transfer, in one transaction.
                 await persistence.UpdateStatusByIdAsync(registryEntry.Id,
-                    unchecked((RegistryStatus)0xFFFF_0000_0000_0000),
+                    RegistryStatus.ErrorMask,
                     RegistryStatus.NONE, token);
                 await persistence.UpdateChangeTypeByIdAsync(registryEntry.Id,
                     RegistryChangeType.BROKEN_POINTER_TRANSFER_REQUIRED, RegistryChangeType.NONE, token);

@@ -66,7 +66,7 @@ namespace TorneTor.Service.Timeline.Endpoints
                 var user = await _userPersistence.LoadUserAsync(userId, cToken);
                 if (user == null)
                 {
-                    _logger.WarnFormat("Unknown user '{0}'.", (object)userId);
+                    _logger.WarnFormat("Unknown user '{0}'.", userId);
                     return null;
                 }
                 syncedCollection = await _collectionSyncResource.SyncCollectionAsync(user, collectionId, cToken);
