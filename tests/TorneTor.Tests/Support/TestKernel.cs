@@ -46,7 +46,7 @@ public sealed class TestKernel : IDisposable
     }
 
     /// <summary>
-    /// The engine's modules (008 and 001).
+    /// The engine's modules (TorneTor.Core and TorneTor.CloudFileSystem).
     /// </summary>
     public static INinjectModule[] EngineModules()
     {
