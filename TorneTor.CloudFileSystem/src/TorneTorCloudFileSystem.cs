@@ -431,9 +431,9 @@ namespace TorneTor.CloudFileSystem
 
 		public static string GetSyncRootId(string providerName, string userSID, string accountName)
 		{
-			// The ID is built from the three parts joined by "! ". Changing this format would give
-			// existing roots a different ID.
-			return $"{providerName}! {userSID}! {accountName}";
+			// The ID is built from the three parts joined by "!", so the SID segment is the bare
+			// user SID.
+			return $"{providerName}!{userSID}!{accountName}";
 		}
 
 		/// <summary>

@@ -189,12 +189,12 @@ public class UnregisterProviderCommand : IUtilityCommand
         }
     }
     /// <summary>
-    /// Example: provider "Acme", SID "S-1-5-21-1", account "Default" give "Acme! S-1-5-21-1!
-    /// Default". The separators and spaces are part of the id and have to match the form used when
-    /// the root was registered.
+    /// Example: provider "Acme", SID "S-1-5-21-1", account "Default" give "Acme!S-1-5-21-1!Default".
+    /// The separators are part of the id and have to match the form used when the root was
+    /// registered.
     /// </summary>
     private static string GetSyncRootId(string providerName, string accountName, string userSID)
     {
-        return $"{providerName}! {userSID}! {accountName}";
+        return $"{providerName}!{userSID}!{accountName}";
     }
 }

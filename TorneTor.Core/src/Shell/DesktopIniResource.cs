@@ -49,6 +49,13 @@ public class DesktopIniResource : IDesktopIniResource
         }
 
         string resourcePath = IconUtil.GetIconResourcePath();
+        // Our own create and change of desktop.ini are registered as expected before the shell
+        // writes the file, so the file watcher does not sync them as user edits.
+        _expectedFileSystemEvent.Expect(new FileSystemEvent(FileSystemEventType.CREATED, desktopIniPath, null,
+            EFileSystemEventTarget.FILE));
+        _expectedFileSystemEvent.Expect(new FileSystemEvent(FileSystemEventType.CHANGED, desktopIniPath, null,
+            EFileSystemEventTarget.FILE));
+
         // The shell call runs on the COM dispatcher; the placeholder conversion follows in the
         // same dispatch because the file exists only after the icon is set.
         await _comDispatcher.DispatchAsync(async token =>
@@ -58,13 +65,6 @@ public class DesktopIniResource : IDesktopIniResource
                 FCS.FCS_READ | FCS.FCS_FORCEWRITE);
             await PrepareDesktopIniAsync(desktopIniPath, token);
         }, cToken);
-
-        // Our own create and change of desktop.ini are registered as expected so the file watcher
-        // does not sync them as user edits.
-        _expectedFileSystemEvent.Expect(new FileSystemEvent(FileSystemEventType.CREATED, desktopIniPath, null,
-            EFileSystemEventTarget.FILE));
-        _expectedFileSystemEvent.Expect(new FileSystemEvent(FileSystemEventType.CHANGED, desktopIniPath, null,
-            EFileSystemEventTarget.FILE));
     }
 
     private void SetFolderIcon(string folderPath, string resourcePath, int resourceIndex, FCS flags)

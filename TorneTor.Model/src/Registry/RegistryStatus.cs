@@ -62,7 +62,6 @@ public enum RegistryStatus : long
     /// A synced root: its branch stays when a branch above it is unsynced.
     /// </summary>
     IGNORED = 1L << 26,
-    IgnoredState = 1L << 27,
     OFFLINE = 1L << 28,
     PARENT_NOT_SYNCED = 1L << 29,
     CREATED = 1L << 30,

@@ -208,7 +208,7 @@ internal class WindowManager(IResolutionRoot resolutionRoot)
         where TViewModel : IViewModel
     {
         // The check is by window type alone, so a second request while one is open only brings it
-        // forward, and doAction and its reply never run.
+        // forward, and doAction never runs. Requests that await a reply use ActivateAndDoOrDo.
         if (!IsWindowVisible<TWindow>())
         {
             _logger.Debug("Performing action on '" + typeof(TWindow).Name + "'");
@@ -298,10 +298,10 @@ internal class WindowManager(IResolutionRoot resolutionRoot)
 
     public void Receive(ShowLoginWindow message)
     {
-        ActivateOrDo<LoginWindow, ILoginViewModel>(viewModel =>
+        ActivateAndDoOrDo<LoginWindow, ILoginViewModel>(viewModel =>
         {
             message.Reply(viewModel.Show(message.Title, message.ReAuthEmail));
-        });
+        }, _ => message.Reply(new ShowLoginWindowResult(false, null)));
     }
 
     public void Receive(ShowSettingsWindow message)
@@ -375,10 +375,10 @@ internal class WindowManager(IResolutionRoot resolutionRoot)
 
     public void Receive(ShowReportErrorDialogWindow message)
     {
-        ActivateOrDo<ReportErrorDialogWindow, IReportErrorDialogViewModel>(viewModel =>
+        ActivateAndDoOrDo<ReportErrorDialogWindow, IReportErrorDialogViewModel>(viewModel =>
         {
             message.Reply(viewModel.ShowDialog(message.Settings));
-        });
+        }, _ => message.Reply(new ReportErrorDialogResult(false, null, false, false)));
     }
 
     public void Receive(ShowProgressDialogWindow message)
@@ -412,8 +412,9 @@ internal class WindowManager(IResolutionRoot resolutionRoot)
 
     public void Receive(ShowUpdateWindow message)
     {
-        ActivateOrDo<UpdateWindow, IUpdateWindowViewModel>(
-            viewModel => { message.Reply(viewModel.ShowAsync(message.Update)); }
+        ActivateAndDoOrDo<UpdateWindow, IUpdateWindowViewModel>(
+            viewModel => { message.Reply(viewModel.ShowAsync(message.Update)); },
+            _ => { message.Reply((bool?)null); }
         );
     }
 
@@ -440,10 +441,10 @@ internal class WindowManager(IResolutionRoot resolutionRoot)
 
     public void Receive(ShowTenantSelectionDialogWindow message)
     {
-        ActivateOrDo<TenantSelectionDialogWindow, ITenantSelectionDialogViewModel>(viewModel =>
+        ActivateAndDoOrDo<TenantSelectionDialogWindow, ITenantSelectionDialogViewModel>(viewModel =>
         {
             message.Reply(viewModel.ShowDialogAsync(message.Settings));
-        });
+        }, _ => message.Reply((bool?)null));
     }
 }
 

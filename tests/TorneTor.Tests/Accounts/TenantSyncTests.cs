@@ -3,6 +3,7 @@ using TorneTor.Model.Registry;
 using TorneTor.Persistence.Registry;
 using TorneTor.Persistence.Tenant;
 using TorneTor.Persistence.User;
+using TorneTor.Resource.Groups;
 using TorneTor.Resource.Tenants;
 using TorneTor.Rest.Clients.User;
 using TorneTor.Service.User;
@@ -46,7 +47,7 @@ public class TenantSyncTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task AGroupOfTwoSignedInAccountsKeepsBothMembersAcrossTenantSyncs()
+    public async Task AGroupOfTwoSignedInAccountsKeepsBothMembersAcrossTenantSyncsAndLosesOnlyTheOneThatLeaves()
     {
         string[] emails = [$"first-{Guid.NewGuid():N}@example.test", $"second-{Guid.NewGuid():N}@example.test"];
         string[] userIds = new string[emails.Length];
@@ -72,6 +73,12 @@ public class TenantSyncTests(ServerFixture server)
         {
             Assert.Contains(groupId, await engine.InvokeAsync<IUserGroupPersistence, IEnumerable<string>>((p, t) => p.GetGroupsForUserAsync(userId, t)));
         }
+
+        // One member leaving the group takes only that member's row.
+        await server.CallAsync(HttpMethod.Delete, $"/_test/groups/{groupId}/members/{userIds[1]}?actor={userIds[0]}");
+        await engine.Get<IUserGroupSyncResource>().UserRemovedFromGroupAsync(userIds[1], groupId, CancellationToken.None);
+        Assert.DoesNotContain(groupId, await engine.InvokeAsync<IUserGroupPersistence, IEnumerable<string>>((p, t) => p.GetGroupsForUserAsync(userIds[1], t)));
+        Assert.Contains(groupId, await engine.InvokeAsync<IUserGroupPersistence, IEnumerable<string>>((p, t) => p.GetGroupsForUserAsync(userIds[0], t)));
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using TorneTor.Notification;
+using TorneTor.Persistence.Db;
+using TorneTor.Persistence.User;
 using TorneTor.Resource.FolderOperation;
 using TorneTor.Tests.Support;
 
@@ -8,7 +10,7 @@ namespace TorneTor.Tests.LocalSync;
 /// The rules by which the engine allows or refuses moving, renaming and deleting placeholders
 /// (PlaceholderOperationResource, asked by the delete and rename callbacks and the shell), on a
 /// synced tree with an own document, another user's locked document in a shared collection and a
-/// document of an archived collection.
+/// document and another user's folder of an archived collection.
 /// </summary>
 [Collection(EngineCollection.Name)]
 public class PlaceholderOperationRuleTests(ServerFixture server)
@@ -45,6 +47,8 @@ public class PlaceholderOperationRuleTests(ServerFixture server)
         await server.CallAsync(HttpMethod.Post, $"/_test/as/{other}/documents/{theirs}/lock");
         string archive = await sync.CreateCollectionAsync("Archive");
         await sync.UploadDocumentAsync(archive, "old.txt", "kept");
+        await server.CallAsync(HttpMethod.Put, $"/_test/rights/collection/{archive}?actor={sync.UserId}", new { Type = "user", Id = other, Right = "editor" });
+        await server.CreateFolderAsync(other, "Theirs", archive);
         await server.CallAsync(HttpMethod.Put, $"/_test/collections/{archive}?actor={sync.UserId}", new { Archived = true });
 
         string tenantDir = sync.Open("TorneTor");
@@ -52,6 +56,7 @@ public class PlaceholderOperationRuleTests(ServerFixture server)
         string own = sync.Open("TorneTor", "Rules", "own.txt");
         string theirsPath = sync.Open("TorneTor", "Rules", "theirs.txt");
         string archived = sync.Open("TorneTor", "Archive", "old.txt");
+        string theirFolder = sync.Open("TorneTor", "Archive", "Theirs");
 
         var toasts = new List<IToastSettings>();
         Notifications.ShowToast = toasts.Add;
@@ -74,8 +79,12 @@ public class PlaceholderOperationRuleTests(ServerFixture server)
         Assert.Equal(PlaceholderOperationTestResult.PorFailUnowned, await TestAsync(PlaceholderOperation.PopDelete, theirsPath));
         Assert.Equal(PlaceholderOperationTestResult.PorFailArchived, await TestAsync(PlaceholderOperation.PopDelete, archived));
         Assert.Equal(PlaceholderOperationTestResult.PorFailArchived, await TestAsync(PlaceholderOperation.PopRename, archived, Path.Combine(Path.GetDirectoryName(archived)!, "new.txt")));
+        Assert.Equal(PlaceholderOperationTestResult.PorFailArchived, await TestAsync(PlaceholderOperation.PopDelete, theirFolder));
+        // In unarchiving mode, archiving no longer blocks deleting another user's folder; its rights decide.
+        await sync.Get<IDbExecutor>().ExecuteAsync<IUserSettingsPersistence>((p, token) => p.InsertOrUpdate("unarchiving", sync.UserId, true, token), CancellationToken.None);
+        Assert.Equal(PlaceholderOperationTestResult.PorFailInsufficientRights, await TestAsync(PlaceholderOperation.PopDelete, theirFolder));
 
         // Each refused delete, move and rename is told to the user; allowed and unknown operations are not.
-        Assert.Equal(8, toasts.Count);
+        Assert.Equal(10, toasts.Count);
     }
 }

@@ -1,5 +1,9 @@
+using TorneTor.Model.Registry;
+using TorneTor.Persistence.Db;
+using TorneTor.Persistence.Registry;
 using TorneTor.Resource;
 using TorneTor.Tests.Support;
+using TorneTor.Utils;
 
 namespace TorneTor.Tests.LocalSync;
 
@@ -21,5 +25,9 @@ public class RefreshTests(ServerFixture server)
         Assert.True(await sync.Get<IContextMenuResource>().PerformActionAsync(ContextMenuActionType.CmatRefresh, [folder], CancellationToken.None));
 
         Assert.True(File.Exists(Path.Combine(folder, "late.txt")));
+        // The refresh clears the placeholder flag on the folder's children.
+        RegistryEntry late = await sync.Get<IDbExecutor>().InvokeAsync<IRegistryPersistence, RegistryEntry>(
+            (p, token) => p.LoadByFilePathAsync(DataPathUtils.GetInternalRelativePath(Path.Combine(folder, "late.txt")), token), CancellationToken.None);
+        Assert.False(late.Status.HasFlag(RegistryStatus.IS_PLACEHOLDER));
     }
 }

@@ -45,6 +45,15 @@ public class ConflictTests(ServerFixture server)
     }
 
     [Fact]
+    public void AConflictNameCarriesItsNumberOrMarkerBeforeTheExtension()
+    {
+        var entry = new RegistryEntry { FileName = "report.txt", FileType = RegistryType.Document };
+
+        Assert.Equal("report (2).txt", entry.GetConflictFileName(false, 2));
+        Assert.Equal("report_exception.txt", entry.GetConflictFileName(true));
+    }
+
+    [Fact]
     public async Task TheServersVersionOfAConflictIsDownloadedBesideTheDocument()
     {
         var (engine, file) = await StartWithNewerServerVersionAsync();

@@ -1,8 +1,8 @@
 namespace TorneTor.Tests.Utility;
 
 /// <summary>
-/// The id "unregister provider" asks the shell to unregister: provider, user SID and account, each
-/// after "! ", as the root was registered.
+/// The id "unregister provider" asks the shell to unregister: provider, user SID and account,
+/// joined by "!", as the root was registered.
 /// </summary>
 [Collection(UtilityCollection.NAME)]
 public class SyncRootIdTests
@@ -13,9 +13,9 @@ public class SyncRootIdTests
     }
 
     [Theory]
-    [InlineData(new[] { "unregister", "provider", "-p", "Acme", "-a", "Work", "-u", "S-1-5-21-7" }, "Acme! S-1-5-21-7! Work")]
-    [InlineData(new[] { "unregister", "provider", "--providerName", "Acme", "--userSID", "S-1-5-21-7" }, "Acme! S-1-5-21-7! Default")]
-    [InlineData(new[] { "unregister", "provider", "-p", "Acme", "--accountName", "Work" }, "Acme! " + UtilityKernel.CURRENT_USER_SID + "! Work")]
+    [InlineData(new[] { "unregister", "provider", "-p", "Acme", "-a", "Work", "-u", "S-1-5-21-7" }, "Acme!S-1-5-21-7!Work")]
+    [InlineData(new[] { "unregister", "provider", "--providerName", "Acme", "--userSID", "S-1-5-21-7" }, "Acme!S-1-5-21-7!Default")]
+    [InlineData(new[] { "unregister", "provider", "-p", "Acme", "--accountName", "Work" }, "Acme!" + UtilityKernel.CURRENT_USER_SID + "!Work")]
     public async Task IsComposedFromProviderUserSidAndAccount(string[] args, string syncRootId)
     {
         var kernel = UtilityKernel.Create();

@@ -297,7 +297,7 @@ public static class RegistryEntryExtensions
 
     /// <summary>
     /// With exception set, a document gets FILE_NAME_EXCEPTION put before its extension. Without
-    /// it, " (num)" is appended after the full name and then the extension is added again.
+    /// it, " (num)" is put there instead.
     /// </summary>
     public static string? GetConflictFileName(this RegistryEntry entry, bool exception, uint num = 0)
     {
@@ -324,7 +324,7 @@ public static class RegistryEntryExtensions
             }
             else
             {
-                return string.Concat(filename, $" ({num})", extension);
+                return string.Concat(filename[..^extension.Length], $" ({num})", extension);
             }
         }
         else

@@ -164,10 +164,9 @@ namespace TorneTor.Resource.Groups
                 return;
             }
 
-            // Only the group row is deleted here, with no user passed in. The membership check
-            // above then relies on whatever the persistence does with rows that point at that
-            // group.
-            await _groupPersistence.DeleteGroupAsync(groupId, cToken);
+            // Only this user's membership row is deleted; the group and the other members' rows
+            // stay.
+            await _userGroupPersistence.RemoveUserFromGroupAsync(userId, groupId, cToken);
 
             await OnHandleUserGroupChangedAsync(userId, cToken);
             await HandleSharingUserRemovedFromGroupAsync(userId, groupId, cToken);

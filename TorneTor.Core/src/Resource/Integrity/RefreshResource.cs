@@ -130,7 +130,7 @@ public class RefreshResource : IRefreshResource
     private async Task RefreshPlaceholderStatusAsync(RegistryEntry entry, CancellationToken cToken)
     {
         await _dbExecutor.ExecuteAsync<IRegistryPersistence>(
-                (p, token) => p.UpdateStatusByParentIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.IS_PLACEHOLDER, token),
+                (p, token) => p.UpdateStatusByParentIdAsync(entry.Id, RegistryStatus.IS_PLACEHOLDER, RegistryStatus.NONE, token),
                 cToken);
         _customShellStatusService.UpdateSyncStatusById(entry.Id, nameof(RefreshPlaceholderStatusAsync));
 

@@ -175,7 +175,11 @@ public class TenantSettingsResource : ITenantSettingsResource
         switch (entry.FileType)
         {
             case RegistryType.Folder:
-                return !entry.IsOwned;
+                if (entry.IsOwned)
+                {
+                    return false;
+                }
+                break;
 
             case RegistryType.Collection:
             {

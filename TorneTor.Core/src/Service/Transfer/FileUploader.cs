@@ -177,9 +177,8 @@ namespace TorneTor.Service.Transfer
             string otherEntityId = await _registryPersistence.GetEntityIdForBackendIdAsync(response.Id, [RegistryType.Document], cToken);
             if (otherEntityId != null)
             {
-                // Flags the timeline-added duplicate as ignored instead of deleting its row, which
-                // frees the backend ID for this entry.
-                await _registryPersistence.UpdateStatusByEntityIdAsync(otherEntityId, RegistryStatus.NONE, RegistryStatus.IgnoredState, cToken);
+                // Deleting the timeline-added duplicate's row frees the backend ID for this entry.
+                await _registryPersistence.DeleteByEntityIdAsync(otherEntityId, cToken);
                 return true;
             }
             return false;

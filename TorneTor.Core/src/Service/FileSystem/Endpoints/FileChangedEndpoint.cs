@@ -244,6 +244,8 @@ public class FileChangedEndpoint : IFileSystemEventEndpoint
 
     private async Task HandleFileWrittenAsync(RegistryEntry entry, CancellationToken cToken)
     {
+        // The size is read from disk first, so the database write below stores the new size.
+        entry.FileSize = _fileUtils.GetFileSize(DataPathUtils.GetFullPath(entry));
         await _dbExecutor.TransactionalAsync<IRegistryPersistence>(async (p, token) =>
         {
             // A content write revives an entry marked DELETED: DELETED is cleared and UPDATED is
@@ -259,9 +261,6 @@ public class FileChangedEndpoint : IFileSystemEventEndpoint
         entry.ChangeType &= ~RegistryChangeType.DELETED;
         entry.Status &= ~(RegistryStatus.PLACEHOLDER_IN_SYNC | RegistryStatus.ERROR | RegistryStatus.ERROR_HASH);
         entry.Status |= RegistryStatus.Synced | RegistryStatus.UPDATED;
-        // The size is read from disk afterwards. The database write above stored the size the
-        // entry had before the change.
-        entry.FileSize = _fileUtils.GetFileSize(DataPathUtils.GetFullPath(entry));
 
         await ConcludeFileChangeAsync(entry, cToken);
     }

@@ -366,7 +366,7 @@ namespace TorneTor.Service.FileSystem.Utils {
 
         /// <summary>
         /// Moving into a synced path pulls in content. A document missing on disk gets a download
-        /// ensured. A folder coming from a non-synced path gets DELETED.
+        /// ensured. A folder coming from a non-synced path has DELETED cleared.
         /// </summary>
         private async Task UpdateSyncStatusAsync(IRegistryPersistence registryPersistence, IFileTransferPersistence fileTransferPersistence, string srcPath, RegistryEntry entry, string dstPathCleaned, CancellationToken cToken) {
             if (!await _registryPersistenceResource.IsSyncedPathAsync(registryPersistence, entry.FilePath, cToken)) {
@@ -383,7 +383,7 @@ namespace TorneTor.Service.FileSystem.Utils {
                     break;
                 case RegistryType.Folder:
                     if (!await _registryPersistenceResource.IsSyncedPathAsync(registryPersistence, srcPath, cToken)) {
-                        await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.NONE, RegistryStatus.DELETED, cToken);
+                        await registryPersistence.UpdateStatusByIdAsync(entry.Id, RegistryStatus.DELETED, RegistryStatus.NONE, cToken);
                     }
                     break;
             }
