@@ -190,11 +190,10 @@ public class UnregisterProviderCommand : IUtilityCommand
     }
     /// <summary>
     /// Example: provider "Acme", SID "S-1-5-21-1", account "Default" give "Acme!S-1-5-21-1!Default".
-    /// The separators are part of the id and have to match the form used when the root was
-    /// registered.
+    /// The separators are part of the id, so the form the engine registers the root with is used.
     /// </summary>
     private static string GetSyncRootId(string providerName, string accountName, string userSID)
     {
-        return $"{providerName}!{userSID}!{accountName}";
+        return TorneTorCloudFileSystem.GetSyncRootId(providerName, userSID, accountName);
     }
 }
